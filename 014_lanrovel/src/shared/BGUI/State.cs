@@ -1,0 +1,16 @@
+namespace lanrovel.shared.BGUI;
+
+/// <summary>
+/// Stages of a client session; the enum defines no transitions between them, so callers decide the
+/// order.
+/// </summary>
+public enum State
+{
+    Starting,
+    ListTables,
+    LeaveTable,
+    InTable,
+    InGame,
+    EndTable,
+    Quit
+}

@@ -1,0 +1,25 @@
+namespace DORROVAN.Shared.Data;
+
+/// <summary>
+/// Kind of one seat in a lobby roster. Host and Joined are human; Reserved
+/// and ReservedBot hold a name for someone coming; Bot is live autoplay;
+/// Open is free for anyone; Away and AwayBot are a departed human's ghost
+/// (frozen Away, or taken over by autoplay per the host's policy). The *Bot
+/// kinds resume autoplay where DORROVANGameHost already runs the bot path; a
+/// Reserved* seat falls to autoplay when its game starts so play never halts
+/// on a phantom wait.
+/// </summary>
+public enum LobbySeatKind
+{
+    /// <summary>
+    /// Host and Joined are the human kinds. Open is the only free seat.
+    /// </summary>
+    Host,
+    Joined,
+    Reserved,
+    ReservedBot,
+    Bot,
+    Open,
+    Away,
+    AwayBot
+}

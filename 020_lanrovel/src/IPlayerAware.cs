@@ -1,0 +1,7 @@
+/// <summary>
+/// Gives a player name only for log output.
+/// </summary>
+internal interface IPlayerAware
+{
+    string GetPlayerNameForLogging();
+}
