@@ -5,6 +5,7 @@ using lanrovel.client.Network;
 using lanrovel.shared.BGUI;
 using lanrovel.shared.ClientServer.Common;
 using lanrovel.shared.ClientServer.Models;
+using TableActivationHandler = lanrovel.client.FSM.TableActivationHandler;
 
 namespace lanrovel.lib.BotRunner;
 
@@ -44,7 +45,7 @@ internal sealed class OfflineLobbyInGame : ILobbyInGame
     public Task<ITableInfo> SendObserveTable(string tableUid) => throw Offline();
     public Task SendLeaveTable() => throw Offline();
     public Task<ITableInfo> SendCreateTable(ITableInfo table, List<IValidTurn>? replayTurns = null) => throw Offline();
-    public Task<(string TableUid, string Ticket)> CreateDetachedTable(ITableInfo table) => throw Offline();
+    public Task<(string tableUid, string ticket)> CreateDetachedTable(ITableInfo table) => throw Offline();
     public Task<ITableInfo> SendOpenDetachedTable(string ticket) => throw Offline();
     public Task<string> GetTableStatus(string tableUid) => throw Offline();
     public Task SendEndTable(List<GameScore>? scores) => throw Offline();

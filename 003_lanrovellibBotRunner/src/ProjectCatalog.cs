@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using DORROVAN.Shared.Data;
 using lanrovel.client.CatalogsMgr;
 using lanrovel.shared.CatalogsMgr.Models;
@@ -51,7 +52,7 @@ public sealed class ProjectCatalog : IDisposable
 
   /// <summary>Every project in the catalog.</summary>
   public IAsyncEnumerable<GameProject> ListAsync()
-      => CatalogPaging.AllEntries<GameProject>(_projects, includeHidden: false);
+      => CatalogPaging.AllEntries<GameProject>(_projects, testEntries: false);
 
   /// <summary>Open a package from its manifest, streaming each asset on demand.</summary>
   public async Task<CatalogProject> OpenProjectAsync(string projectUid)
@@ -65,7 +66,7 @@ public sealed class ProjectCatalog : IDisposable
     // A failed asset read is logged as a warning rather than thrown, so one bad asset does not
     // stop the project from opening.
     var source = new CatalogProjectAssetSource(
-        assets, projectUid, manifest, onReadFailure: (asset, ex) =>
+        assets, projectUid, manifest, onReadFailed: (asset, ex) =>
             _logger.LogWarning(
                 "Could not read '{AssetPath}' v{Version} of project {Uid}: {Message}",
                 asset.AssetPath, asset.Version, projectUid, ex.Message));

@@ -103,14 +103,14 @@ namespace lanrovel.app.BotRun
         /// Returns the default value when the option was not given. Reference-type options come
         /// back as null.
         /// </summary>
-        internal static T? Optional<T>(System.CommandLine.Invocation.InvocationContext context, Option<T> option)
+        internal static T? Optional<T>(this System.CommandLine.Invocation.InvocationContext context, Option<T> option)
             => context.ParseResult.GetValueForOption(option);
 
         /// <summary>
         /// This is meant for options with a default or with IsRequired. For those the throw is only
         /// reached if the value itself is null.
         /// </summary>
-        internal static T Required<T>(System.CommandLine.Invocation.InvocationContext context, Option<T> option)
+        internal static T Required<T>(this System.CommandLine.Invocation.InvocationContext context, Option<T> option)
             => context.ParseResult.GetValueForOption(option) ?? throw new InvalidOperationException($"{option.Name} has no value");
 
         /// <summary>`botrun run` — plays a project's games bot against bot, from a catalog server or from a folder.</summary>

@@ -5,7 +5,6 @@ using lanrovel.lib.BotRunner;
 using lanrovel.plugins.models;
 using lanrovel.shared.ClientServer.Common;
 using lanrovel.shared.CatalogsMgr.Models;
-using lanrovel.shared.models;
 using Microsoft.Extensions.Logging;
 using System.Net.Http;
 

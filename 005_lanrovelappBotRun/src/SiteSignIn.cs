@@ -5,7 +5,6 @@ using System.Text.Json;
 using lanrovel.client.CommonServices;
 using lanrovel.client.Network;
 using lanrovel.shared.ClientServer.Common;
-using UsersMgr.Client.Models;
 
 /// <summary>
 /// DORROVAN-W *offers* the sign-in it has, and this *asks*: it turns the offer into a working session
@@ -116,7 +115,7 @@ internal static class SiteSignIn
             var plan = AuthStateHandoff.PlanRestore(null, null, offer.AuthState, offer.RememberMe);
             // Anything but a local store with serialized state means nothing to restore; a
             // remember-me of "0" tells "not remembered" apart from plain signed out.
-            if (plan.Store != AuthStateStore.Local || plan.SerializedState is null)
+            if (plan.Store != AuthStateStore.ProfileWide || plan.SerializedState is null)
             {
                 return new Outcome(offer.RememberMe == "0"
                     ? States.NotRemembered : States.SignedOut, null, null);

@@ -8,18 +8,15 @@ using System.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using UsersMgr.Client.Models;
 using lanrovel.client.CommonServices;
 using lanrovel.client.FSM;
 using lanrovel.client.Network;
 using lanrovel.lib.BotRunner;
-using lanrovel.lib.GameEngine.FiniteStateMachines.Common.TableStateMachine;
 using lanrovel.lib.GameEngine.Simulation;
 using lanrovel.lib.RuleEngine.Autoplay;
 using lanrovel.shared.BGUI;
 using lanrovel.shared.ClientServer.Common;
 using lanrovel.shared.ClientServer.Models;
-using lanrovel.shared.ClientServer.Security;
 
 /// <summary>
 /// Experiment: play a game — headlessly, with one or more bots — then store the completed game as

@@ -305,7 +305,7 @@ internal sealed class UiRuns : IAsyncDisposable
         {
             // LoginFor runs inside the gate and can throw in the app's mode when there is no
             // sign-in; that exception is passed to IsLoadFailure like a read failure.
-            var projects = await _loader.ListProjectsAsync(valid, LoginFor(valid));
+            var projects = await _loader.ListProjectsAsync(valid, LoginFor(valid), null, null);
             return (IReadOnlyList<ProjectEntry>)projects.Select(p => new ProjectEntry(
                 p.Uid, p.Name, p.CreatedByUsername,
                 lanrovel.shared.ClientServer.Utils.FormatUtils.FormatUtcUnixTimestamp(p.LastModifiedAt))).ToList();
@@ -498,7 +498,7 @@ internal sealed class UiRuns : IAsyncDisposable
                         SeatStrategies = seats
                     });
                     results.Add(result);
-                    run.Add("game", GameLine.From(i + 1, gameSeed, result, final: false));
+                    run.Add("game", GameLine.From(i + 1, gameSeed, result, withMoves: false));
                 }
                 // The summary covers only the games finished, including when the run was stopped
                 // early.
