@@ -109,8 +109,9 @@ $("list-projects").addEventListener("click", guarded(async () => {
 
 $("list-playfields").addEventListener("click", guarded(async () => {
   const result = await api("GET", `/api/playfields?server=${encodeURIComponent($("source").value)}&project=${encodeURIComponent($("project").value)}`);
-  fillSelect($("playfield"), [{ envelope_id: "", name: "(default)", problem: null }, ...result.playfields],
-    (p) => p.envelope_id, (p) => p.name + (p.problem ? ` (${p.problem})` : ""));
+  // The load takes a playfield's display name; the first listed is the default.
+  fillSelect($("playfield"), [{ name: "", problem: null }, ...result.playfields],
+    (p) => p.name, (p) => (p.name || "(default)") + (p.problem ? ` (${p.problem})` : ""));
 }));
 
 $("load").addEventListener("click", guarded(async () => {
