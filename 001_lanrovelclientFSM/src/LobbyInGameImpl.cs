@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Stateless;
-using Utilities;
 using State = lanrovel.shared.BGUI.State;
 
 namespace lanrovel.client.FSM;
@@ -341,7 +340,7 @@ internal class LobbyInGameImpl : ILobbyInGame, IAsyncDisposable
         return _tablesMgrApi.CreateTable(tableCreateRequest);
     }
 
-    async Task<(string TableUid, string Ticket)> ILobbyInGame.CreateDetachedTable(
+    async Task<(string tableUid, string ticket)> ILobbyInGame.CreateDetachedTable(
         ITableInfo tableInfo)
     {
         var joinResponse = await CreateTableRest(tableInfo);
@@ -706,7 +705,7 @@ internal class LobbyInGameImpl : ILobbyInGame, IAsyncDisposable
         // TableGone.
         if (!ReferenceEquals(sender, _bgWebSocket))
             return;
-        if (e.State == WebSocketConnectionState.Closed)
+        if (e.State == WebSocketConnectionState.TableClosed)
         {
             var reason = e.Reason switch
             {
@@ -723,7 +722,7 @@ internal class LobbyInGameImpl : ILobbyInGame, IAsyncDisposable
             }
             RaiseTableGone(reason, "socket closed by the server: " + e.Reason);
         }
-        else if (e.State == WebSocketConnectionState.Abandoned)
+        else if (e.State == WebSocketConnectionState.Failed)
             RaiseTableGone(TableGoneReason.ConnectionLost, "reconnection gave up: " + e.Reason);
         else if (e.State == WebSocketConnectionState.Replaced)
             RaiseTableGone(TableGoneReason.OpenedElsewhere, "seat taken over by another connection: " + e.Reason);
@@ -867,7 +866,7 @@ internal class LobbyInGameImpl : ILobbyInGame, IAsyncDisposable
         _logger.LogInformation("SendTableScore: {Count} score(s) recorded on the table", scores.Count);
     }
 
-    async Task<(string TableUid, string Ticket)> ILobbyInGame.CreateNextTable(
+    async Task<(string tableUid, string ticket)> ILobbyInGame.CreateNextTable(
         string previousTableUid, ITableInfo tableInfo)
     {
         var gameTableCreate = TableInfoToGameTable(tableInfo);

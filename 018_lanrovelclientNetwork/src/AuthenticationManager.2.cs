@@ -5,22 +5,11 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using lanrovel.shared.ClientServer.Users;
-using lanrovel.shared.ClientServer.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace lanrovel.client.Network
 {
-    /// <summary>
-    /// Where an authentication state is kept: not at all, per window, or shared across the profile.
-    /// </summary>
-    public enum AuthStateStore
-    {
-        None,
-        PerWindow,
-        ProfileWide
-    }
-
     /// <summary>
     /// Registered under a listener id, which is the key used to remove it again.
     /// </summary>

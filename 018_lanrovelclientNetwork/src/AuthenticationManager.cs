@@ -4,8 +4,6 @@ using lanrovel.shared.ClientServer.Users;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using lanrovel.shared.ClientServer.Common;
-using lanrovel.shared.ClientServer.UsersMgr;
-using lanrovel.sdk;
 
 /// <summary>
 /// Multi-user authentication manager.
@@ -632,7 +630,7 @@ public class AuthenticationManager : IAuthenticationManager, ILogin, IDisposable
         {
             return await _api.RefreshTokenAsync(
                 session.Info.UserUid, session.Info.RefreshToken,
-                bypass2fa: false, wantBglwebGrant: _bglwebGrant);
+                forceRefresh: false, bglwebGrant: _bglwebGrant);
         }
         catch (ApiException ex) when (!ex.ServerVerdict)
         {
@@ -640,7 +638,7 @@ public class AuthenticationManager : IAuthenticationManager, ILogin, IDisposable
             await Task.Delay(TimeSpan.FromSeconds(2));
             return await _api.RefreshTokenAsync(
                 session.Info.UserUid, session.Info.RefreshToken,
-                bypass2fa: false, wantBglwebGrant: _bglwebGrant);
+                forceRefresh: false, bglwebGrant: _bglwebGrant);
         }
     }
 

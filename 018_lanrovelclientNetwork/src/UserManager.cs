@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using lanrovel.shared.ClientServer.Users;
-using lanrovel.shared.ClientServer.Client;
 using lanrovel.shared.ClientServer.Models;
 using lanrovel.shared.ClientServer.Common;
 using Newtonsoft.Json;

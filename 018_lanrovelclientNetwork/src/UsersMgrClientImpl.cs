@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using lanrovel.Server.Users;
 using lanrovel.shared.ClientServer.Users;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
