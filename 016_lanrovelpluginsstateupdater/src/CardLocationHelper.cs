@@ -161,7 +161,7 @@ namespace lanrovel.plugins.stateupdater
 
         // Container/location operations
 
-        public static ContainerDto CoreFindContainerByLocation(List<ContainerDto> containers, CardLocation location, LoggerDelegate? logger)
+        public static ContainerDto CoreFindContainerByLocation(List<ContainerDto> containers, CardLocation location, LoggerDelegate? logger = null)
         {
             // SiteIndex is matched against location.ContainerIndex; the two fields describe the
             // same coordinate under different names.
@@ -283,7 +283,7 @@ namespace lanrovel.plugins.stateupdater
         }
 
         // Fine-grained move function: takes specific cards and moves them
-        public static bool CoreMoveCards(List<ContainerDto> containers, List<Card> cardsToMove, CardLocation source, CardLocation dest, LoggerDelegate? logger)
+        public static bool CoreMoveCards(List<ContainerDto> containers, List<Card> cardsToMove, CardLocation source, CardLocation dest, LoggerDelegate? logger = null)
         {
             if (logger != null)
             {

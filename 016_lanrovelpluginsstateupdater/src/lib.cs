@@ -4,7 +4,7 @@ using lanrovel.plugins.models;
 namespace lanrovel.plugins.stateupdater
 {
     /// <summary>Standard logging levels. Higher = less important.</summary>
-    public static class LogLevels
+    public static class LogLevel
     {
         public const int Error   = 1;
         public const int Warning = 2;
@@ -19,7 +19,7 @@ namespace lanrovel.plugins.stateupdater
     public delegate void LoggerDelegate(
         object caller,
         string message,
-        int level = LogLevels.Info,
+        int level = LogLevel.Info,
         [CallerMemberName] string memberName = "",
         [CallerFilePath] string filePath = "",
         [CallerLineNumber] int lineNumber = 0);

@@ -14,5 +14,7 @@ public enum ComponentType
   DeckOfCards,
   DeckOfCustomCards,
   AIPlayer,
-  Table
+  Table,
+  /// <summary>A card container (pile) is addressed as a landing pad.</summary>
+  Container = LandingPad
 }
