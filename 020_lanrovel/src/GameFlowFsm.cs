@@ -77,7 +77,7 @@ internal class GameFlowFsm
     {
         // Reads the base FSM's state, e.g. "Game FSM in State: Play".
         string stateStr = $"Game FSM in State: {CurrentState}";
-        _gameStatus.UI_UpdateLabel((int)Labels.Game_FSM_state, stateStr, true, true);
+        _gameStatus.UI_UpdateLabel((int)lanrovel.plugins.models.LabelSequenceID.GameFSMState, stateStr, true, true);
     }
 
     /// <summary>

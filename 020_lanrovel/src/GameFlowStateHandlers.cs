@@ -63,8 +63,8 @@ internal class GameFlowStateHandlers
     {
         // Entry and exit are paired on the victory label: whatever leaves GameWon, NewGame or a
         // restart, hides it again.
-        fsm._gameStatus.UI_UpdateLabel((int)Labels.Game_ClickToViewAllLabels1, "Congratulations! You've won!", true, true);
-        fsm._gameStatus.UI_UpdateLabel((int)Labels.GameFSM_ReqdActionStep, "hiding this... ", false, true);
+        fsm._gameStatus.UI_UpdateLabel((int)lanrovel.plugins.models.LabelSequenceID.Status, "Congratulations! You've won!", true, true);
+        fsm._gameStatus.UI_UpdateLabel((int)lanrovel.plugins.models.LabelSequenceID.WhoseMove, "hiding this... ", false, true);
 
         // Log entry event via RuleEngineImpl
         fsm._ruleEngine.LogMessage(this, $"[OnGameWonEnter] Game state transitioned to GameWon", 4);

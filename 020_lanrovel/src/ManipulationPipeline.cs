@@ -595,7 +595,7 @@ internal sealed class ManipulationPipeline
                     // with delays applied. Otherwise the steps run locally at once.
                     if (result.Steps.Any(s => s.Type == "delay"))
                     {
-                        _effects.SendPlaybackStream(_effects.ExecuteAutoCompleteEffects(result, delayImplicated: true));
+                        _effects.SendPlaybackStream(_effects.ExecuteAutoCompleteEffects(result, latchDivergenceOnFailure: true));
                     }
                     else
                     {
@@ -649,7 +649,7 @@ internal sealed class ManipulationPipeline
 
         if (changed.Count == 0) return;
 
-        BoardContextForMove context = _boardContexts.Create(isFlip: true);
+        BoardContextForMove context = _boardContexts.Create();
 
         foreach (ITypedRuleFactory<IAutoComplete> factory in _plugins.PlayfieldAutoComplete)
         {
@@ -661,7 +661,7 @@ internal sealed class ManipulationPipeline
                 {
                     Log($"[AutoComplete] {factory.Name}.OnCardFaceChanged returned {result.Steps.Count} steps");
                     if (result.Steps.Any(s => s.Type == "delay"))
-                        _effects.SendPlaybackStream(_effects.ExecuteAutoCompleteEffects(result, delayImplicated: true));
+                        _effects.SendPlaybackStream(_effects.ExecuteAutoCompleteEffects(result, latchDivergenceOnFailure: true));
                     else
                         _effects.ExecuteLocalPlaybackStream(result.Steps);
                 }
@@ -733,7 +733,7 @@ internal sealed class ManipulationPipeline
             CardIndex = requestedCardIndex
         };
 
-        BoardContextForMove context = _boardContexts.Create(isFlip: true);
+        BoardContextForMove context = _boardContexts.Create();
         AutoCompleteResult aggregate = new AutoCompleteResult { LocalOnly = true };
         bool refused = false;
         foreach (ITypedRuleFactory<IAutoComplete> factory in _plugins.PlayfieldAutoComplete)
@@ -776,7 +776,7 @@ internal sealed class ManipulationPipeline
         // LocalOnly and the caller refuses before submitting \u2014 so
         // nothing propagates.
         if (aggregate.Steps.Count > 0)
-            _effects.SendPlaybackStream(_effects.ExecuteAutoCompleteEffects(aggregate, delayImplicated: false));
+            _effects.SendPlaybackStream(_effects.ExecuteAutoCompleteEffects(aggregate, latchDivergenceOnFailure: false));
         return false;
     }
 

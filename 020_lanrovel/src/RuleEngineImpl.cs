@@ -120,9 +120,9 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
         // before any session exists.
         _submitter = new TurnSubmitter(adapter, _ledger, _seats, _diagnostics, this.systemUtils,
             () => RequireFsm()._gameStatus.IsGameOver,
-            hasStateUpdater: gameStateUpdater != null,
-            stampLock: _turnStreamLock,
-            observeLanded: _timerAnchors.Observe);
+            skipGameOverReport: gameStateUpdater != null,
+            turnStreamLock: _turnStreamLock,
+            onRecorded: _timerAnchors.Observe);
         this.gameController_adapter = adapter;
         LogMessage(this, "RuleEngineImpl initialized");
         this._plugins = plugins ?? throw new ArgumentNullException(nameof(plugins));
@@ -159,8 +159,8 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
             _boardContexts, _plugins, () => _session,
             adapter, this, this, this, this.systemUtils,
             v => ApplyingTurnTimestamp = v,
-            stampLock: _turnStreamLock,
-            observeLanded: _timerAnchors.Observe);
+            turnStreamLock: _turnStreamLock,
+            onApplied: _timerAnchors.Observe);
     }
 
     /// <summary>
@@ -1154,7 +1154,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
                             movedPairs.Add((source, card));
                         }
                         int playerMoveCount = _ledger.PlayerMoveCount();
-                        var previewContext = _boardContexts.Create(movedPairs, playerMoveCount, mutable: true);
+                        var previewContext = _boardContexts.Create(movedPairs, playerMoveCount);
 
                         var singletonTargets = instance.GetAllValidDestinations(previewContext);
                         if (singletonTargets != null)
@@ -1207,7 +1207,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
             {
                 movedPairs.Add((source, card));
             }
-            previewContextFull = _boardContexts.Create(movedPairs, playerMoveCountForCheck, mutable: true);
+            previewContextFull = _boardContexts.Create(movedPairs, playerMoveCountForCheck);
         }
 
         foreach (var container in candidateContainers)
@@ -1533,7 +1533,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
             {
                 movedPairs.Add((move.Source, card));
             }
-            previewContext = _boardContexts.Create(movedPairs, _ledger.PlayerMoveCount(), mutable: true);
+            previewContext = _boardContexts.Create(movedPairs, _ledger.PlayerMoveCount());
         }
 
         string validationError;
@@ -1578,7 +1578,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
             var creator = _plugins.PlayfieldLegalMoves[0].CreateInstance(PluginConfig.Empty);
             if (creator is not IGameProgress gameProgress)
                 return null;
-            var context = _boardContexts.Create(null, 0, playerIndex: 0, mutable: true);
+            var context = _boardContexts.Create(null, 0, seat: 0);
             return gameProgress.DescribeProgress(context);
         }
         catch { return null; }
@@ -1597,7 +1597,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
         if (!hasGenericRules && !hasDomainRules) return TurnStatusAutoplayAction(playerSite);
 
         int playerMoveCount = _ledger.PlayerMoveCount();
-        var context = _boardContexts.Create(null, playerMoveCount, playerIndex: playerSite, mutable: true);
+        var context = _boardContexts.Create(null, playerMoveCount, seat: playerSite);
         // The context is redacted for the seat, so autoplay cannot see cards hidden from that
         // player.
         lanrovel.plugins.models.SeatView.Redact(context, playerSite);
@@ -1673,7 +1673,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
             ValidateMove);
         if (legalMoves.Moves.Count == 0) return null;
 
-        var context = _boardContexts.Create(null, _ledger.PlayerMoveCount(), playerIndex: playerSite, mutable: true);
+        var context = _boardContexts.Create(null, _ledger.PlayerMoveCount(), seat: playerSite);
         lanrovel.plugins.models.SeatView.Redact(context, playerSite);
         var strategy = lanrovel.lib.RuleEngine.Autoplay.StrategyRegistry.Get(ReadSeatStrategy(playerSite));
         var choice = strategy.Pick(
@@ -1705,7 +1705,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
         bool hasDomainRules = _plugins.PlayfieldAutoplayAdvisors != null && _plugins.PlayfieldAutoplayAdvisors.Count > 0;
         if (!hasGenericRules && !hasDomainRules) return Array.Empty<AutoplayAction>();
         var context = _boardContexts.Create(
-            null, _ledger.PlayerMoveCount(), playerIndex: playerSite, mutable: true);
+            null, _ledger.PlayerMoveCount(), seat: playerSite);
         lanrovel.plugins.models.SeatView.Redact(context, playerSite);
 
         if (hasGenericRules)
@@ -2136,7 +2136,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
         }
 
         int playerMoveCount = _ledger.PlayerMoveCount();
-        var context = _boardContexts.Create(movedCards, playerMoveCount, mutable: true);
+        var context = _boardContexts.Create(movedCards, playerMoveCount);
 
         var combinedResult = new AutoCompleteResult();
 
@@ -2582,7 +2582,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
                 movedCards.Add((lastMove.Source, card));
         }
         int playerMoveCount = _ledger.PlayerMoveCount();
-        var context = _boardContexts.Create(movedCards, playerMoveCount, mutable: true);
+        var context = _boardContexts.Create(movedCards, playerMoveCount);
 
         bool anyDelivered = false;
 
@@ -2688,7 +2688,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
     /// </summary>
     public Task<bool> REng_Input_Hint(int seat, int direction)
     {
-        var context = _boardContexts.Create(null, 0, mutable: true);
+        var context = _boardContexts.Create(null, 0);
         var hintResult = CollectButtonClickResult(context, seat, HintButtonGroup, direction);
         if (hintResult.Steps.Count == 0)
             return Task.FromResult(false);
@@ -2734,7 +2734,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
             // is taken out again if any plugin answers with local-only steps.
             RequireGameState().MovesSinceStart.Add(passMove);
 
-            var context = _boardContexts.Create(null, 0, mutable: true);
+            var context = _boardContexts.Create(null, 0);
             var sharedResult = new AutoCompleteResult();
             var localResult = new AutoCompleteResult();
             bool localOnly = false;
@@ -2774,7 +2774,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
         else
         {
             LogMessage(this, $"[AutoPlay] Generic button click: container={containerIndex}, group={groupIndex}, seq={sequenceIndex}");
-            var context = _boardContexts.Create(null, 0, mutable: true);
+            var context = _boardContexts.Create(null, 0);
             var clickResult = CollectButtonClickResult(context, containerIndex, groupIndex, sequenceIndex);
             if (clickResult.Steps.Count > 0)
             {
@@ -2812,7 +2812,7 @@ internal class RuleEngineImpl : lanrovel.plugins.interfaces.IRuleEngine, IPlayer
         };
         RequireGameState().MovesSinceStart.Add(settingsMove);
 
-        var context = _boardContexts.Create(null, 0, mutable: true);
+        var context = _boardContexts.Create(null, 0);
         var sharedResult = new AutoCompleteResult();
         var localResult = new AutoCompleteResult();
         bool localOnly = false;

@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using lanrovel.plugins.interfaces;
-using lanrovel.plugins.helpers.@base;
 using lanrovel.plugins.models;
 
 /// <summary>

@@ -846,7 +846,7 @@ internal sealed class TurnStreamApplier
         if (dialogResult.Steps.Count > 0)
         {
             // Speech is suppressed for effects that replay a server turn.
-            var applySyncStates = _effects.ExecuteAutoCompleteEffects(dialogResult, suppressSpeak: true);
+            var applySyncStates = _effects.ExecuteAutoCompleteEffects(dialogResult, latchDivergenceOnFailure: true);
             _effects.SendPlaybackStream(applySyncStates);
         }
     }
@@ -900,7 +900,7 @@ internal sealed class TurnStreamApplier
 
             if (stepResult.Steps.Count > 0)
             {
-                var scriptedSync = _effects.ExecuteAutoCompleteEffects(stepResult, suppressSpeak: true);
+                var scriptedSync = _effects.ExecuteAutoCompleteEffects(stepResult, latchDivergenceOnFailure: true);
                 _effects.SendPlaybackStream(scriptedSync);
             }
         }

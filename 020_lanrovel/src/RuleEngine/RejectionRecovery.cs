@@ -7,7 +7,6 @@ using lanrovel.plugins.interfaces;
 using lanrovel.plugins.models;
 using lanrovel.plugins.stateupdater;
 
-namespace RuleEngine;
 
 internal sealed class RejectionRecovery
 {
@@ -195,7 +194,7 @@ internal sealed class RejectionRecovery
                     // policies keep no state between votes.
                     var policy = factory.CreateInstance(PluginConfig.Empty);
                     var vote = policy.OnCommutativityCheck(m, inc);
-                    if (vote == CommutativityVote.NON_COMMUTATIVE)
+                    if (vote == CommutativityVote.NonCommutative)
                     {
                         Log($"[Path1] policy '{factory.Name}' votes non-commutative");
                         return false;
@@ -283,7 +282,7 @@ internal sealed class RejectionRecovery
             {
                 Log($"[Redrive] policy '{factory.Name}' says DropWithEffects — running the corrective effects");
                 if (decision.Effects is not null && decision.Effects.HasEffects)
-                    _effects.SendPlaybackStream(_effects.ExecuteAutoCompleteEffects(decision.Effects, fromAutoComplete: true));
+                    _effects.SendPlaybackStream(_effects.ExecuteAutoCompleteEffects(decision.Effects, latchDivergenceOnFailure: true));
                 // Corrective effects are played back, but the turn still counts as not re-driven.
                 return false;
             }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using lanrovel.plugins.models;
 
-namespace RuleEngine;
 
 /// <summary>
 /// The session's turn/move history. Plugins and the reset path read the turns; the

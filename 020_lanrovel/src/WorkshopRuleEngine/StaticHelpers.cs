@@ -2,7 +2,7 @@ using lanrovel.plugins.interfaces;
 using lanrovel.plugins.models;
 using lanrovel.plugins.ruleengine;
 using lanrovel.plugins.stateupdater;
-using lanrovel.shared;
+using BGUI = lanrovel.shared.BGUI;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

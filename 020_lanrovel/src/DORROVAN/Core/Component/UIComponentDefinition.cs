@@ -72,9 +72,9 @@ internal class UIComponentDefinition
         // Game controller sits off the table at the top left; its id and guid are constants, so
         // every build yields the same identity.
         return CreateBuilder()
-            .WithComponentType(DorrovanPrimitiveType.GameController)
+            .WithComponentType(DorrovanPrimitiveType.CardGameController)
             .WithComponentId(KB_COMPONENT_ID_CONTROLLER)
-            .WithName(DorrovanPrimitiveType.GameController.GetComponentDTOName())
+            .WithName(DorrovanPrimitiveType.CardGameController.GetComponentDTOName())
             .WithUILayoutProperties(LayoutConstants.OutsideTableTopLeft)
             .WithDeterministicGuid("controller-k2l6m9n3p7q1r5s8t4v0w3x7y1z5a9b3c6d0e4f8")
             .Build();
@@ -84,9 +84,9 @@ internal class UIComponentDefinition
     {
         // Standard deck sits off the table at the bottom left, the same spot custom decks use.
         return CreateBuilder()
-            .WithComponentType(DorrovanPrimitiveType.CardDeck)
+            .WithComponentType(DorrovanPrimitiveType.DeckOfCards)
             .WithComponentId(KB_COMPONENT_ID_DECK)
-            .WithName(DorrovanPrimitiveType.CardDeck.GetComponentDTOName())
+            .WithName(DorrovanPrimitiveType.DeckOfCards.GetComponentDTOName())
             .WithUILayoutProperties(LayoutConstants.OutsideTableBottomLeft)
             .WithDeterministicGuid("deck-a3b7c1d5e9f2g6h4j8k0l3m7n1p5q9r3s6t0v4w8x2y6")
             .Build();
@@ -99,7 +99,7 @@ internal class UIComponentDefinition
     public static UIComponentDefinition CreateCustomCardDeckDefinition(UIDeckDetails deckDetails, string name, int groupIndex, int sequenceIndex = 0, int siteIndex = 0)
     {
         return CreateBuilder()
-            .WithComponentType(DorrovanPrimitiveType.CardStack)
+            .WithComponentType(DorrovanPrimitiveType.DeckOfCustomCards)
             .WithComponentId(KB_COMPONENT_ID_CUSTOM_DECK)
             .WithName(name)
             .WithUILayoutProperties(LayoutConstants.OutsideTableBottomLeft)

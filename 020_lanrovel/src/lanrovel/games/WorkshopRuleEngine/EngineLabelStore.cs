@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using lanrovel.plugins.models;
 
-namespace lanrovel.games.WorkshopRuleEngine;
 
 /// <summary>
 /// Label text keyed by the string UIUpdate.LabelCacheKey builds from container, group and sequence

@@ -1,8 +1,8 @@
 using System.Threading;
 using lanrovel.plugins.interfaces;
 using lanrovel.plugins.models;
+using lanrovel.games.WorkshopRuleEngine;
 
-namespace lanrovel.games.WorkshopRuleEngine;
 
 /// <summary>
 /// One live game session: the bound root state, its version stamp, the card location manager,

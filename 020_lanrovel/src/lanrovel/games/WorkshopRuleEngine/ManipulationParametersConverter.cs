@@ -6,7 +6,6 @@ using lanrovel.plugins.models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace lanrovel.games.WorkshopRuleEngine;
 
 /// <summary>
 /// Reads manipulation parameters in either generation:

@@ -3,9 +3,8 @@ using System.Linq;
 using lanrovel.plugins.interfaces;
 using lanrovel.plugins.models;
 using lanrovel.plugins.ruleengine;
-using lanrovel.shared;
+using BGUI = lanrovel.shared.BGUI;
 
-namespace lanrovel.games.WorkshopRuleEngine;
 
 /// <summary>
 /// Discovered plugin factories for the running game, grouped by plugin interface, plus the

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using lanrovel.plugins.models;
 
-namespace lanrovel.games.WorkshopRuleEngine;
 
 /// <summary>
 /// The seated-participant roster and this engine's own identity over it. Owns who is playing

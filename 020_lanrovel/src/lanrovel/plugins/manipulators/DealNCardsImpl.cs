@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using lanrovel.plugins.interfaces;
-using lanrovel.plugins.manipulators.architecture.filemanagment;
 using lanrovel.plugins.models;
 
 namespace lanrovel.plugins.manipulators
@@ -356,7 +355,7 @@ namespace lanrovel.plugins.manipulators
                             Cards = handCards,
                             Source = new CardLocation
                             {
-                                ComponentType = (int)ComponentType.Container,
+                                ComponentType = (int)ComponentType.LandingPad,
                                 ContainerIndex = CONTAINER_COMMON,
                                 GroupIndex = 0,
                                 SequenceIndex = 0,
@@ -364,7 +363,7 @@ namespace lanrovel.plugins.manipulators
                             },
                             Destination = new CardLocation
                             {
-                                ComponentType = (int)ComponentType.Container,
+                                ComponentType = (int)ComponentType.LandingPad,
                                 ContainerIndex = i,
                                 GroupIndex = 0,
                                 SequenceIndex = 0,
@@ -416,7 +415,7 @@ namespace lanrovel.plugins.manipulators
             {
                 var containerLoc = new CardLocation
                 {
-                    ComponentType = (int)ComponentType.Container,
+                    ComponentType = (int)ComponentType.LandingPad,
                     ContainerIndex = containerIndex,
                     GroupIndex = 0,
                     SequenceIndex = 0

@@ -153,7 +153,7 @@ namespace lanrovel.plugins.manipulators
                         Cards = cards,
                         Source = new CardLocation
                         {
-                            ComponentType = (int)ComponentTypes.CTE,
+                            ComponentType = (int)ComponentType.LandingPad,
                             ContainerIndex = parameters.sourceContainerIndex,
                             GroupIndex = parameters.sourceGroupIndex,
                             SequenceIndex = parameters.sourceSequenceIndex,
@@ -161,7 +161,7 @@ namespace lanrovel.plugins.manipulators
                         },
                         Destination = new CardLocation
                         {
-                            ComponentType = (int)ComponentTypes.CTE,
+                            ComponentType = (int)ComponentType.LandingPad,
                             ContainerIndex = 1 + action.PlayerIndex, // Hand container index
                             GroupIndex = 0,
                             SequenceIndex = 0,

@@ -105,7 +105,7 @@ namespace lanrovel.plugins.manipulators
                 GroupIndex = sourceGroupIndex >= 0 ? sourceGroupIndex : 0,
                 SequenceIndex = sourceSequenceIndex >= 0 ? sourceSequenceIndex : 0,
                 CardIndex = 0,
-                ComponentType = (int)ComponentTypes.CTE
+                ComponentType = (int)ComponentType.LandingPad
             };
             // Source and destination are the same pile at card index 0, so the move carries a full
             // replacement order, not a transfer.

@@ -64,7 +64,7 @@ namespace lanrovel.plugins.manipulators
                 // CardIndex -1 addresses the whole pile rather than one card.
                 CardLocation handLocation = new()
                 {
-                    ComponentType = (int)ComponentTypes.CTE,
+                    ComponentType = (int)ComponentType.LandingPad,
                     ContainerIndex = parameters.targetContainerIndex,
                     GroupIndex = parameters.targetGroupIndex,
                     SequenceIndex = parameters.targetSequenceIndex,

@@ -63,9 +63,9 @@ namespace lanrovel.plugins.manipulators
                 // from group 2 sequence 0 first and group 3 last.
                 var possibleLocations = new List<CardLocation>
                 {
-                    new CardLocation { ComponentType = (int)ComponentEnum.PileComponent, ContainerIndex = CONTAINER_COMMON, GroupIndex = 2, SequenceIndex = 0, CardIndex = 0 },  // First trick card
-                    new CardLocation { ComponentType = (int)ComponentEnum.PileComponent, ContainerIndex = CONTAINER_COMMON, GroupIndex = 2, SequenceIndex = 1, CardIndex = 0 },  // Second trick card
-                    new CardLocation { ComponentType = (int)ComponentEnum.PileComponent, ContainerIndex = CONTAINER_COMMON, GroupIndex = 3, SequenceIndex = 0, CardIndex = 0 }   // Third trick card
+                    new CardLocation { ComponentType = (int)ComponentType.LandingPad, ContainerIndex = CONTAINER_COMMON, GroupIndex = 2, SequenceIndex = 0, CardIndex = 0 },  // First trick card
+                    new CardLocation { ComponentType = (int)ComponentType.LandingPad, ContainerIndex = CONTAINER_COMMON, GroupIndex = 2, SequenceIndex = 1, CardIndex = 0 },  // Second trick card
+                    new CardLocation { ComponentType = (int)ComponentType.LandingPad, ContainerIndex = CONTAINER_COMMON, GroupIndex = 3, SequenceIndex = 0, CardIndex = 0 }   // Third trick card
                 };
 
                 // Collect cards from all trick locations
@@ -106,7 +106,7 @@ namespace lanrovel.plugins.manipulators
                 // Step 2: Move all cards to the specified landing pad sequence using reference implementation approach
                 var destination = new CardLocation
                 {
-                    ComponentType = (int)ComponentEnum.PileComponent,
+                    ComponentType = (int)ComponentType.LandingPad,
                     ContainerIndex = playerContainerIndex,
                     GroupIndex = targetGroupIndex,
                     SequenceIndex = collectingSequence,
@@ -187,9 +187,9 @@ namespace lanrovel.plugins.manipulators
 
                 var possibleLocations = new List<CardLocation>
                 {
-                    new CardLocation { ComponentType = (int)ComponentEnum.PileComponent, ContainerIndex = CONTAINER_COMMON, GroupIndex = 2, SequenceIndex = 0, CardIndex = 0 },  // First trick card
-                    new CardLocation { ComponentType = (int)ComponentEnum.PileComponent, ContainerIndex = CONTAINER_COMMON, GroupIndex = 2, SequenceIndex = 1, CardIndex = 0 },  // Second trick card
-                    new CardLocation { ComponentType = (int)ComponentEnum.PileComponent, ContainerIndex = CONTAINER_COMMON, GroupIndex = 3, SequenceIndex = 0, CardIndex = 0 }   // Third trick card
+                    new CardLocation { ComponentType = (int)ComponentType.LandingPad, ContainerIndex = CONTAINER_COMMON, GroupIndex = 2, SequenceIndex = 0, CardIndex = 0 },  // First trick card
+                    new CardLocation { ComponentType = (int)ComponentType.LandingPad, ContainerIndex = CONTAINER_COMMON, GroupIndex = 2, SequenceIndex = 1, CardIndex = 0 },  // Second trick card
+                    new CardLocation { ComponentType = (int)ComponentType.LandingPad, ContainerIndex = CONTAINER_COMMON, GroupIndex = 3, SequenceIndex = 0, CardIndex = 0 }   // Third trick card
                 };
 
                 // Collect cards from all trick locations
@@ -227,7 +227,7 @@ namespace lanrovel.plugins.manipulators
                 // Step 2: Move all cards to the specified validated sequence using reference implementation approach
                 var destination = new CardLocation
                 {
-                    ComponentType = (int)ComponentEnum.PileComponent,
+                    ComponentType = (int)ComponentType.LandingPad,
                     ContainerIndex = targetContainerIndex,
                     GroupIndex = targetGroupIndex,
                     SequenceIndex = targetSequenceIndex,
@@ -345,7 +345,7 @@ namespace lanrovel.plugins.manipulators
                     // Create Move directly
                     var sourceLocation = new CardLocation
                     {
-                        ComponentType = (int)ComponentEnum.PileComponent,
+                        ComponentType = (int)ComponentType.LandingPad,
                         ContainerIndex = CONTAINER_COMMON,  // Use constant directly
                         GroupIndex = HAND_GROUP_INDEX,      // Force to Group 0
                         SequenceIndex = 0  // Force to Sequence 0
@@ -353,7 +353,7 @@ namespace lanrovel.plugins.manipulators
 
                     var destination = new CardLocation
                     {
-                        ComponentType = (int)ComponentEnum.PileComponent,
+                        ComponentType = (int)ComponentType.LandingPad,
                         ContainerIndex = targetContainer,
                         GroupIndex = targetGroupIndex,      // Use target group
                         SequenceIndex = targetSequence      // Force to player sequence
@@ -405,9 +405,9 @@ namespace lanrovel.plugins.manipulators
             // Define possible trick locations
             var possibleLocations = new List<CardLocation>
             {
-                new CardLocation { ComponentType = (int)ComponentEnum.PileComponent, ContainerIndex = 0, GroupIndex = 2, SequenceIndex = 0, CardIndex = 0 },  // First trick card - Common container (Container 0)
-                new CardLocation { ComponentType = (int)ComponentEnum.PileComponent, ContainerIndex = 0, GroupIndex = 2, SequenceIndex = 1, CardIndex = 0 },  // Second trick card - Common container (Container 0)
-                new CardLocation { ComponentType = (int)ComponentEnum.PileComponent, ContainerIndex = 0, GroupIndex = 3, SequenceIndex = 0, CardIndex = 0 }   // Third trick card - Common container (Container 0)
+                new CardLocation { ComponentType = (int)ComponentType.LandingPad, ContainerIndex = 0, GroupIndex = 2, SequenceIndex = 0, CardIndex = 0 },  // First trick card - Common container (Container 0)
+                new CardLocation { ComponentType = (int)ComponentType.LandingPad, ContainerIndex = 0, GroupIndex = 2, SequenceIndex = 1, CardIndex = 0 },  // Second trick card - Common container (Container 0)
+                new CardLocation { ComponentType = (int)ComponentType.LandingPad, ContainerIndex = 0, GroupIndex = 3, SequenceIndex = 0, CardIndex = 0 }   // Third trick card - Common container (Container 0)
             };
 
             // Collect cards from all trick locations using reference implementation approach

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using Newtonsoft.Json.Linq;
 using lanrovel.plugins.interfaces;
 using lanrovel.plugins.models;
 
@@ -43,7 +45,7 @@ namespace lanrovel.lib.RuleEngine.Autoplay
                 var set = legalMoves.GetLegalMoves(ctx, seat, budget);
                 // Steppable = a primary action that carries a move; ranked by score, then sort key.
                 _cache = (set?.Moves ?? System.Array.Empty<LegalMove>())
-                    .Where(m => m?.Action is { Kind: AutoplayAction.ActionKind.Primary, Move: not null })
+                    .Where(m => m?.Action is { Kind: AutoplayAction.ActionKind.PlayCard, Move: not null })
                     .OrderByDescending(m => m.Score)
                     .ThenBy(m => m.SortKey)
                     .ToList();

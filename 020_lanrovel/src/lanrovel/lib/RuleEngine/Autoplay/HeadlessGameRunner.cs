@@ -326,7 +326,7 @@ public sealed class HeadlessGameRunner
 
         private async Task<bool> ExecuteAsync(AutoplayAction action, int seat, HeadlessRunResult result)
         {
-            if (action.Kind == AutoplayAction.ActionKind.PlayMove && action.Move is { } m)
+            if (action.Kind == AutoplayAction.ActionKind.PlayCard && action.Move is { } m)
             {
                 // The component type comes from the move's own addresses, falling back to 1
                 // when an address left it at 0.
@@ -366,7 +366,7 @@ public sealed class HeadlessGameRunner
                 result.MoveScript.Add(play);
                 return true;
             }
-            if (action.Kind == AutoplayAction.ActionKind.ButtonClick)
+            if (action.Kind == AutoplayAction.ActionKind.ClickButton)
             {
                 // A unit's chosen option button, recorded into the move script like any other action.
                 await _engine.REng_Input_ButtonClick(action.ButtonContainerIndex, action.ButtonGroupIndex, action.ButtonSequenceIndex);
@@ -382,7 +382,7 @@ public sealed class HeadlessGameRunner
                 return true;
             }
             // An empty function uid falls through to return false, which ends the seat turn.
-            if (action.Kind == AutoplayAction.ActionKind.InvokeFunction && action.FunctionUid.Length > 0)
+            if (action.Kind == AutoplayAction.ActionKind.RunManipulation && action.FunctionUid.Length > 0)
             {
                 // A plugin-owned function run through Core_DoManipulation; the command is built by
                 // AutoplayAction.ToManipulationCommand. Recorded, since it mutates the board.

@@ -9,5 +9,5 @@ internal sealed class HighestScoreStrategy : IAutoplayStrategy
   public string Name => "highest";
 
   public LegalMove? Pick(LegalMoveSet legal, BoardContextForMove ctx, int seat, Random rng, MoveBudget budget)
-    => ScoreExtremeStrategy.PickExtreme(legal, rng, takeMax: true);
+    => ScoreExtremeStrategy.PickExtreme(legal, rng, highest: true);
 }

@@ -9,5 +9,5 @@ internal sealed class LowestScoreStrategy : IAutoplayStrategy
   public string Name => "lowest";
 
   public LegalMove? Pick(LegalMoveSet legal, BoardContextForMove ctx, int seat, Random rng, MoveBudget budget)
-    => ScoreExtremeStrategy.PickExtreme(legal, rng, takeMax: false);
+    => ScoreExtremeStrategy.PickExtreme(legal, rng, highest: false);
 }

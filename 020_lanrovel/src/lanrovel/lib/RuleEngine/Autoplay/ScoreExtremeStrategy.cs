@@ -15,7 +15,7 @@ namespace lanrovel.lib.RuleEngine.Autoplay
             // Prefer primary actions; only when there are none is every move a candidate.
             var commits = new System.Collections.Generic.List<LegalMove>();
             foreach (var move in moves)
-                if (move.Action is { Kind: AutoplayAction.ActionKind.Primary }) commits.Add(move);
+                if (move.Action is { Kind: AutoplayAction.ActionKind.PlayCard }) commits.Add(move);
             // Falling back to all moves means a non-primary action is chosen only when no primary
             // one exists.
             var pool = commits.Count > 0 ? commits : moves;
