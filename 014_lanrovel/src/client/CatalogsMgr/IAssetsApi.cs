@@ -142,6 +142,7 @@ public interface IAssetsApi
     /// Gets the info for the specified asset without its contents.
     /// </summary>
     Task<AssetInfo> GetLatestAssetInfo(string catalogUid, string assetPath);
+    Task<AssetInfo> GetLatestAssetInfoAsync(string catalogUid, string assetPath) => GetLatestAssetInfo(catalogUid, assetPath);
 
     /// <summary>
     /// Returns a paginated page of the change operations recorded for a catalog between

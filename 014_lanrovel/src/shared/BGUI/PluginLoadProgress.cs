@@ -22,6 +22,10 @@ public enum PluginLoadStage
     /// The terminal stage.
     /// </summary>
     Finalizing,
+
+    /// <summary>The names PluginSetLoader reports: one per plugin loaded, then the final wiring.</summary>
+    Loading = PluginLoading,
+    Compiling = Finalizing,
 }
 
 /// <summary>

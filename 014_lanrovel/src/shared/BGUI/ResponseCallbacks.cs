@@ -11,8 +11,5 @@ public delegate void ResponseToolCallHandler(string toolName, string callId, str
 /// <see cref="ResponseToolCallHandler"/> invocation by <paramref name="callId"/>.</summary>
 public delegate void ResponseToolResultHandler(string callId, string resultJson);
 
-/// <summary>Token counts returned by the AI for one completed response.</summary>
-public record AiTokenUsage(int PromptTokens, int CompletionTokens, int CachedTokens);
-
 /// <summary>Fired with the token usage of a completed AI response and the model that handled it.</summary>
 public delegate void ResponseUsageHandler(AiTokenUsage usage, string model);

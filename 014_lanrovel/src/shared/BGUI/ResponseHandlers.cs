@@ -19,10 +19,10 @@ public sealed class SendPlayResponse
     public readonly bool    RefusedByClient;
     public SendPlayResponse(bool isValid, string playerUid,
         int turnIndex, string turnUid, int expectedTurnIndex,
-        bool refusedByClient = false)
+        bool localRefusal = false)
     { IsValid = isValid; PlayerUid = playerUid; TurnIndex = turnIndex;
       TurnUid = turnUid; ExpectedTurnIndex = expectedTurnIndex;
-      RefusedByClient = refusedByClient; }
+      RefusedByClient = localRefusal; }
 }
 
 /// <summary>

@@ -12,5 +12,11 @@ public enum State
     InTable,
     InGame,
     EndTable,
-    Quit
+    Quit,
+    // The table session states of lanrovel.client.FSM (LobbyInGameImpl).
+    OutOfGame,
+    InLobby,
+    WaitingPlayers,
+    InGameEnded,
+    Exited
 }
