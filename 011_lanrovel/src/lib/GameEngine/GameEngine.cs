@@ -81,12 +81,12 @@ internal sealed class DirectRuleEngineUpdates : IRuleEngineUpdates
     }
 
     /// <summary>
-    /// Always sends with redrive enabled; as the name says, the engine call can throw, and that
-    /// fault surfaces through the returned task.
+    /// Always sends ledger-backed (the rule engine records each turn before sending it); as the
+    /// name says, the engine call can throw, and that fault surfaces through the returned task.
     /// </summary>
     public Task SendServerMove(IStandaloneTurn standAloneTurn)
     {
-        return _gameEngine.SendServerMoveOrThrow(standAloneTurn, useRedrive: true);
+        return _gameEngine.SendServerMoveOrThrow(standAloneTurn, ledgerBacked: true);
     }
 
     public Task SendServerGameOver() => _gameEngine.SendServerGameOver();

@@ -21,6 +21,9 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using CliCliHandler = lanrovel.client.FSM.CliCliHandler;
+using EnterStateHandler = lanrovel.client.FSM.EnterStateHandler;
+using PlayersChangedHandler = lanrovel.client.FSM.PlayersChangedHandler;
 
 namespace lanrovel.lib.GameEngine
 {
@@ -458,7 +461,7 @@ namespace lanrovel.lib.GameEngine
         async Task<string> IGameSession.GetTableStatus(string tableUid)
             => await _lobbyInGame.GetTableStatus(tableUid);
 
-        async Task<(string TicketId, string Ticket)> IGameSession.CreateDetachedTable(ITableInfo table)
+        async Task<(string TableUid, string Ticket)> IGameSession.CreateDetachedTable(ITableInfo table)
             => await _lobbyInGame.CreateDetachedTable(table);
 
         // Score reports only make sense for a played seat — observers
@@ -469,7 +472,7 @@ namespace lanrovel.lib.GameEngine
             await _lobbyInGame.SendTableScore(scores);
         }
 
-        async Task<(string TicketId, string Ticket)> IGameSession.CreateNextTable(string previousTableUid, ITableInfo table)
+        async Task<(string TableUid, string Ticket)> IGameSession.CreateNextTable(string previousTableUid, ITableInfo table)
             => await _lobbyInGame.CreateNextTable(previousTableUid, table);
 
         async Task IGameSession.SendTableSwap(string ticket)
@@ -657,7 +660,7 @@ namespace lanrovel.lib.GameEngine
             var ordered = (turns ?? new List<Rule_Engine_GameTurn>())
                 .Where(t => t is not null).OrderBy(t => t.TurnIndex).ToList();
             // A rejected append must leave _currentGameTurns untouched.
-            if (ReplayStep.Forward(_ruleEngineInternalAPI, ordered, _currentGameTurns.Count) != ReplayStep.Outcome.Applied)
+            if (ReplayStep.Forward(_ruleEngineInternalAPI, ordered, _currentGameTurns.Count) != StoredTurnStep.Applied)
                 return false;
             _currentGameTurns = ordered;
             _gameTurnsUpdated?.Invoke(_currentGameTurns);
@@ -963,10 +966,10 @@ namespace lanrovel.lib.GameEngine
 
         internal async Task<SendPlayResponse> SendServerMove(IStandaloneTurn standAloneTurn, bool storeIntentOnRejection = true, bool ledgerBacked = false)
         {
-            // Observers get an invalid response with localRefusal false and expected index -1.
+            // Observers get an invalid response with refusedByClient false and expected index -1.
             // SendServerMoveOrThrow refuses observers earlier, so this path only serves direct
             // callers.
-            if (_isObserver) { LogObserverRefusal("SendServerMove"); return new SendPlayResponse(false, MyUid, standAloneTurn.TurnIndex, "", -1, localRefusal: false); }
+            if (_isObserver) { LogObserverRefusal("SendServerMove"); return new SendPlayResponse(false, MyUid, standAloneTurn.TurnIndex, "", -1, refusedByClient: false); }
 
             // Size gate: a payload over the table message limit is never
             // sent; the local state is rebuilt from the authoritative history.
@@ -982,7 +985,7 @@ namespace lanrovel.lib.GameEngine
                 RaiseRecoveryActivity("turn-too-large", $"bytes={payloadBytes} max={MaxTurnPayloadBytes}");
                 BeginRecoveryLatch();
                 await ResyncAfterRejection();
-                return new SendPlayResponse(false, MyUid, -1, "", -1, localRefusal: true);
+                return new SendPlayResponse(false, MyUid, -1, "", -1, refusedByClient: true);
             }
 
             int sentIndex = -1;
@@ -1009,7 +1012,7 @@ namespace lanrovel.lib.GameEngine
                             "[SendGate] REFUSED: this client is divergence-suppressed ({Count} consecutive diverged broadcasts, cap {Max}) " +
                             "— it cannot follow the shared history, so it must not author into it. The turn is dropped; local state keeps it (already divergent).",
                             _consecutiveDivergenceResyncs, MaxConsecutiveDivergenceResyncs);
-                        return new SendPlayResponse(false, MyUid, -1, "", -1, localRefusal: true);
+                        return new SendPlayResponse(false, MyUid, -1, "", -1, refusedByClient: true);
                     }
                     // Checked after the gate and the hold, because a rebuild during the wait may
                     // have removed this turn's record.
@@ -1023,7 +1026,7 @@ namespace lanrovel.lib.GameEngine
                             "Cancelling the send instead of recording a turn premised on a world the shared history never produced (#3015). " +
                             "Dropped payload head: {PayloadHead}",
                             standAloneTurn.Payload.Length <= 160 ? standAloneTurn.Payload : standAloneTurn.Payload.Substring(0, 160));
-                        return new SendPlayResponse(false, MyUid, -1, "", -1, localRefusal: true);
+                        return new SendPlayResponse(false, MyUid, -1, "", -1, refusedByClient: true);
                     }
                 }
 
@@ -1087,7 +1090,7 @@ namespace lanrovel.lib.GameEngine
                         mtl.Message);
                     RaiseRecoveryActivity("turn-too-large", "runner");
                     await ResyncAfterRejection();
-                    return new SendPlayResponse(false, MyUid, -1, "", -1, localRefusal: true);
+                    return new SendPlayResponse(false, MyUid, -1, "", -1, refusedByClient: true);
                 }
 
                 // A transport failure: rebuild from the authoritative world,

@@ -61,4 +61,13 @@ namespace lanrovel.shared.BGUI
 	/// Returns a Task so callers can await activation before continuing.
 	/// </summary>
 	public delegate Task TableActivationHandler(List<IValidTurn> gameTurns);
+
+	// EnterStateHandler, CliCliHandler and PlayersChangedHandler are lanrovel.client.FSM's; the
+	// engine's GameEnded carries no table, unlike the FSM's.
+	public delegate Task GameEndedHandler();
+	public delegate void ItIsYourTurnHandler(lanrovel.plugins.models.PlayerLegalActionsDTO legalActions, int turnIndex);
+	public delegate void GameTurnsUpdatedHandler(List<lanrovel.plugins.models.Rule_Engine_GameTurn> gameTurns);
+	public delegate void GameActionAcceptedHandler(lanrovel.plugins.models.GameActionDTO action, string playerUid, int turnIndex);
+	public delegate void GameStateUpdatedHandler(lanrovel.plugins.models.StateV2 state, int turnIndex,
+		IReadOnlyList<lanrovel.plugins.models.PlayerLegalActionsDTO> allPlayersLegalActions);
 }

@@ -1,3 +1,4 @@
+using lanrovel.client.FSM;
 using lanrovel.shared.ClientServer.Models;
 
 namespace lanrovel.shared.BGUI;
@@ -53,7 +54,7 @@ public interface IGameSession
         => throw new NotSupportedException("SendAllocatePlayers with a known roster is not implemented by this session");
 
     // === Detached-table dev path ===
-    Task<(string uid, string ticket)> CreateDetachedTable(ITableInfo table);
+    Task<(string TableUid, string Ticket)> CreateDetachedTable(ITableInfo table);
 
     // === Lobby enumeration ===
     Task<List<ITableInfo>> ListTables();
@@ -71,7 +72,7 @@ public interface IGameSession
     Task SendTableScore(List<GameScore> scores)
         => throw new NotSupportedException("SendTableScore is not implemented by this session");
 
-    Task<(string uid, string ticket)> CreateNextTable(string previousTableUid, ITableInfo table)
+    Task<(string TableUid, string Ticket)> CreateNextTable(string previousTableUid, ITableInfo table)
         => throw new NotSupportedException("CreateNextTable is not implemented by this session");
 
     Task SendTableSwap(string ticket)
