@@ -1,0 +1,152 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
+using lanrovel.client.Network;
+using lanrovel.shared.ClientServer;
+using lanrovel.shared.ClientServer.Models;
+using lanrovel.shared.ClientServer.Users.UserPk;
+using lanrovel.shared.ClientServer.WsMessages;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
+
+namespace lanrovel.Tests;
+
+public class NetworkTests
+{
+    /// <summary>
+    /// A server on 127.0.0.1: REST requests go to OnHttp, each websocket frame to OnFrame, which
+    /// answers through the send function it is given.
+    /// </summary>
+    private sealed class Loopback : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        public string Url { get; }
+        public string WsUrl => "ws" + Url[4..] + "ws";
+        public Func<HttpListenerContext, Task> OnHttp = ctx => { ctx.Response.StatusCode = 404; ctx.Response.Close(); return Task.CompletedTask; };
+        public Func<JObject, Func<MessageBase, Task>, Task> OnFrame = (_, _) => Task.CompletedTask;
+
+        public Loopback()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = $"http://127.0.0.1:{port}/";
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            _ = Task.Run(AcceptLoop);
+        }
+
+        private async Task AcceptLoop()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await _listener.GetContextAsync(); }
+                catch { return; }
+                _ = ctx.Request.IsWebSocketRequest ? Task.Run(() => Serve(ctx)) : Task.Run(() => OnHttp(ctx));
+            }
+        }
+
+        private async Task Serve(HttpListenerContext ctx)
+        {
+            var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
+            var buffer = new byte[64 * 1024];
+            Task Send(MessageBase m) =>
+                ws.SendAsync(Encoding.UTF8.GetBytes(m.ToJson()), WebSocketMessageType.Text, true, CancellationToken.None);
+            while (ws.State == WebSocketState.Open)
+            {
+                var r = await ws.ReceiveAsync(buffer, CancellationToken.None);
+                if (r.MessageType == WebSocketMessageType.Close)
+                {
+                    await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
+                    return;
+                }
+                await OnFrame(JObject.Parse(Encoding.UTF8.GetString(buffer, 0, r.Count)), Send);
+            }
+        }
+
+        public static async Task Reply(HttpListenerContext ctx, string json)
+        {
+            var bytes = Encoding.UTF8.GetBytes(json);
+            ctx.Response.ContentType = "application/json";
+            await ctx.Response.OutputStream.WriteAsync(bytes);
+            ctx.Response.Close();
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+
+    private static async Task<IBgWebSocket> OpenSocket(string url)
+    {
+        var sp = new ServiceCollection().AddLogging().AddBgWebSocket().BuildServiceProvider();
+        var socket = sp.GetRequiredService<Func<Uri, IBgWebSocket>>()(new Uri(url));
+        await socket.OpenWebsocketAsync();
+        return socket;
+    }
+
+    [Fact]
+    public async Task Play_is_answered_by_the_reply_carrying_its_guid()
+    {
+        using var server = new Loopback();
+        server.OnFrame = async (frame, send) =>
+        {
+            // Someone else's turn first, then the echo of ours.
+            await send(new PlayNotif { PlayerUid = "p2", TurnIndex = 0, Payload = "theirs" });
+            await send(new PlayNotif { Guid = (string)frame["guid"]!, PlayerUid = "p1", TurnIndex = 0, Payload = "mine" });
+        };
+        var socket = await OpenSocket(server.WsUrl);
+        await using var _ = socket;
+        var send = TableRunnerClientFactory.CreateSendMessage(socket, NullLogger.Instance);
+
+        var result = await send.Play(GameTurnType.Ordered, 0, "mine");
+
+        var valid = Assert.IsType<ValidPlayResponse>(result);
+        Assert.Equal("p1", valid.PlayerUid);
+        Assert.Equal("mine", valid.Payload);
+    }
+
+    [Fact]
+    public async Task Play_error_reply_is_a_rejection_for_turn_order_and_a_failure_otherwise()
+    {
+        using var server = new Loopback();
+        server.OnFrame = (frame, send) =>
+        {
+            var turn = (int)frame["turn_index"]!;
+            return send(turn == 3
+                ? new ErrorResponse
+                {
+                    Guid = (string)frame["guid"]!, Code = TurnOrderMismatchParams.Code,
+                    Params = new TurnOrderMismatchParams(5, 3, "p1").ToParams(),
+                }
+                : new ErrorResponse { Guid = (string)frame["guid"]!, Code = "NotYourTurn", Message = "not your turn" });
+        };
+        var socket = await OpenSocket(server.WsUrl);
+        await using var _ = socket;
+        var send = TableRunnerClientFactory.CreateSendMessage(socket, NullLogger.Instance);
+
+        var rejected = Assert.IsType<RejectedPlayResponse>(await send.Play(GameTurnType.Ordered, 3, "x"));
+        Assert.Equal(5, rejected.ExpectedTurnIndex);
+        var error = await Assert.ThrowsAsync<ErrorResponseException>(() => send.Play(GameTurnType.Ordered, 4, "x"));
+        Assert.Equal("NotYourTurn", error.Code);
+    }
+
+    [Fact]
+    public async Task UserPk_key_is_the_same_for_the_same_password_and_salt_and_differs_otherwise()
+    {
+        var salt = UserPkCrypto.NewRandomSalt();
+        var nonce = RandomNumberGenerator.GetBytes(32);
+        using var enrolled = await UserPkCrypto.DeriveKeypairWithSaltAsync("correct horse", salt);
+        using var again = await UserPkCrypto.DeriveKeypairWithSaltAsync("correct horse", salt);
+        using var wrong = await UserPkCrypto.DeriveKeypairWithSaltAsync("wrong horse", salt);
+        using var verifier = ECDsa.Create();
+        verifier.ImportSubjectPublicKeyInfo(enrolled.ExportSubjectPublicKeyInfo(), out _);
+
+        Assert.True(verifier.VerifyData(nonce, again.SignData(nonce), HashAlgorithmName.SHA256));
+        Assert.False(verifier.VerifyData(nonce, wrong.SignData(nonce), HashAlgorithmName.SHA256));
+    }
+
+}
