@@ -36,14 +36,14 @@ public class GameEngineCatalogImpl : IGameEngineCatalog
 
     async Task<GameEngine> IGameEngineCatalog.CreateGameEngine(int minPlayers, int maxPlayers, string name, string description)
     {
-        var gameEngine = await _catalogApi.Create(groupName: "game", new GameEngine.GameEngineBuilder()
+        var gameEngine = await _catalogApi.Create(UidPrefix: "game", new GameEngine.GameEngineBuilder()
             .WithName(name)
             .WithDescription(description)
             .WithPlayerRange(minPlayers, maxPlayers));
 
         // Access rights are set only after Create returns, because the call needs the new engine's
         // Uid.
-        await _catalogApi.SetAccessControl(uid: gameEngine.Uid, new OneAccessControlSpec
+        await _catalogApi.SetAccessControl(catalogUid: gameEngine.Uid, new OneAccessControlSpec
         {
             TypePrefix = "a:",
             AccessLevel = "ro"
@@ -57,7 +57,7 @@ public class GameEngineCatalogImpl : IGameEngineCatalog
         var existing = await _catalogApi.GetByUid(gameEngineUid)
             ?? throw new Exception($"GameEngine {gameEngineUid} not found");
 
-        await _catalogApi.SetAccessControl(uid: gameEngineUid, new OneAccessControlSpec
+        await _catalogApi.SetAccessControl(catalogUid: gameEngineUid, new OneAccessControlSpec
         {
             TypePrefix = "a:",
             AccessLevel = "ro"

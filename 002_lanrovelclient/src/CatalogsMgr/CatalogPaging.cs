@@ -20,8 +20,8 @@ public static class CatalogPaging
         do
         {
             CursorPagedList<T> page = testEntries
-                ? await api.GetAllTest(cursor: cursor, limit: pageSize)
-                : await api.GetAll(cursor: cursor, limit: pageSize);
+                ? await api.GetAllTest(cursor: cursor, pageSize: pageSize)
+                : await api.GetAll(cursor: cursor, pageSize: pageSize);
 
             // Reports the item count and next cursor before the page's items are yielded.
             onPage?.Invoke(page.Items.Count, page.NextCursor);

@@ -1,5 +1,6 @@
 using lanrovel.client.Common.Network;
 using lanrovel.client.CatalogsMgr.Storage;
+using lanrovel.shared.CatalogsMgr.Models;
 using Microsoft.Extensions.Logging;
 
 namespace lanrovel.client.CatalogsMgr;

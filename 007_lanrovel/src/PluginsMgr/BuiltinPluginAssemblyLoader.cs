@@ -4,7 +4,7 @@ using lanrovel.plugins.host;
 using lanrovel.plugins.interfaces;
 using lanrovel.shared.BGUI;
 using lanrovel.shared.PluginsMgr;
-using lanrovel.shared.PluginsMgr.CompileAssemblyAPI;
+using static lanrovel.shared.PluginsMgr.CompileAssemblyAPI;
 using Microsoft.Extensions.Logging;
 
 namespace lanrovel.PluginsMgr;
@@ -58,10 +58,10 @@ public sealed class BuiltinPluginAssemblyLoader(IPluginBuildService buildService
         // The contracts bytes are the only dependency passed, so plugin sources can reference
         // nothing beyond it and the framework the build service supplies.
         Response resp = await buildService.CompileAssembly(new Request(
-            PluginName: pluginKey,
-            SourceFiles: sourceFiles,
-            DependencyDlls: [pluginContractBytes],
-            UsePathMap: false));
+            pluginName: pluginKey,
+            sourceFiles: sourceFiles,
+            dependencyDlls: [pluginContractBytes],
+            usePathMap: false));
 
         // A zero exit code without a Dll is still treated as a failure.
         if (resp.ExitCode != 0 || resp.Dll is null)

@@ -1,5 +1,7 @@
 using System.IO;
 using System.Reflection;
+using lanrovel.shared.BGUI;
+using lanrovel.shared.PluginsMgr;
 
 namespace lanrovel.PluginsMgr;
 

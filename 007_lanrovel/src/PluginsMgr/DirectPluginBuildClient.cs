@@ -1,6 +1,6 @@
 using lanrovel.plugins.client;
 using lanrovel.shared.PluginsMgr;
-using lanrovel.shared.PluginsMgr.CompileAssemblyAPI;
+using static lanrovel.shared.PluginsMgr.CompileAssemblyAPI;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace lanrovel.PluginsMgr;
@@ -22,10 +22,10 @@ public sealed class DirectPluginBuildClient(IServiceScopeFactory scopeFactory) :
         using var scope = scopeFactory.CreateScope();
         var service = scope.ServiceProvider.GetRequiredService<IPluginBuildService>();
         var response = await service.CompileAssembly(new Request(
-            PluginName: pluginName,
-            SourceFiles: sourceFiles,
-            DependencyDlls: dependencyDlls,
-            UsePathMap: usePathMap));
+            pluginName: pluginName,
+            sourceFiles: sourceFiles,
+            dependencyDlls: dependencyDlls,
+            usePathMap: usePathMap));
         return new CompileAssemblyResponse(response.ExitCode, response.StdOut, response.StdErr, response.Dll, response.Pdb);
     }
 }
