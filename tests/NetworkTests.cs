@@ -3,11 +3,15 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
+using lanrovel.client.FSM;
 using lanrovel.client.Network;
+using lanrovel.shared.BGUI;
 using lanrovel.shared.ClientServer;
+using lanrovel.shared.ClientServer.Common;
 using lanrovel.shared.ClientServer.Models;
 using lanrovel.shared.ClientServer.Users.UserPk;
 using lanrovel.shared.ClientServer.WsMessages;
+using lanrovel.shared.TablesMgr;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
@@ -132,6 +136,50 @@ public class NetworkTests
         Assert.Equal(5, rejected.ExpectedTurnIndex);
         var error = await Assert.ThrowsAsync<ErrorResponseException>(() => send.Play(GameTurnType.Ordered, 4, "x"));
         Assert.Equal("NotYourTurn", error.Code);
+    }
+
+    [Fact]
+    public async Task Table_session_goes_from_lobby_to_waiting_players_to_game_on_the_notifications()
+    {
+        using var server = new Loopback();
+        var me = new GamePlayer { Uid = "p1", TableUid = "t1", UserUid = "u1", Username = "alice", Index = 1 };
+        var table = new GameTable { Uid = "t1", Name = "demo", TablePath = server.WsUrl, NbPlayers = 1 };
+        string? bearer = null;
+        server.OnHttp = ctx =>
+        {
+            bearer = ctx.Request.Headers["Authorization"];
+            return Loopback.Reply(ctx, SnakeSerializer.Serialize(new ApiResponse<JoinResponse>
+                { Success = true, Data = new JoinResponse { Table = table, Player = me } }));
+        };
+        server.OnFrame = (frame, send) => (string)frame["message_type"]! switch
+        {
+            // The table runner answers the opening with our own arrival, and the activation with the table.
+            "open_table" => send(new PlayerJoinedNotif { Guid = (string)frame["guid"]!, Player = me }),
+            "activate_table" => send(new TableActivatedNotif { Table = table, Players = [me] }),
+            _ => Task.CompletedTask,
+        };
+        ILoginWrite login = new LoginImpl();
+        login.SetAuthenticateResult(new AuthenticateResult("token-1", "alice", "u1"));
+        await using var sp = new ServiceCollection().AddLogging().AddSingleton<ILogin>(login)
+            .AddTablesMgrClient(server.Url).AddBgWebSocket().AddLobbyInGame().BuildServiceProvider();
+        var session = sp.GetRequiredService<ILobbyInGame>();
+        var states = new List<State>();
+        var inGame = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        session.EnterState += s => { states.Add(s); if (s == State.InGame) inGame.TrySetResult(); };
+        var activated = new List<string>();
+        session.TableActivation += (info, turns, players) => { activated.Add(info.Uid); return Task.CompletedTask; };
+
+        var run = session.RunAsync(CancellationToken.None);
+        await session.SendCreateTable(new TableInfo("demo", ""));
+        Assert.Equal(State.WaitingPlayers, session.GetState());
+        await session.SendActivateTable();
+        await inGame.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await session.FireQuit();
+        await run;
+
+        Assert.Equal("Bearer token-1", bearer);
+        Assert.Equal([State.InLobby, State.WaitingPlayers, State.InGame, State.Exited], states);
+        Assert.Equal(["t1"], activated);
     }
 
     [Fact]
