@@ -966,10 +966,10 @@ namespace lanrovel.lib.GameEngine
 
         internal async Task<SendPlayResponse> SendServerMove(IStandaloneTurn standAloneTurn, bool storeIntentOnRejection = true, bool ledgerBacked = false)
         {
-            // Observers get an invalid response with refusedByClient false and expected index -1.
+            // Observers get an invalid response with localRefusal false and expected index -1.
             // SendServerMoveOrThrow refuses observers earlier, so this path only serves direct
             // callers.
-            if (_isObserver) { LogObserverRefusal("SendServerMove"); return new SendPlayResponse(false, MyUid, standAloneTurn.TurnIndex, "", -1, refusedByClient: false); }
+            if (_isObserver) { LogObserverRefusal("SendServerMove"); return new SendPlayResponse(false, MyUid, standAloneTurn.TurnIndex, "", -1, localRefusal: false); }
 
             // Size gate: a payload over the table message limit is never
             // sent; the local state is rebuilt from the authoritative history.
@@ -985,7 +985,7 @@ namespace lanrovel.lib.GameEngine
                 RaiseRecoveryActivity("turn-too-large", $"bytes={payloadBytes} max={MaxTurnPayloadBytes}");
                 BeginRecoveryLatch();
                 await ResyncAfterRejection();
-                return new SendPlayResponse(false, MyUid, -1, "", -1, refusedByClient: true);
+                return new SendPlayResponse(false, MyUid, -1, "", -1, localRefusal: true);
             }
 
             int sentIndex = -1;
@@ -1012,7 +1012,7 @@ namespace lanrovel.lib.GameEngine
                             "[SendGate] REFUSED: this client is divergence-suppressed ({Count} consecutive diverged broadcasts, cap {Max}) " +
                             "— it cannot follow the shared history, so it must not author into it. The turn is dropped; local state keeps it (already divergent).",
                             _consecutiveDivergenceResyncs, MaxConsecutiveDivergenceResyncs);
-                        return new SendPlayResponse(false, MyUid, -1, "", -1, refusedByClient: true);
+                        return new SendPlayResponse(false, MyUid, -1, "", -1, localRefusal: true);
                     }
                     // Checked after the gate and the hold, because a rebuild during the wait may
                     // have removed this turn's record.
@@ -1026,7 +1026,7 @@ namespace lanrovel.lib.GameEngine
                             "Cancelling the send instead of recording a turn premised on a world the shared history never produced (#3015). " +
                             "Dropped payload head: {PayloadHead}",
                             standAloneTurn.Payload.Length <= 160 ? standAloneTurn.Payload : standAloneTurn.Payload.Substring(0, 160));
-                        return new SendPlayResponse(false, MyUid, -1, "", -1, refusedByClient: true);
+                        return new SendPlayResponse(false, MyUid, -1, "", -1, localRefusal: true);
                     }
                 }
 
@@ -1090,7 +1090,7 @@ namespace lanrovel.lib.GameEngine
                         mtl.Message);
                     RaiseRecoveryActivity("turn-too-large", "runner");
                     await ResyncAfterRejection();
-                    return new SendPlayResponse(false, MyUid, -1, "", -1, refusedByClient: true);
+                    return new SendPlayResponse(false, MyUid, -1, "", -1, localRefusal: true);
                 }
 
                 // A transport failure: rebuild from the authoritative world,

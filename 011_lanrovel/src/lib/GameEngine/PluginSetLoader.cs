@@ -32,8 +32,8 @@ internal sealed class PluginSetLoader
 
     /// <summary>
     /// Assemblies are loaded one at a time, in the deduped order, before any wiring, because Wire
-    /// asks the host for wrappers that need those assemblies loaded. Progress reports PluginLoading
-    /// with a 1-based position (e.g. 3 of 5), then a single Finalizing report with zero counts.
+    /// asks the host for wrappers that need those assemblies loaded. Progress reports Loading with
+    /// a 1-based position (e.g. 3 of 5), then a single Compiling report with zero counts.
     /// </summary>
     public async Task<PreparedSimulation> LoadAsync(List<PluginResource> plugins, IProgress<PluginLoadProgress>? progress)
     {
@@ -51,13 +51,13 @@ internal sealed class PluginSetLoader
         for (int i = 0; i < total; i++)
         {
             PluginResource plugin = uniquePlugins[i];
-            progress?.Report(new PluginLoadProgress(PluginLoadStage.PluginLoading, i + 1, total, plugin.PluginName));
+            progress?.Report(new PluginLoadProgress(PluginLoadStage.Loading, i + 1, total, plugin.PluginName));
             await _assemblyLoader.LoadAssembly(_pluginHost, plugin, progress);
         }
 
         long loadMs = loadSw.ElapsedMilliseconds;
 
-        progress?.Report(new PluginLoadProgress(PluginLoadStage.Finalizing, 0, 0, ""));
+        progress?.Report(new PluginLoadProgress(PluginLoadStage.Compiling, 0, 0, ""));
         var wireSw = Stopwatch.StartNew();
         var prepared = Wire(uniquePlugins);
         _logger.LogInformation(
