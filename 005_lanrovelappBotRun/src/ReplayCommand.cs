@@ -315,7 +315,7 @@ namespace lanrovel.app.BotRun
                   string where = $"turn {turns[i].TurnIndex}: ";
                   string why = outcome switch
                   {
-                     StoredTurnStep.Marker => "a reset, playfield-change or table-switch marker: replaying across one is not supported.",
+                     StoredTurnStep.HardReset => "a reset, playfield-change or table-switch marker: replaying across one is not supported.",
                      StoredTurnStep.Diverged => "the engine's history diverged from the stored turns — the replay stops here.",
                      _ => "not the next turn: the stored turns are not numbered 0, 1, 2…"
                   };
