@@ -6,6 +6,7 @@ using lanrovel.shared.BGUI;
 using lanrovel.shared.ClientServer.Common;
 using lanrovel.shared.ClientServer.Models;
 using TableActivationHandler = lanrovel.client.FSM.TableActivationHandler;
+using GameEndedHandler = lanrovel.client.FSM.GameEndedHandler;
 
 namespace lanrovel.lib.BotRunner;
 
