@@ -66,7 +66,7 @@ public sealed class ProjectCatalog : IDisposable
     // A failed asset read is logged as a warning rather than thrown, so one bad asset does not
     // stop the project from opening.
     var source = new CatalogProjectAssetSource(
-        assets, projectUid, manifest, onReadFailed: (asset, ex) =>
+        assets, projectUid, manifest, onReadFailure: (asset, ex) =>
             _logger.LogWarning(
                 "Could not read '{AssetPath}' v{Version} of project {Uid}: {Message}",
                 asset.AssetPath, asset.Version, projectUid, ex.Message));
