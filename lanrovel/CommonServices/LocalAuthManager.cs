@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 /// <see cref="AuthenticationManager"/>: its serialized state is what the keyfile holds under the
 /// profile's name, written each time the manager reports a change.
 /// </summary>
-public sealed class LocalAuthManager : ILogin, AuthenticationChangeListener, IDisposable
+public sealed class LocalAuthManager : ILogin, AuthenticationChangeListener
 {
     // Every profile of every factory shares the keyfile, so its read-modify-write is serialized.
     private static readonly object KeyfileLock = new();
@@ -88,8 +88,6 @@ public sealed class LocalAuthManager : ILogin, AuthenticationChangeListener, IDi
         }
         _logger.LogDebug("Profile '{Profile}' written to {Keyfile} ({Change})", _profile, _keyfile, notif.AuthChangeType);
     }
-
-    public void Dispose() => Reset();
 
     private AuthenticationManager Manager()
     {
