@@ -16,10 +16,6 @@ public sealed class AutoplayAction
         PlayCard = 0,
         ClickButton = 1,
         RunManipulation = 2,
-        PlayMove = PlayCard,
-        Primary = PlayCard,
-        ButtonClick = ClickButton,
-        InvokeFunction = RunManipulation,
     }
 
     /// <summary>

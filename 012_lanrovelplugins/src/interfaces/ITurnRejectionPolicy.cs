@@ -10,7 +10,6 @@ public enum CommutativityVote
     Abstain = 0,
     Commutative = 1,
     NonCommutative = 2,
-    NON_COMMUTATIVE = NonCommutative,
 }
 
 /// <summary>

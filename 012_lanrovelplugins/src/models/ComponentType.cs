@@ -14,7 +14,5 @@ public enum ComponentType
   DeckOfCards,
   DeckOfCustomCards,
   AIPlayer,
-  Table,
-  /// <summary>A card container (pile) is addressed as a landing pad.</summary>
-  Container = LandingPad
+  Table
 }

@@ -17,8 +17,5 @@ namespace DORROVAN.Core.Component
         DeckGenerator = 9,
         Label = 10,
         Button = 11,
-        GameController = CardGameController,
-        CardDeck = DeckOfCards,
-        CardStack = DeckOfCustomCards,
     }
 }
