@@ -269,6 +269,14 @@ internal sealed class TurnPayloadCodec
                 case MoveTypes.PassTurn:
                 case MoveTypes.GameStart:
                 case MoveTypes.GameOver:
+                // Card moves of every origin (player, other player, autoplay, deal, auto-complete
+                // steps, flips and reveals) are plain Moves too.
+                case MoveTypes.UserCardMove_Legacy: case MoveTypes.OtherPlayerMove: case MoveTypes.AutoPlayCardMove:
+                case MoveTypes.DistributeCardMove: case MoveTypes.UserCardMoveDoubleClick: case MoveTypes.UserCardMove:
+                case MoveTypes.ReorderCards: case MoveTypes.AutoComplete: case MoveTypes.AutoCompleteFromPile:
+                case MoveTypes.MoveCardsFromPileToPile: case MoveTypes.FlipCard: case MoveTypes.AssignToComponent:
+                case MoveTypes.Extended: case MoveTypes.ExecuteRule: case MoveTypes.Core: case MoveTypes.Transfer:
+                case MoveTypes.GRAB: case MoveTypes.ACTION_CLIENT: case MoveTypes.ViewFace:
                     // These move types carry no extra fields, so they share the generic Move
                     // class.
                     return JsonConvert.DeserializeObject<Move>(movePayload);
