@@ -845,7 +845,7 @@ internal sealed class TurnStreamApplier
 
         if (dialogResult.Steps.Count > 0)
         {
-            // Speech is suppressed for effects that replay a server turn.
+            // These effects replay a server turn, so a step that fails here marks this replica diverged.
             var applySyncStates = _effects.ExecuteAutoCompleteEffects(dialogResult, latchDivergenceOnFailure: true);
             _effects.SendPlaybackStream(applySyncStates);
         }
