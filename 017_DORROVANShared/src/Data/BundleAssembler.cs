@@ -268,7 +268,7 @@ namespace DORROVAN.Shared.Data
             var boardEnvelopes = paths.Where(p =>
                 {
                     var type = EnvelopePaths.GetEnvelopeType(p);
-                    return type is EnvelopeType.Playmat or EnvelopeType.Tabletop;
+                    return type is EnvelopeType.Playmat or EnvelopeType.Board;
                 })
                 .ToList();
             // The envelope type decides which definition path is composed for each board. A board

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DORROVAN.Shared.Card;
 using Newtonsoft.Json;
 
 namespace DORROVAN.Shared.Data
@@ -142,11 +141,11 @@ namespace DORROVAN.Shared.Data
         IEnumerable<CardElementData> IMultiSidedBlockDefinition.GetElementsForScope(ElementSideScope scope)
         {
             if (scope.IsShared)
-                return SharedLayoutDataField?.Elements ?? Array.Empty<CardElementData>();
+                return SharedLayoutDataField?.Elements ?? Enumerable.Empty<CardElementData>();
 
             // Face indices other than 1 and 2 throw instead of yielding an empty sequence. Only
             // the shared scope tolerates a missing layout.
-            return GetLayoutData(scope.FaceIndex).Elements ?? Array.Empty<CardElementData>();
+            return GetLayoutData(scope.FaceIndex).Elements ?? Enumerable.Empty<CardElementData>();
         }
 
         /// <summary>

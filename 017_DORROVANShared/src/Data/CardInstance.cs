@@ -108,11 +108,12 @@ namespace DORROVAN.Shared.Data
             string raw,
             string label)
         {
-            this.BindingId = bindingId;
-            this.KeywordId = keywordId;
-            this.KeywordValueId = keywordValueId;
-            this.Raw = raw;
-            this.Label = label;
+            this.BindingId = bindingId ?? string.Empty;
+            this.KeywordId = keywordId ?? string.Empty;
+            this.KeywordValueId = keywordValueId ?? string.Empty;
+            this.Raw = raw ?? string.Empty;
+            // A null label falls back to the raw value, then to an empty string.
+            this.Label = label ?? raw ?? string.Empty;
         }
 
         public override string ToString()

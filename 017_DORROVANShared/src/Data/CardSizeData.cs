@@ -1,5 +1,4 @@
 using DORROVAN.Shared.Data;
-using DORROVAN.Shared.Geometry;
 using DORROVAN.Shared.Models;
 using DORROVAN.Shared.Serialization.Converters;
 using Newtonsoft.Json;

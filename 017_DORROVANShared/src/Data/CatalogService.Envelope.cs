@@ -8,7 +8,7 @@ using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Services;
 using lanrovel.shared.CatalogsMgr.Models;
 using DORROVAN.Shared.Utility;
-using static EnvelopeUtility;
+using static DORROVAN.Shared.Data.EnvelopeUtility;
 
 
 namespace DORROVAN.Shared.Data

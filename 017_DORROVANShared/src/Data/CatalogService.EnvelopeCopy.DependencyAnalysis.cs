@@ -9,7 +9,7 @@ using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Utility;
 using lanrovel.shared.CatalogsMgr.Models;
 using Newtonsoft.Json.Linq;
-using static EnvelopeUtility;
+using static DORROVAN.Shared.Data.EnvelopeUtility;
 using ModelClassLibrary;
 using ModelClassLibrary.Constants;
 

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using lanrovel.shared.CatalogsMgr.Models;
 using DORROVAN.Shared.Logging;
-using EnvelopeUtility;
+using static DORROVAN.Shared.Data.EnvelopeUtility;
 
 namespace DORROVAN.Shared.Data
 {

@@ -43,11 +43,11 @@ public partial class CatalogService : DORROVAN.Shared.Services.IDiagnosticProvid
                 await CopyProjectRootSingletonAsync(widgetPath, sourceProjectUid, targetProjectUid, diagnostics, ldm, true).ConfigureAwait(false);
             }
             if (widgetPaths.Count > 0)
-                DLogger.Log(this, $"[DuplicateProject] Copied {widgetPaths.Count} Play2D widget record(s)", methodName: "CopyPlay2dWidgetAssetsAsync");
+                DLogger.Log(this, $"[DuplicateProject] Copied {widgetPaths.Count} Play2D widget record(s)", memberName: "CopyPlay2dWidgetAssetsAsync");
         }
         catch (Exception ex)
         {
-            DLogger.LogError(this, $"[DuplicateProject] Error copying Play2D widget records: {ex.Message} — the duplicate's widget library may be incomplete", methodName: "CopyPlay2dWidgetAssetsAsync");
+            DLogger.LogError(this, $"[DuplicateProject] Error copying Play2D widget records: {ex.Message} — the duplicate's widget library may be incomplete", memberName: "CopyPlay2dWidgetAssetsAsync");
         }
     }
 
@@ -73,7 +73,7 @@ public partial class CatalogService : DORROVAN.Shared.Services.IDiagnosticProvid
 
             if (sourceBytes == null || sourceBytes.Length == 0)
             {
-                DLogger.Log(this, $"[DuplicateProject] Source has no {fileName}, skipping", methodName: "CopyProjectRootSingletonAsync");
+                DLogger.Log(this, $"[DuplicateProject] Source has no {fileName}, skipping", memberName: "CopyProjectRootSingletonAsync");
                 return;
             }
 
@@ -103,16 +103,16 @@ public partial class CatalogService : DORROVAN.Shared.Services.IDiagnosticProvid
 
             if (singletonSaved)
             {
-                DLogger.Log(this, $"[DuplicateProject] Copied {fileName} ({updatedBytes.Length} bytes)", methodName: "CopyProjectRootSingletonAsync");
+                DLogger.Log(this, $"[DuplicateProject] Copied {fileName} ({updatedBytes.Length} bytes)", memberName: "CopyProjectRootSingletonAsync");
             }
             else
             {
-                DLogger.LogError(this, $"[DuplicateProject] Failed to save {fileName} after 3 attempt(s)", methodName: "CopyProjectRootSingletonAsync");
+                DLogger.LogError(this, $"[DuplicateProject] Failed to save {fileName} after 3 attempt(s)", memberName: "CopyProjectRootSingletonAsync");
             }
         }
         catch (Exception ex)
         {
-            DLogger.LogError(this, $"[DuplicateProject] Error copying {fileName}: {ex.Message}", methodName: "CopyProjectRootSingletonAsync");
+            DLogger.LogError(this, $"[DuplicateProject] Error copying {fileName}: {ex.Message}", memberName: "CopyProjectRootSingletonAsync");
         }
     }
 
@@ -138,7 +138,7 @@ public partial class CatalogService : DORROVAN.Shared.Services.IDiagnosticProvid
         var allResubmittedFiles = new List<string>();
 
         var expectedPaths = BuildExpectedAssetPaths(diagnostics.Counters.WriteLog);
-        DLogger.Log(this, $"[DuplicateProject] Verification: {expectedPaths.Count} files expected on server", methodName: "VerifyAndRetryMissingFilesAsync");
+        DLogger.Log(this, $"[DuplicateProject] Verification: {expectedPaths.Count} files expected on server", memberName: "VerifyAndRetryMissingFilesAsync");
 
         // At most 10 verification passes: the initial check, then a re-check
         // after each resubmit pass.
@@ -171,7 +171,7 @@ public partial class CatalogService : DORROVAN.Shared.Services.IDiagnosticProvid
 
             if (missingPaths.Count == 0)
             {
-                DLogger.Log(this, $"[DuplicateProject] Verification PASSED: all {expectedPaths.Count} files confirmed (iteration {iteration})", methodName: "VerifyAndRetryMissingFilesAsync");
+                DLogger.Log(this, $"[DuplicateProject] Verification PASSED: all {expectedPaths.Count} files confirmed (iteration {iteration})", memberName: "VerifyAndRetryMissingFilesAsync");
                 retryIterations = iteration;
                 progress?.Report(new DuplicationProgress
                 {
@@ -181,7 +181,7 @@ public partial class CatalogService : DORROVAN.Shared.Services.IDiagnosticProvid
                 break;
             }
 
-            DLogger.LogWarning(this, $"[DuplicateProject] Verification iteration {iteration}: {missingPaths.Count}/{expectedPaths.Count} files missing, resubmitting...", methodName: "VerifyAndRetryMissingFilesAsync");
+            DLogger.LogWarning(this, $"[DuplicateProject] Verification iteration {iteration}: {missingPaths.Count}/{expectedPaths.Count} files missing, resubmitting...", memberName: "VerifyAndRetryMissingFilesAsync");
 
             retryIterations = iteration;
             progress?.Report(new DuplicationProgress
@@ -198,7 +198,7 @@ public partial class CatalogService : DORROVAN.Shared.Services.IDiagnosticProvid
 
                 if (!diagnostics.Counters.RetryBuffer.TryGetValue(missingPath, out var retryBytes))
                 {
-                    DLogger.LogError(this, $"[DuplicateProject] Retry {iteration}: No bytes in RetryBuffer for {missingPath}", methodName: "VerifyAndRetryMissingFilesAsync");
+                    DLogger.LogError(this, $"[DuplicateProject] Retry {iteration}: No bytes in RetryBuffer for {missingPath}", memberName: "VerifyAndRetryMissingFilesAsync");
                     continue;
                 }
 
@@ -209,7 +209,7 @@ public partial class CatalogService : DORROVAN.Shared.Services.IDiagnosticProvid
                 if (diagnostics.Counters.ResubmitOnlyAfter.TryGetValue(missingPath, out var dependency)
                     && !serverPaths.Contains(dependency))
                 {
-                    DLogger.LogWarning(this, $"[DuplicateProject] Retry {iteration}: holding {missingPath} back until {dependency} is confirmed at the destination", methodName: "VerifyAndRetryMissingFilesAsync");
+                    DLogger.LogWarning(this, $"[DuplicateProject] Retry {iteration}: holding {missingPath} back until {dependency} is confirmed at the destination", memberName: "VerifyAndRetryMissingFilesAsync");
                     continue;
                 }
                 resubmittable++;
@@ -246,7 +246,7 @@ public partial class CatalogService : DORROVAN.Shared.Services.IDiagnosticProvid
                         Success = false,
                         ErrorMessage = ex.Message
                     });
-                    DLogger.LogError(this, $"[DuplicateProject] Retry {iteration}: Exception resubmitting {missingPath}: {ex.Message}", methodName: "VerifyAndRetryMissingFilesAsync");
+                    DLogger.LogError(this, $"[DuplicateProject] Retry {iteration}: Exception resubmitting {missingPath}: {ex.Message}", memberName: "VerifyAndRetryMissingFilesAsync");
                 }
             }
 
@@ -277,14 +277,14 @@ public partial class CatalogService : DORROVAN.Shared.Services.IDiagnosticProvid
                 }
 
                 if (finalMissingFiles.Count > 0)
-                    DLogger.LogError(this, $"[DuplicateProject] FAILED: {finalMissingFiles.Count} files still missing after {iteration} retr{(iteration == 1 ? "y" : "ies")}", methodName: "VerifyAndRetryMissingFilesAsync");
+                    DLogger.LogError(this, $"[DuplicateProject] FAILED: {finalMissingFiles.Count} files still missing after {iteration} retr{(iteration == 1 ? "y" : "ies")}", memberName: "VerifyAndRetryMissingFilesAsync");
             }
 
             if (cannotMakeProgress)
             {
                 DLogger.LogError(this,
                     $"[DuplicateProject] Verification stopped at pass {iteration}: none of the {missingPaths.Count} missing file(s) can be resubmitted",
-                    methodName: "VerifyAndRetryMissingFilesAsync");
+                    memberName: "VerifyAndRetryMissingFilesAsync");
                 break;
             }
 
@@ -407,17 +407,17 @@ public partial class CatalogService : DORROVAN.Shared.Services.IDiagnosticProvid
                     () => ldm.CreateBytes(targetProjectUid, "_duplication_certificate.json", certificateBytes)).ConfigureAwait(false);
                 if (saved)
                 {
-                    DLogger.Log(this, $"[DuplicateProject] Certificate saved ({certificateBytes.Length} bytes)", methodName: "SaveDuplicationCertificateAsync");
+                    DLogger.Log(this, $"[DuplicateProject] Certificate saved ({certificateBytes.Length} bytes)", memberName: "SaveDuplicationCertificateAsync");
                 }
                 else
                 {
-                    DLogger.LogWarning(this, "[DuplicateProject] Failed to save certificate", methodName: "SaveDuplicationCertificateAsync");
+                    DLogger.LogWarning(this, "[DuplicateProject] Failed to save certificate", memberName: "SaveDuplicationCertificateAsync");
                 }
             }
         }
         catch (Exception ex)
         {
-            DLogger.LogWarning(this, $"[DuplicateProject] Failed to generate certificate: {ex.Message}", methodName: "SaveDuplicationCertificateAsync");
+            DLogger.LogWarning(this, $"[DuplicateProject] Failed to generate certificate: {ex.Message}", memberName: "SaveDuplicationCertificateAsync");
         }
     }
 

@@ -5,11 +5,11 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using DORROVAN.Shared.EnvelopeUtility;
+using static DORROVAN.Shared.Data.EnvelopeUtility;
 using DORROVAN.Shared.Logging;
 using lanrovel.shared.CatalogsMgr.Models;
 using Newtonsoft.Json;
-using static DORROVAN.Shared.EnvelopeUtility.EnvelopeBase;
+using static DORROVAN.Shared.Data.EnvelopeUtility.EnvelopeBase;
 
 // Disambiguate AssetInfo - use CatalogsMgr.Models version
 using AssetInfo = lanrovel.shared.CatalogsMgr.Models.AssetInfo;
@@ -363,7 +363,7 @@ namespace DORROVAN.Shared.Data
                 }
 
                 string jsonText = System.Text.Encoding.UTF8.GetString(bytes);
-                var envelope = Newtonsoft.Json.JsonConvert.DeserializeObject<DORROVAN.Shared.EnvelopeUtility.GenericEnvelope>(jsonText);
+                var envelope = Newtonsoft.Json.JsonConvert.DeserializeObject<DORROVAN.Shared.Data.EnvelopeUtility.GenericEnvelope>(jsonText);
                 if (envelope == null)
                 {
                     DLogger.LogWarning(this, $"[CatalogSystem] GetEnvelopeMetadataAsync: Failed to parse envelope '{envelopePath}'");
@@ -465,7 +465,7 @@ namespace DORROVAN.Shared.Data
                         var bytes = await m_DataManager.RequestBytesAndWaitAsync(catalogUid, ap, RequestPriority.Medium).ConfigureAwait(false);
                         if (bytes == null || bytes.Length == 0) continue;
                         var jsonText = System.Text.Encoding.UTF8.GetString(bytes);
-                        var envelope = JsonConvert.DeserializeObject<DORROVAN.Shared.EnvelopeUtility.GenericEnvelope>(jsonText);
+                        var envelope = JsonConvert.DeserializeObject<DORROVAN.Shared.Data.EnvelopeUtility.GenericEnvelope>(jsonText);
                         var envelopeName = envelope?.name;
                         if (string.IsNullOrEmpty(envelopeName)) continue;
                         fa.displayName = envelopeName;

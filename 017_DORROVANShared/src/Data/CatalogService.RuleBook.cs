@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using DORROVAN.Shared.EnvelopeUtility;
+using static DORROVAN.Shared.Data.EnvelopeUtility;
 using DORROVAN.Shared.Logging;
 using Newtonsoft.Json;
-using static DORROVAN.Shared.EnvelopeUtility.EnvelopeBase;
+using static DORROVAN.Shared.Data.EnvelopeUtility.EnvelopeBase;
 
 namespace DORROVAN.Shared.Data
 {

@@ -33,7 +33,6 @@ using lanrovel.shared.CatalogsMgr.Models;
 using lanrovel.shared.CatalogsMgr.Models.Users;
 using lanrovel.shared.CatalogsMgr.Models.Texts.Markdown;
 using lanrovel.shared.LibraryMgr.Models;
-using DORROVAN.Shared.Data.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using static lanrovel.client.LibraryMgr.Works.ImportCardImagesFromFolderWork;
@@ -247,7 +246,7 @@ namespace DORROVAN.Shared.Data
 
             // Write the envelope itself + add to catalog manifest.
             var ownerUserId = GetCurrentUserId() ?? string.Empty;
-            var env = Shared.Data.Util.EnvelopeUtility.CreateAiEnvelopeV1(
+            var env = Shared.Data.EnvelopeUtility.CreateAiEnvelopeV1(
                 envelopeId: envelopeId,
                 name: "AI",
                 conversationsAssetPath: paths.ConversationsAssetPath,
@@ -263,7 +262,7 @@ namespace DORROVAN.Shared.Data
                 htmlPlayersAssetPath: paths.HtmlPlayersAssetPath,
                 htmlPlayersAssetSizeBytes: emptyMap.Length,
                 ownerUserId: ownerUserId);
-            var envelopeJson = Shared.Data.Util.EnvelopeUtility.Serialize(env, pretty: true);
+            var envelopeJson = Shared.Data.EnvelopeUtility.Serialize(env, pretty: true);
             if (!await ldm.CreateBytes(catalogUid, envelopePath, Encoding.UTF8.GetBytes(envelopeJson)))
             {
                 DLogger.LogError(this, "[CatalogService] EnsureAiEnvelopeAsync: failed to write envelope " + envelopePath);
@@ -458,7 +457,7 @@ namespace DORROVAN.Shared.Data
                     var rulesBytes = await TryReadBytesAsync(ldm, catalogUid, rulesPath);
                     if (rulesBytes is not null && rulesBytes.Length > 0)
                     {
-                        var rulesEnvelope = Shared.Data.Util.EnvelopeUtility.Deserialize(Encoding.UTF8.GetString(rulesBytes));
+                        var rulesEnvelope = Shared.Data.EnvelopeUtility.Deserialize(Encoding.UTF8.GetString(rulesBytes));
                         if (rulesEnvelope?.assets is not null)
                         {
                             // Null entries are kept. The moved entries are dropped from `assets[]`
@@ -470,7 +469,7 @@ namespace DORROVAN.Shared.Data
                             rulesEnvelope.modifiedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                             await ldm.AutoSaveBytesAsync(
                                 catalogUid, "gameproject", rulesPath,
-                                Encoding.UTF8.GetBytes(Shared.Data.Util.EnvelopeUtility.Serialize(rulesEnvelope, pretty: true)));
+                                Encoding.UTF8.GetBytes(Shared.Data.EnvelopeUtility.Serialize(rulesEnvelope, pretty: true)));
                         }
                     }
                     foreach (var s in movedSources)
@@ -549,26 +548,26 @@ namespace DORROVAN.Shared.Data
         // ============================================================
 
         public Task<Result<MarkdownDocSnapshot>> GetAiConversationsAsync(string catalogUid)
-            => GetAiAssetAsync(catalogUid, Shared.Data.Util.EnvelopeRole.Conversations);
+            => GetAiAssetAsync(catalogUid, Shared.Data.EnvelopeRole.Conversations);
 
         public Task<Result<int>> SaveAiConversationsAsync(string catalogUid, string json, int expectedVersion)
-            => SaveAiAssetAsync(catalogUid, Shared.Data.Util.EnvelopeRole.Conversations, json, expectedVersion);
+            => SaveAiAssetAsync(catalogUid, Shared.Data.EnvelopeRole.Conversations, json, expectedVersion);
 
         public Task<Result<MarkdownDocSnapshot>> GetAiMcpActivityAsync(string catalogUid)
-            => GetAiAssetAsync(catalogUid, Shared.Data.Util.EnvelopeRole.McpActivity);
+            => GetAiAssetAsync(catalogUid, Shared.Data.EnvelopeRole.McpActivity);
 
         public Task<Result<int>> SaveAiMcpActivityAsync(string catalogUid, string json, int expectedVersion)
-            => SaveAiAssetAsync(catalogUid, Shared.Data.Util.EnvelopeRole.McpActivity, json, expectedVersion);
+            => SaveAiAssetAsync(catalogUid, Shared.Data.EnvelopeRole.McpActivity, json, expectedVersion);
 
         public Task<Result<MarkdownDocSnapshot>> GetAiScriptsAsync(string catalogUid)
-            => GetAiAssetAsync(catalogUid, Shared.Data.Util.EnvelopeRole.Scripts);
+            => GetAiAssetAsync(catalogUid, Shared.Data.EnvelopeRole.Scripts);
 
         public Task<Result<int>> SaveAiScriptsAsync(string catalogUid, string json, int expectedVersion)
-            => SaveAiAssetAsync(catalogUid, Shared.Data.Util.EnvelopeRole.Scripts, json, expectedVersion);
+            => SaveAiAssetAsync(catalogUid, Shared.Data.EnvelopeRole.Scripts, json, expectedVersion);
 
         // Shared body for the per-role getter; resolves the child asset path by role.
         // Succeeds with a null snapshot when the catalog has no AI envelope.
-        internal async Task<Result<MarkdownDocSnapshot>> GetAiAssetAsync(string catalogUid, Shared.Data.Util.EnvelopeRole role)
+        internal async Task<Result<MarkdownDocSnapshot>> GetAiAssetAsync(string catalogUid, Shared.Data.EnvelopeRole role)
         {
             if (String.IsNullOrEmpty(catalogUid)) return Result<MarkdownDocSnapshot>.Failure("catalogUid is null or empty");
             if (m_DataManager == null) return Result<MarkdownDocSnapshot>.Failure("LibraryDataManager not available");
@@ -600,7 +599,7 @@ namespace DORROVAN.Shared.Data
 
         // Shared body for the per-role saver. A non-zero expectedVersion must
         // match the current asset version.
-        internal async Task<Result<int>> SaveAiAssetAsync(string catalogUid, Shared.Data.Util.EnvelopeRole role, string content, int expectedVersion)
+        internal async Task<Result<int>> SaveAiAssetAsync(string catalogUid, Shared.Data.EnvelopeRole role, string content, int expectedVersion)
         {
             if (String.IsNullOrEmpty(catalogUid)) return Result<int>.Failure("catalogUid is null or empty");
             // Null is rejected, but an empty string is accepted and saved as zero bytes.
@@ -634,9 +633,9 @@ namespace DORROVAN.Shared.Data
                 AiDocSaved?.Invoke(role, catalogUid, newVersion, content);
                 // DorrovanImplementation / Plugins / HtmlPlayers saves are also
                 // reported through RulesDocSaved.
-                if (role == Shared.Data.Util.EnvelopeRole.DorrovanImplementation
-                    || role == Shared.Data.Util.EnvelopeRole.Plugins
-                    || role == Shared.Data.Util.EnvelopeRole.HtmlPlayers)
+                if (role == Shared.Data.EnvelopeRole.DorrovanImplementation
+                    || role == Shared.Data.EnvelopeRole.Plugins
+                    || role == Shared.Data.EnvelopeRole.HtmlPlayers)
                 {
                     // These three roles fire both AiDocSaved and RulesDocSaved, in that order.
                     RulesDocSaved?.Invoke(role, catalogUid, newVersion, content);
@@ -649,16 +648,16 @@ namespace DORROVAN.Shared.Data
                 return Result<int>.Failure($"Exception saving {role}: {ex.Message}");
             }
         }
-        private static string AiAssetPathForRole(AiEnvelopePaths paths, Shared.Data.Util.EnvelopeRole role)
+        private static string AiAssetPathForRole(AiEnvelopePaths paths, Shared.Data.EnvelopeRole role)
         {
             switch (role)
             {
-                case Shared.Data.Util.EnvelopeRole.Conversations:    return paths.ConversationsAssetPath;
-                case Shared.Data.Util.EnvelopeRole.McpActivity:      return paths.McpActivityAssetPath;
-                case Shared.Data.Util.EnvelopeRole.Scripts:          return paths.ScriptsAssetPath;
-                case Shared.Data.Util.EnvelopeRole.DorrovanImplementation: return paths.DorrovanImplementationAssetPath;
-                case Shared.Data.Util.EnvelopeRole.Plugins:          return paths.PluginsAssetPath;
-                case Shared.Data.Util.EnvelopeRole.HtmlPlayers:      return paths.HtmlPlayersAssetPath;
+                case Shared.Data.EnvelopeRole.Conversations:    return paths.ConversationsAssetPath;
+                case Shared.Data.EnvelopeRole.McpActivity:      return paths.McpActivityAssetPath;
+                case Shared.Data.EnvelopeRole.Scripts:          return paths.ScriptsAssetPath;
+                case Shared.Data.EnvelopeRole.DorrovanImplementation: return paths.DorrovanImplementationAssetPath;
+                case Shared.Data.EnvelopeRole.Plugins:          return paths.PluginsAssetPath;
+                case Shared.Data.EnvelopeRole.HtmlPlayers:      return paths.HtmlPlayersAssetPath;
                 // An unmapped role throws here, and the callers' catch turns that into a Failure
                 // result.
                 default: throw new ArgumentOutOfRangeException(nameof(role), role, "Unsupported AI envelope role");

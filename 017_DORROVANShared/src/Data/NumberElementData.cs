@@ -2,7 +2,6 @@ namespace DORROVAN.Shared.Data;
 
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using BGUI.Interactable;
 
 /// <summary>
 /// Pip symbol mapping - maps a number value to a pip asset.

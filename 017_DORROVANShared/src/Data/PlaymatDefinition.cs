@@ -156,10 +156,10 @@ public class PlaymatDefinition : BlockDefinition, IMultiSidedBlockDefinition, IM
     System.Collections.Generic.IEnumerable<CardElementData> IMultiSidedBlockDefinition.GetElementsForScope(ElementSideScope scope)
     {
         if (scope.IsShared)
-            return SharedLayoutDataField?.Elements ?? System.Array.Empty<CardElementData>();
+            return SharedLayoutDataField?.Elements ?? System.Linq.Enumerable.Empty<CardElementData>();
 
         // Invalid face indices throw from GetLayoutData rather than returning empty.
         var layout = GetLayoutData(scope.FaceIndex);
-        return layout.Elements ?? System.Array.Empty<CardElementData>();
+        return layout.Elements ?? System.Linq.Enumerable.Empty<CardElementData>();
     }
 }

@@ -1,4 +1,3 @@
-using DorrovanCard.Actions.ComparisonOperators;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -9,6 +9,17 @@ using Newtonsoft.Json;
 
 namespace DORROVAN.Shared.Data
 {
+    /// <summary>Where the playfield's setup timeline came from.</summary>
+    public enum SetupTimelineOrigin
+    {
+        /// <summary>Neither a sidecar nor a string in the definition: the timeline text is null.</summary>
+        None,
+        /// <summary>The definition's own <c>SetupTimelineJson</c> string.</summary>
+        Embedded,
+        /// <summary>The <c>playfields/&lt;id&gt;.setup-timeline.json</c> sidecar, which wins.</summary>
+        Sidecar,
+    }
+
     /// <summary>
     /// One project component: its collection id plus the json text it stores inline.
     /// </summary>

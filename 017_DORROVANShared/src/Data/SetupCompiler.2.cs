@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using lanrovel.plugins.models;
 using lanrovel.shared.BGUI;
-using lanrovel.shared.models;
 namespace DORROVAN.Shared.Data;
 
 
@@ -1262,7 +1261,7 @@ public static partial class SetupCompiler
             {
                 var data = new JsonObject();
                 var details = new JsonArray();
-                foreach (var entry in card.CurrentCardValues ?? new List<DORROVAN.Shared.Models.CardValueEntry>())
+                foreach (var entry in card.CurrentCardValues ?? new List<CardValueEntry>())
                 {
                     // Card values whose id is unknown or whose keyword has no name are left out.
                     if (!values.TryGetValue(entry.KeywordValueId, out var meta) || meta.Name.Length == 0) continue;

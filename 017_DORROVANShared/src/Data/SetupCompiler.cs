@@ -30,6 +30,22 @@ public sealed record SetupCompileOptions(
     string Game = null,
     System.Collections.Generic.IReadOnlyDictionary<string, PluginInfoEntry> PluginInfo = null);
 
+/// <summary>One authored (or synthesized dice/meeple) deck, ready for the engine's DeckInfo.</summary>
+public sealed class CompiledDeck
+{
+    public required string DeckGuid { get; init; }
+    public required string DeckName { get; init; }
+    public required int DeckIndex { get; init; }
+    public required int SequenceIndex { get; init; }
+    public required IReadOnlyList<CompiledCard> Cards { get; init; }
+}
+
+/// <summary>One card copy: its guid, display name and attribute JSON.</summary>
+public sealed record CompiledCard(string CardGuid, string DisplayName, string OtherAttributes);
+
+/// <summary>A rule plugin the project carries: its name and its source files (file name to text).</summary>
+public sealed record CompiledPluginSpec(string Name, System.Collections.Generic.IReadOnlyDictionary<string, string> SourceFiles);
+
 public sealed class SetupCompileResult
 {
     public required string Game { get; init; }

@@ -12,5 +12,11 @@ public sealed record SetupTimelineIssue(string Path, string Kind, string Message
 /// <summary>A recipe that could not be read — carries the full list of issues.</summary>
 public sealed class SetupTimelineFormatException : Exception
 {
+    public SetupTimelineFormatException(IReadOnlyList<SetupTimelineIssue> issues)
+        : base(string.Join(Environment.NewLine, issues))
+    {
+        Issues = issues;
+    }
+
     public IReadOnlyList<SetupTimelineIssue> Issues { get; }
 }

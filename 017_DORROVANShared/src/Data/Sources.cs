@@ -4,6 +4,16 @@ using lanrovel.shared.CatalogsMgr.Models;
 namespace DORROVAN.Shared.Data;
 
 /// <summary>
+/// The two folder-manifest reads a server source takes its display names from;
+/// <see cref="CatalogService"/> provides them.
+/// </summary>
+public interface IFolderManifestSource
+{
+    Task<LibraryFolderManifest> GetFolderManifestAsync(string catalogUid, string catalogType = null);
+    string GetDisplayNameFromManifest(LibraryFolderManifest manifest, string assetPath);
+}
+
+/// <summary>
 /// A server project as an extractable project — the compile source for a
 /// server project reference, so a server project compiles exactly as a
 /// disk project does.
@@ -13,7 +23,7 @@ public sealed class CatalogProjectAssetSource : IProjectAssetSource
     private readonly IAssetsApi _assets;
     private readonly string _projectUid;
     private readonly Dictionary<string, AssetInfo> _byPath;
-    private readonly CatalogService _folders;
+    private readonly IFolderManifestSource _folders;
     // One resolution per source, shared by every caller.
     private Task<LibraryFolderManifest> _folderManifest;
     private readonly Action<AssetInfo, Exception> _onReadFailed;
@@ -22,16 +32,16 @@ public sealed class CatalogProjectAssetSource : IProjectAssetSource
         IAssetsApi assets,
         string projectUid,
         CatalogManifest collection,
-        CatalogService folders = null,
+        IFolderManifestSource folders = null,
         Func<string, Task<byte[]>> readLastKnownGood = null,
-        Action<AssetInfo, Exception> onReadFailed = null)
+        Action<AssetInfo, Exception> onReadFailure = null)
     {
         _assets = assets ?? throw new ArgumentNullException(nameof(assets));
         _projectUid = projectUid;
         Collection = collection;
         _folders = folders;
         ReadLastKnownGood = readLastKnownGood;
-        _onReadFailed = onReadFailed;
+        _onReadFailed = onReadFailure;
         // A null manifest or null OwnAssets gives an empty source, and assets without a path are
         // dropped because they cannot be addressed.
         var own = (collection?.OwnAssets ?? new List<AssetInfo>())

@@ -149,8 +149,8 @@ namespace DORROVAN.Shared.Data
             // A missing shared list yields an empty sequence; a bad face index still throws from
             // GetLayoutData.
             if (scope.IsShared)
-                return SharedLayoutDataField?.Elements ?? Array.Empty<CardElementData>();
-            return GetLayoutData(scope.FaceIndex).Elements ?? Array.Empty<CardElementData>();
+                return SharedLayoutDataField?.Elements ?? Enumerable.Empty<CardElementData>();
+            return GetLayoutData(scope.FaceIndex).Elements ?? Enumerable.Empty<CardElementData>();
         }
     }
 }

@@ -48,7 +48,7 @@ public sealed class TrackElementData : CardElementData
     public override void OnAfterResize()
     {
         // The settings inspector edits millimetres, but regular resize edits this element.
-        if (Width.Unit != LengthUnit.Millimeter || Height.Unit != LengthUnit.Millimeter) return;
+        if (Width.Unit != LengthUnit.Millimeters || Height.Unit != LengthUnit.Millimeters) return;
 
         // Per-axis ratio of the element box to the current track size.
         var x = Width.Value / Track.WidthMm;
@@ -96,7 +96,7 @@ public sealed class TrackSpaceOverride
     public float? Rotation;
     public string TemplateId = "";
     public string DeckDefinitionEnvelopePath = "";
-    public List<DORROVAN.Shared.Models.CardValueEntry> Values = [];
+    public List<CardValueEntry> Values = [];
 }
 
 public sealed class TrackCell

@@ -56,38 +56,6 @@ public class CardInstanceData
 	public string BackRenderHash = "";
 }
 
-public class CardValueEntry
-{
-	[JsonProperty("BindingId")]
-	public string BindingId = "";
-
-	[JsonProperty("KeywordId")]
-	public string KeywordId = "";
-
-	[JsonProperty("KeywordValueId")]
-	public string KeywordValueId = "";
-
-	[JsonProperty("Raw")]
-	public string Raw = "";
-
-	[JsonProperty("Label")]
-	public string Label = "";
-
-	public CardValueEntry() { }
-
-	public CardValueEntry(string bindingId, string keywordId, string keywordValueId, string raw, string label)
-	{
-		BindingId = bindingId ?? "";
-		KeywordId = keywordId ?? "";
-		KeywordValueId = keywordValueId ?? "";
-		Raw = raw ?? "";
-		// A null label falls back to the raw value, then to an empty string.
-		Label = label ?? raw ?? "";
-	}
-
-	public override string ToString() => $"CardValueEntry({BindingId}: {Raw})";
-}
-
 /// <summary>
 /// Payload handed to the host when card instances are saved. The Workshop fills the layout and hash
 /// maps, and the host paints the atlas and writes the files.

@@ -1,5 +1,4 @@
 using DORROVAN.Shared.Data;
-using BGUI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,4 +1,3 @@
-using BGUI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,0 +1,9 @@
+namespace DORROVAN.Shared.Data;
+
+public enum AxisAutoSize
+{
+    Off,
+    Fit,
+    Grow,
+    Shrink,
+}

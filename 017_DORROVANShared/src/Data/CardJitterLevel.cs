@@ -1,0 +1,9 @@
+namespace DORROVAN.Shared.Data;
+
+public enum CardJitterLevel
+{
+    None,
+    Low,
+    Medium,
+    High,
+}

@@ -1,0 +1,9 @@
+namespace DORROVAN.Shared.Data;
+
+public enum FlexAlign
+{
+    Start,
+    Center,
+    End,
+    Stretch,
+}

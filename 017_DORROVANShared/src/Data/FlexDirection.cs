@@ -1,0 +1,8 @@
+namespace DORROVAN.Shared.Data;
+
+public enum FlexDirection
+{
+    None,
+    Row,
+    Column,
+}

@@ -1,0 +1,9 @@
+namespace DORROVAN.Shared.Data;
+
+public enum FlexJustify
+{
+    Start,
+    Center,
+    End,
+    SpaceBetween,
+}

@@ -1,0 +1,9 @@
+namespace DORROVAN.Shared.Data;
+
+public enum LabelPadding
+{
+    None,
+    Small,
+    Medium,
+    Large,
+}

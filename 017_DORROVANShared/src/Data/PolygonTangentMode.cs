@@ -1,0 +1,8 @@
+namespace DORROVAN.Shared.Data;
+
+public enum PolygonTangentMode
+{
+    Auto,
+    Symmetric,
+    Broken,
+}

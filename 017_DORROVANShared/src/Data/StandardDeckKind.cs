@@ -1,0 +1,6 @@
+namespace DORROVAN.Shared.Data;
+
+public enum StandardDeckKind
+{
+    Deck52,
+}

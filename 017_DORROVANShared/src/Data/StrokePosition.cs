@@ -1,0 +1,8 @@
+namespace DORROVAN.Shared.Data;
+
+public enum StrokePosition
+{
+    Inner,
+    Center,
+    Outer,
+}

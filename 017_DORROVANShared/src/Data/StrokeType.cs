@@ -1,0 +1,7 @@
+namespace DORROVAN.Shared.Data;
+
+public enum StrokeType
+{
+    Solid,
+    Dashed,
+}

@@ -1,0 +1,8 @@
+namespace DORROVAN.Shared.Scene.Logic;
+
+public enum ReceiverVerticalAlignment
+{
+    Bottom,
+    Center,
+    Top,
+}

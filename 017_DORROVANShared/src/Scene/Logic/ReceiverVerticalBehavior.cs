@@ -1,0 +1,7 @@
+namespace DORROVAN.Shared.Scene.Logic;
+
+public enum ReceiverVerticalBehavior
+{
+    Normal,
+    OneOnTop,
+}
