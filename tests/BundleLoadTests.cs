@@ -108,6 +108,38 @@ public class BundleLoadTests : IDisposable
         Assert.Equal("Hand", (string)program[1]!["targetSubType"]!);
     }
 
+    [Fact]
+    public void GridPlacingABoardTheProjectLacksFailsTheCompile()
+    {
+        var timeline = SetupTimelineStrictReader.Read(Timeline(new JsonObject
+        {
+            ["$type"] = Kind("AddGrid"), ["Description"] = "Map", ["Address"] = Address(12),
+            ["Rows"] = 2, ["Cols"] = 2, ["Render"] = new JsonObject { ["boardUid"] = "gone" },
+        }));
+
+        var ex = Assert.Throws<SetupCompileException>(() => SetupCompiler.Compile(timeline, new SetupCompileOptions(true)));
+        Assert.Contains("'Map': board 'gone' is not one of the project's boards", ex.Message);
+    }
+
+    [Fact]
+    public async Task RulesetStepWiresFeltRulesAndNeedsItsBuiltinSource()
+    {
+        var timeline = SetupTimelineStrictReader.Read(Timeline(
+            new JsonObject { ["$type"] = Kind("AddPlayer"), ["Seat"] = 1 },
+            new JsonObject { ["$type"] = Kind("SetRuleset"), ["Ruleset"] = new JsonObject { ["Turn"] = new JsonObject() } }));
+        var world = SetupCompiler.Compile(timeline, new SetupCompileOptions(true));
+
+        Assert.True(SetupCompiler.WireFeltRules(timeline, world));
+        // With no program and no pad, the box hosts the rules.
+        var box = world.Components.Single(c => c.ComponentId == "box");
+        Assert.Equal("""["FeltRules","FeltMoveTriggers"]""", box.Properties["EnabledPlugins"]);
+        Assert.Equal("""{"Turn":{}}""", box.Properties[SetupCompiler.FeltRulesConfigPrefix + "ruleset"]);
+
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => LiveBuiltinPluginOverlay.ApplyAsync(
+            world.Components, world.Plugins, _ => Task.FromResult<IReadOnlyDictionary<string, string>>(null!)));
+        Assert.Equal("The FeltRules builtin source is unavailable.", ex.Message);
+    }
+
     [Theory]
     [InlineData("""{"$type":"DORROVAN.Shared.Data.TeleportStep, WelroTo"}""", "$.Steps[0].$type", "unknown-type")]
     [InlineData("""{"$type":"DORROVAN.Shared.Data.AddPlayerStep, WelroTo","Seat":1,"Colour":"red"}""", "$.Steps[0].Colour", "unknown-member")]
