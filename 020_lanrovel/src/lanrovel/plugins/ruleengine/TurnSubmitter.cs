@@ -135,11 +135,11 @@ internal sealed class TurnSubmitter
         string base64Definition = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(command));
         var editCommand = new
         {
-            MoveType = "EditCommand",
+            Type = "EditCommand",
             CommandGuid = GenerateCommandGuid(),
             Author = _seats.MyUid,
             Timestamp = DateTime.Now,
-            Payload = base64Definition
+            CommandData = base64Definition
         };
         var payload = JsonConvert.SerializeObject(editCommand);
         var wireTurn = new REStandaloneTurn(payload, _seats.MyUid);
@@ -190,11 +190,11 @@ internal sealed class TurnSubmitter
 
             var wrappedCommand = new
             {
-                MoveType = "ManipulationCommand",
+                Type = "ManipulationCommand",
                 CommandGuid = command.CommandGuid,
                 Author = _seats.MyUid,
                 Timestamp = DateTime.Now,
-                Payload = base64Command
+                CommandData = base64Command
             };
 
             var payload = JsonConvert.SerializeObject(wrappedCommand);
