@@ -24,8 +24,9 @@ public sealed class HeadlessSimulationUpdates : IRuleEngineUpdates
 
     public HeadlessSimulationUpdates(List<DorrovanComponentInfo> components, List<DeckInfo> decks, int seed)
     {
-        _components = components;
-        // Each game gets its own deck lists, so games started from one compiled world share none.
+        // Each game gets its own component and deck lists (the engine adds to the components it is
+        // given), so games started from one compiled world share none.
+        _components = new List<DorrovanComponentInfo>(components);
         _decks = decks.Select(d => new DeckInfo
         {
             DeckIndex = d.DeckIndex,
