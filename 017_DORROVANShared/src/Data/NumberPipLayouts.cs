@@ -353,7 +353,7 @@ namespace DORROVAN.Shared.Data
 				case PipVerticalAlignment.Bottom:
 					rowY0 = (1f - contentHeightNorm) + pipHeightNorm / 2f;
 					break;
-				case PipVerticalAlignment.Center:
+				case PipVerticalAlignment.Middle:
 				default:
 					// Centre alignment splits the free space equally; with content 0.68 the first
 					// centre is 0.16 + 0.1 = 0.26. Content taller than the tile gives a negative
@@ -476,7 +476,7 @@ namespace DORROVAN.Shared.Data
 					case PipVerticalAlignment.Bottom:
 						colY0 = (1f - contentHeightNorm) + pipHeightNorm / 2f;
 						break;
-					case PipVerticalAlignment.Center:
+					case PipVerticalAlignment.Middle:
 					default:
 						colY0 = (1f - contentHeightNorm) / 2f + pipHeightNorm / 2f;
 						break;
@@ -658,7 +658,7 @@ namespace DORROVAN.Shared.Data
 				case PipVerticalAlignment.Bottom:
 					startY = (1f - contentHeightNorm) + pipHeightNorm / 2f;
 					break;
-				case PipVerticalAlignment.Center:
+				case PipVerticalAlignment.Middle:
 				default:
 					startY = (1f - contentHeightNorm) / 2f + pipHeightNorm / 2f;
 					break;

@@ -152,8 +152,8 @@ public static class CardOutlineGeometry
                         Vector(rotated, 0f, -preparedHeight * k * 0.5f),
                         Vector(rotated, preparedWidth * k * 0.5f, 0f),
                     ],
-                    TangentModes = [(int)TangentMode.Symmetric, (int)TangentMode.Symmetric,
-                        (int)TangentMode.Symmetric, (int)TangentMode.Symmetric]
+                    TangentModes = [(int)PolygonTangentMode.Symmetric, (int)PolygonTangentMode.Symmetric,
+                        (int)PolygonTangentMode.Symmetric, (int)PolygonTangentMode.Symmetric]
                 };
             default:
                 return null;
@@ -238,7 +238,7 @@ public static class CardOutlineGeometry
                 output.Vertices.Add(vertex);
                 output.Tangents.Add(default);
                 output.TangentsIn.Add(default);
-                output.TangentModes.Add((int)TangentMode.Linear);
+                output.TangentModes.Add((int)PolygonTangentMode.Broken);
                 continue;
             }
             var (directionIn, directionOut, _, _, tangent) = Corner(polygon.Vertices, i);
@@ -250,12 +250,12 @@ public static class CardOutlineGeometry
                 vertex.y + directionIn.y * inset));
             output.Tangents.Add(new DORROVANVector2(-directionIn.x * handle, -directionIn.y * handle));
             output.TangentsIn.Add(default);
-            output.TangentModes.Add((int)TangentMode.Linear);
+            output.TangentModes.Add((int)PolygonTangentMode.Broken);
             output.Vertices.Add(new DORROVANVector2(vertex.x + directionOut.x * inset,
                 vertex.y + directionOut.y * inset));
             output.Tangents.Add(default);
             output.TangentsIn.Add(new DORROVANVector2(-directionOut.x * handle, -directionOut.y * handle));
-            output.TangentModes.Add((int)TangentMode.Linear);
+            output.TangentModes.Add((int)PolygonTangentMode.Broken);
         }
         return output;
     }
@@ -394,7 +394,7 @@ public sealed class CardPrintOutline
         source.Width = width;
         source.Height = height;
         var radii = CardCornerRadii.FromSizeData(source).ForSide(back
-            ? DORROVAN.Models.CardSide.Back : DORROVAN.Models.CardSide.Front).ClampToBox(width, height);
+            ? CardCornerRadii.BackSideIndex : 1).ClampToBox(width, height);
         float tl = radii.TopLeft, tr = radii.TopRight, br = radii.BottomRight, bl = radii.BottomLeft;
         var rectEdges = new List<CardPrintEdge>();
         void Line(float x, float y) => rectEdges.Add(new CardPrintEdge(new DORROVANVector2(x, y),
@@ -414,7 +414,7 @@ public sealed class CardPrintOutline
         Line(0, tl);
         if (tl > 0) Arc(tl, 0, 0, tl - tl * 0.5522848f, tl - tl * 0.5522848f, 0);
         return new CardPrintOutline(false,
-            CutoutPathGeometry.RoundedRectPathD(source, back ? DORROVAN.Models.CardSide.Back : DORROVAN.Models.CardSide.Front), new DORROVANVector2(tl, 0), rectEdges,
+            CutoutPathGeometry.RoundedRectPathD(source, back ? CardCornerRadii.BackSideIndex : 1), new DORROVANVector2(tl, 0), rectEdges,
             new[] { new DORROVANVector2(0, 0), new DORROVANVector2(width, 0),
                 new DORROVANVector2(width, height), new DORROVANVector2(0, height) });
     }

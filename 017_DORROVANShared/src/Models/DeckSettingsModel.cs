@@ -865,7 +865,7 @@ namespace DORROVAN.Shared.Models
         /// <summary>Vertices of the generated outline polygon, when the shape supports corners.</summary>
         public DORROVANVector2[] ShapeCornerVertices => SupportsShapeCorners
             ? CardOutlineGeometry.CreatePolygon(ShapeKind, Width, Height, ShapeExtensionMm,
-                ShapeRotated, corners: null, customSides: ShapePolygonSides).Vertices.ToArray()
+                ShapeRotated, cornerRadii: null, polygonSides: ShapePolygonSides).Vertices.ToArray()
             : Array.Empty<DORROVANVector2>();
 
         public bool ShapeCornersAreMixed
@@ -883,8 +883,8 @@ namespace DORROVAN.Shared.Models
 
         public float MaxShapeCornerRadiusMm => SupportsShapeCorners
             ? CardOutlineGeometry.MaxCornerRadius(CardOutlineGeometry.CreatePolygon(ShapeKind,
-                Width, Height, ShapeExtensionMm, ShapeRotated, corners: null,
-                customSides: ShapePolygonSides))
+                Width, Height, ShapeExtensionMm, ShapeRotated, cornerRadii: null,
+                polygonSides: ShapePolygonSides))
             : 0;
 
         /// <summary>
@@ -1356,7 +1356,7 @@ namespace DORROVAN.Shared.Models
             if (ShapeKind != CardShapeKind.Custom)
                 return CardOutlineGeometry.Create(ShapeKind, Width, Height,
                     ShapeExtensionMm, ShapeRotated, ShapeCornerRadiusMm, m_ShapeCornerRadiiMm,
-                    customSides: ShapePolygonSides);
+                    polygonSides: ShapePolygonSides);
 
             // Custom profile: scale the stored drawing up or down to the new envelope
             // rather than abandoning it for a default rectangle.

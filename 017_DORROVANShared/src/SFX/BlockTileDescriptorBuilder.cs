@@ -436,10 +436,10 @@ namespace DORROVAN.Shared.SFX
                     ["a"] = st.Color.a,
                     ["pos"] = st.Position
                 });
-            // All three radial styles map to "radial"; every other style is treated as linear.
-            bool radial = grad.Style == GradientFillStyle.Radial
-                || grad.Style == GradientFillStyle.RadialOffset
-                || grad.Style == GradientFillStyle.RadialSpread;
+            // All three radial styles (the circle and the two ovals) map to "radial"; every other style is treated as linear.
+            bool radial = grad.Style == GradientFillStyle.Circle
+                || grad.Style == GradientFillStyle.OvalHorizontal
+                || grad.Style == GradientFillStyle.OvalVertical;
             return new JObject
             {
                 ["gradient"] = new JObject

@@ -130,12 +130,12 @@ namespace DORROVAN.Shared.SFX
             {
                 if (!(e is CutoutElementData co) || !co.IsVisible)
                     continue;
-                // Only holes sized and placed entirely in card percentage are used; any other unit
-                // skips the hole.
-                if (co.PositionX.Unit != LayoutValueType.CardPercentage
-                    || co.PositionY.Unit != LayoutValueType.CardPercentage
-                    || co.Width.Unit != LayoutValueType.CardPercentage
-                    || co.Height.Unit != LayoutValueType.CardPercentage)
+                // Only holes sized and placed entirely in millimetres are used (the mask is drawn in
+                // card millimetres); any other unit skips the hole.
+                if (co.PositionX.Unit != LengthUnit.Millimeters
+                    || co.PositionY.Unit != LengthUnit.Millimeters
+                    || co.Width.Unit != LengthUnit.Millimeters
+                    || co.Height.Unit != LengthUnit.Millimeters)
                     continue;
                 string pathD = BlockShapeGeometry.ElementPathD100(co);
                 if (pathD == null)

@@ -9,7 +9,7 @@ public class SceneDeckInfo
     /// CardCount is passed through as given; nothing in this payload checks it against zero or a
     /// negative value.
     /// </summary>
-    public SceneDeckKind Kind { get; set; }
+    public Data.StandardDeckKind Kind { get; set; }
     public int CardCount { get; set; }
     public string? EnvelopePath { get; set; }
 }

@@ -1,4 +1,5 @@
 using DORROVAN.Shared.Data;
+using lanrovel.plugins.models;
 
 namespace DORROVAN.Shared.Scene;
 
@@ -21,6 +22,6 @@ public class SceneLandingPadAttributes
     public SceneTableauLayout TableauLayout { get; set; }
     public bool FaceUpDefault { get; set; }
     public bool IsMovableDefault { get; set; }
-    public SceneAlignment HorizontalAlignment { get; set; }
-    public SceneAlignment VerticalAlignment { get; set; }
+    public LayoutInfo.Alignment HorizontalAlignment { get; set; }
+    public LayoutInfo.Alignment VerticalAlignment { get; set; }
 }

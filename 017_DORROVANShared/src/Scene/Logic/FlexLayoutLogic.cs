@@ -1,3 +1,5 @@
+using DORROVAN.Shared.Data;
+
 namespace DORROVAN.Shared.Scene.Logic;
 
 /// <summary>A width/height pair in millimetres — the natural size of an unresolved content box.</summary>

@@ -107,8 +107,8 @@ public static class LabelAutoSizeLogic
     // Y for top/middle/bottom anchors; any unrecognized anchor reads as middle.
     private static float AnchorFracY(CardAnchorPoint anchor) => anchor switch
     {
-        CardAnchorPoint.TopLeft or CardAnchorPoint.TopMiddle or CardAnchorPoint.TopRight => 0f,
-        CardAnchorPoint.BottomLeft or CardAnchorPoint.BottomMiddle or CardAnchorPoint.BottomRight => 1f,
+        CardAnchorPoint.TopLeft or CardAnchorPoint.TopCenter or CardAnchorPoint.TopRight => 0f,
+        CardAnchorPoint.BottomLeft or CardAnchorPoint.BottomCenter or CardAnchorPoint.BottomRight => 1f,
         _ => 0.5f
     };
 }
