@@ -9,11 +9,11 @@ public sealed record LobbySeat(int Seat, LobbySeatKind Kind, string Name, string
     LobbyBotLevel? BotLevel, bool BotMayStandIn = false)
 {
     /// <summary>
-    /// A seat counts as filled for every listed kind, bot kinds included, so a bot or away-bot seat
+    /// A seat counts as filled for every listed kind, bot kinds included, so a bot or replaced seat
     /// fills a seat just as a joined player does. Any other kind, such as an empty or open seat,
     /// leaves it unfilled.
     /// </summary>
-    public bool IsFilled => Kind is LobbySeatKind.Host or LobbySeatKind.Joined or LobbySeatKind.ReservedBot or LobbySeatKind.Bot or LobbySeatKind.AwayBot;
+    public bool IsFilled => Kind is LobbySeatKind.Host or LobbySeatKind.Joined or LobbySeatKind.ReservedBot or LobbySeatKind.Bot or LobbySeatKind.Replaced;
 }
 
 /// <summary>

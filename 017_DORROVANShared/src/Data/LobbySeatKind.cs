@@ -3,8 +3,9 @@ namespace DORROVAN.Shared.Data;
 /// <summary>
 /// Kind of one seat in a lobby roster. Host and Joined are human; Reserved
 /// and ReservedBot hold a name for someone coming; Bot is live autoplay;
-/// Open is free for anyone; Away and AwayBot are a departed human's ghost
-/// (frozen Away, or taken over by autoplay per the host's policy). The *Bot
+/// Open is free for anyone; Forfeited and Replaced are a departed human's ghost
+/// (frozen, or taken over by autoplay per the host's policy); Away is an
+/// invited seat a bot holds until its human arrives. The *Bot
 /// kinds resume autoplay where DORROVANGameHost already runs the bot path; a
 /// Reserved* seat falls to autoplay when its game starts so play never halts
 /// on a phantom wait.
@@ -21,5 +22,6 @@ public enum LobbySeatKind
     Bot,
     Open,
     Away,
-    AwayBot
+    Replaced,
+    Forfeited
 }

@@ -10,7 +10,7 @@ public enum LobbyStartBlocker
     /// None is 0 and means Start is not blocked.
     /// </summary>
     None,
-    WaitingFor,
-    NeedMorePlayers,
-    NoPlayfieldForCount
+    AwaitingHumans,
+    SeatsMissing,
+    NoFittingPlayfield
 }

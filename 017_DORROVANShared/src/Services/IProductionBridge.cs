@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using DORROVAN.Shared.Project;
 using lanrovel.shared.CatalogsMgr.Models;
 using lanrovel.client.CatalogsMgr;
 

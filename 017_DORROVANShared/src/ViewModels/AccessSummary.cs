@@ -59,7 +59,7 @@ namespace DORROVAN.Shared.ViewModels
 			{
 				// Edit rights are found from rw or adm grants other than the owner's own entry.
 				bool someoneCanEdit = ac.Auths?.Any(kvp => !string.Equals(kvp.Key, ownerKey, StringComparison.OrdinalIgnoreCase) && (kvp.Value == "rw" || kvp.Value == "adm")) == true;
-				return new AccessSummary(someoneCanEdit ? AccessKind.SharedCanEdit : AccessKind.SharedReadOnly, granteeCount, isOwner);
+				return new AccessSummary(someoneCanEdit ? AccessKind.SharedWithPeopleCanEdit : AccessKind.SharedWithPeopleReadOnly, granteeCount, isOwner);
 			}
 			// Private always reports zero grantees.
 			return new AccessSummary(AccessKind.Private, 0, isOwner);

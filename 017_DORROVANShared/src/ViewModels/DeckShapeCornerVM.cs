@@ -1,5 +1,4 @@
 using DORROVAN.Shared.Data;
-using DORROVAN.Shared.Geometry;
 
 namespace DORROVAN.Shared.ViewModels
 {

@@ -73,11 +73,11 @@ public static class StandardDeckHelper
 		foreach (var (suit, suitCode) in Suits())          // 0=Spades 1=Hearts 2=Clubs 3=Diamonds
 			for (int rank = 1; rank <= 13; rank++)
 				cards.Add(new StandardCardDefinition(
-					CardName:    RankShort(rank) + SuitShort(suit),
-					DisplayName: RankDisplayName(rank) + " of " + suit,
-					SuitName:    suit,
-					Suit:        suitCode,
-					Rank:        rank));
+					cardName:    RankShort(rank) + SuitShort(suit),
+					displayName: RankDisplayName(rank) + " of " + suit,
+					suitName:    suit,
+					suit:        suitCode,
+					rank:        rank));
 		return cards;
 	}
 

@@ -1,4 +1,5 @@
 using DORROVAN;
+using sLayoutInfo = lanrovel.plugins.models.LayoutInfo;
 using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Models;
 using DORROVAN.Shared.Scene;

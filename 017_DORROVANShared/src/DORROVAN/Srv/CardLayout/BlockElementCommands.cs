@@ -1,8 +1,5 @@
-using DORROVAN.Shared.CardLayout;
 using DORROVAN.Shared.Logging;
-using DORROVAN.Shared.Rules;
 using DORROVAN.Shared.Data;
-using DORROVAN.Srv.Plugins;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;

@@ -1,0 +1,10 @@
+namespace DORROVAN.Shared.Services;
+
+/// <summary>Status of a <see cref="DeckFromLayoutResult"/>.</summary>
+public enum DeckFromLayoutStatus
+{
+    Failed,
+    DeckWithoutLayout,
+    WithLayout,
+    WithLayoutButCardsMissing
+}
