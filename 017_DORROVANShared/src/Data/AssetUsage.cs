@@ -2,29 +2,6 @@ using System.Collections.Generic;
 
 namespace DORROVAN.Shared.Data
 {
-    // Why an asset is in use.
-    public enum AssetUsageKind
-    {
-        KeywordValue,
-        SymbolElement,
-        ImageElement,
-        LabelImage,
-        ColorTexture,
-        DeckReference,
-        DeckCardBack,
-        DeckTemplate,
-        DeckCardValues
-    }
-
-    // Which kind of library document holds the reference.
-    public enum AssetUsageContainer
-    {
-        Keywords,
-        CardTemplate,
-        Playfield,
-        Deck
-    }
-
     /// <summary>
     /// One reference to an asset. ContainerPath is empty for keyword manifest entries.
     /// </summary>

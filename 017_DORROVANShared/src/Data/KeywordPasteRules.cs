@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using DORROVAN.Shared.Data.Blocks;
 
 namespace DORROVAN.Shared.Data
 {

@@ -1,5 +1,4 @@
 using DORROVAN.Shared.Data.Expressions;
-using DORROVAN.Shared.Extensions;
 using DORROVAN.Shared.Models;
 
 namespace DORROVAN.Shared.Data;

@@ -143,7 +143,7 @@ public sealed class FormulaDisplayIndexer
         {
             AnalyzeInnerRoot(formula, valueCounts);
         }
-        else if (formula.Type == FormulaNodeType.Leaf)
+        else if (formula.Type == FormulaNodeType.Attribute)
         {
             // A lone leaf forms a single product group, so the row count equals that attribute's
             // value count.
@@ -213,7 +213,7 @@ public sealed class FormulaDisplayIndexer
         if (node == null)
             return;
 
-        if (node.Type == FormulaNodeType.Leaf)
+        if (node.Type == FormulaNodeType.Attribute)
         {
             AddAttributeToGroup(group, node.AttributeName!, valueCounts);
         }

@@ -200,13 +200,13 @@ public static class KeywordMigration
     }
 
     /// <summary>
-    /// Depth-first search that returns the first DimensionLiteral node whose AttributeName matches
+    /// Depth-first search that returns the first Attribute node whose AttributeName matches
     /// ignoring case; other node types are descended into but never matched.
     /// </summary>
     private static FormulaNode? FindNodeByName(FormulaNode? node, string attributeName)
     {
         if (node == null) return null;
-        if (node.Type == FormulaNodeType.DimensionLiteral
+        if (node.Type == FormulaNodeType.Attribute
             && string.Equals(node.AttributeName, attributeName, StringComparison.OrdinalIgnoreCase))
             return node;
         if (node.Children != null)

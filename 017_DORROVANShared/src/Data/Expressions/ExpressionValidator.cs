@@ -289,11 +289,11 @@ namespace DORROVAN.Shared.Data.Expressions
             KeywordManifest manifest,
             HashSet<string> names)
         {
-            // Walks the generation tree depth-first; KeywordInput nodes are leaves, and their
+            // Walks the generation tree depth-first; Attribute nodes are leaves, and their
             // children are not visited.
             if (node == null) return;
 
-            if (node.Type == DORROVAN.Shared.Models.MpcFormulaNodeType.KeywordInput &&
+            if (node.Type == DORROVAN.Shared.Models.FormulaNodeType.Attribute &&
                 !string.IsNullOrEmpty(node.BindingId))
             {
                 var binding = config.GetBinding(node.BindingId);
