@@ -486,7 +486,7 @@ namespace DORROVAN.Shared.Data
                 // Up to 3 retries for the server write. A null result is logged but does not
                 // abort: the local caches, disk cache and callbacks below are still updated, so
                 // this method returns true even when the server save failed.
-                var saveResult = await SerializedSaveAsync(catalogUid, FOLDERS_MANIFEST_FILENAME, bytes, nameof(SaveFolderManifestAsync), maxRetries: 3, catalogType: resolvedType).ConfigureAwait(false);
+                var saveResult = await SerializedSaveAsync(catalogUid, FOLDERS_MANIFEST_FILENAME, bytes, nameof(SaveFolderManifestAsync), maxRetries: 3, catalogTypeHint: resolvedType).ConfigureAwait(false);
 
                 // True from this method means serialization worked and local state was refreshed,
                 // not that the server accepted the bytes.

@@ -8,22 +8,12 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using lanrovel.client.CatalogsMgr;
-using lanrovel.shared.LocationContractsMgr.Models;
-using lanrovel.shared.RosterMgr.Models;
-using lanrovel.system.contracts.plugin;
 using lanrovel.shared.CatalogsMgr.Models;
 using lanrovel.shared.CatalogsMgr;
-using lanrovel.shared.DataContracts.Events;
 using DORROVAN.Shared.Data;
-using DORROVAN.Shared.Events;
-using DORROVAN.Shared.Http;
 using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Services;
-using DORROVAN.Shared.Utils;
 using DORROVAN.Shared.Data.Cache;
-using DORROVANContracts.Cryptography;
-using DORROVANContracts.Services;
-using lanrovel.shared.DataContracts;
 
 namespace DORROVAN.Shared.Data
 {
@@ -38,7 +28,7 @@ namespace DORROVAN.Shared.Data
         /// Loads the asset manifest for a catalog, from the RAM cache or from the server.
         /// A manifest fetched from the server is kept in RAM, in the memory cache and on disk.
         /// </summary>
-        private async Task<CatalogManifest?> LoadAssetManifestUncoalescedAsync(string catalogUid, string catalogType)
+        private async Task<CatalogManifest?> LoadAssetManifestUncoalescedAsync(string catalogUid, string catalogType, CancellationToken cancellationToken = default)
         {
             // Check RAM cache first
             lock (m_StateLock)
@@ -133,7 +123,7 @@ namespace DORROVAN.Shared.Data
                             var data = Encoding.UTF8.GetBytes(json);
                             // Disk entries expire after 30 days and are tagged with the manifest
                             // version.
-                            StoreToDiskCacheWithErrorHandling(requestKey, data, TimeSpan.FromDays(30), RequestPriority.Normal, assetManifest.Version);
+                            StoreToDiskCacheWithErrorHandling(requestKey, data, TimeSpan.FromDays(30), version: assetManifest.Version);
                         }
                         catch (Exception ex)
                         {

@@ -7,11 +7,8 @@ using DORROVAN.Shared.Data.Cache;
 using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Services;
 using lanrovel.client.CatalogsMgr;
-using lanrovel.client.Users;
 using lanrovel.shared.CatalogsMgr.Models;
-using lanrovel.shared.Users;
 using Newtonsoft.Json;
-using DORROVANClient = DORROVAN.Shared.Network.DORROVANClient;
 
 namespace DORROVAN.Shared.Data;
 
@@ -173,7 +170,7 @@ public partial class LibraryDataManager : ILibraryDataManager, IDisposable, IDia
 
                         // Only the catalog's own assets are searched, by exact case-sensitive
                         // path. Referenced assets are never served here, and the first match wins.
-                        var assetInfo = manifest.OwnAssets?.Find(a => a.Path == assetRequest.AssetPath);
+                        var assetInfo = manifest.OwnAssets?.Find(a => a.AssetPath == assetRequest.AssetPath);
                         if (assetInfo == null)
                         {
                             DLogger.LogWarning(this, $"[LibraryDataManager] RawBytes: Asset not found in manifest for catalogUid='{assetRequest.CatalogUid}' assetPath='{assetRequest.AssetPath}'");

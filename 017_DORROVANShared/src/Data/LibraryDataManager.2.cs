@@ -306,12 +306,12 @@ namespace DORROVAN.Shared.Data
         /// Store data to disk cache with comprehensive error detection and automatic recovery.
         /// </summary>
         private async Task StoreToDiskCacheWithErrorHandling(LibraryRequestKey requestKey, byte[] data, 
-            TimeSpan? customTTL = null, int assetVersion = 0, int manifestVersion = 0)
+            TimeSpan? customTTL = null, int assetVersion = 0, int version = 0)
         {
             try
             {
                 // Both a false result and an exception lead to the same removal of the entry.
-                bool success = await m_DiskCacheManager.StoreAsync(requestKey, data, customTTL, assetVersion, manifestVersion);
+                bool success = await m_DiskCacheManager.StoreAsync(requestKey, data, customTTL, assetVersion, version);
                 
                 if (!success)
                 {
@@ -524,7 +524,7 @@ namespace DORROVAN.Shared.Data
         /// ATOMIC SUBSCRIBER EXTRACTION: caches by address, extracts subscribers atomically,
         /// then notifies them on the main thread.
         /// </summary>
-        private void InvokeCallbacks(LibraryRequestKey internalKey, AssetRequest assetRequest, object data, bool success, string errorMessage)
+        private void InvokeCallbacks(LibraryRequestKey internalKey, AssetRequest assetRequest, object data, bool success, string errorMessage = null)
         {
             // ATOMIC SUBSCRIBER EXTRACTION: Extract subscribers FIRST, then cache results
             // This eliminates race conditions caused by caching before extracting subscribers

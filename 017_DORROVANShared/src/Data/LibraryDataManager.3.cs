@@ -8,9 +8,6 @@ using System.Threading.Tasks;
 using System.Threading.Channels;
 using System.Runtime.CompilerServices;
 // Using aliases to avoid ambiguity between shared models and client models
-using CatalogHeader_Shared = lanrovel.shared.CatalogsMgr.Models.CatalogHeader;
-using CatalogHeader_Client = lanrovel.client.CatalogsMgr.Models.CatalogHeader;
-using ClientServer;
 using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Data.Cache;
 
@@ -57,7 +54,7 @@ namespace DORROVAN.Shared.Data
         private readonly ConcurrentDictionary<string, DateTime> m_Tombstones = new ConcurrentDictionary<string, DateTime>();
 
         private long m_SubscriptionSeq = 1;
-        private readonly Dictionary<long, (LibraryRequestKey RequestKey, string CallbackKey, AssetRequestCallback Callback, string ConsumerId, int Priority)> m_Subscriptions =
+        private readonly Dictionary<long, (LibraryRequestKey key, string requestId, AssetRequestCallback callback, string sourceFile, int sourceLine)> m_Subscriptions =
             new Dictionary<long, (LibraryRequestKey, string, AssetRequestCallback, string, int)>();
         private readonly Dictionary<(string CatalogUid, string AssetPath), HashSet<long>> m_SubscriptionsByAsset =
             new Dictionary<(string CatalogUid, string AssetPath), HashSet<long>>();
@@ -116,7 +113,7 @@ namespace DORROVAN.Shared.Data
                     priority,
                     async (ct) => await LoadImageDataInternal(catalogUid, assetPath, ct),
                     description: requestKey.Description,
-                    context: $"Loading visual asset - {priority} priority"
+                    reason: $"Loading visual asset - {priority} priority"
                 );
                 var networkDuration = DateTime.Now - networkStartTime;
                 var totalDuration = DateTime.Now - requestStartTime;

@@ -567,7 +567,7 @@ namespace DORROVAN.Shared.Data
 
                         // Create envelope JSON and cache it
                         var envelopeJson = isHtml
-                            ? EnvelopeUtility.Serialize(EnvelopeUtility.CreateHtmlEnvelope(envelopeId, fileName, originalAssetPath, fileBytes.Length, "", targetCatalogId), prettyPrint: true)
+                            ? EnvelopeUtility.Serialize(EnvelopeUtility.CreateHtmlEnvelope(envelopeId, fileName, originalAssetPath, fileBytes.Length, "", targetCatalogId), true)
                             : m_LibraryManager.CreateAndSerializeImageEnvelope(envelopeId, fileName, originalAssetPath, fileBytes.Length, "", targetCatalogId);
                         var envBytes = System.Text.Encoding.UTF8.GetBytes(envelopeJson);
 

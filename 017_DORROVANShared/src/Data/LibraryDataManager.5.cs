@@ -12,15 +12,8 @@ using System.Threading.Tasks;
 using DORROVAN.Shared.Data.Cache;
 using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Services;
-using DORROVAN.Shared.Utils;
-using lanrovel.protogen.users;
-using lanrovel.protogen.common;
 using Newtonsoft.Json;
-using BGUI.Utilities;
-using lanrovel.protogen.librarydata;
-using Lotgd.Protos;
 using lanrovel.client.CatalogsMgr;
-using lanrovel.protogen.catalog;
 
 
 namespace DORROVAN.Shared.Data

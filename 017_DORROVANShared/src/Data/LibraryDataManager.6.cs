@@ -1,16 +1,9 @@
 using lanrovel.shared.CatalogsMgr.Models;
-using lanrovel.shared.CatalogsMgr.Constants;
 using System.Diagnostics;
-using ClientServer.Common;
-using BGUI.GUI.BusyIndicator;
-using DORROVAN.Client.Utils;
-using DORROVAN.Client;
 using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Data.Cache;
 using DORROVAN.Shared.Services;
-using DORROVAN.Shared.Services.Collaboration;
 
-using lanrovel.Metrics;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
@@ -21,15 +14,10 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using XServerWS;
 using lanrovel.client;
 using lanrovel.client.CatalogsMgr;
-using lanrovel.client.ScriptsManager;
-using lanrovel.shared.DataStore.Interfaces;
-using lanrovel.shared.DataStore;
 
 using lanrovel.shared.ClientServer.Common;
-using PluginContracts;
 
 using TimeoutException = System.TimeoutException;
 
@@ -140,9 +128,9 @@ namespace DORROVAN.Shared.Data
             catch (Exception ex)
             {
                 LogAssetSaveFailure($"[LDM_TRACE] UpdateBytes EXCEPTION for '{catalogUid}:{assetPath}': {ex.Message}", ex);
-                // Only NotFound failures also log the stack trace. Every failure still reports
+                // Only MissingAsset failures also log the stack trace. Every failure still reports
                 // ex.Message to the callbacks and returns false.
-                if (AssetReadError.Classify(ex) == AssetReadErrorKind.NotFound)
+                if (AssetReadError.Classify(ex) == AssetReadErrorKind.MissingAsset)
                 {
                     DLogger.LogError(this, $"[LDM_TRACE] UpdateBytes EXCEPTION stack: {ex.StackTrace}");
                 }

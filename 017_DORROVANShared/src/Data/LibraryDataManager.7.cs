@@ -9,23 +9,12 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
-using DORROVAN.Shared.Constants;
 using DORROVAN.Shared.Data.Cache;
 using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Services;
 using lanrovel.shared.CatalogsMgr.Models;
 using lanrovel.shared.ClientServer.Common;
-using lanrovel.shared.ClientServer.DTO;
-using lanrovel.shared.ClientServer.DTO.Assets;
-using lanrovel.shared.ClientServer.DTO.Catalog;
-using lanrovel.shared.ClientServer.Services.Assets;
-using lanrovel.shared.ClientServer.Services.Authentication;
-using lanrovel.shared.ClientServer.Services.Catalog;
-using lanrovel.shared.ClientServer.Services.Creations;
-using lanrovel.shared.ClientServer.Services.Social;
-using lanrovel.shared.ClientServer.DTO.Creations;
 using Newtonsoft.Json;
-using static lanrovel.shared.CatalogsMgr.Models.CatalogMetaManager;
 
 namespace DORROVAN.Shared.Data
 {
@@ -374,7 +363,7 @@ namespace DORROVAN.Shared.Data
                     saveEx);
 
                 // Log exception details for debugging
-                if (AssetReadError.Classify(saveEx) == AssetReadErrorKind.Unknown)
+                if (AssetReadError.Classify(saveEx) == AssetReadErrorKind.Transient)
                 {
                     DLogger.LogError(this, $"[LibraryDataManager] AutoSave: EXCEPTION - Stack trace: {saveEx.StackTrace}");
                 }

@@ -2,15 +2,8 @@ using DORROVAN.Shared;
 using DORROVAN.Shared.Data.Cache;
 using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Services;
-using DORROVAN.Shared.Utilities.Versions;
-using DORROVAN.ClientServer.Messages;
-using DORROVAN.ClientServer.Messages.Library;
-using DORROVAN.ClientServer.Messages.Plugins;
-using WelroToLib.DORROVANShared.Util;
 using lanrovel.shared.ClientServer.Common;
 using lanrovel.shared.CatalogsMgr.Models;
-using lanrovel.shared.conversion.scml;
-using lanrovel.shared.FileUtil;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -345,7 +338,7 @@ namespace DORROVAN.Shared.Data
                     priority, // Pass priority directly to RequestAsync
                     async (ct) => await LoadImageDataInternal(catalogUid, assetInfo.AssetPath!, ct),
                     description: requestKey.Description,
-                    contextInfo: $"Loading {assetInfo.Type} - {priorityText}"
+                    reason: $"Loading {assetInfo.Type} - {priorityText}"
                 );
 
                     // Cache loaded data to disk for future use
@@ -698,7 +691,7 @@ namespace DORROVAN.Shared.Data
         /// <param name="catalogType">Type of catalog to determine file path</param>
         /// <param name="cancellationToken">Cancellation token for request cancellation</param>
         /// <returns>Asset manifest with complete asset information and version data</returns>
-        private Task<CatalogManifest> LoadAssetManifestInternal(string catalogUid, string catalogType, CancellationToken cancellationToken)
+        private Task<CatalogManifest> LoadAssetManifestInternal(string catalogUid, string catalogType, CancellationToken cancellationToken = default)
         {
             // AssetMgr reload-race short-circuit: catalog.json unreadable → no manifest.
             // Skips /assets + etc. probes for catalogs confirmed dead during a delete cascade.
@@ -748,10 +741,10 @@ namespace DORROVAN.Shared.Data
             // access errors. Anything else is logged as a real error.
             switch (AssetReadError.Classify(ex))
             {
-                case AssetReadErrorKind.AssetMissing:
+                case AssetReadErrorKind.MissingAsset:
                     DLogger.LogWarning(this, $"[missing-asset] {message}");
                     break;
-                case AssetReadErrorKind.NoFileAccess:
+                case AssetReadErrorKind.NoAccess:
                     DLogger.LogWarning(this, $"[no-access] {message}");
                     break;
                 default:
@@ -773,10 +766,10 @@ namespace DORROVAN.Shared.Data
         {
             switch (AssetReadError.Classify(ex))
             {
-                case AssetReadErrorKind.AssetMissing:
+                case AssetReadErrorKind.MissingAsset:
                     DLogger.LogWarning(this, $"[save-missing-asset] {message}");
                     break;
-                case AssetReadErrorKind.NoFileAccess:
+                case AssetReadErrorKind.NoAccess:
                     DLogger.LogWarning(this, $"[save-no-access] {message}");
                     break;
                 default:
@@ -832,7 +825,7 @@ namespace DORROVAN.Shared.Data
         /// <param name="catalogType">Type of catalog to determine file path</param>
         /// <param name="cancellationToken">Cancellation token for request cancellation</param>
         /// <returns>Folder manifest with optimized structure</returns>
-        private async Task<LibraryFolderManifest?> LoadFolderManifestInternal(string catalogUid, string catalogType, CancellationToken cancellationToken)
+        private async Task<LibraryFolderManifest?> LoadFolderManifestInternal(string catalogUid, string catalogType, CancellationToken cancellationToken = default)
         {
             try
             {

@@ -484,7 +484,7 @@ public partial class LibraryDataManager : ILibraryDataManager
         }
     }
 
-    private async Task<(byte[] data, int version)> LoadImageDataInternalWithType(string catalogUid, string assetPath, string catalogType, CancellationToken cancellationToken)
+    private async Task<(byte[] data, int version)> LoadImageDataInternalWithType(string catalogUid, string assetPath, string catalogType, CancellationToken cancellationToken = default)
     {
         try
         {

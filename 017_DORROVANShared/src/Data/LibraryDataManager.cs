@@ -7,17 +7,11 @@ using System.Threading.Tasks;
 using lanrovel.client;
 using lanrovel.client.CatalogsMgr;
 using lanrovel.shared.CatalogsMgr.Models;
-using lanrovel.shared.ClientApi;
-using lanrovel.shared.ClientContract.CatalogsMgr.ApiResults;
 using lanrovel.shared.ClientServer.Common;
-using lanrovel.shared.Logging;
 using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Data.Cache;
 using DORROVAN.Shared.Services;
 using System.Text.RegularExpressions;
-using DORROVAN.Shared.Common;
-using DORROVAN.Shared.Group;
-using lanrovel.client.Models.Assets;
 using DORROVAN.Shared.Serialization;
 
 namespace DORROVAN.Shared.Data
@@ -379,7 +373,7 @@ public event EventHandler<VisualAssetLoadedEventArgs> OnVisualAssetLoaded;
 		/// <param name="priority">Request priority</param>
 		/// <param name="sourceFile">Caller identity capture; do not pass explicitly.</param>
 		/// <param name="sourceLine">Caller identity capture; do not pass explicitly.</param>
-		public (bool hadCachedData, long handle) RequestAsset(string requestId, RequestType requestType,
+		public (bool delivered, long handle) RequestAsset(string requestId, RequestType requestType,
 			string catalogUid = null, string assetPath = null, AssetRequestCallback callback = null,
 			RequestPriority priority = RequestPriority.Medium,
 			[System.Runtime.CompilerServices.CallerFilePath] string sourceFile = "",
@@ -527,7 +521,7 @@ public event EventHandler<VisualAssetLoadedEventArgs> OnVisualAssetLoaded;
 		/// <param name="sourceFile">Caller identity capture; do not pass explicitly.</param>
 		/// <param name="sourceLine">Caller identity capture; do not pass explicitly.</param>
 		/// <returns>True if request was initiated or data was returned from cache</returns>
-		public (bool hadCachedData, long handle) RequestBytes(string requestId, string catalogUid, string path, BytesRequestCallback callback, RequestPriority priority = RequestPriority.Medium,
+		public (bool delivered, long handle) RequestBytes(string requestId, string catalogUid, string path, BytesRequestCallback callback, RequestPriority priority = RequestPriority.Medium,
 			[System.Runtime.CompilerServices.CallerFilePath] string sourceFile = "",
 			[System.Runtime.CompilerServices.CallerLineNumber] int sourceLine = 0)
 		{

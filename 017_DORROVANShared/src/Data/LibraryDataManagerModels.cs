@@ -6,9 +6,7 @@ using Newtonsoft.Json;
 using DORROVAN.Shared.Data.Cache;
 using DORROVAN.Shared.Logging;
 using lanrovel.client.CatalogsMgr;
-using lanrovel.client.Users;
 using lanrovel.shared.CatalogsMgr.Models;
-using lanrovel.shared.Users;
 using System.Collections.Concurrent;
 
 namespace DORROVAN.Shared.Data;

@@ -90,7 +90,7 @@ namespace DORROVAN.Shared.Data.Cache
             {
                 Directory.CreateDirectory(m_CacheRoot);
                 // Logged only when the root is created, not when it already exists.
-                this.Log($"Created cache root directory: {m_CacheRoot}");
+                DLogger.Log(this, $"Created cache root directory: {m_CacheRoot}");
             }
         }
         
