@@ -62,6 +62,35 @@ namespace DORROVAN.Shared.Data
             string HtmlPlayersAssetPath);
 
         /// <summary>
+        /// The Rules envelope of a project and the asset path of each of its documents.
+        /// </summary>
+        public sealed record RulesEnvelopePaths(
+            string EnvelopePath,
+            string EnvelopeId,
+            string GameRulesAssetPath,
+            string DorrovanImplementationAssetPath,
+            string ProjectResourcesAssetPath,
+            string HtmlPlayersAssetPath,
+            string PluginsAssetPath,
+            string RuleBookAssetPath);
+
+        /// <summary>
+        /// The game-box components of one envelope type: the display name of each.
+        /// </summary>
+        public sealed record GameBoxComponentGroup(EnvelopeType EnvelopeType, List<string> DisplayNames);
+
+        /// <summary>
+        /// The publish lock file of a catalog: who holds it, the token of that claim and when it
+        /// was taken (Unix seconds). An empty holder is a free lock.
+        /// </summary>
+        private sealed class PublishLockRecord
+        {
+            public string holderUid = string.Empty;
+            public string token = string.Empty;
+            public long ts;
+        }
+
+        /// <summary>
         /// Read-only counts summarising a keyword merge: source ids seen, entries added, and
         /// references rewritten.
         /// </summary>
@@ -83,6 +112,17 @@ namespace DORROVAN.Shared.Data
             public int Version { get; set; } = 1;
             public string Revision { get; set; } = string.Empty;
             public List<TemplateRow> Templates { get; set; } = new List<TemplateRow>();
+
+            public bool HasEntry(string id) => Templates.Exists(t => t.Id == id);
+
+            /// <summary>Replaces the row with the same id, or adds it at the end.</summary>
+            public IndexChange ApplyUpsert(TemplateRow row)
+            {
+                int at = Templates.FindIndex(t => t.Id == row.Id);
+                if (at >= 0) Templates[at] = row;
+                else Templates.Add(row);
+                return IndexChange.Write;
+            }
         }
 
         internal sealed partial class TemplateRow

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using lanrovel.client.CatalogsMgr;
 using lanrovel.shared.CatalogsMgr.Models;
-using lanrovel.shared.CatalogsPacking.Constants;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DORROVAN.Shared.Data.Cache;
@@ -171,6 +170,20 @@ namespace DORROVAN.Shared.Data
 
             var (saved, _) = await SaveDeckDefinitionAtPathAsync(projectUid, definitionAssetPath, deckDef);
             return saved;
+        }
+
+        /// <summary>
+        /// Load the deck definition of a deck envelope. Null when the envelope or its definition
+        /// cannot be loaded or parsed.
+        /// </summary>
+        public async Task<DORROVAN.Shared.Models.DeckDefinition> LoadDeckDefinitionAsync(
+            string projectUid,
+            string deckAssetPath,
+            CancellationToken cancellationToken = default)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var loaded = await RequestDeckAsync<DORROVAN.Shared.Models.DeckDefinition>(projectUid, deckAssetPath);
+            return loaded.IsSuccess ? loaded.Value.Definition : null;
         }
 
         /// <summary>

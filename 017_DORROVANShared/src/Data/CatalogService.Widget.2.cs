@@ -214,7 +214,7 @@ namespace DORROVAN.Shared.Data
             {
                 try
                 {
-                    var (definition, thumbnailDataPath) = await GetWidgetDefinitionInternalAsync(catalogUid, widgetPath);
+                    var (definition, thumbnailDataPath) = await GetWidgetDefinitionInternalAsync(catalogUid, widgetPath, null);
                     if (definition != null)
                     {
                         result.Add(new SharedWidgetEntry
