@@ -18,6 +18,8 @@ namespace DORROVAN.Shared.Models
         public int Rows;
         public int CellWidth;
         public int CellHeight;
+        /// <summary>Set when the cards changed after the atlas was baked; freshness checks then pass over it.</summary>
+        public bool IsOutdated;
         /// <summary>Render hash to its cell.</summary>
         public Dictionary<string, AtlasCell> HashToCell = new Dictionary<string, AtlasCell>();
 
