@@ -1,0 +1,225 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using DORROVAN.Shared.Data;
+using DORROVAN.Shared.Data.Cache;
+using DORROVAN.Shared.Data.Storage;
+using DORROVAN.Shared.Services;
+using lanrovel.client.CatalogsMgr;
+using lanrovel.client.Network;
+using lanrovel.shared.CatalogsMgr.Models;
+using Microsoft.Extensions.Logging.Abstractions;
+
+public class LibraryCacheTests
+{
+    private static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "lanrovel-ldm-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    private static async Task<T> Eventually<T>(Func<Task<T>> probe, Func<T, bool> done)
+    {
+        var value = await probe();
+        for (int i = 0; i < 100 && !done(value); i++)
+        {
+            await Task.Delay(50);
+            value = await probe();
+        }
+        return value;
+    }
+
+    [Fact]
+    public async Task DiskCache_StoresReadsBackAndDropsExpiredAndStaleEntries()
+    {
+        var root = TempDir();
+        var fresh = LibraryRequestKey.CreateAddressBased(RequestType.RawBytes, "cat", "cards/ace.json");
+        var expired = LibraryRequestKey.CreateAddressBased(RequestType.RawBytes, "cat", "cards/old.json");
+        using (var disk = new DiskCacheManager(root))
+        {
+            Assert.True(await disk.StoreAsync(fresh, [1, 2, 3], TimeSpan.FromHours(1), 2, 7));
+            Assert.True(await disk.StoreAsync(expired, [9], TimeSpan.Zero));
+            Assert.Equal([1, 2, 3], await disk.GetAsync(fresh));
+            // An asset version newer than the cached one makes the entry a miss.
+            Assert.Null(await disk.GetAsync(fresh, requiredAssetVersion: 3));
+            Assert.Equal([1, 2, 3], await disk.GetAsync(fresh, requiredAssetVersion: 2));
+        }
+
+        // A manager opened on the same folder reads the records back and removes the expired entry.
+        using var reopened = new DiskCacheManager(root);
+        Assert.True(reopened.TryGetRecord(fresh, out var record));
+        Assert.Equal(2, record!.AssetVersion);
+        Assert.Equal(7, record.ManifestVersion);
+        var records = await Eventually(reopened.GetAllRecordsAsync, all => all.All(r => r.MD5Key != expired.MD5));
+        Assert.DoesNotContain(records, r => r.MD5Key == expired.MD5);
+        Assert.Null(await reopened.GetAsync(expired));
+        Assert.Equal([1, 2, 3], await reopened.GetAsync(fresh));
+
+        // A change of signed-in user wipes the cache.
+        await reopened.EnsureCacheContextAsync("user-a", "http://server", 1);
+        Assert.False(reopened.NeedsCacheContextUpdate("user-a", "http://server", 1));
+        Assert.True(reopened.NeedsCacheContextUpdate("user-b", "http://server", 1));
+        await reopened.EnsureCacheContextAsync("user-b", "http://server", 1);
+        Assert.Null(await reopened.GetAsync(fresh));
+    }
+
+    [Fact]
+    public async Task MemoryCache_ExpiresByTtlAndEvictsLeastRecentlyUsedFirst()
+    {
+        using var memory = new MemoryCacheStorage();
+        var live = LibraryRequestKey.CreateAddressBased(RequestType.RawBytes, "cat", "a");
+        var dead = LibraryRequestKey.CreateAddressBased(RequestType.RawBytes, "cat", "b");
+        await memory.StoreAsync(live, new byte[4], TimeSpan.FromMinutes(5));
+        await memory.StoreAsync(dead, new byte[4], TimeSpan.Zero);
+
+        Assert.NotNull(await memory.GetAsync(live));
+        Assert.Null(await memory.GetAsync(dead));
+        Assert.False(memory.TryGetRecord(dead, out _));
+
+        // Eviction takes the oldest access first until the total fits the target.
+        var older = LibraryRequestKey.CreateAddressBased(RequestType.RawBytes, "cat", "c");
+        await memory.StoreAsync(older, new byte[4]);
+        Assert.True(memory.TryGetRecord(older, out var olderRecord));
+        olderRecord!.LastAccessed -= 60;
+        Assert.Equal(1, await memory.EvictLRUAsync(8));
+        Assert.False(memory.TryGetRecord(older, out _));
+        Assert.NotNull(await memory.GetAsync(live));
+    }
+
+    [Fact]
+    public async Task DataStore_CoalescesMutationsIntoOneDebouncedWrite()
+    {
+        var writes = new ConcurrentQueue<string>();
+        var store = new DataStore<List<string>>(
+            key => Task.FromResult(new List<string>()),
+            (key, value) => { writes.Enqueue(string.Join(",", value)); return Task.CompletedTask; },
+            TimeSpan.FromMilliseconds(200));
+
+        await store.AcquireAsync("deck");
+        await store.MutateAsync("deck", l => l.Add("a"));
+        await store.MutateAsync("deck", l => l.Add("b"));
+        Assert.True(store.IsDirty("deck"));
+        Assert.Empty(writes);
+
+        await Eventually(() => Task.FromResult(writes.Count), n => n > 0);
+        await Task.Delay(300);
+        Assert.Equal(["a,b"], writes);
+        Assert.False(store.IsDirty("deck"));
+
+        // A failed write keeps the entry dirty; a flush writes it.
+        bool fail = true;
+        var flaky = new DataStore<List<string>>(
+            key => Task.FromResult(new List<string>()),
+            (key, value) => fail ? throw new IOException("disk full") : Task.CompletedTask,
+            TimeSpan.FromMilliseconds(20));
+        await flaky.AcquireAsync("deck");
+        await flaky.MutateAsync("deck", l => l.Add("x"));
+        await Task.Delay(200);
+        Assert.True(flaky.IsDirty("deck"));
+        fail = false;
+        await flaky.FlushAsync("deck");
+        Assert.False(flaky.IsDirty("deck"));
+    }
+
+    /// <summary>The host's side of the library manager: the signed-in catalogs client.</summary>
+    private sealed class HostLibraryManager(ICatalogsMgrApi catalogs) : ILibraryManagerService
+    {
+        public bool IsCatalogSystemAvailable => true;
+        public string CurrentUserUid => "user-1";
+        public string CurrentServerUrl => "http://catalogs";
+        public ICatalogApi<T> GetCatalogApi<T>(string catalogType) where T : class, ICatalogEntry => catalogs.GetCatalog<T>(catalogType);
+        public ICatalogApi<ImageCollection> GetImageCollectionsCatalogApi() => catalogs.GetCatalog<ImageCollection>("imagecollections");
+        public void ApplyGrants(string serializedGrants) => catalogs.ApplyGrants(serializedGrants);
+        public Task<bool> RenameCatalogEntryAsync(string catalogUid, string catalogType, string newName) => throw new NotSupportedException();
+        public Task<bool> RenameFolderAsync(string catalogUid, string catalogType, string folderId, string newName) => throw new NotSupportedException();
+        public Task<bool> MoveAssetToFolderAsync(string catalogUid, string catalogType, List<string> assetPaths, string targetFolderUid) => throw new NotSupportedException();
+        public Task<bool> MoveFolderAsync(string catalogUid, string catalogType, string folderId, string targetParentFolderId) => throw new NotSupportedException();
+        public Task<string?> GetCatalogTypeForFolderAsync(string folderId, string catalogUid) => throw new NotSupportedException();
+        public Task<bool> HasWriteAccessInCatalog(string catalogUid) => throw new NotSupportedException();
+        public Task SaveFolderManifestAsync(string catalogUid, LibraryFolderManifest folderManifest, string catalogType) => throw new NotSupportedException();
+        public string ComposeImageEnvelopePath(string envelopeId) => throw new NotSupportedException();
+        public string CreateAndSerializeImageEnvelope(string envelopeId, string fileName, string originalAssetPath, long byteSize, string createdBy, string catalogUid) => throw new NotSupportedException();
+        public Task AddImageEnvelopeToFolderManifestAsync(string catalogUid, string envelopeAssetPath, string targetFolderId, string displayName) => throw new NotSupportedException();
+        public Task<string> UploadSvgToProjectEnvelopeAsync(string projectId, byte[]? svgBytes, string fileName, string? targetFolderId, string? catalogType = null) => throw new NotSupportedException();
+        public Task<string> UploadFileToCatalogAsync(string catalogUid, string catalogType, byte[] fileBytes, string fileName, string assetType, List<string> existingAssetNames) => throw new NotSupportedException();
+    }
+
+    private sealed class InlineDispatcher : IMainThreadDispatcher
+    {
+        public void Enqueue(Action action) => action();
+    }
+
+    [Fact]
+    public async Task LibraryDataManager_ReadsFolderManifestAndAssetFromCatalogs_SecondReadFromCache()
+    {
+        var storeRoot = TempDir();
+        Directory.CreateDirectory(Path.Combine(storeRoot, "proj1"));
+        File.WriteAllText(Path.Combine(storeRoot, "proj1", "folders.v1"),
+            """{"version":1,"folders":[{"folderUid":"f1","name":"Cards"}],"folderAssets":[{"folderUid":"f1","assetPath":"cards/ace.json","displayName":"Ace"}]}""");
+        var aceFile = Path.Combine(storeRoot, "proj1", "ace.v2");
+        File.WriteAllText(aceFile, """{"rank":"A"}""");
+
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var hits = new ConcurrentQueue<string>();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await listener.GetContextAsync(); } catch { return; }
+                var path = ctx.Request.Url!.AbsolutePath;
+                hits.Enqueue(path);
+                string? data = path switch
+                {
+                    "/catalog/v1/projects/search" => """{"next_cursor":null,"items":[{"uid":"proj1","name":"Project One"}]}""",
+                    "/catalog/v1/imagecollections/search" => """{"next_cursor":null,"items":[]}""",
+                    "/manifest/v1/projects/proj1/collection" => """{"version":3,"own_assets":[{"asset_path":"_folders.json","store_path":"proj1/folders.v1","version":1},{"asset_path":"cards/ace.json","store_path":"proj1/ace.v2","version":2}],"referenced_assets":[]}""",
+                    "/catalog/v1/projects/tokens" => """{"results":[{"uid":"proj1","access_level":"ro","token":{"access_level":"ro","store_folder":"proj1","asset_token":"tok-1","valid_until":4102444800}}]}""",
+                    _ => null,
+                };
+                ctx.Response.StatusCode = data == null ? 404 : 200;
+                var body = Encoding.UTF8.GetBytes(data == null ? """{"success":false,"error_code":404}""" : $$"""{"success":true,"data":{{data}}}""");
+                ctx.Response.ContentType = "application/json";
+                await ctx.Response.OutputStream.WriteAsync(body);
+                ctx.Response.Close();
+            }
+        });
+
+        ILoginWrite login = new LoginImpl();
+        login.SetAuthenticateResult(new AuthenticateResult("access-1", "alice", "user-1"));
+        using var catalogs = CatalogsMgrApiFactory.Create(NullLoggerFactory.Instance, new CatalogsMgrConfig
+        {
+            CatalogsMgrEndpoint = $"http://127.0.0.1:{port}",
+            AssetStoreRootFolder = storeRoot,
+        }, login);
+        using var ldm = new LibraryDataManager(new HostLibraryManager(catalogs), new InlineDispatcher(), TempDir());
+        await ldm.InitializeAsync();
+        Assert.Equal("gameproject", ldm.TryGetCatalogTypeFromHeaders("proj1"));
+
+        var folders = await ldm.RequestFolderManifestAndWaitAsync("proj1");
+        Assert.NotNull(folders);
+        Assert.Equal("Cards", Assert.Single(folders.folders).name);
+        Assert.Equal("cards/ace.json", Assert.Single(folders.folderAssets).assetPath);
+
+        var first = await ldm.RequestBytesAndWaitAsync("proj1", "cards/ace.json");
+        Assert.Equal("""{"rank":"A"}""", Encoding.UTF8.GetString(first));
+        Assert.Equal(2, ldm.GetAssetVersion("proj1", "cards/ace.json"));
+
+        // The second read comes from the cache: the store file is gone and the server sees nothing.
+        File.Delete(aceFile);
+        int served = hits.Count;
+        var second = await ldm.RequestBytesAndWaitAsync("proj1", "cards/ace.json");
+        Assert.Equal(first, second);
+        Assert.Equal(served, hits.Count);
+        Assert.Single(hits, h => h == "/catalog/v1/projects/tokens");
+        listener.Stop();
+    }
+}
