@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using DORROVAN.Shared.Data;
 using lanrovel.client.CatalogsMgr;
 using lanrovel.shared.CatalogsMgr.Models;
@@ -51,7 +52,7 @@ public sealed class ProjectCatalog : IDisposable
 
   /// <summary>Every project in the catalog.</summary>
   public IAsyncEnumerable<GameProject> ListAsync()
-      => CatalogPaging.AllEntries<GameProject>(_projects, includeHidden: false);
+      => CatalogPaging.AllEntries<GameProject>(_projects, testEntries: false);
 
   /// <summary>Open a package from its manifest, streaming each asset on demand.</summary>
   public async Task<CatalogProject> OpenProjectAsync(string projectUid)
