@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DORROVAN.Shared.Geometry;
+using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Models;
 
 namespace DORROVAN.Shared.ViewModels
