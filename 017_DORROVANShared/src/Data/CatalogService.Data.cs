@@ -62,35 +62,6 @@ namespace DORROVAN.Shared.Data
             string HtmlPlayersAssetPath);
 
         /// <summary>
-        /// The Rules envelope of a project and the asset path of each of its documents.
-        /// </summary>
-        public sealed record RulesEnvelopePaths(
-            string EnvelopePath,
-            string EnvelopeId,
-            string GameRulesAssetPath,
-            string DorrovanImplementationAssetPath,
-            string ProjectResourcesAssetPath,
-            string HtmlPlayersAssetPath,
-            string PluginsAssetPath,
-            string RuleBookAssetPath);
-
-        /// <summary>
-        /// The game-box components of one envelope type: the display name of each.
-        /// </summary>
-        public sealed record GameBoxComponentGroup(EnvelopeType EnvelopeType, List<string> DisplayNames);
-
-        /// <summary>
-        /// The publish lock file of a catalog: who holds it, the token of that claim and when it
-        /// was taken (Unix seconds). An empty holder is a free lock.
-        /// </summary>
-        private sealed class PublishLockRecord
-        {
-            public string holderUid = string.Empty;
-            public string token = string.Empty;
-            public long ts;
-        }
-
-        /// <summary>
         /// Read-only counts summarising a keyword merge: source ids seen, entries added, and
         /// references rewritten.
         /// </summary>

@@ -214,7 +214,7 @@ namespace DORROVAN.Shared.Data
             {
                 try
                 {
-                    var (definition, thumbnailDataPath) = await GetWidgetDefinitionInternalAsync(catalogUid, widgetPath, null);
+                    var (definition, thumbnailDataPath) = await GetWidgetDefinitionInternalAsync(catalogUid, widgetPath);
                     if (definition != null)
                     {
                         result.Add(new SharedWidgetEntry

@@ -50,7 +50,7 @@ namespace DORROVAN.Shared.Data
             string? overrideName = null)
         {
             // 1) Load the source widget definition + thumbnail.
-            var (definition, definitionThumbnailPath) = await GetWidgetDefinitionInternalAsync(sourceCatalogUid, sourceEnvelopePath, null);
+            var (definition, definitionThumbnailPath) = await GetWidgetDefinitionInternalAsync(sourceCatalogUid, sourceEnvelopePath);
             // A null definition is the only failure that stops the promote before the save; a
             // missing thumbnail never does.
             if (definition == null)
