@@ -1,6 +1,7 @@
 using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Data.SFX;
 using DORROVAN.Shared.Geometry;
+using DORROVAN.Shared.Models;
 using DORROVAN.Shared.Scene;
 using DORROVAN.Shared.Scene.Logic;
 using DORROVAN.Shared.SFX;
@@ -127,5 +128,26 @@ public class SceneMathTests
         var fit = LabelAutoSizeLogic.ComputeBox(new TextMetricsMm(25f, 10f), AxisAutoSize.Fit, AxisAutoSize.Fit, 0f, CardAnchorPoint.BottomRight, 30f, 30f);
         Assert.Equal((25f, 20f), (fit.WidthMm, fit.HeightMm));
         Assert.Equal((5f, 10f), (fit.OffsetXMm, fit.OffsetYMm));
+    }
+
+    [Fact]
+    public void DeckSettingsSizeARoundCardByRadiusAndKeepEachCorner()
+    {
+        var deck = new DeckSettingsModel();
+        Assert.Empty(deck.DimensionModes);
+        deck.SetCornerRadius(CornerPosition.TopRight, 5f);
+        var size = deck.CreateCardSizeData();
+        Assert.False(size.UseUniformCorners);
+        Assert.Equal((3f, 5f), (size.TopLeftCornerRadius, size.TopRightCornerRadius));
+
+        deck.SelectShape(CardShapeKind.Circle);
+        Assert.Equal(new[] { DeckDimensionMode.Radius, DeckDimensionMode.Diameter }, deck.DimensionModes);
+        Assert.Equal(DeckDimensionMode.Radius, deck.DimensionMode);
+        deck.SetDimensionValue(30f);
+        Assert.Equal((60f, 60f), (deck.Width, deck.Height));
+        deck.SetDimensionMode(DeckDimensionMode.Diameter);
+        Assert.Equal(60f, deck.DimensionValueMm);
+        var circle = Assert.IsType<CircleData>(deck.CreateCardSizeData().OutlineShape);
+        Assert.Equal(30f, circle.Radius);
     }
 }
