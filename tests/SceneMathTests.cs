@@ -150,4 +150,21 @@ public class SceneMathTests
         var circle = Assert.IsType<CircleData>(deck.CreateCardSizeData().OutlineShape);
         Assert.Equal(30f, circle.Radius);
     }
+
+    [Fact]
+    public void SfxProjectDefaultsKeepOneEnabledTemplatePerEffectAndUnknownEntries()
+    {
+        var defaults = new SfxProjectDefaults();
+        defaults.SetDefaultFor(new DropShadowData { distance = 4f, enabled = false });
+        defaults.SetDefaultFor(new DropShadowData { distance = 7f });
+        var json = Newtonsoft.Json.Linq.JObject.Parse(defaults.ToJson());
+        ((Newtonsoft.Json.Linq.JArray)json["effects"]!).Add(new Newtonsoft.Json.Linq.JObject { ["$type"] = "Future.Effect, WelroTo", ["x"] = 1 });
+
+        var read = SfxProjectDefaults.FromJson(json.ToString());
+
+        var shadow = Assert.IsType<DropShadowData>(Assert.Single(read.Effects));
+        Assert.True(shadow.enabled);
+        Assert.Equal(7f, shadow.distance, 3);
+        Assert.Contains("Future.Effect", read.ToJson());
+    }
 }
