@@ -173,20 +173,6 @@ namespace DORROVAN.Shared.Data
         }
 
         /// <summary>
-        /// Load the deck definition of a deck envelope. Null when the envelope or its definition
-        /// cannot be loaded or parsed.
-        /// </summary>
-        public async Task<DORROVAN.Shared.Models.DeckDefinition> LoadDeckDefinitionAsync(
-            string projectUid,
-            string deckAssetPath,
-            CancellationToken cancellationToken = default)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            var loaded = await RequestDeckAsync<DORROVAN.Shared.Models.DeckDefinition>(projectUid, deckAssetPath);
-            return loaded.IsSuccess ? loaded.Value.Definition : null;
-        }
-
-        /// <summary>
         /// Load and parse a definition from a catalog item's envelope.
         /// Generic method that handles all definition types.
         /// Default for <paramref name="priority"/> is <see cref="RequestPriority.Medium"/>.
