@@ -1,6 +1,5 @@
 #nullable enable
 using DORROVAN.Shared.Models;
-using DORROVAN.Shared.Interfaces;
 using DORROVAN.Shared.Services;
 using Newtonsoft.Json;
 using System;
@@ -10,13 +9,10 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using DORROVAN.Shared.Interfaces.Hierarchies;
 using System.Text.Json;
-using CacheLib;
 using System.Security.Cryptography;
 using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Logging;
-using DORROVAN.Shared.Utility;
 
 namespace DORROVAN.Shared.Data;
 

@@ -1,5 +1,4 @@
 using DORROVAN.Shared.Exceptions;
-using DORROVAN.Shared.Models.Runtime;
 using DORROVAN.Shared.Services;
 using static DORROVAN.Shared.Data.EnvelopeUtility;
 using static DORROVAN.Shared.Exceptions.DORROVANException;

@@ -60,7 +60,7 @@ public partial class CatalogService : IDiagnosticProvider
 				.Where(p => !string.IsNullOrEmpty(p)).ToList() ?? new List<string>();
 			var snap = await ComponentTemplateSnapshot.BuildAsync(
 				definitionAssets,
-				p => ldm.LibraryProvider!.LoadBufferAssetData(projectUid, p),
+				p => ldm.RequestBytesAndWaitAsync(projectUid, p),
 				rootEnvelopePath, projectUid, templateUid);
 
 			foreach (var (rel, data) in snap.Files)

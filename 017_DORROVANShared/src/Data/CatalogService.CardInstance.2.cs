@@ -473,7 +473,7 @@ namespace DORROVAN.Shared.Data
 			}
 
 			// Refuse removal of a still-referenced template unless the deletion is forced.
-			var references = await GetAssetSetupReferencesAsync(catalogUid, templateEnvelopePath, useCache: false);
+			var references = await GetAssetSetupReferencesAsync(catalogUid, templateEnvelopePath);
 			references.RequireDeletionAllowed(force);
 
 			bool deckDefOk = true;
@@ -652,7 +652,7 @@ namespace DORROVAN.Shared.Data
 				// The template envelope is deleted last, after the deck no longer references it;
 				// groups were already handled above, hence no cascade here.
 				var result = await HardDeleteAssetsAsync(catalogUid, "gameproject",
-					new[] { templateEnvelopePath }, confirmed: false, force: force, cascadeGenerationGroups: false);
+					new[] { templateEnvelopePath }, force: force);
 				// Item1 is taken as the number of assets deleted; zero for the single path given
 				// means the template was not removed.
 				if (result.Item1 == 0) templateDeleteOk = false;

@@ -125,11 +125,11 @@ namespace DORROVAN.Shared.Data
                 var userId = GetCurrentUserId() ?? string.Empty;
                 var newEnvelope = EnvelopeUtility.CreateCardTemplateEnvelope(
                     envelopeId: newEnvelopeId,
-                    templateName: uniqueName,
-                    definitionStoragePath: newDefinitionPath,
-                    definitionSize: newDefBytes.Length,
-                    userId: userId,
-                    projectUid: catalogUid);
+                    name: uniqueName,
+                    definitionPath: newDefinitionPath,
+                    byteSize: newDefBytes.Length,
+                    createdBy: userId,
+                    catalogUid: catalogUid);
 
                 if (!string.IsNullOrEmpty(newThumbnailPath))
                 {
@@ -292,11 +292,11 @@ namespace DORROVAN.Shared.Data
                 var userId = GetCurrentUserId() ?? string.Empty;
                 var newEnvelope = EnvelopeUtility.CreateCardTemplateEnvelope(
                     envelopeId: newEnvelopeId,
-                    templateName: uniqueName,
-                    definitionStoragePath: newDefinitionPath,
-                    definitionSize: newDefBytes.Length,
-                    userId: userId,
-                    projectUid: targetCatalogUid);
+                    name: uniqueName,
+                    definitionPath: newDefinitionPath,
+                    byteSize: newDefBytes.Length,
+                    createdBy: userId,
+                    catalogUid: targetCatalogUid);
 
                 if (!string.IsNullOrEmpty(newThumbnailPath))
                 {

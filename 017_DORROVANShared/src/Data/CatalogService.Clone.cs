@@ -332,10 +332,10 @@ namespace DORROVAN.Shared.Data
                 {
                     await CopySetupTimelineSidecarBytesAsync(
                         ldm,
-                        srcFolderUid: catalogUid,
-                        srcEnvelopeId: sourceEnvId,
-                        dstFolderUid: catalogUid,
-                        dstEnvelopeId: newEnvelopeId);
+                        sourceCatalogUid: catalogUid,
+                        sourceEnvelopeId: sourceEnvId,
+                        targetCatalogUid: catalogUid,
+                        targetEnvelopeId: newEnvelopeId);
                 }
 
                 // 6.5) Duplicate the thumbnail image file (if present).

@@ -21,7 +21,7 @@ namespace DORROVAN.Shared.Data
         private static async Task<TemplatesIndex> ReadTemplatesIndexAsync(
             lanrovel.client.CatalogsMgr.IAssetsApi assets, string catalogUid)
         {
-            var info = await assets.GetLatestAssetInfoAsync(catalogUid, TemplatesPath).ConfigureAwait(false);
+            var info = await assets.GetLatestAssetInfoAsync(catalogUid, ComponentTemplatesIndexPath).ConfigureAwait(false);
             // An absent index reads as empty, as do fetch failures, empty content and JSON that
             // fails to parse, so a corrupt index is overwritten by the next write.
             if (info == null) return new TemplatesIndex();
@@ -37,7 +37,7 @@ namespace DORROVAN.Shared.Data
             lanrovel.client.CatalogsMgr.IAssetsApi assets, string catalogUid, TemplatesIndex index)
         {
             var json = Newtonsoft.Json.JsonConvert.SerializeObject(index, Newtonsoft.Json.Formatting.Indented);
-            await assets.SaveBinaryAssetAsync(catalogUid, TemplatesPath, System.Text.Encoding.UTF8.GetBytes(json)).ConfigureAwait(false);
+            await assets.SaveBinaryAssetAsync(catalogUid, ComponentTemplatesIndexPath, System.Text.Encoding.UTF8.GetBytes(json)).ConfigureAwait(false);
         }
 
         /// <summary>

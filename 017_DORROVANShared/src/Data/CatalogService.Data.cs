@@ -83,6 +83,24 @@ namespace DORROVAN.Shared.Data
             public int Version { get; set; } = 1;
             public string Revision { get; set; } = string.Empty;
             public List<TemplateRow> Templates { get; set; } = new List<TemplateRow>();
+
+            public bool HasEntry(string id) => Templates.Exists(t => t.Id == id);
+
+            /// <summary>Replaces the row with the same id, or appends it at the next position.</summary>
+            public IndexChange ApplyUpsert(TemplateRow row)
+            {
+                int i = Templates.FindIndex(t => t.Id == row.Id);
+                if (i >= 0)
+                {
+                    Templates[i] = row;
+                }
+                else
+                {
+                    row.Position = Templates.Count;
+                    Templates.Add(row);
+                }
+                return IndexChange.Write;
+            }
         }
 
         internal sealed partial class TemplateRow

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using lanrovel.client.CatalogsMgr;
 using lanrovel.shared.CatalogsMgr.Models;
-using lanrovel.shared.CatalogsPacking.Constants;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DORROVAN.Shared.Data.Cache;

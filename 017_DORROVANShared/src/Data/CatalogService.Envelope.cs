@@ -3,11 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DORROVAN.Shared.Interfaces;
 using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Services;
 using lanrovel.shared.CatalogsMgr.Models;
-using DORROVAN.Shared.Utility;
 using static DORROVAN.Shared.Data.EnvelopeUtility;
 
 
@@ -127,9 +125,9 @@ namespace DORROVAN.Shared.Data
 
                     callback?.Invoke(requestId, envelope, true, null);
                 }, priority); // Pass priority through to LibraryDataManager
-                // fileSize is passed straight through from the data manager, and it is 0 on every
-                // early-failure path.
-                return (result.success, result.fileSize);
+                // The data manager's (delivered, handle) is passed straight through; it is
+                // (false, 0) on every early-failure path.
+                return (result.delivered, result.handle);
             }
             catch (Exception ex)
             {

@@ -4,14 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using DORROVAN.Shared.Interfaces;
 using DORROVAN.Shared.Logging;
-using DORROVAN.Shared.Utility;
 using lanrovel.shared.CatalogsMgr.Models;
 using Newtonsoft.Json.Linq;
 using static DORROVAN.Shared.Data.EnvelopeUtility;
-using ModelClassLibrary;
-using ModelClassLibrary.Constants;
 
 namespace DORROVAN.Shared.Data
 {
@@ -84,7 +80,7 @@ namespace DORROVAN.Shared.Data
                     var result = ((ILibraryDataManager)dataManager).RequestBytes(
                         requestId: Guid.NewGuid().ToString(),
                         catalogUid: catalogUid,
-                        filePath: envelopePath,
+                        path: envelopePath,
                         callback: (rid, catUid, path, fileBytes, success, error) =>
                         {
                             if (success && fileBytes != null && fileBytes.Length > 0)
@@ -203,7 +199,7 @@ namespace DORROVAN.Shared.Data
                 var result = ((ILibraryDataManager)dataManager).RequestBytes(
                     requestId: Guid.NewGuid().ToString(),
                     catalogUid: catalogUid,
-                    filePath: envelopePath,
+                    path: envelopePath,
                     callback: (rid, catUid, path, fileBytes, success, error) =>
                     {
                         if (success && fileBytes != null && fileBytes.Length > 0)
@@ -338,9 +334,10 @@ namespace DORROVAN.Shared.Data
             HashSet<string> processedPaths,
             string definitionRole)
         {
-            // The composed definition is stored in a "Block" asset of the envelope.
+            // The composed definition is the envelope asset with the definition role.
             // Load it and scan it for asset and deck references.
-            var definitionAsset = envelope.assets?.FirstOrDefault(a => a.type == "Block");
+            var definitionAsset = envelope.assets?.FirstOrDefault(a =>
+                string.Equals(a.role, definitionRole, StringComparison.OrdinalIgnoreCase));
             if (definitionAsset == null || string.IsNullOrEmpty(definitionAsset.storagePath))
             {
                 DLogger.LogWarning(this, $"[CatalogSystem] No {definitionRole} asset found in envelope");
@@ -354,7 +351,7 @@ namespace DORROVAN.Shared.Data
                 var result = ((ILibraryDataManager)dataManager).RequestBytes(
                     requestId: Guid.NewGuid().ToString(),
                     catalogUid: catalogUid,
-                    filePath: $"{envelope.folder}/{definitionAsset.storagePath}",
+                    path: definitionAsset.storagePath,
                     callback: (rid, catUid, path, fileBytes, success, error) =>
                     {
                         if (success && fileBytes != null && fileBytes.Length > 0)

@@ -14,7 +14,7 @@ namespace DORROVAN.Shared.Data
 {
     // Partial class for CatalogService - Folder Management and Folder Manifest operations
     // Handles creation, deletion, and movement of folders, and folder manifest loading
-    public partial class CatalogService : IFolderManifestSource
+    public partial class CatalogService
     {
         #region Folder Management
 

@@ -563,7 +563,7 @@ namespace DORROVAN.Shared.Data
 			IProgress<OperationProgress> progress = null)
 		{
 			(await GetAssetSetupReferencesAsync(catalogUid, assetPath))
-				.RequireDeletionAllowed();
+				.RequireDeletionAllowed(force: false);
 
 			// The reference check above runs outside this try. Anything it throws reaches the
 			// caller instead of becoming a false return.

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Models;
 using DORROVAN.Shared.Services;
-using DORROVAN.Shared.Services.SharedEditor;
 using DORROVAN.Shared.Data.Cache;
 
 namespace DORROVAN.Shared.Data
@@ -392,9 +391,9 @@ namespace DORROVAN.Shared.Data
                 var userId = GetCurrentUserId() ?? string.Empty;
                 var newEnvelope = EnvelopeUtility.CreateDeckComposerEnvelope(
                     envelopeId: newEnvelopeId,
-                    displayName: uniqueName,
+                    name: uniqueName,
                     definitionPath: newDefinitionPath,
-                    definitionSize: newDefBytes.Length,
+                    byteSize: newDefBytes.Length,
                     createdBy: userId,
                     catalogUid: catalogUid);
 
@@ -495,7 +494,7 @@ namespace DORROVAN.Shared.Data
                 }
 
                 // 9) Serialize + write the new envelope with indented JSON.
-                var newEnvelopeJson = EnvelopeUtility.Serialize(newEnvelope, indented: true);
+                var newEnvelopeJson = EnvelopeUtility.Serialize(newEnvelope, pretty: true);
                 var newEnvelopeBytes = System.Text.Encoding.UTF8.GetBytes(newEnvelopeJson);
                 // The envelope is written after all its assets, so it only declares files that
                 // were saved successfully.

@@ -9,8 +9,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using static DORROVAN.Shared.Constants.CatalogConstants;
-using DORROVAN.Shared.Constants;
 using DORROVAN.Shared.Services;
 namespace DORROVAN.Shared.Data;
 

@@ -156,7 +156,7 @@ namespace DORROVAN.Shared.Data
 
                 // The envelope is serialized only after the optional thumbnail and atlas have been
                 // linked, so it lists exactly the assets that were written successfully.
-                string envelopeJson = EnvelopeUtility.Serialize(newEnvelope, indent: true);
+                string envelopeJson = EnvelopeUtility.Serialize(newEnvelope, pretty: true);
                 var envelopeBytesOut = Encoding.UTF8.GetBytes(envelopeJson);
 
                 // A failure from here on returns null but leaves the definition and any thumbnail
@@ -316,7 +316,7 @@ namespace DORROVAN.Shared.Data
                     }
                 }
 
-                string envelopeJson = EnvelopeUtility.Serialize(newEnvelope, indent: true);
+                string envelopeJson = EnvelopeUtility.Serialize(newEnvelope, pretty: true);
                 var envelopeBytesOut = Encoding.UTF8.GetBytes(envelopeJson);
 
                 if (!await ldm.CreateBytes(catalogUid, newEnvelopePath, envelopeBytesOut))
@@ -432,7 +432,7 @@ namespace DORROVAN.Shared.Data
                 await TryAddDefaultThumbnailAsync(ldm, catalogUid, envelopeId, env, "cardtemplate");
 
                 // Serialize envelope
-                string envelopeJson = EnvelopeUtility.Serialize(env, indent: true);
+                string envelopeJson = EnvelopeUtility.Serialize(env, pretty: true);
                 var envelopeBytes = Encoding.UTF8.GetBytes(envelopeJson);
 
                 // Save envelope to disk

@@ -8,8 +8,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Models;
-using DORROVAN.Shared.Models.GameProject;
-using DORROVAN.Shared.Models.UI.LayoutTree;
 
 namespace DORROVAN.Shared.Data
 {
@@ -329,7 +327,7 @@ namespace DORROVAN.Shared.Data
                     templateEnvelopePath
                 );
                 
-                var updatedEnvelopeJson = EnvelopeUtility.Serialize(deckEnvelope, prettyPrint: true);
+                var updatedEnvelopeJson = EnvelopeUtility.Serialize(deckEnvelope, pretty: true);
                 var updatedEnvelopeBytes = Encoding.UTF8.GetBytes(updatedEnvelopeJson);
                 var envelopeSaved = await ldm.SaveBytesAsync(catalogUid, "gameproject", deckEnvelopePath, updatedEnvelopeBytes);
                 // An envelope save failure only logs a warning and still returns true. The
@@ -459,7 +457,7 @@ namespace DORROVAN.Shared.Data
 
                 var envelope = envResult.Value;
                 EnvelopeUtility.EnsureAsset(envelope, EnvelopeRole.Thumbnail, contentType, ext, thumbnailBytes.Length, thumbnailPath);
-                var updatedJson = EnvelopeUtility.Serialize(envelope, prettyPrint: true);
+                var updatedJson = EnvelopeUtility.Serialize(envelope, pretty: true);
                 var updatedBytes = Encoding.UTF8.GetBytes(updatedJson);
                 // The envelope save result is ignored, and an exception in this block is only
                 // logged, so the method can still return true without the envelope recording the
@@ -529,7 +527,7 @@ namespace DORROVAN.Shared.Data
                 // "cap2" is the same fingerprint value that the dice atlas save checks, and it is
                 // written on every board save.
                 envelope.thumbnailFingerprint = "cap2";
-                var updatedJson = EnvelopeUtility.Serialize(envelope, prettyPrint: true);
+                var updatedJson = EnvelopeUtility.Serialize(envelope, pretty: true);
                 var updatedBytes = Encoding.UTF8.GetBytes(updatedJson);
                 await ldm.AutoSaveBytesAsync(catalogUid, "gameproject", boardEnvelopePath, updatedBytes);
             }
@@ -634,7 +632,7 @@ namespace DORROVAN.Shared.Data
                     if (stampFingerprint)
                         envelope.thumbnailFingerprint = "cap2";
 
-                    var updatedJson = EnvelopeUtility.Serialize(envelope, prettyPrint: true);
+                    var updatedJson = EnvelopeUtility.Serialize(envelope, pretty: true);
                     var updatedBytes = Encoding.UTF8.GetBytes(updatedJson);
                     // The result of the envelope save is ignored, so the method still returns true
                     // when only the PNG was stored.

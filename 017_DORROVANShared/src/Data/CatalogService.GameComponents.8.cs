@@ -163,7 +163,7 @@ namespace DORROVAN.Shared.Data
         // always png, whatever the file name says.
         EnvelopeUtility.EnsureAsset(envelope, EnvelopeRole.Image, "image/png", "png", sourceBytes.LongLength, destPath);
 
-        string updatedJson = EnvelopeUtility.Serialize(envelope, indent: true);
+        string updatedJson = EnvelopeUtility.Serialize(envelope, pretty: true);
 
         byte[] updatedBytes = Encoding.UTF8.GetBytes(updatedJson);
         return await this.m_DataManager.SaveBytesAsync(projectUid, "gameproject", templateEnvelopePath, updatedBytes).ConfigureAwait(false);
@@ -208,7 +208,7 @@ namespace DORROVAN.Shared.Data
 
         EnvelopeUtility.EnsureAsset(envelope, EnvelopeRole.Symbol, "image/svg+xml", "svg", sourceBytes.LongLength, destPath);
 
-        string updatedJson = EnvelopeUtility.Serialize(envelope, indent: true);
+        string updatedJson = EnvelopeUtility.Serialize(envelope, pretty: true);
 
         byte[] updatedBytes = Encoding.UTF8.GetBytes(updatedJson);
         return await this.m_DataManager.SaveBytesAsync(projectUid, "gameproject", templateEnvelopePath, updatedBytes).ConfigureAwait(false);

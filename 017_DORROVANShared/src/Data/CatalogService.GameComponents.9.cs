@@ -4,8 +4,6 @@ using lanrovel.shared.CatalogsMgr.Models;
 using lanrovel.shared.ClientServer.Common;
 using DORROVAN.Shared;
 using DORROVAN.Shared.Logging;
-using DORROVAN.Shared.Serializing;
-using lanrovel.shared.Serializing;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;

@@ -52,14 +52,14 @@ namespace DORROVAN.Shared.Data
                 var envelopePath = EnvelopePaths.ComposeDiceEnvelopePath(envelopeId);
                 var definitionPath = EnvelopePaths.ComposeDiceDefinitionPath(envelopeId);
 
-                var definition = Shared.Models.DiceDefinition.CreateDefault(sides);
+                var definition = DiceDefinition.CreateDefault(sides);
                 definition.CardName = uniqueName;
                 // Coin alignment applies only to two-sided dice. Only the value 1 selects
-                // Watermark; 0 and any other number give Solid. For every other side count the
+                // Coin; 0 and any other number give Medal. For every other side count the
                 // argument is ignored and the default from CreateDefault is kept.
                 if (sides == 2)
                 {
-                    definition.CoinAlignment = coinAlignment == 1 ? Shared.Models.CoinAlignment.Watermark : Shared.Models.CoinAlignment.Solid;
+                    definition.CoinAlignment = coinAlignment == 1 ? CoinAlignment.Coin : CoinAlignment.Medal;
                 }
                 definition.EdgeRadius = edgeRadius;
 
@@ -86,7 +86,7 @@ namespace DORROVAN.Shared.Data
                 // This runs before serialization because it may attach a thumbnail to env. Moving
                 // it after line 71 would write an envelope without it.
                 await TryAddDefaultThumbnailAsync(ldm, catalogUid, envelopeId, env, "dice");
-                var envelopeJson = EnvelopeUtility.Serialize(env, prettyPrint: true);
+                var envelopeJson = EnvelopeUtility.Serialize(env, pretty: true);
                 var envelopeBytes = Encoding.UTF8.GetBytes(envelopeJson);
 
                 var envelopeSaved = await ldm.CreateBytes(catalogUid, envelopePath, envelopeBytes);
@@ -155,7 +155,7 @@ namespace DORROVAN.Shared.Data
                 var envelopePath = EnvelopePaths.ComposeTokenEnvelopePath(envelopeId);
                 var definitionPath = EnvelopePaths.ComposeTokenDefinitionPath(envelopeId);
 
-                var definition = Shared.Models.TokenDefinition.CreateDefault();
+                var definition = TokenDefinition.CreateDefault();
                 definition.CardName = uniqueName;
 
                 var definitionJson = JsonConvert.SerializeObject(definition, Formatting.Indented);
@@ -173,7 +173,7 @@ namespace DORROVAN.Shared.Data
                 await TryAddDefaultThumbnailAsync(ldm, catalogUid, envelopeId, env, "token");
                 // The envelope JSON is produced after the thumbnail step so that any thumbnail
                 // added to env is included.
-                var envelopeJson = EnvelopeUtility.Serialize(env, prettyPrint: true);
+                var envelopeJson = EnvelopeUtility.Serialize(env, pretty: true);
                 var envelopeBytes = Encoding.UTF8.GetBytes(envelopeJson);
 
                 var envelopeSaved = await ldm.CreateBytes(catalogUid, envelopePath, envelopeBytes);
@@ -211,7 +211,7 @@ namespace DORROVAN.Shared.Data
         /// <summary>
         /// Create a new playmat envelope + definition pair and register it in the manifest.
         /// </summary>
-        public async Task<string> CreatePlaymatAsync(string catalogUid, string playmatName, Shared.Models.PlaymatDefinition definition = null)
+        public async Task<string> CreatePlaymatAsync(string catalogUid, string playmatName, PlaymatDefinition definition = null)
         {
             try
             {
@@ -239,7 +239,7 @@ namespace DORROVAN.Shared.Data
                 // A supplied definition is used as given, not copied, and its CardName is
                 // overwritten with the unique name, so the caller sees that change on its own
                 // object.
-                var playmat = definition ?? Shared.Models.PlaymatDefinition.CreateDefault();
+                var playmat = definition ?? PlaymatDefinition.CreateDefault();
                 playmat.CardName = uniqueName;
 
                 var definitionJson = JsonConvert.SerializeObject(playmat, Formatting.Indented);
@@ -257,7 +257,7 @@ namespace DORROVAN.Shared.Data
                 // The same ordering applies as for dice: the thumbnail is attached before env is
                 // serialized.
                 await TryAddDefaultThumbnailAsync(ldm, catalogUid, envelopeId, env, "playmat");
-                var envelopeJson = EnvelopeUtility.Serialize(env, prettyPrint: true);
+                var envelopeJson = EnvelopeUtility.Serialize(env, pretty: true);
                 var envelopeBytes = Encoding.UTF8.GetBytes(envelopeJson);
 
                 var envelopeSaved = await ldm.CreateBytes(catalogUid, envelopePath, envelopeBytes);
@@ -320,7 +320,7 @@ namespace DORROVAN.Shared.Data
                 var envelopePath = EnvelopePaths.ComposeBoardEnvelopePath(envelopeId);
                 var definitionPath = EnvelopePaths.ComposeBoardDefinitionPath(envelopeId);
 
-                var definition = Shared.Models.BoardDefinition.CreateDefault();
+                var definition = BoardDefinition.CreateDefault();
                 definition.CardName = uniqueName;
 
                 var definitionJson = JsonConvert.SerializeObject(definition, Formatting.Indented);
@@ -338,7 +338,7 @@ namespace DORROVAN.Shared.Data
                 // The thumbnail is attached before env is serialized so the saved envelope
                 // includes it.
                 await TryAddDefaultThumbnailAsync(ldm, catalogUid, envelopeId, env, "board");
-                var envelopeJson = EnvelopeUtility.Serialize(env, prettyPrint: true);
+                var envelopeJson = EnvelopeUtility.Serialize(env, pretty: true);
                 var envelopeBytes = Encoding.UTF8.GetBytes(envelopeJson);
 
                 var envelopeSaved = await ldm.CreateBytes(catalogUid, envelopePath, envelopeBytes);
@@ -376,7 +376,7 @@ namespace DORROVAN.Shared.Data
         /// <summary>
         /// Save a board definition to an already-existing envelope (update path).
         /// </summary>
-        public async Task<bool> SaveBoardDefinitionAsync(string catalogUid, string envelopePath, Shared.Models.BoardDefinition def)
+        public async Task<bool> SaveBoardDefinitionAsync(string catalogUid, string envelopePath, BoardDefinition def)
         {
             // A null definition is rejected before any storage access. This and the other early
             // returns below give false without logging.
@@ -418,7 +418,7 @@ namespace DORROVAN.Shared.Data
         /// Load a DiceDefinition from an envelope path.
         /// Requests the envelope, resolves the definition asset, then loads the JSON.
         /// </summary>
-        public async Task<Shared.Models.DiceDefinition> LoadDiceDefinitionAsync(string catalogUid, string envelopePath)
+        public async Task<DiceDefinition> LoadDiceDefinitionAsync(string catalogUid, string envelopePath)
         {
             // Returns null on any failure, whether a missing envelope, a missing definition asset,
             // empty bytes or a parse error. Only envelope and asset problems and exceptions are
@@ -452,7 +452,7 @@ namespace DORROVAN.Shared.Data
                 // Reading uses JsonNetSettings.Default, while writing in this file uses the
                 // default Newtonsoft settings with indentation. Any setting that changes the
                 // stored shape has to match on both sides.
-                var def = JsonConvert.DeserializeObject<Shared.Models.DiceDefinition>(json, JsonNetSettings.Default);
+                var def = JsonConvert.DeserializeObject<DiceDefinition>(json, JsonNetSettings.Default);
                 if (def != null)
                 {
                     // TemplateEnvelopeId is always taken from the envelope just loaded, overriding
@@ -475,7 +475,7 @@ namespace DORROVAN.Shared.Data
         /// <summary>
         /// Save a DiceDefinition to an existing envelope (update path).
         /// </summary>
-        public async Task<bool> SaveDiceDefinitionAsync(string catalogUid, string envelopePath, Shared.Models.DiceDefinition def)
+        public async Task<bool> SaveDiceDefinitionAsync(string catalogUid, string envelopePath, DiceDefinition def)
         {
             // The same update rules apply as for SaveBoardDefinitionAsync: an existing envelope
             // with a definition asset is required, and false is returned on any failure.

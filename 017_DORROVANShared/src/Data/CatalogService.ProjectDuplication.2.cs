@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using lanrovel.shared.CatalogsMgr;
 using lanrovel.shared.CatalogsMgr.Models;
-using lanrovel.shared.PlatformStruct;
 using DORROVAN.Shared.Logging;
 using DORROVAN.Shared.Services;
 

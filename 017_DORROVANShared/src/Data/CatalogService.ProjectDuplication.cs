@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using lanrovel.shared.CatalogsMgr.Models;
-using RangoDesigner.CatalogExtensions.Models;
 using DORROVAN.Shared.Logging;
 using lanrovel.client.CatalogsMgr;
 using System.Security.Cryptography;
@@ -237,14 +236,14 @@ namespace DORROVAN.Shared.Data
                             // wording "after 3 attempt(s)" assumes their attempt count, so keep
                             // the two in step if the retry count changes.
                             byte[] thumbBytes = await LoadCopySourceBytesWithRetryAsync(
-                                () => ldm.LoadAssetPackFileBytes(sourceProjectUid, sourceFolder.Thumbnail)).ConfigureAwait(false);
+                                () => ldm.RequestBytesAndWaitAsync(sourceProjectUid, sourceFolder.Thumbnail)).ConfigureAwait(false);
                             // Empty or null bytes are treated as a dangling reference and only
                             // warned about, so a folder whose thumbnail is unreadable still keeps
                             // its composed Thumbnail path in the manifest.
                             if (thumbBytes != null && thumbBytes.Length > 0)
                             {
                                 bool ok = await WriteCopiedBytesWithRetryAsync(
-                                    () => ldm.SaveAssetPackFileBytesAsync(duplicateProject.Uid, newThumbnailPath, thumbBytes)).ConfigureAwait(false);
+                                    () => ldm.CreateBytes(duplicateProject.Uid, newThumbnailPath, thumbBytes)).ConfigureAwait(false);
                                 if (!ok)
                                 {
                                     DlLogger.LogError(this, $"[DuplicateProject] Failed to copy folder thumbnail after 3 attempt(s): {newThumbnailPath}");

@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using AiModels;
 using lanrovel.shared.CatalogsMgr.Models;
 using DORROVAN.Shared;
 using DORROVAN.Shared.Logging;
-using DORROVAN.Shared.LuaService.SyntaxService;
-using DORROVAN.Shared.Data.Frontend_To_Game;
 
 using Newtonsoft.Json;
 using System.Text.Json.Serialization;

@@ -5,12 +5,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using DORROVAN.Shared.Data.Cache;
-using DORROVAN.Shared.Loading;
 using DORROVAN.Shared.Logging;
-using DORROVAN.Shared.Memento;
 using DORROVAN.Shared.Models;
 using DORROVAN.Shared.Services;
-using DORROVAN.Shared.Utils.Resolver;
 
 namespace DORROVAN.Shared.Data
 {
@@ -302,7 +299,7 @@ namespace DORROVAN.Shared.Data
             // first step that may write.
             if (pre != null) return ProjectResetResult.Refused(pre.Reason, pre.Error);
             // Make sure the project has its own AI envelope before the reset.
-            await EnsureAiEnvelopeAsync(projectUid!);
+            await EnsureAiEnvelopeAsync(projectUid!, createIfMissing: true);
             // The AI history must not live in the Rules envelope any more:
             // if it still carries AI data, stop before deleting anything.
             var dlmAi = GetLibraryDataManager();

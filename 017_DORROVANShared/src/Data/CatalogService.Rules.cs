@@ -56,27 +56,27 @@ public partial class CatalogService
         var existingEnvelopePath = FindRulesEnvelopePathInManifest(manifest);
         if (!string.IsNullOrEmpty(existingEnvelopePath))
         {
-            var envelopeId = EnvelopePaths.ExtractEnvelopeId(existingEnvelopePath!);
-            var newGameRulesPath = EnvelopePaths.ComposeRulesGameRulesAssetPath(envelopeId);
-            var newDorrovanImplPath = EnvelopePaths.ComposeRulesDorrovanImplementationAssetPath(envelopeId);
-            var newProjectResourcesPath = EnvelopePaths.ComposeRulesProjectResourcesAssetPath(envelopeId);
-            var newHtmlPlayersPath = EnvelopePaths.ComposeRulesHtmlPlayersAssetPath(envelopeId);
-            var newPluginsPath = EnvelopePaths.ComposeRulesPluginsAssetPath(envelopeId);
-            var newRuleBookPath = EnvelopePaths.ComposeRulesRuleBookAssetPath(envelopeId);
+            var existingEnvelopeId = EnvelopePaths.ExtractEnvelopeId(existingEnvelopePath!);
+            var newGameRulesPath = EnvelopePaths.ComposeRulesGameRulesAssetPath(existingEnvelopeId);
+            var newDorrovanImplPath = EnvelopePaths.ComposeRulesDorrovanImplementationAssetPath(existingEnvelopeId);
+            var newProjectResourcesPath = EnvelopePaths.ComposeRulesProjectResourcesAssetPath(existingEnvelopeId);
+            var newHtmlPlayersPath = EnvelopePaths.ComposeRulesHtmlPlayersAssetPath(existingEnvelopeId);
+            var newPluginsPath = EnvelopePaths.ComposeRulesPluginsAssetPath(existingEnvelopeId);
+            var newRuleBookPath = EnvelopePaths.ComposeRulesRuleBookAssetPath(existingEnvelopeId);
 
             // 2. MD→HTML migration: check if HTML assets exist; if not, migrate .md assets.
-            var migrationOutcome = await TryMigrateMdAssetsToHtmlAsync(ldm, catalogUid, existingEnvelopePath!, envelopeId, newGameRulesPath, newDorrovanImplPath);
+            var migrationOutcome = await TryMigrateMdAssetsToHtmlAsync(ldm, catalogUid, existingEnvelopePath!, existingEnvelopeId, newGameRulesPath, newDorrovanImplPath);
             // If the .md to .html copy fails, callers get the legacy .md paths so that rules which
             // still exist stay reachable.
             if (migrationOutcome == MigrationResult.Failed)
             {
                 // Fall back to legacy .md paths if migration failed
-                var legacyGameRulesPath = EnvelopePaths.ComposeRulesGameRulesAssetPathLegacyMd(envelopeId);
-                var legacyDorrovanImplPath = EnvelopePaths.ComposeRulesDorrovanImplementationAssetPathLegacyMd(envelopeId);
-                return new RulesEnvelopePaths(existingEnvelopePath!, envelopeId, legacyGameRulesPath, legacyDorrovanImplPath, newProjectResourcesPath, newHtmlPlayersPath, newPluginsPath, newRuleBookPath);
+                var legacyGameRulesPath = EnvelopePaths.ComposeRulesGameRulesAssetPathLegacyMd(existingEnvelopeId);
+                var legacyDorrovanImplPath = EnvelopePaths.ComposeRulesDorrovanImplementationAssetPathLegacyMd(existingEnvelopeId);
+                return new RulesEnvelopePaths(existingEnvelopePath!, existingEnvelopeId, legacyGameRulesPath, legacyDorrovanImplPath, newProjectResourcesPath, newHtmlPlayersPath, newPluginsPath, newRuleBookPath);
             }
 
-            return new RulesEnvelopePaths(existingEnvelopePath!, envelopeId, newGameRulesPath, newDorrovanImplPath, newProjectResourcesPath, newHtmlPlayersPath, newPluginsPath, newRuleBookPath);
+            return new RulesEnvelopePaths(existingEnvelopePath!, existingEnvelopeId, newGameRulesPath, newDorrovanImplPath, newProjectResourcesPath, newHtmlPlayersPath, newPluginsPath, newRuleBookPath);
         }
 
         // 3. None found. Snapshot legacy singletons if either exists (lazy migration).
@@ -135,19 +135,19 @@ public partial class CatalogService
         // composed paths are still returned to the caller.
         var env = EnvelopeUtility.CreateRulesEnvelopeV1(
             envelopeId: envelopeId,
-            displayName: "Rules",
-            gameRulesAssetPath: gameRulesPath,
-            gameRulesSize: gameRulesBytes.Length,
-            dorrovanImplementationAssetPath: dorrovanImplBytes.Length > 0 ? dorrovanImplPath : null,
-            dorrovanImplementationSize: dorrovanImplBytes.Length,
+            name: "Rules",
+            gameRulesPath: gameRulesPath,
+            gameRulesByteSize: gameRulesBytes.Length,
+            dorrovanImplementationPath: dorrovanImplBytes.Length > 0 ? dorrovanImplPath : null,
+            dorrovanImplementationByteSize: dorrovanImplBytes.Length,
             createdBy: createdBy,
-            catalogId: catalogUid,
-            projectResourcesAssetPath: projectResourcesPath,
-            projectResourcesSize: projectResourcesBytes.Length,
-            htmlPlayersAssetPath: null,
-            htmlPlayersSize: 0,
-            pluginsAssetPath: null,
-            pluginsSize: 0);
+            catalogUid: catalogUid,
+            projectResourcesPath: projectResourcesPath,
+            projectResourcesByteSize: projectResourcesBytes.Length,
+            htmlPlayersPath: null,
+            htmlPlayersByteSize: 0,
+            pluginsPath: null,
+            pluginsByteSize: 0);
 
         var envelopeJson = EnvelopeUtility.Serialize(env, true);
         var envelopeBytes = Encoding.UTF8.GetBytes(envelopeJson);

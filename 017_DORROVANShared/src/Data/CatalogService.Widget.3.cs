@@ -8,20 +8,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using DORROVAN.Shared;
 using DORROVAN.Shared.Logging;
-using DORROVAN.Shared.Models.CatalogModels;
 using DORROVAN.Shared.Services;
-using DORROVAN.Shared.UI;
 using lanrovel.client.CatalogsMgr;
 using lanrovel.shared.CatalogsMgr.Models;
 using Newtonsoft.Json;
-using NJsonSchema;
-using static lanrovel.client.CatalogsMgr.ICatalogClient;
-using static lanrovel.client.CatalogsMgr.ICatalogClient<lanrovel.shared.CatalogsMgr.Models.AppData>;
-using static lanrovel.client.CatalogsMgr.ICatalogClient<lanrovel.shared.CatalogsMgr.Models.Game>;
-using static lanrovel.client.CatalogsMgr.ICatalogClient<lanrovel.shared.CatalogsMgr.Models.GameProject>;
-using static lanrovel.client.CatalogsMgr.ICatalogClient<lanrovel.shared.CatalogsMgr.Models.PluginsMgr.Plugin>;
-using static lanrovel.client.CatalogsMgr.ICatalogClient<lanrovel.shared.CatalogsMgr.Models.TemplateDesigner.Template>;
-using static lanrovel.client.CatalogsMgr.ICatalogClient<lanrovel.shared.CatalogsMgr.Models.WidgetDesigner.WidgetDefinition>;
 
 namespace DORROVAN.Shared.Data
 {
@@ -211,7 +201,7 @@ namespace DORROVAN.Shared.Data
                 // saved at thumbnailPath above).
                 var env = envRes.Value;
                 EnvelopeUtility.EnsureAsset(env, EnvelopeRole.Thumbnail, thumbContentType, thumbExt, pngBytes.LongLength, thumbnailPath);
-                var json = EnvelopeUtility.Serialize(env, indent: true);
+                var json = EnvelopeUtility.Serialize(env, pretty: true);
                 var bytes = Encoding.UTF8.GetBytes(json);
                 // The result of this save is not checked, so a refused envelope write still
                 // reports success to the caller.

@@ -1,17 +1,10 @@
 using System.Diagnostics.CodeAnalysis;
-using lanrovel.client.Authorization.JwtTokenClaims;
 using lanrovel.client.CatalogsMgr;
-using lanrovel.shared.Auth;
 using lanrovel.shared.CatalogsMgr;
 using lanrovel.shared.CatalogsMgr.Models;
 using lanrovel.shared.ClientServer.Common;
 using DORROVAN.Shared;
-using DORROVAN.Shared.Clientserver.Domain.AssetDevZone;
-using DORROVAN.Shared.Clientserver.Domain.ComponentTemplates;
-using DORROVAN.Shared.DomainInterfaces;
 using DORROVAN.Shared.Logging;
-using DORROVAN.Shared.Serializing;
-using lanrovel.shared.Serializing;
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;

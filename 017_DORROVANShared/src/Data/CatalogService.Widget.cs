@@ -71,7 +71,7 @@ public partial class CatalogService
     private async Task<(WidgetDefinitionData Definition, string ThumbnailPath)> GetWidgetDefinitionInternalAsync(
         string catalogUid,
         string widgetEnvelopePath,
-        IAssetsApi assetsApi)
+        IAssetsApi assetsApi = null)
     {
         try
         {

@@ -6,41 +6,14 @@ using System.Threading.Tasks;
 using DORROVAN.Shared.Services;
 using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Data.Cache;
-using DORROVAN.Shared.CardsEditor.Data;
 using DORROVAN.Shared.Logging;
-using lanrovel.shared.AssetsMgr.Data.Assets;
 using System.Collections.Generic;
 using System.Linq;
-using lanrovel.shared.AssetsMgr.Models.Assets;
-using lanrovel.shared.AssetsMgr.Data.Assets.Images;
-using lanrovel.shared.AssetsMgr.Models.Assets.Images;
-using lanrovel.shared.AssetsMgr.Models.Assets.Images.Enums;
-using LibraryFolderManifest = lanrovel.shared.LibraryMgr.Models.LibraryFolderManifest;
-using LibraryFolderAsset = lanrovel.shared.LibraryMgr.Models.LibraryFolderAsset;
-using lanrovel.shared.AssetsMgr.Models.Assets.Lexicons;
-using lanrovel.client.LibraryMgr;
-using lanrovel.client.AssetsMgr;
 using lanrovel.client.CatalogsMgr;
-using lanrovel.client.CatalogsMgr.Data;
-using lanrovel.client.DataMgrs.LibraryDataMgr;
-using lanrovel.client.DataMgrs.LibraryDataMgr.Utils;
-using lanrovel.client.LibraryMgr.Utils;
-using lanrovel.client.LibraryMgr.Works;
-using lanrovel.client.CatalogsMgr.Works;
-using lanrovel.shared.UserMgr.Models;
 using DORROVAN.Shared.Models;
 using lanrovel.shared.CatalogsMgr.Models;
-using lanrovel.shared.CatalogsMgr.Models.Users;
-using lanrovel.shared.CatalogsMgr.Models.Texts.Markdown;
-using lanrovel.shared.LibraryMgr.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static lanrovel.client.LibraryMgr.Works.ImportCardImagesFromFolderWork;
-using lanrovel.client.CatalogsMgr.Data.VariableCustomData;
-using shared;
-using CatalogMetaData = lanrovel.client.CatalogsMgr.Data.CatalogMetaData;
-using CatalogsMgr = lanrovel.client.CatalogsMgr.CatalogsMgr;
-using DORROVAN.Shared.AI.Protocol;
 
 
 namespace DORROVAN.Shared.Data
@@ -77,7 +50,6 @@ namespace DORROVAN.Shared.Data
 
         // Progress reporting constants for catalog duplication
         private const float PrepScanEnd = 0.7f;
-        private const float PrepAssetCountStart = 0.85f;
 
         // Performance tuning for parallel inner asset copies (Images + Lexicons)
         private const int MAX_PARALLEL_INNER_ASSET_COPIES = 8;
@@ -249,19 +221,19 @@ namespace DORROVAN.Shared.Data
             var env = Shared.Data.EnvelopeUtility.CreateAiEnvelopeV1(
                 envelopeId: envelopeId,
                 name: "AI",
-                conversationsAssetPath: paths.ConversationsAssetPath,
-                conversationsAssetSizeBytes: emptyArray.Length,
-                mcpActivityAssetPath: paths.McpActivityAssetPath,
-                mcpActivityAssetSizeBytes: emptyArray.Length,
-                scriptsAssetPath: paths.ScriptsAssetPath,
-                scriptsAssetSizeBytes: emptyMap.Length,
-                dorrovanImplementationAssetPath: paths.DorrovanImplementationAssetPath,
-                dorrovanImplementationAssetSizeBytes: 0L,
-                pluginsAssetPath: paths.PluginsAssetPath,
-                pluginsAssetSizeBytes: emptyMap.Length,
-                htmlPlayersAssetPath: paths.HtmlPlayersAssetPath,
-                htmlPlayersAssetSizeBytes: emptyMap.Length,
-                ownerUserId: ownerUserId);
+                conversationsPath: paths.ConversationsAssetPath,
+                conversationsByteSize: emptyArray.Length,
+                mcpActivityPath: paths.McpActivityAssetPath,
+                mcpActivityByteSize: emptyArray.Length,
+                scriptsPath: paths.ScriptsAssetPath,
+                scriptsByteSize: emptyMap.Length,
+                dorrovanImplementationPath: paths.DorrovanImplementationAssetPath,
+                dorrovanImplementationByteSize: 0L,
+                pluginsPath: paths.PluginsAssetPath,
+                pluginsByteSize: emptyMap.Length,
+                htmlPlayersPath: paths.HtmlPlayersAssetPath,
+                htmlPlayersByteSize: emptyMap.Length,
+                createdBy: ownerUserId);
             var envelopeJson = Shared.Data.EnvelopeUtility.Serialize(env, pretty: true);
             if (!await ldm.CreateBytes(catalogUid, envelopePath, Encoding.UTF8.GetBytes(envelopeJson)))
             {
@@ -303,7 +275,7 @@ namespace DORROVAN.Shared.Data
         // its DorrovanImplementation / Plugins / HtmlPlayers assets. False when
         // there is no Rules envelope.
         private async Task<bool> RulesEnvelopeHasAiArtifactsAsync(
-            lanrovel.client.LibraryMgr.ILibraryDataManager ldm,
+            ILibraryDataManager ldm,
             string catalogUid,
             LibraryFolderManifest manifest)
         {
@@ -341,7 +313,7 @@ namespace DORROVAN.Shared.Data
         // `_resources.json`, and moved sibling assets are dropped from the
         // Rules envelope and deleted.
         private async Task TryMigrateRulesAiArtifactsAsync(
-            lanrovel.client.LibraryMgr.ILibraryDataManager ldm,
+            ILibraryDataManager ldm,
             string catalogUid,
             AiEnvelopePaths ai)
         {
@@ -498,7 +470,7 @@ namespace DORROVAN.Shared.Data
         // missing. Skips silently when target has content so we can run the
         // migration repeatedly without losing data.
         private async Task<bool> CopyIfTargetEmptyAsync(
-            lanrovel.client.LibraryMgr.ILibraryDataManager ldm,
+            ILibraryDataManager ldm,
             string catalogUid,
             string targetAssetPath,
             string content)

@@ -109,6 +109,21 @@ namespace DORROVAN.Shared.Data
             // - Absolute path: "/Volumes/usbvol/... or other absolute file path" (external)
         }
 
+        /// <summary>
+        /// One envelope read from a catalog: the key of its catalog, its role or file name, its
+        /// local path and its bytes.
+        /// </summary>
+        public class CatalogEnvelopeWorkItem
+        {
+            public string catalogEnvelopeKey = string.Empty;
+
+            public string envelopeRelativePath = string.Empty;
+
+            public string sourceEnvelopePath = string.Empty;
+
+            public byte[]? envelopeBytes;
+        }
+
         [Serializable]
         public class GenericEnvelope : EnvelopeBase
         {

@@ -2,11 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 using DORROVAN.Shared.Data;
-using DORROVAN.Shared.IO;
-using DORROVAN.Observer;
-using DORROVAN.Shared.RemoteCalling;
 using DORROVAN.Shared.Services;
-using DORROVAN.WebRelay;
 
 namespace DORROVAN.Shared.Data;
 

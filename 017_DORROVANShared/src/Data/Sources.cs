@@ -4,16 +4,6 @@ using lanrovel.shared.CatalogsMgr.Models;
 namespace DORROVAN.Shared.Data;
 
 /// <summary>
-/// The two folder-manifest reads a server source takes its display names from;
-/// <see cref="CatalogService"/> provides them.
-/// </summary>
-public interface IFolderManifestSource
-{
-    Task<LibraryFolderManifest> GetFolderManifestAsync(string catalogUid, string catalogType = null);
-    string GetDisplayNameFromManifest(LibraryFolderManifest manifest, string assetPath);
-}
-
-/// <summary>
 /// A server project as an extractable project — the compile source for a
 /// server project reference, so a server project compiles exactly as a
 /// disk project does.
@@ -23,7 +13,7 @@ public sealed class CatalogProjectAssetSource : IProjectAssetSource
     private readonly IAssetsApi _assets;
     private readonly string _projectUid;
     private readonly Dictionary<string, AssetInfo> _byPath;
-    private readonly IFolderManifestSource _folders;
+    private readonly CatalogService _folders;
     // One resolution per source, shared by every caller.
     private Task<LibraryFolderManifest> _folderManifest;
     private readonly Action<AssetInfo, Exception> _onReadFailed;
@@ -32,7 +22,7 @@ public sealed class CatalogProjectAssetSource : IProjectAssetSource
         IAssetsApi assets,
         string projectUid,
         CatalogManifest collection,
-        IFolderManifestSource folders = null,
+        CatalogService folders = null,
         Func<string, Task<byte[]>> readLastKnownGood = null,
         Action<AssetInfo, Exception> onReadFailure = null)
     {
