@@ -86,12 +86,19 @@ namespace DORROVAN.Shared.Data
 
             public bool HasEntry(string id) => Templates.Exists(t => t.Id == id);
 
-            /// <summary>Replaces the row with the same id, or adds it at the end.</summary>
+            /// <summary>Replaces the row with the same id, or appends it at the next position.</summary>
             public IndexChange ApplyUpsert(TemplateRow row)
             {
-                int at = Templates.FindIndex(t => t.Id == row.Id);
-                if (at >= 0) Templates[at] = row;
-                else Templates.Add(row);
+                int i = Templates.FindIndex(t => t.Id == row.Id);
+                if (i >= 0)
+                {
+                    Templates[i] = row;
+                }
+                else
+                {
+                    row.Position = Templates.Count;
+                    Templates.Add(row);
+                }
                 return IndexChange.Write;
             }
         }
