@@ -21,22 +21,25 @@ namespace DORROVAN.Shared.Data
         private static async Task<TemplatesIndex> ReadTemplatesIndexAsync(
             lanrovel.client.CatalogsMgr.IAssetsApi assets, string catalogUid)
         {
-            var info = await assets.GetLatestAssetInfoAsync(catalogUid, ComponentTemplatesIndexPath).ConfigureAwait(false);
             // An absent index reads as empty, as do fetch failures, empty content and JSON that
-            // fails to parse, so a corrupt index is overwritten by the next write.
+            // fails to parse, so a corrupt index is overwritten by the next write. The server
+            // answers a missing index with 404.
+            AssetInfo? info;
+            try { info = await assets.GetLatestAssetInfoAsync(catalogUid, ComponentTemplatesIndexPath).ConfigureAwait(false); }
+            catch (lanrovel.shared.ClientServer.Common.ApiException ex) when (ex.ErrorCode == 404) { return new TemplatesIndex(); }
             if (info == null) return new TemplatesIndex();
             byte[]? bytes = null;
             try { bytes = await assets.GetAsBytesAsync(catalogUid, info).ConfigureAwait(false); }
             catch { return new TemplatesIndex(); }
             if (bytes == null || bytes.Length == 0) return new TemplatesIndex();
-            try { return Newtonsoft.Json.JsonConvert.DeserializeObject<TemplatesIndex>(System.Text.Encoding.UTF8.GetString(bytes)) ?? new TemplatesIndex(); }
+            try { return System.Text.Json.JsonSerializer.Deserialize<TemplatesIndex>(bytes, s_templatesIndexJson) ?? new TemplatesIndex(); }
             catch { return new TemplatesIndex(); }
         }
 
         private static async Task WriteTemplatesIndexAsync(
             lanrovel.client.CatalogsMgr.IAssetsApi assets, string catalogUid, TemplatesIndex index)
         {
-            var json = Newtonsoft.Json.JsonConvert.SerializeObject(index, Newtonsoft.Json.Formatting.Indented);
+            var json = System.Text.Json.JsonSerializer.Serialize(index, s_templatesIndexJson);
             await assets.SaveBinaryAssetAsync(catalogUid, ComponentTemplatesIndexPath, System.Text.Encoding.UTF8.GetBytes(json)).ConfigureAwait(false);
         }
 
