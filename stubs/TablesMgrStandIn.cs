@@ -115,16 +115,18 @@ internal static class TablesMgrStandIn
     /// <summary>Serves one socket until it closes.</summary>
     private static async Task RunAsync(TableRecord record, StandInUser user, WebSocket socket)
     {
+        // The socket plays as the user's seat at the table, from its first message on (also after a
+        // reconnection).
         await record.Gate.WaitAsync();
         record.Sockets.Add(socket);
+        var player = record.Players.Find(p => p.UserUid == user.Uid);
         record.Gate.Release();
-        GamePlayer? player = null;
         try
         {
             while (await ReceiveAsync(socket) is { } json)
             {
                 await record.Gate.WaitAsync();
-                try { player = await HandleAsync(record, user, player, socket, json); }
+                try { await HandleAsync(record, player, socket, json); }
                 finally { record.Gate.Release(); }
             }
         }
@@ -140,10 +142,9 @@ internal static class TablesMgrStandIn
         }
     }
 
-    /// <summary>Applies one request to the table (under its gate) and answers it, with the request's
-    /// Guid. Returns the player this socket plays as.</summary>
-    private static async Task<GamePlayer?> HandleAsync(TableRecord record, StandInUser user, GamePlayer? player,
-        WebSocket socket, string json)
+    /// <summary>Applies one request of the player to the table (under its gate) and answers it, with
+    /// the request's Guid.</summary>
+    private static async Task HandleAsync(TableRecord record, GamePlayer? player, WebSocket socket, string json)
     {
         var table = record.Table;
         MessageBase request;
@@ -154,46 +155,45 @@ internal static class TablesMgrStandIn
         catch (InvalidOperationException e)
         {
             await SendAsync(socket, Error((string?)JObject.Parse(json)["guid"] ?? "", "UnsupportedMessage", e.Message));
-            return player;
+            return;
         }
         catch (Newtonsoft.Json.JsonException)
         {
             // Not a JSON object: dropped.
-            return player;
+            return;
         }
         var requestGuid = ((GuidMessage)request).Guid;
-        if (request is not OpenTableMessage && player == null)
+        if (player == null)
         {
-            await SendAsync(socket, Error(requestGuid, "NotSeated", "open the table first"));
-            return player;
+            await SendAsync(socket, Error(requestGuid, "NotSeated", "not a player of this table"));
+            return;
         }
         var now = Sessions.Now();
         switch (request)
         {
             case OpenTableMessage open:
-                var seat = record.Players.Find(p => p.Uid == open.Player?.Uid && p.UserUid == user.Uid);
-                if (seat == null || table.Status is StatusType.Ended or StatusType.Cancelled)
+                if (open.Player?.Uid != player.Uid || table.Status is StatusType.Ended or StatusType.Cancelled)
                 {
                     await SendAsync(socket, Error(requestGuid, "NotSeated",
-                        seat == null ? "not a player of this table" : $"Table is {table.Status}"));
-                    return player;
+                        open.Player?.Uid != player.Uid ? "not this user's seat" : $"Table is {table.Status}"));
+                    return;
                 }
-                seat.PlayerStatus = PlayerStatuses.Active;
-                seat.LastStatusChange = now;
-                await BroadcastAsync(record, new PlayerJoinedNotif { Guid = requestGuid, Player = seat });
-                return seat;
+                player.PlayerStatus = PlayerStatuses.Active;
+                player.LastStatusChange = now;
+                await BroadcastAsync(record, new PlayerJoinedNotif { Guid = requestGuid, Player = player });
+                return;
 
             case ActivateTableMessage:
-                if (table.Status != StatusType.Created || table.CreatorId != user.Uid || !table.HasCapability("client_activated"))
+                if (table.Status != StatusType.Created || table.CreatorId != player.UserUid || !table.HasCapability("client_activated"))
                 {
                     await SendAsync(socket, Error(requestGuid, "ActivationRefused",
                         $"only the creator activates a client-activated table, once (it is {table.Status})"));
-                    return player;
+                    return;
                 }
                 table.Status = StatusType.Active;
                 table.StartedAt = table.UpdatedAt = now;
                 await BroadcastAsync(record, new TableActivatedNotif { Guid = requestGuid, Table = table, Players = record.Players });
-                return player;
+                return;
 
             case PlayMessage play:
                 var expected = table.GameState.GetExpectedTurnIndex();
@@ -202,14 +202,14 @@ internal static class TablesMgrStandIn
                 else if (play.TurnIndex != expected)
                     await SendAsync(socket, Error(requestGuid, TurnOrderMismatchParams.Code,
                         $"turn {play.TurnIndex} sent, turn {expected} expected",
-                        new TurnOrderMismatchParams(expected, play.TurnIndex, player!.Uid).ToParams()));
+                        new TurnOrderMismatchParams(expected, play.TurnIndex, player.Uid).ToParams()));
                 else if (play.Payload == null)
                     await SendAsync(socket, Error(requestGuid, "NoPayload", "a turn needs a payload"));
                 else
                 {
                     var turn = new GameTurn
                     {
-                        Type = play.Type, TurnIndex = play.TurnIndex, PlayerUid = player!.Uid, Payload = play.Payload,
+                        Type = play.Type, TurnIndex = play.TurnIndex, PlayerUid = player.Uid, Payload = play.Payload,
                         Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                     };
                     table.GameState.AddTurn(turn);
@@ -220,28 +220,27 @@ internal static class TablesMgrStandIn
                         Payload = turn.Payload, Timestamp = turn.Timestamp,
                     });
                 }
-                return player;
+                return;
 
             case EndTableMessage end:
                 if (table.Status != StatusType.Active)
                 {
                     await SendAsync(socket, Error(requestGuid, "TableNotActive", NotActive));
-                    return player;
+                    return;
                 }
                 table.Status = StatusType.Ended;
                 table.EndedAt = table.UpdatedAt = now;
                 table.GameState.SetScores(end.Scores ?? []);
-                await BroadcastAsync(record, new TableEndedNotif { Guid = requestGuid, PlayerUid = player!.Uid, Scores = table.GameState.Scores });
+                await BroadcastAsync(record, new TableEndedNotif { Guid = requestGuid, PlayerUid = player.Uid, Scores = table.GameState.Scores });
                 // An ended table is over: its sockets are closed with the reason the clients take as final.
                 foreach (var open in record.Sockets.Where(s => s.State == WebSocketState.Open))
                     await open.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Table ended", CancellationToken.None);
-                return player;
+                return;
 
             case QueryStateMessage:
                 await SendAsync(socket, new FullStateNotif { Guid = requestGuid, Table = table, Players = record.Players });
-                return player;
+                return;
         }
-        return player;
     }
 
     private static ErrorResponse Error(string guid, string code, string message, Dictionary<string, object>? parameters = null) =>
