@@ -21,6 +21,9 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using CliCliHandler = lanrovel.client.FSM.CliCliHandler;
+using EnterStateHandler = lanrovel.client.FSM.EnterStateHandler;
+using PlayersChangedHandler = lanrovel.client.FSM.PlayersChangedHandler;
 
 namespace lanrovel.lib.GameEngine
 {
@@ -458,7 +461,7 @@ namespace lanrovel.lib.GameEngine
         async Task<string> IGameSession.GetTableStatus(string tableUid)
             => await _lobbyInGame.GetTableStatus(tableUid);
 
-        async Task<(string TicketId, string Ticket)> IGameSession.CreateDetachedTable(ITableInfo table)
+        async Task<(string TableUid, string Ticket)> IGameSession.CreateDetachedTable(ITableInfo table)
             => await _lobbyInGame.CreateDetachedTable(table);
 
         // Score reports only make sense for a played seat — observers
@@ -469,7 +472,7 @@ namespace lanrovel.lib.GameEngine
             await _lobbyInGame.SendTableScore(scores);
         }
 
-        async Task<(string TicketId, string Ticket)> IGameSession.CreateNextTable(string previousTableUid, ITableInfo table)
+        async Task<(string TableUid, string Ticket)> IGameSession.CreateNextTable(string previousTableUid, ITableInfo table)
             => await _lobbyInGame.CreateNextTable(previousTableUid, table);
 
         async Task IGameSession.SendTableSwap(string ticket)
@@ -657,7 +660,7 @@ namespace lanrovel.lib.GameEngine
             var ordered = (turns ?? new List<Rule_Engine_GameTurn>())
                 .Where(t => t is not null).OrderBy(t => t.TurnIndex).ToList();
             // A rejected append must leave _currentGameTurns untouched.
-            if (ReplayStep.Forward(_ruleEngineInternalAPI, ordered, _currentGameTurns.Count) != ReplayStep.Outcome.Applied)
+            if (ReplayStep.Forward(_ruleEngineInternalAPI, ordered, _currentGameTurns.Count) != StoredTurnStep.Applied)
                 return false;
             _currentGameTurns = ordered;
             _gameTurnsUpdated?.Invoke(_currentGameTurns);
