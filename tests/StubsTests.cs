@@ -1,9 +1,9 @@
 using System.IO.Compression;
 using lanrovel.client.CatalogsMgr;
+using lanrovel.client.CommonServices;
 using lanrovel.client.FSM;
 using lanrovel.client.Network;
 using lanrovel.shared.BGUI;
-using lanrovel.shared.CatalogsMgr;
 using lanrovel.shared.CatalogsMgr.Models;
 using lanrovel.shared.ClientServer.Common;
 using lanrovel.shared.ClientServer.Models;
@@ -15,22 +15,19 @@ using Newtonsoft.Json.Linq;
 
 namespace lanrovel.Tests;
 
-/// <summary>The stand-ins of stubs/ on the `local` ports, serving stubs/data/users.json and a
-/// folder of two projects.</summary>
+/// <summary>The stand-ins of stubs/ on the `local` ports, serving stubs/data/users.json and the
+/// projects of tests/data.</summary>
 public sealed class StandInsFixture : IAsyncLifetime
 {
     public static readonly ServerConfigMode Local = ServerConfigMode.FromMode("local");
-    public string Projects { get; } = Directory.CreateTempSubdirectory("stubs-projects").FullName;
+    public static readonly string Projects = Path.Combine(AppContext.BaseDirectory, "data");
+    private readonly string _keyfiles = Directory.CreateTempSubdirectory("stubs-keyfiles").FullName;
     private WebApplication? _app;
 
     public async Task InitializeAsync()
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "lanrovel.sln"))) root = Path.GetDirectoryName(root)!;
-        WriteProject("demo", "Demo game", "designer", DateTime.UtcNow,
-            ("playfields/pf1.playfield-definition.json", """{"CardName":"Demo","NumberOfPlayers":2}"""),
-            ("envelopes/pf1.playfield.file", "pf1"));
-        WriteProject("older", "Older game", "botrunner", DateTime.UtcNow.AddDays(-3), ("notes.txt", "old"));
         _app = StandIns.Create(new StandInOptions
         {
             UsersFile = Path.Combine(root, "stubs", "data", "users.json"),
@@ -39,31 +36,18 @@ public sealed class StandInsFixture : IAsyncLifetime
         await _app.StartAsync();
     }
 
-    private void WriteProject(string uid, string name, string owner, DateTime modified, params (string Path, string Text)[] files)
+    /// <summary>The `local` profile of a keyfile, as botrun's auth-local keeps it.</summary>
+    public LocalAuthManager Profile(string keyfile)
     {
-        File.WriteAllText(Directory.CreateDirectory(Path.Combine(Projects, uid)).FullName + "/project.json",
-            new JObject { ["name"] = name, ["owner"] = owner }.ToString());
-        foreach (var (path, text) in files)
-        {
-            var file = Path.Combine(Projects, uid, path);
-            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            File.WriteAllText(file, text);
-            File.SetLastWriteTimeUtc(file, modified);
-        }
-    }
-
-    /// <summary>A session signed in to the users stand-in, as the client signs in.</summary>
-    public static async Task<(AuthenticationManager Manager, bool SignedIn)> SignInAsync(string username, string password)
-    {
-        var manager = new AuthenticationManager(UmConfig.FromUrls(Local.UsersMgrUrl, Local.UsersMgrUrl), NullLoggerFactory.Instance);
-        using var authenticator = manager.GetAuthenticator(username);
-        return (manager, await authenticator.PasswordAuthenticate(username, password));
+        var profile = new AuthManagerFactory(NullLoggerFactory.Instance, Path.Combine(_keyfiles, keyfile)).Get("local");
+        profile.ServerUrl = Local.UsersMgrUrl;
+        return profile;
     }
 
     public async Task DisposeAsync()
     {
         if (_app != null) await _app.DisposeAsync();
-        Directory.Delete(Projects, true);
+        Directory.Delete(_keyfiles, true);
     }
 }
 
@@ -74,39 +58,41 @@ public sealed class StandInsCollection : ICollectionFixture<StandInsFixture>;
 public class StubsTests(StandInsFixture stubs)
 {
     [Fact]
-    public async Task Signed_in_client_lists_the_projects_newest_first_and_exports_one_from_the_local_store()
+    public async Task Auth_local_keeps_the_session_and_the_catalog_lists_and_exports_the_test_project()
     {
-        var (_, refused) = await StandInsFixture.SignInAsync("botrunner", "not-the-password");
-        Assert.False(refused);
-        var (login, signedIn) = await StandInsFixture.SignInAsync("botrunner", "botrunner-pw");
-        using var _ = login;
-        Assert.True(signedIn);
+        Assert.False(await stubs.Profile("refused.key").Login("botrunner", "not-the-password"));
+        Assert.True(await stubs.Profile("botrun.key").Login("botrunner", "botrunner-pw"));
+        // A later run restores the kept session from the keyfile, refreshed by the users manager.
+        var login = stubs.Profile("botrun.key");
+        Assert.True(login.CheckAuthenticated());
+        Assert.Equal("u-botrunner", login.UserUid());
 
         var config = new CatalogsMgrConfig { CatalogsMgrEndpoint = StandInsFixture.Local.CatalogsMgrUrl, AssetStoreType = "server-defined" };
         await CatalogConfigHelper.Instance.SetAssetConfigFromServer(config);
         using var api = CatalogsMgrApiFactory.Create(NullLoggerFactory.Instance, config, login);
         var projects = api.GetCatalog<GameProject>("projects");
         var listed = new List<GameProject>();
-        await foreach (var p in projects.AllEntries(pageSize: 1)) listed.Add(p);
-
-        Assert.Equal(["demo", "older"], listed.Select(p => p.Uid));
-        Assert.Equal(["designer", "botrunner"], listed.Select(p => p.CreatedByUsername));
+        await foreach (var p in projects.AllEntries()) listed.Add(p);
         using var zip = new MemoryStream();
-        await projects.GetAssetsApi().ExportAssetsToZip("demo", zip);
+        await projects.GetAssetsApi().ExportAssetsToZip("highcard", zip);
         zip.Position = 0;
         using var archive = new ZipArchive(zip);
-        Assert.Equal(["envelopes/pf1.playfield.file", "playfields/pf1.playfield-definition.json"],
-            archive.Entries.Select(e => e.FullName).Order(StringComparer.Ordinal));
-        Assert.Equal("pf1", new StreamReader(archive.GetEntry("envelopes/pf1.playfield.file")!.Open()).ReadToEnd());
+
+        var project = Assert.Single(listed);
+        Assert.Equal(("highcard", "High Card", "designer"), (project.Uid, project.Name, project.CreatedByUsername));
+        var folder = Path.Combine(StandInsFixture.Projects, "highcard");
+        var files = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
+            .Select(f => Path.GetRelativePath(folder, f).Replace('\\', '/')).Where(f => f != "project.json");
+        Assert.Equal(files.Order(StringComparer.Ordinal), archive.Entries.Select(e => e.FullName).Order(StringComparer.Ordinal));
+        Assert.All(archive.Entries, e => Assert.Equal(File.ReadAllText(Path.Combine(folder, e.FullName)), new StreamReader(e.Open()).ReadToEnd()));
         await Assert.ThrowsAsync<ApiException>(() => projects.GetByUid("no-such-project"));
     }
 
     [Fact]
     public async Task Table_played_through_the_lobby_is_stored_with_its_turns_and_ended()
     {
-        var (login, signedIn) = await StandInsFixture.SignInAsync("botrunner", "botrunner-pw");
-        using var _ = login;
-        Assert.True(signedIn);
+        var login = stubs.Profile("table.key");
+        Assert.True(await login.Login("botrunner", "botrunner-pw"));
         await using var sp = new ServiceCollection().AddLogging().AddSingleton<ILogin>(login)
             .AddTablesMgrClient(StandInsFixture.Local.TablesMgrUrl).AddBgWebSocket().AddLobbyInGame().BuildServiceProvider();
         var lobby = sp.GetRequiredService<ILobbyInGame>();
@@ -119,7 +105,7 @@ public class StubsTests(StandInsFixture stubs)
         var run = lobby.RunAsync(cts.Token);
 
         var created = await lobby.SendCreateTable(new TableInfo("stand-in table")
-            { CreatorId = login.UserUid(), NbPlayers = 2, ClientActivated = true, GameUid = "demo", Seed = 7, PlayfieldUid = "pf1" });
+            { CreatorId = login.UserUid(), NbPlayers = 2, ClientActivated = true, GameUid = "highcard", Seed = 7, PlayfieldUid = "hc" });
         await joined.Task.WaitAsync(TimeSpan.FromSeconds(10));
         await lobby.SendActivateTable();
         await activated.Task.WaitAsync(TimeSpan.FromSeconds(10));
