@@ -1,27 +1,17 @@
-using System.IO.Compression;
-using lanrovel.client.CatalogsMgr;
-using lanrovel.client.CommonServices;
-using lanrovel.client.FSM;
-using lanrovel.client.Network;
-using lanrovel.shared.BGUI;
-using lanrovel.shared.CatalogsMgr.Models;
+using System.Text.RegularExpressions;
+using lanrovel.app.BotRun;
 using lanrovel.shared.ClientServer.Common;
-using lanrovel.shared.ClientServer.Models;
 using lanrovel.stubs;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
-using Newtonsoft.Json.Linq;
 
 namespace lanrovel.Tests;
 
 /// <summary>The stand-ins of stubs/ on the `local` ports, serving stubs/data/users.json and the
-/// projects of tests/data.</summary>
+/// projects of tests/data, and a home folder of its own for botrun's keyfile.</summary>
 public sealed class StandInsFixture : IAsyncLifetime
 {
-    public static readonly ServerConfigMode Local = ServerConfigMode.FromMode("local");
     public static readonly string Projects = Path.Combine(AppContext.BaseDirectory, "data");
-    private readonly string _keyfiles = Directory.CreateTempSubdirectory("stubs-keyfiles").FullName;
+    public string Home { get; } = Directory.CreateTempSubdirectory("stubs-home").FullName;
     private WebApplication? _app;
 
     public async Task InitializeAsync()
@@ -36,97 +26,86 @@ public sealed class StandInsFixture : IAsyncLifetime
         await _app.StartAsync();
     }
 
-    /// <summary>The `local` profile of a keyfile, as botrun's auth-local keeps it.</summary>
-    public LocalAuthManager Profile(string keyfile)
-    {
-        var profile = new AuthManagerFactory(NullLoggerFactory.Instance, Path.Combine(_keyfiles, keyfile)).Get("local");
-        profile.ServerUrl = Local.UsersMgrUrl;
-        return profile;
-    }
-
     public async Task DisposeAsync()
     {
         if (_app != null) await _app.DisposeAsync();
-        Directory.Delete(_keyfiles, true);
+        Directory.Delete(Home, true);
     }
 }
 
-[CollectionDefinition("stand-ins")]
+/// <summary>Console output and the home folder are process-wide: these run alone.</summary>
+[CollectionDefinition("stand-ins", DisableParallelization = true)]
 public sealed class StandInsCollection : ICollectionFixture<StandInsFixture>;
 
+/// <summary>botrun's jobs against the servers of `--server local`, through Program's command tree.</summary>
 [Collection("stand-ins")]
 public class StubsTests(StandInsFixture stubs)
 {
-    [Fact]
-    public async Task Auth_local_keeps_the_session_and_the_catalog_lists_and_exports_the_test_project()
+    /// <summary>Runs botrun's Main with the fixture's home folder (so its own keyfile); the report is
+    /// its standard output, refusals and log lines its standard error.</summary>
+    private async Task<(int Code, string Report, string Errors)> Botrun(params string[] args)
     {
-        Assert.False(await stubs.Profile("refused.key").Login("botrunner", "not-the-password"));
-        Assert.True(await stubs.Profile("botrun.key").Login("botrunner", "botrunner-pw"));
-        // A later run restores the kept session from the keyfile, refreshed by the users manager.
-        var login = stubs.Profile("botrun.key");
-        Assert.True(login.CheckAuthenticated());
-        Assert.Equal("u-botrunner", login.UserUid());
+        var (output, error, home) = (Console.Out, Console.Error, Environment.GetEnvironmentVariable("HOME"));
+        var (report, errors) = (new StringWriter(), new StringWriter());
+        Console.SetOut(report);
+        Console.SetError(errors);
+        Environment.SetEnvironmentVariable("HOME", stubs.Home);
+        try { return (await Program.Main(args), report.ToString(), errors.ToString()); }
+        finally { Console.SetOut(output); Console.SetError(error); Environment.SetEnvironmentVariable("HOME", home); }
+    }
 
-        var config = new CatalogsMgrConfig { CatalogsMgrEndpoint = StandInsFixture.Local.CatalogsMgrUrl, AssetStoreType = "server-defined" };
-        await CatalogConfigHelper.Instance.SetAssetConfigFromServer(config);
-        using var api = CatalogsMgrApiFactory.Create(NullLoggerFactory.Instance, config, login);
-        var projects = api.GetCatalog<GameProject>("projects");
-        var listed = new List<GameProject>();
-        await foreach (var p in projects.AllEntries()) listed.Add(p);
-        using var zip = new MemoryStream();
-        await projects.GetAssetsApi().ExportAssetsToZip("highcard", zip);
-        zip.Position = 0;
-        using var archive = new ZipArchive(zip);
+    private async Task SignInAsync() =>
+        Assert.Equal(0, (await Botrun("auth-local", "--username", "botrunner", "--password", "botrunner-pw")).Code);
 
-        var project = Assert.Single(listed);
-        Assert.Equal(("highcard", "High Card", "designer"), (project.Uid, project.Name, project.CreatedByUsername));
-        var folder = Path.Combine(StandInsFixture.Projects, "highcard");
-        var files = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
-            .Select(f => Path.GetRelativePath(folder, f).Replace('\\', '/')).Where(f => f != "project.json");
-        Assert.Equal(files.Order(StringComparer.Ordinal), archive.Entries.Select(e => e.FullName).Order(StringComparer.Ordinal));
-        Assert.All(archive.Entries, e => Assert.Equal(File.ReadAllText(Path.Combine(folder, e.FullName)), new StreamReader(e.Open()).ReadToEnd()));
-        await Assert.ThrowsAsync<ApiException>(() => projects.GetByUid("no-such-project"));
+    [Fact]
+    public async Task AuthLocalThenListExportAndRunFromTheCatalog()
+    {
+        File.Delete(Path.Combine(stubs.Home, ".lanrovel", "botrun.key"));
+        var unsigned = await Botrun("list", "--server", "local");
+        Assert.Equal(1, unsigned.Code);
+        Assert.Contains("run `botrun auth-local`", unsigned.Errors);
+        var refused = await Botrun("auth-local", "--username", "botrunner", "--password", "not-the-password");
+        Assert.Equal(1, refused.Code);
+        Assert.Contains("Sign-in to " + ServerConfigMode.FromMode("local").UsersMgrUrl + " failed for botrunner.", refused.Errors);
+        await SignInAsync();
+
+        var listed = await Botrun("list", "--server", "local", "--owner", "DESIGN");
+        Assert.Equal(0, listed.Code);
+        Assert.Matches(@"highcard .* designer +High Card", listed.Report);
+        Assert.Contains("0 project(s).", (await Botrun("list", "--server", "local", "--name", "no such game")).Report);
+
+        var folder = Path.Combine(stubs.Home, "export");
+        Assert.Equal(0, (await Botrun("export", "--server", "local", "--project", "highcard", "--to", folder)).Code);
+        var project = Path.Combine(StandInsFixture.Projects, "highcard");
+        var files = Directory.EnumerateFiles(project, "*", SearchOption.AllDirectories)
+            .Select(f => Path.GetRelativePath(project, f)).Where(f => f != ProjectStore.MetadataFile).Order();
+        Assert.Equal(files, Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(folder, f)).Order());
+        Assert.All(files, f => Assert.Equal(File.ReadAllText(Path.Combine(project, f)), File.ReadAllText(Path.Combine(folder, f))));
+
+        var fromFolder = await Botrun("run", "--folder", folder, "--games", "2");
+        var fromServer = await Botrun("run", "--server", "local", "--project", "highcard", "--games", "2");
+        Assert.Equal((0, 0), (fromFolder.Code, fromServer.Code));
+        Assert.Contains("2/2 game(s) finished.", fromServer.Report);
+        Assert.EndsWith(fromFolder.Report, fromServer.Report);
     }
 
     [Fact]
-    public async Task Table_played_through_the_lobby_is_stored_with_its_turns_and_ended()
+    public async Task TableStoresOneGameThatReplayPlaysBackToTheSameOutcome()
     {
-        var login = stubs.Profile("table.key");
-        Assert.True(await login.Login("botrunner", "botrunner-pw"));
-        await using var sp = new ServiceCollection().AddLogging().AddSingleton<ILogin>(login)
-            .AddTablesMgrClient(StandInsFixture.Local.TablesMgrUrl).AddBgWebSocket().AddLobbyInGame().BuildServiceProvider();
-        var lobby = sp.GetRequiredService<ILobbyInGame>();
-        var tables = sp.GetRequiredService<ITablesMgrApi>();
-        var joined = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        var activated = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        lobby.PlayersChanged += (_, after) => { if (after.Any(p => p.UserUid == login.UserUid())) joined.TrySetResult(); };
-        lobby.TableActivation += (_, _, _) => { activated.TrySetResult(); return Task.CompletedTask; };
-        using var cts = new CancellationTokenSource();
-        var run = lobby.RunAsync(cts.Token);
+        await SignInAsync();
 
-        var created = await lobby.SendCreateTable(new TableInfo("stand-in table")
-            { CreatorId = login.UserUid(), NbPlayers = 2, ClientActivated = true, GameUid = "highcard", Seed = 7, PlayfieldUid = "hc" });
-        await joined.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        await lobby.SendActivateTable();
-        await activated.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        var first = await lobby.SendPlay(0, "p1", JObject.Parse("""{"move":"a"}"""));
-        var outOfTurn = await lobby.SendPlay(5, "p2", JObject.Parse("""{"move":"z"}"""));
-        var second = await lobby.SendPlay(1, "p2", JObject.Parse("""{"move":"b"}"""));
-        await lobby.SendEndTable([]);
-        var stored = await tables.GetTable(created.Uid);
-        var players = await tables.GetTablePlayers(created.Uid);
-        await cts.CancelAsync();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        var table = await Botrun("table", "--server", "local", "--project", "highcard", "--seed", "3");
+        Assert.Equal(0, table.Code);
+        var uid = Regex.Match(table.Report, @"Created table (\S+)").Groups[1].Value;
+        var turns = Regex.Match(table.Report, @"(\d+) turn\(s\) played").Groups[1].Value;
+        Assert.Contains($"status ended, {turns} turn(s) stored, {turns}/{turns} payloads identical", table.Report);
 
-        Assert.True(first.IsValid && second.IsValid);
-        Assert.False(outOfTurn.IsValid);
-        Assert.Equal(1, outOfTurn.ExpectedTurnIndex);
-        Assert.Equal("ended", stored.Status);
-        Assert.Equal(7UL, stored.Seed);
-        Assert.Equal(["a", "b"], stored.GameState.Turns.Select(t => (string)((JObject)t.Payload)["move"]!));
-        var me = Assert.Single(players);
-        Assert.Equal((login.UserUid(), 1), (me.UserUid, me.Index));
-        Assert.All(stored.GameState.Turns, t => Assert.Equal(me.Uid, t.PlayerUid));
-        Assert.Null(await tables.GetTable("table-none"));
+        var replay = await Botrun("replay", uid, "--server", "local");
+        Assert.Equal(0, replay.Code);
+        var outcome = Regex.Match(table.Report, @"\(seed 3\): (.+), \d+ actions").Groups[1].Value;
+        Assert.Contains($"Replayed {turns}/{turns} turn(s): {outcome}", replay.Report);
+        var missing = await Botrun("replay", "table-none", "--server", "local");
+        Assert.Equal(1, missing.Code);
+        Assert.Contains("table table-none not found on local.", missing.Errors);
     }
 }
