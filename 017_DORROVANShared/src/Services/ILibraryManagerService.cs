@@ -25,7 +25,7 @@ public interface ILibraryManagerService
     Task<bool> MoveFolderAsync(string catalogUid, string catalogType, string folderId, string targetParentFolderId);
     Task<string?> GetCatalogTypeForFolderAsync(string folderId, string catalogUid);
     Task<bool> HasWriteAccessInCatalog(string catalogUid);
-    Task SaveFolderManifestAsync(string catalogUid, LibraryFolderManifest folderManifest, string catalogType);
+    Task<bool> SaveFolderManifestAsync(string catalogUid, LibraryFolderManifest folderManifest, string catalogType);
 
     string ComposeImageEnvelopePath(string envelopeId);
     string CreateAndSerializeImageEnvelope(string envelopeId, string fileName, string originalAssetPath, long byteSize, string createdBy, string catalogUid);
