@@ -167,4 +167,22 @@ public class SceneMathTests
         Assert.Equal(7f, shadow.distance, 3);
         Assert.Contains("Future.Effect", read.ToJson());
     }
+
+    [Fact]
+    public void DeckFanFingerprintFollowsTheAtlasBytesUntilTheAtlasIsOutdated()
+    {
+        var atlas = new AtlasInfo { AssetPath = "cards/a.png", ContentHash = "bytes-1" };
+        var group = new DeckGenerationGroup { Id = "g1", CardInstances = { new CardInstanceData(), new CardInstanceData() }, ThumbnailAtlas = atlas };
+        var deck = new DeckDefinition { GenerationGroups = { group } };
+        int Version(string path) => path == "cards/group_g1.atlas.png" ? 4 : -1;
+
+        string first = DeckThumbnailFreshness.ComputeContentFingerprint(deck, Version)!;
+        atlas.ContentHash = "bytes-2";
+        string second = DeckThumbnailFreshness.ComputeContentFingerprint(deck, Version)!;
+        Assert.False(DeckThumbnailFreshness.IsFresh(first, second));
+        Assert.EndsWith("|rows:2", second);
+
+        atlas.IsOutdated = true;
+        Assert.EndsWith("atlas:cards/group_g1.atlas.png:4|rows:2", DeckThumbnailFreshness.ComputeContentFingerprint(deck, Version));
+    }
 }
