@@ -436,7 +436,8 @@ namespace DORROVAN.Shared.SFX
                     ["a"] = st.Color.a,
                     ["pos"] = st.Position
                 });
-            // All three radial styles (the circle and the two ovals) map to "radial"; every other style is treated as linear.
+            // All three radial styles (the circle and the two ovals) map to "radial"; every other
+            // style is treated as linear.
             bool radial = grad.Style == GradientFillStyle.Circle
                 || grad.Style == GradientFillStyle.OvalHorizontal
                 || grad.Style == GradientFillStyle.OvalVertical;
