@@ -1,6 +1,7 @@
 using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Data.SFX;
 using DORROVAN.Shared.Geometry;
+using DORROVAN.Shared.Models;
 using DORROVAN.Shared.Scene;
 using DORROVAN.Shared.Scene.Logic;
 using DORROVAN.Shared.SFX;
@@ -127,5 +128,61 @@ public class SceneMathTests
         var fit = LabelAutoSizeLogic.ComputeBox(new TextMetricsMm(25f, 10f), AxisAutoSize.Fit, AxisAutoSize.Fit, 0f, CardAnchorPoint.BottomRight, 30f, 30f);
         Assert.Equal((25f, 20f), (fit.WidthMm, fit.HeightMm));
         Assert.Equal((5f, 10f), (fit.OffsetXMm, fit.OffsetYMm));
+    }
+
+    [Fact]
+    public void DeckSettingsSizeARoundCardByRadiusAndKeepEachCorner()
+    {
+        var deck = new DeckSettingsModel();
+        Assert.Empty(deck.DimensionModes);
+        deck.SetCornerRadius(CornerPosition.TopRight, 5f);
+        var size = deck.CreateCardSizeData();
+        Assert.False(size.UseUniformCorners);
+        Assert.Equal((3f, 5f), (size.TopLeftCornerRadius, size.TopRightCornerRadius));
+
+        deck.SelectShape(CardShapeKind.Circle);
+        Assert.Equal(new[] { DeckDimensionMode.Radius, DeckDimensionMode.Diameter }, deck.DimensionModes);
+        Assert.Equal(DeckDimensionMode.Radius, deck.DimensionMode);
+        deck.SetDimensionValue(30f);
+        Assert.Equal((60f, 60f), (deck.Width, deck.Height));
+        deck.SetDimensionMode(DeckDimensionMode.Diameter);
+        Assert.Equal(60f, deck.DimensionValueMm);
+        var circle = Assert.IsType<CircleData>(deck.CreateCardSizeData().OutlineShape);
+        Assert.Equal(30f, circle.Radius);
+    }
+
+    [Fact]
+    public void SfxProjectDefaultsKeepOneEnabledTemplatePerEffectAndUnknownEntries()
+    {
+        var defaults = new SfxProjectDefaults();
+        defaults.SetDefaultFor(new DropShadowData { distance = 4f, enabled = false });
+        defaults.SetDefaultFor(new DropShadowData { distance = 7f });
+        var json = Newtonsoft.Json.Linq.JObject.Parse(defaults.ToJson());
+        ((Newtonsoft.Json.Linq.JArray)json["effects"]!).Add(new Newtonsoft.Json.Linq.JObject { ["$type"] = "Future.Effect, WelroTo", ["x"] = 1 });
+
+        var read = SfxProjectDefaults.FromJson(json.ToString());
+
+        var shadow = Assert.IsType<DropShadowData>(Assert.Single(read.Effects));
+        Assert.True(shadow.enabled);
+        Assert.Equal(7f, shadow.distance, 3);
+        Assert.Contains("Future.Effect", read.ToJson());
+    }
+
+    [Fact]
+    public void DeckFanFingerprintFollowsTheAtlasBytesUntilTheAtlasIsOutdated()
+    {
+        var atlas = new AtlasInfo { AssetPath = "cards/a.png", ContentHash = "bytes-1" };
+        var group = new DeckGenerationGroup { Id = "g1", CardInstances = { new CardInstanceData(), new CardInstanceData() }, ThumbnailAtlas = atlas };
+        var deck = new DeckDefinition { GenerationGroups = { group } };
+        int Version(string path) => path == "cards/group_g1.atlas.png" ? 4 : -1;
+
+        string first = DeckThumbnailFreshness.ComputeContentFingerprint(deck, Version)!;
+        atlas.ContentHash = "bytes-2";
+        string second = DeckThumbnailFreshness.ComputeContentFingerprint(deck, Version)!;
+        Assert.False(DeckThumbnailFreshness.IsFresh(first, second));
+        Assert.EndsWith("|rows:2", second);
+
+        atlas.IsOutdated = true;
+        Assert.EndsWith("atlas:cards/group_g1.atlas.png:4|rows:2", DeckThumbnailFreshness.ComputeContentFingerprint(deck, Version));
     }
 }
