@@ -119,6 +119,7 @@ namespace DORROVAN.Shared.Data
 			try
 			{
 				// Resolve the AssetsApi by catalog type hint, falling back to header lookup
+				EnsureAssetsApiAvailable();
 				var typeHint = !string.IsNullOrEmpty(catalogTypeHint)
 					? catalogTypeHint
 					: (GetCatalogTypeFromHeaders(catalogUid) ?? "gameproject");
