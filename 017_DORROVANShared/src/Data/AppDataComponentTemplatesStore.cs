@@ -29,8 +29,8 @@ public sealed class AppDataComponentTemplatesStore : IComponentTemplatesStore
     {
         // The thumbnail data URL is decoded to bytes here, so the catalog never handles the URL
         // string itself.
-        var (outcome, _) = await _catalog.AddComponentTemplateAsync(category, sourceProjectUid, sourceAssetPath,
-            metadata, CatalogService.DataUrlBytes(metadata.ThumbnailDataUrl));
+        var (outcome, _) = await _catalog.AddComponentTemplateAsync(sourceProjectUid, sourceAssetPath,
+            CatalogService.DataUrlBytes(metadata.ThumbnailDataUrl), metadata, category);
         return Notify(outcome);
     }
 

@@ -376,6 +376,111 @@ namespace DORROVAN.Shared.Data
             }
         }
 
+        /// <summary>The templates in the shared catalog, by position, each with its cover as a data URL.</summary>
+        public async Task<IReadOnlyList<ComponentTemplateInfo>> ListComponentTemplatesAsync()
+        {
+            var (api, catalogUid) = await TemplatesCatalogAsync().ConfigureAwait(false);
+            if (api is null || catalogUid is null)
+                return Array.Empty<ComponentTemplateInfo>();
+            var assets = api.GetAssetsApi();
+            var index = await ReadTemplatesIndexAsync(assets, catalogUid).ConfigureAwait(false);
+            var result = new List<ComponentTemplateInfo>();
+            foreach (var row in index.Templates.OrderBy(t => t.Position))
+            {
+                string thumbnail = null;
+                if (!string.IsNullOrEmpty(row.Cover))
+                {
+                    try
+                    {
+                        var info = await assets.GetLatestAssetInfoAsync(catalogUid, row.Cover).ConfigureAwait(false);
+                        var bytes = info == null ? null : await assets.GetAsBytesAsync(catalogUid, info).ConfigureAwait(false);
+                        if (bytes is { Length: > 0 })
+                            thumbnail = $"data:{ImageMime(bytes)};base64,{Convert.ToBase64String(bytes)}";
+                    }
+                    catch (Exception ex)
+                    {
+                        DLogger.LogWarning(this, $"[Templates] cover of '{row.Name}' unreadable: {ex.Message}");
+                    }
+                }
+                result.Add(ToInfo(row, thumbnail, row.CardCount));
+            }
+            return result;
+        }
+
+        /// <summary>Changes a template's name, description, position and visibility, and its cover when one is given.</summary>
+        public async Task<TemplateWriteOutcome> UpdateComponentTemplateAsync(string id, ComponentTemplateMetadata metadata, byte[] customCover)
+        {
+            var (api, catalogUid) = await TemplatesCatalogAsync().ConfigureAwait(false);
+            if (api is null || catalogUid is null)
+                return TemplateWriteOutcome.NoCatalog;
+            if (!await AcquireTemplatesGrantAsync(api, catalogUid).ConfigureAwait(false))
+                return TemplateWriteOutcome.NotAllowed;
+            var assets = api.GetAssetsApi();
+            string coverPath = null;
+            if (customCover is { Length: > 0 })
+            {
+                coverPath = TemplateFolder(id) + "_cover" + ImageExt(customCover);
+                await assets.SaveBinaryAssetAsync(catalogUid, coverPath, customCover).ConfigureAwait(false);
+            }
+            return await UpdateTemplatesIndexAsync(assets, catalogUid, index =>
+            {
+                var row = index.Templates.Find(t => t.Id == id);
+                if (row == null) return IndexChange.Refused;
+                row.Name = metadata.Name;
+                row.Description = metadata.Description;
+                row.Position = metadata.Position;
+                row.Visibility = metadata.Visibility;
+                if (coverPath != null) row.Cover = coverPath;
+                return IndexChange.Write;
+            }).ConfigureAwait(false);
+        }
+
+        /// <summary>Removes a template from the index, then its files.</summary>
+        public async Task<TemplateWriteOutcome> DeleteComponentTemplateAsync(string id)
+        {
+            var (api, catalogUid) = await TemplatesCatalogAsync().ConfigureAwait(false);
+            if (api is null || catalogUid is null)
+                return TemplateWriteOutcome.NoCatalog;
+            if (!await AcquireTemplatesGrantAsync(api, catalogUid).ConfigureAwait(false))
+                return TemplateWriteOutcome.NotAllowed;
+            var assets = api.GetAssetsApi();
+            TemplateRow removed = null;
+            var outcome = await UpdateTemplatesIndexAsync(assets, catalogUid, index =>
+            {
+                var row = index.Templates.Find(t => t.Id == id);
+                if (row == null) return IndexChange.AlreadyDone;
+                index.Templates.Remove(row);
+                removed = row;
+                return IndexChange.Write;
+            }).ConfigureAwait(false);
+            if (outcome == TemplateWriteOutcome.Done && removed != null)
+            {
+                var paths = removed.Files.Select(f => TemplateFolder(id) + f).ToList();
+                if (!string.IsNullOrEmpty(removed.Cover)) paths.Add(removed.Cover);
+                await DeleteTemplateFilesAsync(assets, catalogUid, paths).ConfigureAwait(false);
+            }
+            return outcome;
+        }
+
+        /// <summary>The bytes of a base64 data URL ("data:image/png;base64,…"); null for anything else.</summary>
+        public static byte[] DataUrlBytes(string dataUrl)
+        {
+            if (string.IsNullOrEmpty(dataUrl) || !dataUrl.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
+                return null;
+            int comma = dataUrl.IndexOf(',');
+            if (comma < 0 || !dataUrl.Substring(0, comma).EndsWith(";base64", StringComparison.OrdinalIgnoreCase))
+                return null;
+            try { return Convert.FromBase64String(dataUrl.Substring(comma + 1)); }
+            catch (FormatException) { return null; }
+        }
+
+        // The default icons the icon provider handed out, by icon type.
+        private static readonly ConcurrentDictionary<string, byte[]> s_DefaultIconBytes = new ConcurrentDictionary<string, byte[]>();
+
+        /// <summary>True when the bytes are the default icon of the type that this process gave a new component as its thumbnail.</summary>
+        public static bool IsDefaultIconBytes(string iconType, byte[] bytes)
+            => bytes != null && s_DefaultIconBytes.TryGetValue(iconType, out var icon) && bytes.AsSpan().SequenceEqual(icon);
+
         private static ComponentTemplateInfo ToInfo(TemplateRow row, string thumbnailDataUrl, int? cardCount)
             => new ComponentTemplateInfo(row.Id, row.Category, row.Name, row.Description, row.Position, row.Visibility,
                 thumbnailDataUrl, row.SourceProjectUid, row.SourceAssetPath, row.DiceSides, cardCount);

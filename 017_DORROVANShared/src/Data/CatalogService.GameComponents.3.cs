@@ -190,6 +190,7 @@ namespace DORROVAN.Shared.Data
 			{
 				// Get default icon bytes from platform-owned provider
 				var defaultThumbnailBytes = await m_IconProvider.GetIconBytesForTypeAsync(iconType);
+				if (defaultThumbnailBytes is { Length: > 0 }) s_DefaultIconBytes[iconType] = defaultThumbnailBytes;
 
 				// An empty icon is treated as no icon. Nothing is written and no asset is
 				// recorded.
