@@ -324,6 +324,7 @@ public class CatalogServiceComponentsTests
         Assert.Equal("dice", (string?)rows[0]["category"]);
         Assert.Equal(12, (int?)rows[0]["dice_sides"]);
         Assert.Equal([0, 1], rows.Select(r => (int)r["position"]!));
+        Assert.Equal(["D12", "D12 again"], (await catalog.ListComponentTemplatesAsync()).Select(t => t.Name));
         // The template's files are in the templates catalog, under its folder.
         Assert.Contains(server.Paths(LoopbackCatalogs.Templates), p => p == "templates/" + entry.Id + "/" + die);
 
