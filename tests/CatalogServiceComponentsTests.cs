@@ -362,4 +362,23 @@ public class CatalogServiceComponentsTests
         using (var session = await Session.StartAsync(server => server.Seed(Project, CatalogService.KeywordManifestFileName, "{\"Keywords\": [")))
             Assert.False((await session.Catalog.RequestKeywordManifestAsync(Project)).IsSuccess);
     }
+
+    [Fact]
+    public async Task GameRules_FirstSaveCreatesTheRulesEnvelope_ReadBackWithItsVersion_StaleVersionRefused()
+    {
+        using var session = await Session.StartAsync();
+        var catalog = session.Catalog;
+        var none = await catalog.GetGameRulesAsync(Project);
+        Assert.True(none.IsSuccess, none.Error);
+        Assert.Null(none.Value);
+
+        var saved = await catalog.SaveGameRulesAsync(Project, "# Rules", 0);
+        Assert.True(saved.IsSuccess, saved.Error);
+        Assert.NotNull(await catalog.FindRulesEnvelopePathAsync(Project));
+        var read = await catalog.GetGameRulesAsync(Project);
+        Assert.Equal(new MarkdownDocSnapshot("# Rules", saved.Value), read.Value);
+
+        Assert.False((await catalog.SaveGameRulesAsync(Project, "# Other", saved.Value + 1)).IsSuccess);
+        Assert.Equal("# Rules", (await catalog.GetGameRulesAsync(Project)).Value!.Markdown);
+    }
 }
