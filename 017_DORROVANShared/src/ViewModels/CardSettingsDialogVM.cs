@@ -245,7 +245,7 @@ namespace DORROVAN.Shared.ViewModels
         /// <summary>Sort field — drives sort indicator arrows in the header/toolbar.</summary>
         public DORROVAN.Shared.Preferences.ProjectSortField       SortField       { get; set; }
         /// <summary>Current sort direction — drives sort indicator arrows in the header/toolbar.</summary>
-        public DORROVAN.Shared.Preferences.ProjectSortDirection   SortDirection   { get; set; } = DORROVAN.Shared.Preferences.ProjectSortDirection.Descending;
+        public DORROVAN.Shared.Preferences.ProjectSortDirection   SortDirection   { get; set; } = DORROVAN.Shared.Preferences.ProjectSortDirection.Desc;
         /// <summary>Cards | Folders | Teams tab. Drives which grid RenderFromC is called.</summary>
         public DORROVAN.Shared.Preferences.GamesLibraryViewMode   ViewMode        { get; set; }
 

@@ -24,7 +24,7 @@ namespace DORROVAN.Shared.ViewModels
         /// <summary>
         /// Sort direction defaults to descending. The sort field takes its enum default.
         /// </summary>
-        public ProjectSortDirection SortDirection { get; set; } = ProjectSortDirection.Descending;
+        public ProjectSortDirection SortDirection { get; set; } = ProjectSortDirection.Desc;
         /// <summary>
         /// Each dialog or menu is shown only while its value is non-null. Setting it back to null
         /// closes it.
