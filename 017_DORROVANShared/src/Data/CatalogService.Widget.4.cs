@@ -19,7 +19,7 @@ public partial class CatalogService
     /// Best-effort removal: every failure path logs and returns without throwing, so the caller's
     /// delete proceeds and the manifest entry may remain.
     /// </summary>
-    private async System.Threading.Tasks.Task RemoveAppDataManifestEntryViaApiAsync(
+    private async System.Threading.Tasks.Task RemoveAppDataManifestEntryAsync(
         string assetPath,
         lanrovel.client.CatalogsMgr.IAssetsApi? assetsApi,
         string appDataCatalogUid)
