@@ -1,181 +1,24 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Services;
-using lanrovel.client.CatalogsMgr;
-using lanrovel.client.Network;
 using lanrovel.shared.CatalogsMgr.Models;
-using Microsoft.Extensions.Logging.Abstractions;
+using lanrovel.Tests;
 using Newtonsoft.Json.Linq;
 
 public class CatalogServiceTests
 {
-    /// <summary>
-    /// A loopback catalogs server for the projects catalog: entries, the asset manifest (allocate, save,
-    /// delete, asset info) and asset tokens; the client keeps the bytes in its local store folder.
-    /// </summary>
-    private sealed class CatalogsServer : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        private readonly object _lock = new();
-        private readonly Dictionary<string, JObject> _projects = new();
-        private readonly Dictionary<string, Dictionary<string, JObject>> _assets = new();
-        private int _version;
-        public string Url { get; }
-        public string StoreRoot { get; } = Directory.CreateTempSubdirectory("lanrovel-catalog-store").FullName;
-
-        public CatalogsServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}";
-            _listener.Prefixes.Add(Url + "/");
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
-        }
-
-        public void AddProject(string uid, string name)
-        {
-            lock (_lock)
-            {
-                _projects[uid] = new JObject { ["uid"] = uid, ["name"] = name, ["description"] = "" };
-                _assets[uid] = new Dictionary<string, JObject>();
-            }
-        }
-
-        private async Task ServeAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync(); } catch { return; }
-                string body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
-                JToken? data;
-                lock (_lock) data = Handle(ctx.Request.HttpMethod, ctx.Request.Url!, body);
-                ctx.Response.StatusCode = data == null ? 404 : 200;
-                var reply = data == null ? """{"success":false,"error_code":404}""" : new JObject { ["success"] = true, ["data"] = data }.ToString();
-                await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply));
-                ctx.Response.Close();
-            }
-        }
-
-        private JToken? Handle(string method, Uri url, string body)
-        {
-            var parts = url.AbsolutePath.Trim('/').Split('/');
-            var request = string.IsNullOrEmpty(body) ? new JObject() : JObject.Parse(body);
-            switch (parts)
-            {
-                case ["catalog", "v1", var type, "search"]:
-                    return new JObject { ["items"] = new JArray(type == "projects" ? _projects.Values.ToArray() : []) };
-                case ["catalog", "v1", "projects", "uid", var uid]:
-                    if (method == "DELETE") { _projects.Remove(uid); return new JObject(); }
-                    return _projects.GetValueOrDefault(uid);
-                case ["catalog", "v1", "projects", "new"]:
-                {
-                    var entry = (JObject)request["entry"]!;
-                    var uid = $"{request["uid_prefix"]}-{Guid.NewGuid():N}";
-                    entry["uid"] = uid;
-                    _projects[uid] = entry;
-                    _assets[uid] = new Dictionary<string, JObject>();
-                    return entry;
-                }
-                case ["catalog", "v1", _, "tokens"]:
-                    return new JObject
-                    {
-                        ["results"] = new JArray(request["items"]!.Select(i => new JObject
-                        {
-                            ["uid"] = i["uid"], ["access_level"] = i["access_level"],
-                            ["token"] = new JObject { ["access_level"] = i["access_level"], ["store_folder"] = i["uid"], ["asset_token"] = "tok", ["valid_until"] = 4102444800 },
-                        })),
-                    };
-                case ["manifest", "v1", "projects", var uid, "collection"]:
-                    return _assets.TryGetValue(uid, out var own)
-                        ? new JObject { ["version"] = _version, ["own_assets"] = new JArray(own.Values.Select(a => a.DeepClone())), ["referenced_assets"] = new JArray() }
-                        : null;
-                case ["manifest", "v1", "projects", var uid, "assetinfo"]:
-                    return _assets.GetValueOrDefault(uid)?.GetValueOrDefault(Uri.UnescapeDataString(url.Query.Split("assetpath=")[1].Split('&')[0]));
-                case ["manifest", "v1", "projects", var uid, "asset"]:
-                {
-                    var path = (string)request["asset_path"]!;
-                    switch ((string)request["operation"]!)
-                    {
-                        case "allocate":
-                            var storePath = $"{uid}/{Guid.NewGuid():N}";
-                            _allocated[(uid, path, ++_version)] = storePath;
-                            return new JObject { ["asset_path"] = path, ["store_path"] = storePath, ["version"] = _version };
-                        case "save":
-                            // A saved version keeps the store path its allocation named.
-                            int version = (int)request["version"]!;
-                            return _assets[uid][path] = new JObject
-                            {
-                                ["asset_path"] = path, ["store_path"] = _allocated[(uid, path, version)], ["version"] = version, ["last_modified"] = version,
-                            };
-                        default:
-                            _assets[uid].Remove(path);
-                            return new JObject { ["asset_path"] = path, ["version"] = ++_version };
-                    }
-                }
-            }
-            return null;
-        }
-
-        private readonly Dictionary<(string, string, int), string> _allocated = new();
-
-        public void Dispose() => _listener.Stop();
-    }
-
-    /// <summary>The host's side of the library manager: the signed-in catalogs client.</summary>
-    private sealed class HostLibraryManager(ICatalogsMgrApi catalogs) : ILibraryManagerService
-    {
-        public bool IsCatalogSystemAvailable => true;
-        public string CurrentUserUid => "user-1";
-        public string CurrentServerUrl => "http://catalogs";
-        public ICatalogApi<T> GetCatalogApi<T>(string catalogType) where T : class, ICatalogEntry => catalogs.GetCatalog<T>(catalogType);
-        public ICatalogApi<ImageCollection> GetImageCollectionsCatalogApi() => catalogs.GetCatalog<ImageCollection>("imagecollections");
-        public void ApplyGrants(string serializedGrants) => catalogs.ApplyGrants(serializedGrants);
-        public Task<bool> RenameCatalogEntryAsync(string catalogUid, string catalogType, string newName) => throw new NotSupportedException();
-        public Task<bool> RenameFolderAsync(string catalogUid, string catalogType, string folderId, string newName) => throw new NotSupportedException();
-        public Task<bool> MoveAssetToFolderAsync(string catalogUid, string catalogType, List<string> assetPaths, string targetFolderUid) => throw new NotSupportedException();
-        public Task<bool> MoveFolderAsync(string catalogUid, string catalogType, string folderId, string targetParentFolderId) => throw new NotSupportedException();
-        public Task<string?> GetCatalogTypeForFolderAsync(string folderId, string catalogUid) => throw new NotSupportedException();
-        public Task<bool> HasWriteAccessInCatalog(string catalogUid) => Task.FromResult(true);
-        public Task<bool> SaveFolderManifestAsync(string catalogUid, LibraryFolderManifest folderManifest, string catalogType) => throw new NotSupportedException();
-        public string ComposeImageEnvelopePath(string envelopeId) => throw new NotSupportedException();
-        public string CreateAndSerializeImageEnvelope(string envelopeId, string fileName, string originalAssetPath, long byteSize, string createdBy, string catalogUid) => throw new NotSupportedException();
-        public Task AddImageEnvelopeToFolderManifestAsync(string catalogUid, string envelopeAssetPath, string targetFolderId, string displayName) => throw new NotSupportedException();
-        public Task<string> UploadSvgToProjectEnvelopeAsync(string projectId, byte[]? svgBytes, string fileName, string? targetFolderId, string? catalogType = null) => throw new NotSupportedException();
-        public Task<string> UploadFileToCatalogAsync(string catalogUid, string catalogType, byte[] fileBytes, string fileName, string assetType, List<string> existingAssetNames) => throw new NotSupportedException();
-    }
-
-    private sealed class InlineDispatcher : IMainThreadDispatcher
-    {
-        public void Enqueue(Action action) => action();
-    }
-
     /// <summary>A catalog service on a fresh library data manager (its own empty cache) over the catalogs client.</summary>
-    private static async Task<(CatalogService Service, IDisposable Owner)> OpenAsync(CatalogsServer server)
+    private static async Task<(CatalogService Service, IDisposable Owner)> OpenAsync(LoopbackCatalogs server)
     {
-        ILoginWrite login = new LoginImpl();
-        login.SetAuthenticateResult(new AuthenticateResult("access-1", "alice", "user-1"));
-        var catalogs = CatalogsMgrApiFactory.Create(NullLoggerFactory.Instance, new CatalogsMgrConfig
-        {
-            CatalogsMgrEndpoint = server.Url,
-            AssetStoreRootFolder = server.StoreRoot,
-        }, login);
-        var ldm = new LibraryDataManager(new HostLibraryManager(catalogs), new InlineDispatcher(),
-            Directory.CreateTempSubdirectory("lanrovel-catalog-cache").FullName);
-        await ldm.InitializeAsync();
+        var catalogs = CatalogTestHost.SignIn(server.Endpoint, server.StoreRoot);
+        var ldm = await CatalogTestHost.OpenLibraryAsync(catalogs);
         return (new CatalogService(ldm, new HostLibraryManager(catalogs)), ldm);
     }
 
     [Fact]
     public async Task CreateFolder_SavesTheFolderManifest_ATakenNameGetsTheNextFreeSuffix()
     {
-        using var server = new CatalogsServer();
-        server.AddProject("proj1", "Project One");
+        using var server = new LoopbackCatalogs();
 
         var (writer, owner) = await OpenAsync(server);
         using (owner)
@@ -202,8 +45,7 @@ public class CatalogServiceTests
     [Fact]
     public async Task DuplicateProject_CopiesEnvelopesUnderNewIds_AndTheCopysReferencesPointAtTheCopies()
     {
-        using var server = new CatalogsServer();
-        server.AddProject("proj1", "Project One");
+        using var server = new LoopbackCatalogs();
         var imageId = Guid.NewGuid().ToString("N");
         var playfieldId = Guid.NewGuid().ToString("N");
         var imagePath = EnvelopePaths.ComposeImageEnvelopePath(imageId);

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using lanrovel.client.CatalogsMgr;
 using lanrovel.client.Network;
 using lanrovel.plugins.client;
@@ -10,6 +7,7 @@ using lanrovel.PluginsMgr;
 using lanrovel.shared.BGUI;
 using lanrovel.shared.CatalogsMgr.Models;
 using lanrovel.shared.PluginsMgr;
+using lanrovel.Tests;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -60,40 +58,26 @@ public class CatalogsAndPluginBuildTests
     [Fact]
     public async Task CatalogPaging_ReadsEveryPageOfTheListing()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
         var seen = new List<string?>();
-        var server = Task.Run(async () =>
+        // Three pages: p0 -> c1 -> c2 -> end.
+        using var server = new LoopbackServer((request, body) =>
         {
-            // Three pages: p0 -> c1 -> c2 -> end.
-            for (int i = 0; i < 3; i++)
-            {
-                var ctx = await listener.GetContextAsync();
-                seen.Add(ctx.Request.QueryString["cursor"]);
-                var next = i < 2 ? $"\"c{i + 1}\"" : "null";
-                var body = $$$"""{"success":true,"data":{"next_cursor":{{{next}}},"items":[{"uid":"p{{{2 * i}}}"},{"uid":"p{{{2 * i + 1}}}"}]}}""";
-                var bytes = Encoding.UTF8.GetBytes(body);
-                ctx.Response.ContentType = "application/json";
-                await ctx.Response.OutputStream.WriteAsync(bytes);
-                ctx.Response.Close();
-            }
+            var cursor = request.QueryString["cursor"];
+            seen.Add(cursor);
+            int i = cursor == null ? 0 : int.Parse(cursor[1..]);
+            var next = i < 2 ? $"\"c{i + 1}\"" : "null";
+            return $$$"""{"next_cursor":{{{next}}},"items":[{"uid":"p{{{2 * i}}}"},{"uid":"p{{{2 * i + 1}}}"}]}""";
         });
 
         using var mgr = CatalogsMgrApiFactory.Create(NullLoggerFactory.Instance, new CatalogsMgrConfig
         {
-            CatalogsMgrEndpoint = $"http://127.0.0.1:{port}",
+            CatalogsMgrEndpoint = server.Url,
             AssetStoreRootFolder = Path.Combine(Path.GetTempPath(), "lanrovel-test-assets"),
         }, new LoginImpl());
 
         var uids = new List<string>();
         await foreach (var p in mgr.GetCatalog<GameProject>("projects").AllEntries(pageSize: 2))
             uids.Add(p.Uid);
-        await server;
 
         Assert.Equal(["p0", "p1", "p2", "p3", "p4", "p5"], uids);
         Assert.Equal([null, "c1", "c2"], seen);

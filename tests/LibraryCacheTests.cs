@@ -1,25 +1,12 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Data.Cache;
 using DORROVAN.Shared.Data.Storage;
-using DORROVAN.Shared.Services;
-using lanrovel.client.CatalogsMgr;
-using lanrovel.client.Network;
-using lanrovel.shared.CatalogsMgr.Models;
-using Microsoft.Extensions.Logging.Abstractions;
+using lanrovel.Tests;
 
 public class LibraryCacheTests
 {
-    private static string TempDir()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "lanrovel-ldm-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     private static async Task<T> Eventually<T>(Func<Task<T>> probe, Func<T, bool> done)
     {
         var value = await probe();
@@ -34,7 +21,7 @@ public class LibraryCacheTests
     [Fact]
     public async Task DiskCache_StoresReadsBackAndDropsExpiredAndStaleEntries()
     {
-        var root = TempDir();
+        var root = CatalogTestHost.TempDir();
         var fresh = LibraryRequestKey.CreateAddressBased(RequestType.RawBytes, "cat", "cards/ace.json");
         var expired = LibraryRequestKey.CreateAddressBased(RequestType.RawBytes, "cat", "cards/old.json");
         using (var disk = new DiskCacheManager(root))
@@ -123,85 +110,33 @@ public class LibraryCacheTests
         Assert.False(flaky.IsDirty("deck"));
     }
 
-    /// <summary>The host's side of the library manager: the signed-in catalogs client.</summary>
-    private sealed class HostLibraryManager(ICatalogsMgrApi catalogs) : ILibraryManagerService
-    {
-        public bool IsCatalogSystemAvailable => true;
-        public string CurrentUserUid => "user-1";
-        public string CurrentServerUrl => "http://catalogs";
-        public ICatalogApi<T> GetCatalogApi<T>(string catalogType) where T : class, ICatalogEntry => catalogs.GetCatalog<T>(catalogType);
-        public ICatalogApi<ImageCollection> GetImageCollectionsCatalogApi() => catalogs.GetCatalog<ImageCollection>("imagecollections");
-        public void ApplyGrants(string serializedGrants) => catalogs.ApplyGrants(serializedGrants);
-        public Task<bool> RenameCatalogEntryAsync(string catalogUid, string catalogType, string newName) => throw new NotSupportedException();
-        public Task<bool> RenameFolderAsync(string catalogUid, string catalogType, string folderId, string newName) => throw new NotSupportedException();
-        public Task<bool> MoveAssetToFolderAsync(string catalogUid, string catalogType, List<string> assetPaths, string targetFolderUid) => throw new NotSupportedException();
-        public Task<bool> MoveFolderAsync(string catalogUid, string catalogType, string folderId, string targetParentFolderId) => throw new NotSupportedException();
-        public Task<string?> GetCatalogTypeForFolderAsync(string folderId, string catalogUid) => throw new NotSupportedException();
-        public Task<bool> HasWriteAccessInCatalog(string catalogUid) => throw new NotSupportedException();
-        public Task<bool> SaveFolderManifestAsync(string catalogUid, LibraryFolderManifest folderManifest, string catalogType) => throw new NotSupportedException();
-        public string ComposeImageEnvelopePath(string envelopeId) => throw new NotSupportedException();
-        public string CreateAndSerializeImageEnvelope(string envelopeId, string fileName, string originalAssetPath, long byteSize, string createdBy, string catalogUid) => throw new NotSupportedException();
-        public Task AddImageEnvelopeToFolderManifestAsync(string catalogUid, string envelopeAssetPath, string targetFolderId, string displayName) => throw new NotSupportedException();
-        public Task<string> UploadSvgToProjectEnvelopeAsync(string projectId, byte[]? svgBytes, string fileName, string? targetFolderId, string? catalogType = null) => throw new NotSupportedException();
-        public Task<string> UploadFileToCatalogAsync(string catalogUid, string catalogType, byte[] fileBytes, string fileName, string assetType, List<string> existingAssetNames) => throw new NotSupportedException();
-    }
-
-    private sealed class InlineDispatcher : IMainThreadDispatcher
-    {
-        public void Enqueue(Action action) => action();
-    }
-
     [Fact]
     public async Task LibraryDataManager_ReadsFolderManifestAndAssetFromCatalogs_SecondReadFromCache()
     {
-        var storeRoot = TempDir();
+        var storeRoot = CatalogTestHost.TempDir();
         Directory.CreateDirectory(Path.Combine(storeRoot, "proj1"));
         File.WriteAllText(Path.Combine(storeRoot, "proj1", "folders.v1"),
             """{"version":1,"folders":[{"folderUid":"f1","name":"Cards"}],"folderAssets":[{"folderUid":"f1","assetPath":"cards/ace.json","displayName":"Ace"}]}""");
         var aceFile = Path.Combine(storeRoot, "proj1", "ace.v2");
         File.WriteAllText(aceFile, """{"rank":"A"}""");
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
         var hits = new ConcurrentQueue<string>();
-        _ = Task.Run(async () =>
+        using var server = new LoopbackServer((request, body) =>
         {
-            while (listener.IsListening)
+            var path = request.Url!.AbsolutePath;
+            hits.Enqueue(path);
+            return path switch
             {
-                HttpListenerContext ctx;
-                try { ctx = await listener.GetContextAsync(); } catch { return; }
-                var path = ctx.Request.Url!.AbsolutePath;
-                hits.Enqueue(path);
-                string? data = path switch
-                {
-                    "/catalog/v1/projects/search" => """{"next_cursor":null,"items":[{"uid":"proj1","name":"Project One"}]}""",
-                    "/catalog/v1/imagecollections/search" => """{"next_cursor":null,"items":[]}""",
-                    "/manifest/v1/projects/proj1/collection" => """{"version":3,"own_assets":[{"asset_path":"_folders.json","store_path":"proj1/folders.v1","version":1},{"asset_path":"cards/ace.json","store_path":"proj1/ace.v2","version":2}],"referenced_assets":[]}""",
-                    "/catalog/v1/projects/tokens" => """{"results":[{"uid":"proj1","access_level":"ro","token":{"access_level":"ro","store_folder":"proj1","asset_token":"tok-1","valid_until":4102444800}}]}""",
-                    _ => null,
-                };
-                ctx.Response.StatusCode = data == null ? 404 : 200;
-                var body = Encoding.UTF8.GetBytes(data == null ? """{"success":false,"error_code":404}""" : $$"""{"success":true,"data":{{data}}}""");
-                ctx.Response.ContentType = "application/json";
-                await ctx.Response.OutputStream.WriteAsync(body);
-                ctx.Response.Close();
-            }
+                "/catalog/v1/projects/search" => """{"next_cursor":null,"items":[{"uid":"proj1","name":"Project One"}]}""",
+                "/catalog/v1/imagecollections/search" => """{"next_cursor":null,"items":[]}""",
+                "/manifest/v1/projects/proj1/collection" => """{"version":3,"own_assets":[{"asset_path":"_folders.json","store_path":"proj1/folders.v1","version":1},{"asset_path":"cards/ace.json","store_path":"proj1/ace.v2","version":2}],"referenced_assets":[]}""",
+                "/catalog/v1/projects/tokens" => """{"results":[{"uid":"proj1","access_level":"ro","token":{"access_level":"ro","store_folder":"proj1","asset_token":"tok-1","valid_until":4102444800}}]}""",
+                _ => null,
+            };
         });
 
-        ILoginWrite login = new LoginImpl();
-        login.SetAuthenticateResult(new AuthenticateResult("access-1", "alice", "user-1"));
-        using var catalogs = CatalogsMgrApiFactory.Create(NullLoggerFactory.Instance, new CatalogsMgrConfig
-        {
-            CatalogsMgrEndpoint = $"http://127.0.0.1:{port}",
-            AssetStoreRootFolder = storeRoot,
-        }, login);
-        using var ldm = new LibraryDataManager(new HostLibraryManager(catalogs), new InlineDispatcher(), TempDir());
-        await ldm.InitializeAsync();
+        using var catalogs = CatalogTestHost.SignIn(server.Url, storeRoot);
+        using var ldm = await CatalogTestHost.OpenLibraryAsync(catalogs);
         Assert.Equal("gameproject", ldm.TryGetCatalogTypeFromHeaders("proj1"));
 
         var folders = await ldm.RequestFolderManifestAndWaitAsync("proj1");
@@ -220,6 +155,5 @@ public class LibraryCacheTests
         Assert.Equal(first, second);
         Assert.Equal(served, hits.Count);
         Assert.Single(hits, h => h == "/catalog/v1/projects/tokens");
-        listener.Stop();
     }
 }
