@@ -1,6 +1,7 @@
 namespace DORROVAN.Shared.Scene;
 
-/// <summary>A scene landing pad's layout: LandingPadElementData.TableauLayout's values, plus FanSpread for a fanned hand.</summary>
+/// <summary>A scene landing pad's layout: LandingPadElementData.TableauLayout's values, plus FanSpread for a fanned hand.
+/// FanSpread is 1, the hand behaviour (LandingPadBehaviorType.Hand) that CardReceiverLogic passes on to the fan placement.</summary>
 public enum SceneTableauLayout
 {
     Down,
@@ -10,5 +11,5 @@ public enum SceneTableauLayout
     Staircase,
     CenterHorizontal,
     CenterVertical,
-    FanSpread,
+    FanSpread = 1,
 }

@@ -283,7 +283,7 @@ public class CardReceiverLogic
             for (int i = 0; i < count; i++)
             {
                 var placement = LandingPadLayoutLogic.CalculateCardPlacement(
-                    (int)ReceiverVerticalBehavior.Normal,
+                    BehaviorType,
                     FanCards,
                     FirstCardPosition,
                     VectorBetweenCards,
