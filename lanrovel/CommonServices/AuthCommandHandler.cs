@@ -44,8 +44,8 @@ public sealed class AuthCommandHandler(LocalAuthManager auth, ILogger logger)
     private static string? Ask(string prompt, bool secret)
     {
         Console.Error.Write(prompt);
-        if (Console.IsInputRedirected) return secret ? Console.ReadLine() : Console.ReadLine()?.Trim();
         if (!secret) return Console.ReadLine()?.Trim();
+        if (Console.IsInputRedirected) return Console.ReadLine();
         var text = new StringBuilder();
         for (var key = Console.ReadKey(true); key.Key != ConsoleKey.Enter; key = Console.ReadKey(true))
         {
