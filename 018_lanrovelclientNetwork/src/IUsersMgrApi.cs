@@ -7,7 +7,7 @@ using lanrovel.shared.ClientServer.Users.UserPk;
 namespace lanrovel.client.Network;
 
 /// <summary>
-/// The UsersMgr and InteractionsMgr REST calls, one method per endpoint (see UsersMgrApiImpl).
+/// The UsersMgr and InteractionsMgr REST calls the client makes, one method per endpoint (see UsersMgrApiImpl).
 /// Calls that take an access token send it as a bearer header on that request only.
 /// </summary>
 public interface IUsersMgrApi
@@ -42,24 +42,12 @@ public interface IUsersMgrApi
     Task<AuthenticatedUserInfo> UserPkLoginVerifyAsync(UserPkLoginRequest request);
     Task<AuthenticatedUserInfo> UserPkAssociateAsync(UserPkAssociateRequest request, string accessToken);
     Task UserPkDissociateAsync(string accessToken);
-    Task<string> GetJwksAsync();
     Task<CursorPagedList<AdminUserListResponse>?> ListTestUsersAsync(string? usernamePrefix, int pageSize, string? cursor, string accessToken);
     Task<CursorPagedList<AdminUserListResponse>?> ListUsersAsync(string? usernameFilter, int pageSize, string? cursor, string accessToken);
     Task<TestUsersCreatedResponse?> CreateTestUsersAsync(List<string> usernames, string accessToken);
     Task<TestUsersCreatedResponse?> GenerateTestUsersAsync(string prefix, int count, string accessToken, List<string>? addedRoles = null);
     Task<TestCleanupResponse?> CleanupGeneratedUsersAsync(string prefix, string accessToken);
     Task<User?> CreateOrUpdateManagedUserAsync(string username, string? password, string? roles, string? category, string? uid, string accessToken);
-    Task AdminAssociateMailOtpAsync(string username, string email, string accessToken);
-    Task AdminDissociateMailOtpAsync(string username, string email, string accessToken);
-    Task<AdminUserListResponse?> AdminGetUserByEmailAsync(string email, string accessToken);
-    Task<User> AdminSetPasswordAsync(string username, string password, string accessToken);
-    Task<User> AdminSetRolesAsync(string username, List<string> roles, string accessToken);
-    Task<RenamedUser> AdminSetUsernameAsync(string username, string newUsername, string accessToken);
-    Task<User> AdminSetUsernameChangeAllowedAsync(string username, bool allowed, string accessToken);
-    Task AdminGisDissociateAsync(string username, string gisUid, string accessToken);
-    Task AdminUserPkDissociateAsync(string username, string accessToken);
-    Task<List<AdminTokenInfo>?> AdminGetUserTokensAsync(string username, string accessToken);
-    Task AdminRevokeUserTokensAsync(string username, string? tokenFingerprint, string accessToken);
     Task<GrantAccount?> CreateGrantAccountAsync(CreateGrantAccountRequest request, string accessToken);
     Task RevokeGrantAccountAsync(string grantId, string accessToken);
     Task<List<GrantAccount>> ListMyGrantAccountsAsync(string accessToken);
