@@ -17,9 +17,12 @@ public sealed class UIUpdate
     public bool? Visible { get; set; }
     public Highlight? Highlight { get; set; }
 
-    /// <summary>Key under which a label's text is cached, e.g. "0_13_0".</summary>
+    /// <summary>
+    /// Key under which a label's text is cached: "group:sequence" for container 0 (e.g. "5:0", as
+    /// EngineDiagnostics reads it), with "container:" in front for any other container.
+    /// </summary>
     public static string LabelCacheKey(int containerIndex, int groupIndex, int sequenceIndex)
-        => $"{containerIndex}_{groupIndex}_{sequenceIndex}";
+        => (containerIndex == 0 ? "" : $"{containerIndex}:") + $"{groupIndex}:{sequenceIndex}";
 
     public string LabelCacheKey() => LabelCacheKey(ContainerIndex, GroupIndex, SequenceIndex);
 }
