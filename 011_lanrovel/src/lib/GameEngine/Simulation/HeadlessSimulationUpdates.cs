@@ -18,7 +18,7 @@ public sealed class HeadlessSimulationUpdates : IRuleEngineUpdates
 {
     private readonly List<DorrovanComponentInfo> _components;
     private readonly List<DeckInfo> _decks;
-    private readonly Dictionary<string, string> _labels = new();
+    private readonly EngineLabelStore _labels = new();
     private readonly List<IStandaloneTurn> _sentTurns = new();
     private Random _random;
 
@@ -39,7 +39,7 @@ public sealed class HeadlessSimulationUpdates : IRuleEngineUpdates
     }
 
     /// <summary>Label text by <see cref="UIUpdate.LabelCacheKey()"/>; a later write replaces an earlier one.</summary>
-    public IReadOnlyDictionary<string, string> Labels => _labels;
+    public IReadOnlyDictionary<string, string> Labels => _labels.Live;
 
     /// <summary>The turns the engine sent, in order.</summary>
     public IReadOnlyList<IStandaloneTurn> SentTurns => _sentTurns;
@@ -53,9 +53,8 @@ public sealed class HeadlessSimulationUpdates : IRuleEngineUpdates
     {
         get
         {
-            if (!_labels.TryGetValue(UIUpdate.LabelCacheKey(0, (int)LabelSequenceID.GameFSMState, 0), out var phase)
-                || !_labels.TryGetValue(UIUpdate.LabelCacheKey(0, (int)LabelSequenceID.WhoseMove, 0), out var whose)
-                || !int.TryParse(whose, out var seat))
+            if (_labels.Get((int)LabelSequenceID.GameFSMState) is not { } phase
+                || !int.TryParse(_labels.Get((int)LabelSequenceID.WhoseMove), out var seat))
                 return null;
             return new HeadlessFsmSnapshot(phase, seat, "");
         }
@@ -96,7 +95,7 @@ public sealed class HeadlessSimulationUpdates : IRuleEngineUpdates
         if (update.ComponentType == "Label")
         {
             // An update without text only shows or hides the label; its text stays.
-            if (update.Text is not null) _labels[update.LabelCacheKey()] = update.Text;
+            if (update.Text is not null) _labels.Set(update);
             return;
         }
         if (update.ComponentType == "PlaybackStream")
