@@ -19,16 +19,11 @@ public struct Vec3 : IEquatable<Vec3>
     }
 
     public static Vec3 Zero => new(0f, 0f, 0f);
-    public static Vec3 One => new(1f, 1f, 1f);
 
     public static Vec3 operator +(Vec3 a, Vec3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vec3 operator -(Vec3 a, Vec3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vec3 operator -(Vec3 a) => new(-a.x, -a.y, -a.z);
     public static Vec3 operator *(Vec3 a, float s) => new(a.x * s, a.y * s, a.z * s);
     public static Vec3 operator *(float s, Vec3 a) => new(a.x * s, a.y * s, a.z * s);
-    public static Vec3 operator /(Vec3 a, float s) => new(a.x / s, a.y / s, a.z / s);
-    public static bool operator ==(Vec3 a, Vec3 b) => a.Equals(b);
-    public static bool operator !=(Vec3 a, Vec3 b) => !a.Equals(b);
 
     public bool Equals(Vec3 other) => x == other.x && y == other.y && z == other.z;
     public override bool Equals(object? obj) => obj is Vec3 v && Equals(v);
@@ -50,13 +45,6 @@ public struct Vec2 : IEquatable<Vec2>
     }
 
     public static Vec2 Zero => new(0f, 0f);
-
-    public static Vec2 operator +(Vec2 a, Vec2 b) => new(a.x + b.x, a.y + b.y);
-    public static Vec2 operator -(Vec2 a, Vec2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vec2 operator *(Vec2 a, float s) => new(a.x * s, a.y * s);
-    public static Vec2 operator *(float s, Vec2 a) => new(a.x * s, a.y * s);
-    public static bool operator ==(Vec2 a, Vec2 b) => a.Equals(b);
-    public static bool operator !=(Vec2 a, Vec2 b) => !a.Equals(b);
 
     public bool Equals(Vec2 other) => x == other.x && y == other.y;
     public override bool Equals(object? obj) => obj is Vec2 v && Equals(v);
