@@ -186,13 +186,8 @@ namespace DORROVAN.Shared.Data
         }
 
         /// <summary>Saves the folder manifest through the library data manager, which also updates its caches.</summary>
-        public async Task<bool> SaveFolderManifestAsync(string catalogUid, LibraryFolderManifest manifest, string catalogType = null)
-        {
-            if (m_DataManager == null || string.IsNullOrEmpty(catalogUid) || manifest == null)
-                return false;
-            manifest.modifiedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
-            return await m_DataManager.SaveFolderManifestAsync(catalogUid, manifest, catalogType).ConfigureAwait(false);
-        }
+        public Task<bool> SaveFolderManifestAsync(string catalogUid, LibraryFolderManifest manifest, string catalogType = null)
+            => m_DataManager?.SaveFolderManifestAsync(catalogUid, manifest, catalogType) ?? Task.FromResult(false);
 
         // Lookups CatalogService.5 makes on the data manager it is handed.
         private sealed class CatalogRegistryState
