@@ -483,14 +483,10 @@ namespace DORROVAN.Shared.Data
         private static bool StartsWith(byte[] bytes, params byte[] prefix)
             => bytes != null && bytes.Length >= prefix.Length && bytes.AsSpan(0, prefix.Length).SequenceEqual(prefix);
 
-        private static bool IsWebP(byte[] bytes)
-            => StartsWith(bytes, (byte)'R', (byte)'I', (byte)'F', (byte)'F') && bytes.Length >= 12
-               && bytes[8] == (byte)'W' && bytes[9] == (byte)'E' && bytes[10] == (byte)'B' && bytes[11] == (byte)'P';
-
         /// <summary>File extension of an image from its leading bytes (PNG when unknown).</summary>
         private static string ImageExt(byte[] bytes)
             => StartsWith(bytes, 0xFF, 0xD8, 0xFF) ? ".jpg"
-               : IsWebP(bytes) ? ".webp"
+               : AtlasInfo.LooksLikeWebP(bytes) ? ".webp"
                : StartsWith(bytes, (byte)'G', (byte)'I', (byte)'F') ? ".gif"
                : ".png";
 
