@@ -382,21 +382,8 @@ namespace DORROVAN.Shared.Data
             var result = new List<ComponentTemplateInfo>();
             foreach (var row in index.Templates.OrderBy(t => t.Position))
             {
-                string thumbnail = null;
-                if (!string.IsNullOrEmpty(row.Cover))
-                {
-                    try
-                    {
-                        var info = await assets.GetLatestAssetInfoAsync(catalogUid, row.Cover).ConfigureAwait(false);
-                        var bytes = info == null ? null : await assets.GetAsBytesAsync(catalogUid, info).ConfigureAwait(false);
-                        if (bytes is { Length: > 0 })
-                            thumbnail = $"data:{ImageMime(bytes)};base64,{Convert.ToBase64String(bytes)}";
-                    }
-                    catch (Exception ex)
-                    {
-                        DLogger.LogWarning(this, $"[Templates] cover of '{row.Name}' unreadable: {ex.Message}");
-                    }
-                }
+                var bytes = string.IsNullOrEmpty(row.Cover) ? null : await DownloadAssetBytesViaApi(assets, catalogUid, row.Cover).ConfigureAwait(false);
+                string thumbnail = bytes is { Length: > 0 } ? $"data:{ImageMime(bytes)};base64,{Convert.ToBase64String(bytes)}" : null;
                 result.Add(ToInfo(row, thumbnail, row.CardCount));
             }
             return result;
