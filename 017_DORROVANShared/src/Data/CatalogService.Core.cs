@@ -186,13 +186,8 @@ namespace DORROVAN.Shared.Data
         }
 
         /// <summary>Saves the folder manifest through the library data manager, which also updates its caches.</summary>
-        public async Task<bool> SaveFolderManifestAsync(string catalogUid, LibraryFolderManifest manifest, string catalogType = null)
-        {
-            if (m_DataManager == null || string.IsNullOrEmpty(catalogUid) || manifest == null)
-                return false;
-            manifest.modifiedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
-            return await m_DataManager.SaveFolderManifestAsync(catalogUid, manifest, catalogType).ConfigureAwait(false);
-        }
+        public Task<bool> SaveFolderManifestAsync(string catalogUid, LibraryFolderManifest manifest, string catalogType = null)
+            => m_DataManager?.SaveFolderManifestAsync(catalogUid, manifest, catalogType) ?? Task.FromResult(false);
 
         // Lookups CatalogService.5 makes on the data manager it is handed.
         private sealed class CatalogRegistryState
@@ -387,21 +382,8 @@ namespace DORROVAN.Shared.Data
             var result = new List<ComponentTemplateInfo>();
             foreach (var row in index.Templates.OrderBy(t => t.Position))
             {
-                string thumbnail = null;
-                if (!string.IsNullOrEmpty(row.Cover))
-                {
-                    try
-                    {
-                        var info = await assets.GetLatestAssetInfoAsync(catalogUid, row.Cover).ConfigureAwait(false);
-                        var bytes = info == null ? null : await assets.GetAsBytesAsync(catalogUid, info).ConfigureAwait(false);
-                        if (bytes is { Length: > 0 })
-                            thumbnail = $"data:{ImageMime(bytes)};base64,{Convert.ToBase64String(bytes)}";
-                    }
-                    catch (Exception ex)
-                    {
-                        DLogger.LogWarning(this, $"[Templates] cover of '{row.Name}' unreadable: {ex.Message}");
-                    }
-                }
+                var bytes = string.IsNullOrEmpty(row.Cover) ? null : await DownloadAssetBytesViaApi(assets, catalogUid, row.Cover).ConfigureAwait(false);
+                string thumbnail = bytes is { Length: > 0 } ? $"data:{ImageMime(bytes)};base64,{Convert.ToBase64String(bytes)}" : null;
                 result.Add(ToInfo(row, thumbnail, row.CardCount));
             }
             return result;
@@ -488,14 +470,10 @@ namespace DORROVAN.Shared.Data
         private static bool StartsWith(byte[] bytes, params byte[] prefix)
             => bytes != null && bytes.Length >= prefix.Length && bytes.AsSpan(0, prefix.Length).SequenceEqual(prefix);
 
-        private static bool IsWebP(byte[] bytes)
-            => StartsWith(bytes, (byte)'R', (byte)'I', (byte)'F', (byte)'F') && bytes.Length >= 12
-               && bytes[8] == (byte)'W' && bytes[9] == (byte)'E' && bytes[10] == (byte)'B' && bytes[11] == (byte)'P';
-
         /// <summary>File extension of an image from its leading bytes (PNG when unknown).</summary>
         private static string ImageExt(byte[] bytes)
             => StartsWith(bytes, 0xFF, 0xD8, 0xFF) ? ".jpg"
-               : IsWebP(bytes) ? ".webp"
+               : AtlasInfo.LooksLikeWebP(bytes) ? ".webp"
                : StartsWith(bytes, (byte)'G', (byte)'I', (byte)'F') ? ".gif"
                : ".png";
 
