@@ -69,7 +69,7 @@ public static class StandIns
     /// <summary>Every reply is the ApiResponse envelope in snake_case; errors keep HTTP 200 and
     /// carry their code in error_code, which the clients read before the HTTP status.</summary>
     internal static IResult Reply<T>(T? data) where T : class =>
-        Json(new ApiResponse<T> { Success = true, Data = data });
+        Json(ApiResponse<T>.CreateSuccess(data));
 
     internal static IResult Error(int code, string message) =>
         Json(ApiResponse<object>.CreateError(code, message));
