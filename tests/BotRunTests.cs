@@ -15,7 +15,7 @@ public class BotRunTests
 
     /// <summary>Runs botrun's Main; the report is its standard output, refusals and log lines its
     /// standard error.</summary>
-    private static async Task<(int Code, string Report, string Errors)> Botrun(params string[] args)
+    internal static async Task<(int Code, string Report, string Errors)> Botrun(params string[] args)
     {
         var (output, error) = (Console.Out, Console.Error);
         var (report, errors) = (new StringWriter(), new StringWriter());

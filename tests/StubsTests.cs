@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using lanrovel.app.BotRun;
 using lanrovel.shared.ClientServer.Common;
 using lanrovel.stubs;
 using Microsoft.AspNetCore.Builder;
@@ -41,17 +40,13 @@ public sealed class StandInsCollection : ICollectionFixture<StandInsFixture>;
 [Collection("stand-ins")]
 public class StubsTests(StandInsFixture stubs)
 {
-    /// <summary>Runs botrun's Main with the fixture's home folder (so its own keyfile); the report is
-    /// its standard output, refusals and log lines its standard error.</summary>
+    /// <summary>Runs botrun as BotRunTests does, with the fixture's home folder (so its own keyfile).</summary>
     private async Task<(int Code, string Report, string Errors)> Botrun(params string[] args)
     {
-        var (output, error, home) = (Console.Out, Console.Error, Environment.GetEnvironmentVariable("HOME"));
-        var (report, errors) = (new StringWriter(), new StringWriter());
-        Console.SetOut(report);
-        Console.SetError(errors);
+        var home = Environment.GetEnvironmentVariable("HOME");
         Environment.SetEnvironmentVariable("HOME", stubs.Home);
-        try { return (await Program.Main(args), report.ToString(), errors.ToString()); }
-        finally { Console.SetOut(output); Console.SetError(error); Environment.SetEnvironmentVariable("HOME", home); }
+        try { return await BotRunTests.Botrun(args); }
+        finally { Environment.SetEnvironmentVariable("HOME", home); }
     }
 
     private async Task SignInAsync() =>
