@@ -113,29 +113,12 @@ public class LibraryCacheTests
     [Fact]
     public async Task LibraryDataManager_ReadsFolderManifestAndAssetFromCatalogs_SecondReadFromCache()
     {
-        var storeRoot = CatalogTestHost.TempDir();
-        Directory.CreateDirectory(Path.Combine(storeRoot, "proj1"));
-        File.WriteAllText(Path.Combine(storeRoot, "proj1", "folders.v1"),
+        using var server = new LoopbackCatalogs();
+        server.Seed("proj1", "_folders.json",
             """{"version":1,"folders":[{"folderUid":"f1","name":"Cards"}],"folderAssets":[{"folderUid":"f1","assetPath":"cards/ace.json","displayName":"Ace"}]}""");
-        var aceFile = Path.Combine(storeRoot, "proj1", "ace.v2");
-        File.WriteAllText(aceFile, """{"rank":"A"}""");
+        server.Seed("proj1", "cards/ace.json", """{"rank":"A"}""");
 
-        var hits = new ConcurrentQueue<string>();
-        using var server = new LoopbackServer((request, body) =>
-        {
-            var path = request.Url!.AbsolutePath;
-            hits.Enqueue(path);
-            return path switch
-            {
-                "/catalog/v1/projects/search" => """{"next_cursor":null,"items":[{"uid":"proj1","name":"Project One"}]}""",
-                "/catalog/v1/imagecollections/search" => """{"next_cursor":null,"items":[]}""",
-                "/manifest/v1/projects/proj1/collection" => """{"version":3,"own_assets":[{"asset_path":"_folders.json","store_path":"proj1/folders.v1","version":1},{"asset_path":"cards/ace.json","store_path":"proj1/ace.v2","version":2}],"referenced_assets":[]}""",
-                "/catalog/v1/projects/tokens" => """{"results":[{"uid":"proj1","access_level":"ro","token":{"access_level":"ro","store_folder":"proj1","asset_token":"tok-1","valid_until":4102444800}}]}""",
-                _ => null,
-            };
-        });
-
-        using var catalogs = CatalogTestHost.SignIn(server.Url, storeRoot);
+        using var catalogs = CatalogTestHost.SignIn(server.Endpoint, server.StoreRoot);
         using var ldm = await CatalogTestHost.OpenLibraryAsync(catalogs);
         Assert.Equal("gameproject", ldm.TryGetCatalogTypeFromHeaders("proj1"));
 
@@ -146,14 +129,14 @@ public class LibraryCacheTests
 
         var first = await ldm.RequestBytesAndWaitAsync("proj1", "cards/ace.json");
         Assert.Equal("""{"rank":"A"}""", Encoding.UTF8.GetString(first));
-        Assert.Equal(2, ldm.GetAssetVersion("proj1", "cards/ace.json"));
+        Assert.Equal(1, ldm.GetAssetVersion("proj1", "cards/ace.json"));
 
-        // The second read comes from the cache: the store file is gone and the server sees nothing.
-        File.Delete(aceFile);
-        int served = hits.Count;
+        // The second read comes from the cache: the store files are gone and the server sees nothing.
+        Directory.Delete(Path.Combine(server.StoreRoot, "proj1"), true);
+        int served = server.Requests.Count;
         var second = await ldm.RequestBytesAndWaitAsync("proj1", "cards/ace.json");
         Assert.Equal(first, second);
-        Assert.Equal(served, hits.Count);
-        Assert.Single(hits, h => h == "/catalog/v1/projects/tokens");
+        Assert.Equal(served, server.Requests.Count);
+        Assert.Single(server.Requests, r => r.StartsWith("POST /catalog/v1/projects/tokens"));
     }
 }
