@@ -1,4 +1,8 @@
 using DORROVAN.Shared.Data;
+using DORROVAN.Shared.Data.Scripting;
+using DORROVAN.Shared.Geometry;
+using DORROVAN.Shared.Localization;
+using DORROVAN.Shared.Models;
 using DORROVAN.Shared.Models.GameEngine;
 using DORROVAN.Shared.Navigation;
 using DORROVAN.Shared.Tutorials;
@@ -120,5 +124,17 @@ public class AppModelsTests
 
         Assert.Equal([("host", 1), ("claimant", 2), ("early", 3)], map!.Select(a => (a.UserUid, a.PlayerIndex)));
         Assert.Null(OpenSeating.Reseat([Player("host", 1, "active"), Player("claimant", 2, "created")], "host", [1, 2]));
+    }
+
+    [Fact]
+    public void LibraryLabels_ReadTheirEnglishFromLocaleKeys_WithTheCallersValuesFilledIn()
+    {
+        Assert.Equal($"Poker ({63.5:0.#}x{88.9:0.#}mm)", CardSizeUtilities.GetInfoText(CardSizeType.Poker, 63.5f, 88.9f));
+        Assert.Equal("Hexagon", CardOutlineGeometry.Label(CardShapeKind.Hexagon));
+        Assert.Equal("Open project My Game", InstructionTextFormatter.FormatFromMachineForm("callTool", ["OpenProject", "My Game"]));
+        Assert.Equal("My Game is a solo game. Designed by Ann", GameCardPage.Description("My Game", "Ann", 1));
+        // No shape or size shows a raw key.
+        Assert.All(Enum.GetValues<CardShapeKind>(), k => Assert.DoesNotContain("_", CardOutlineGeometry.Label(k)));
+        Assert.All(Enum.GetValues<CardSizeType>(), t => Assert.NotNull(Localizer.GetOrNull(CardSizeUtilities.GetUsedInKey(t))));
     }
 }
