@@ -131,6 +131,18 @@ public class SceneMathTests
     }
 
     [Fact]
+    public void FlexCenterAndEndCountTheGapsOutOfTheFreeSpace()
+    {
+        // Inner box 22…58 tall, content 4 + 3 + 6 = 13: centred it starts at 33.5, at the end at 45.
+        var children = new[] { new SizeMm(12f, 4f), new SizeMm(8f, 6f) };
+        var centred = FlexLayoutLogic.Arrange(10f, 20f, 30f, 40f, children, FlexDirection.Column, 3f, FlexJustify.Center, FlexAlign.Center, 2f);
+        Assert.Equal(new[] { (19f, 33.5f), (21f, 40.5f) }, centred.Select(r => (r.X, r.Y)));
+        var ended = FlexLayoutLogic.Arrange(10f, 20f, 30f, 40f, children, FlexDirection.Column, 3f, FlexJustify.End, FlexAlign.Center, 2f);
+        Assert.Equal(new[] { 45f, 52f }, ended.Select(r => r.Y));
+        Assert.Equal(58f, ended[1].Y + ended[1].H);
+    }
+
+    [Fact]
     public void DeckSettingsSizeARoundCardByRadiusAndKeepEachCorner()
     {
         var deck = new DeckSettingsModel();

@@ -73,9 +73,9 @@ public static class FlexLayoutLogic
             mainSum += row ? children[i].W : children[i].H;
         }
 
-        // Leftover can be negative when the children overflow; Center and End then start before
-        // the padding edge.
-        float leftover = availMain - mainSum;
+        // Leftover is the space the children and the n-1 gaps between them leave; it can be
+        // negative when they overflow, and Center and End then start before the padding edge.
+        float leftover = availMain - mainSum - gapMm * (n - 1);
         float cursorStart;
         float spacing;
         switch (justify)
