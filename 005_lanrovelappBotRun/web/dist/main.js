@@ -109,9 +109,10 @@ $("list-projects").addEventListener("click", guarded(async () => {
 
 $("list-playfields").addEventListener("click", guarded(async () => {
   const result = await api("GET", `/api/playfields?server=${encodeURIComponent($("source").value)}&project=${encodeURIComponent($("project").value)}`);
-  // The load takes a playfield's display name; the first listed is the default.
-  fillSelect($("playfield"), [{ name: "", problem: null }, ...result.playfields],
-    (p) => p.name, (p) => (p.name || "(default)") + (p.problem ? ` (${p.problem})` : ""));
+  // Each is labelled by its name, else its card name, else its envelope id, and the load takes
+  // its envelope id, which matches exactly; the first listed is the default.
+  fillSelect($("playfield"), [{ envelope_id: "", problem: null }, ...result.playfields],
+    (p) => p.envelope_id, (p) => (p.name || p.card_name || p.envelope_id || "(default)") + (p.problem ? ` (${p.problem})` : ""));
 }));
 
 $("load").addEventListener("click", guarded(async () => {
