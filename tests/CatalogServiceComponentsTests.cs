@@ -2,84 +2,84 @@ using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Models;
 using DORROVAN.Shared.Services;
 using lanrovel.client.CatalogsMgr;
+using lanrovel.client.Network;
 using lanrovel.shared.CatalogsMgr;
 using lanrovel.shared.CatalogsMgr.Models;
 using lanrovel.Tests;
 
 /// <summary>
 /// CatalogService's components, decks, templates and keywords, through the library data manager
-/// and the catalogs client against a loopback catalogs server that keeps one project's manifest
-/// in memory and its files in a local asset store.
+/// and the catalogs client against the catalogs stand-in, each test on a project of its own.
 /// </summary>
-public class CatalogServiceComponentsTests
+[Collection("stand-ins")]
+public class CatalogServiceComponentsTests(StandInsFixture stubs)
 {
-    private const string Project = LoopbackCatalogs.Project;
+    private const string Templates = "templates";
 
-    /// <summary>A signed-in catalog service on the server's project.</summary>
+    /// <summary>A signed-in catalog service on a new project of its own.</summary>
     private sealed class Session : IDisposable
     {
-        public LoopbackCatalogs Server { get; }
-        private readonly ICatalogsMgrApi _catalogs;
+        public string Project { get; }
+        public ICatalogsMgrApi Catalogs { get; }
         private readonly LibraryDataManager _ldm;
         public CatalogService Catalog { get; }
 
-        private Session(LoopbackCatalogs server, ICatalogsMgrApi catalogs, LibraryDataManager ldm)
+        private Session(string project, ICatalogsMgrApi catalogs, LibraryDataManager ldm, string userUid)
         {
-            (Server, _catalogs, _ldm) = (server, catalogs, ldm);
-            var host = new HostLibraryManager(catalogs);
-            Catalog = new CatalogService(ldm, host);
+            (Project, Catalogs, _ldm) = (project, catalogs, ldm);
+            Catalog = new CatalogService(ldm, new HostLibraryManager(catalogs, userUid));
         }
 
-        public static async Task<Session> StartAsync(Action<LoopbackCatalogs>? seed = null)
+        /// <summary>The project starts with an empty folder manifest and the files <paramref name="seed"/> puts in its folder.</summary>
+        public static async Task<Session> StartAsync(ILogin login, Action<string>? seed = null)
         {
-            var server = new LoopbackCatalogs();
-            server.Seed(Project, "_folders.json", """{"version":1,"folders":[],"folderAssets":[]}""");
-            seed?.Invoke(server);
-            var catalogs = CatalogTestHost.SignIn(server.Endpoint, server.StoreRoot);
-            return new Session(server, catalogs, await CatalogTestHost.OpenLibraryAsync(catalogs));
+            var project = CatalogTestHost.NewProject("Components");
+            CatalogTestHost.Write(project, "_folders.json", """{"version":1,"folders":[],"folderAssets":[]}""");
+            seed?.Invoke(project);
+            var catalogs = await CatalogTestHost.OpenCatalogsAsync(login);
+            return new Session(project, catalogs, await CatalogTestHost.OpenLibraryAsync(catalogs, login), login.UserUid());
         }
 
         public void Dispose()
         {
             _ldm.Dispose();
-            _catalogs.Dispose();
-            Server.Dispose();
+            Catalogs.Dispose();
         }
     }
 
     [Fact]
     public async Task GameComponent_AddedDiceAreListedInTheGameBoxUnderUniqueNames()
     {
-        using var session = await Session.StartAsync();
-        var catalog = session.Catalog;
+        using var session = await Session.StartAsync(stubs.Designer);
+        var (catalog, project) = (session.Catalog, session.Project);
 
-        var first = await catalog.CreateDiceAsync(Project, "Die", sides: 8);
-        var second = await catalog.CreateDiceAsync(Project, "Die", sides: 2, coinAlignment: 1);
+        var first = await catalog.CreateDiceAsync(project, "Die", sides: 8);
+        var second = await catalog.CreateDiceAsync(project, "Die", sides: 2, coinAlignment: 1);
         Assert.NotNull(first);
         Assert.NotNull(second);
 
-        var groups = await catalog.GetGameBoxInventoryAsync(Project);
+        var groups = await catalog.GetGameBoxInventoryAsync(project);
         var dice = Assert.Single(groups!);
         Assert.Equal(EnvelopeType.Dice, dice.EnvelopeType);
         Assert.Equal(["Die", "Die (1)"], dice.DisplayNames);
 
-        var eight = await catalog.RequestDiceAsync(Project, first!);
+        var eight = await catalog.RequestDiceAsync(project, first!);
         Assert.True(eight.IsSuccess, eight.Error);
         Assert.Equal(8, eight.Value.Definition.Sides);
-        var coin = await catalog.LoadDiceDefinitionAsync(Project, second!);
+        var coin = await catalog.LoadDiceDefinitionAsync(project, second!);
         Assert.Equal(CoinAlignment.Coin, coin.CoinAlignment);
     }
 
     /// <summary>Seeds a deck-composer envelope; with a definition unless <paramref name="definition"/> is null.</summary>
-    private static string SeedDeck(LoopbackCatalogs server, DeckDefinition? definition)
+    private string SeedDeck(string project, DeckDefinition? definition)
     {
         var id = Guid.NewGuid().ToString("N");
         var definitionPath = EnvelopePaths.ComposeDeckDefinitionPath(id);
-        var envelope = EnvelopeUtility.CreateDeckComposerEnvelope(id, "Deck", definitionPath, 0, "user-1", Project);
+        var envelope = EnvelopeUtility.CreateDeckComposerEnvelope(id, "Deck", definitionPath, 0, stubs.Designer.UserUid(), project);
         if (definition == null) envelope.assets = [];
-        else server.Seed(Project, definitionPath, Newtonsoft.Json.JsonConvert.SerializeObject(definition));
+        else CatalogTestHost.Write(project, definitionPath, Newtonsoft.Json.JsonConvert.SerializeObject(definition));
         var envelopePath = EnvelopePaths.ComposeDeckComposerEnvelopePath(id);
-        server.Seed(Project, envelopePath, EnvelopeUtility.Serialize(envelope, pretty: true));
+        CatalogTestHost.Write(project, envelopePath, EnvelopeUtility.Serialize(envelope, pretty: true));
         return envelopePath;
     }
 
@@ -87,47 +87,47 @@ public class CatalogServiceComponentsTests
     public async Task DeckDefinition_SavedToItsEnvelopeAndLoadedBack_UnchangedSaveIsNotUploaded()
     {
         string deck = "", bare = "";
-        using (var session = await Session.StartAsync(server =>
+        using (var session = await Session.StartAsync(stubs.Designer, project =>
         {
-            deck = SeedDeck(server, new DeckDefinition { DeckName = "Deck", CardBackTemplateId = "back-1" });
-            bare = SeedDeck(server, null);
+            deck = SeedDeck(project, new DeckDefinition { DeckName = "Deck", CardBackTemplateId = "back-1" });
+            bare = SeedDeck(project, null);
         }))
         {
-            var catalog = session.Catalog;
-            var loaded = await catalog.LoadDeckDefinitionAsync(Project, deck);
+            var (catalog, project) = (session.Catalog, session.Project);
+            var loaded = await catalog.LoadDeckDefinitionAsync(project, deck);
             Assert.Equal("Deck", loaded.DeckName);
             // An envelope without a definition asset loads as null, not as an empty deck.
-            Assert.Null(await catalog.LoadDeckDefinitionAsync(Project, bare));
+            Assert.Null(await catalog.LoadDeckDefinitionAsync(project, bare));
 
             loaded.DeckName = "Renamed";
-            Assert.True(await catalog.SaveDeckDefinitionAsync(Project, deck, loaded));
-            int uploads = session.Server.Requests.Count(r => r.StartsWith("POST /manifest/v1/projects/" + Project + "/asset"));
-            Assert.True(await catalog.SaveDeckDefinitionAsync(Project, deck, loaded));
-            Assert.Equal(uploads, session.Server.Requests.Count(r => r.StartsWith("POST /manifest/v1/projects/" + Project + "/asset")));
+            Assert.True(await catalog.SaveDeckDefinitionAsync(project, deck, loaded));
+            var definitionPath = EnvelopePaths.ComposeDeckDefinitionPath(EnvelopePaths.ExtractEnvelopeId(deck));
+            var assets = session.Catalogs.GetAssetsApi("projects");
+            int version = (await assets.GetLatestAssetInfo(project, definitionPath)).Version;
+            Assert.True(await catalog.SaveDeckDefinitionAsync(project, deck, loaded));
+            Assert.Equal(version, (await assets.GetLatestAssetInfo(project, definitionPath)).Version);
 
             // The server holds the saved definition.
-            var definitionPath = EnvelopePaths.ComposeDeckDefinitionPath(EnvelopePaths.ExtractEnvelopeId(deck));
-            Assert.Contains("Renamed", session.Server.Read(Project, definitionPath));
+            Assert.Contains("Renamed", CatalogTestHost.Read(project, definitionPath));
         }
     }
 
     [Fact]
     public async Task ComponentTemplate_UpsertedIntoTheTemplatesIndex_HeldPublishLockLeavesNoFiles()
     {
-        using var session = await Session.StartAsync();
-        var catalog = session.Catalog;
-        var server = session.Server;
-        var die = await catalog.CreateDiceAsync(Project, "Die", sides: 12);
+        using var session = await Session.StartAsync(stubs.Designer);
+        var (catalog, project) = (session.Catalog, session.Project);
+        var die = await catalog.CreateDiceAsync(project, "Die", sides: 12);
         Assert.NotNull(die);
 
         var metadata = new ComponentTemplateMetadata("D12", "twelve sides", 0, TemplateVisibility.Public, null!);
-        var (outcome, entry) = await catalog.AddComponentTemplateAsync(Project, die!, null, metadata, TemplateCategory.Dice);
+        var (outcome, entry) = await catalog.AddComponentTemplateAsync(project, die!, null, metadata, TemplateCategory.Dice);
         Assert.Equal(TemplateWriteOutcome.Done, outcome);
         Assert.NotNull(entry);
-        var (second, _) = await catalog.AddComponentTemplateAsync(Project, die!, null, metadata with { Name = "D12 again" }, TemplateCategory.Dice);
+        var (second, _) = await catalog.AddComponentTemplateAsync(project, die!, null, metadata with { Name = "D12 again" }, TemplateCategory.Dice);
         Assert.Equal(TemplateWriteOutcome.Done, second);
 
-        var index = Newtonsoft.Json.Linq.JObject.Parse(server.Read(LoopbackCatalogs.Templates, "_templates.json")!);
+        var index = Newtonsoft.Json.Linq.JObject.Parse(CatalogTestHost.Read(Templates, "_templates.json")!);
         var rows = (Newtonsoft.Json.Linq.JArray)index["templates"]!;
         Assert.Equal(2, rows.Count);
         Assert.Equal(entry!.Id, (string?)rows[0]["id"]);
@@ -136,59 +136,67 @@ public class CatalogServiceComponentsTests
         Assert.Equal([0, 1], rows.Select(r => (int)r["position"]!));
         Assert.Equal(["D12", "D12 again"], (await catalog.ListComponentTemplatesAsync()).Select(t => t.Name));
         // The template's files are in the templates catalog, under its folder.
-        Assert.Contains(server.Paths(LoopbackCatalogs.Templates), p => p == "templates/" + entry.Id + "/" + die);
+        Assert.NotNull(CatalogTestHost.Read(Templates, "templates/" + entry.Id + "/" + die));
 
         // Another publisher's fresh lock: the add is refused as busy and its uploaded files are removed.
-        server.Seed(LoopbackCatalogs.Templates, "_publish.lock",
+        CatalogTestHost.Write(Templates, "_publish.lock",
             $$"""{"holderUid":"someone-else","token":"t","ts":{{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}}}""");
-        var before = server.Paths(LoopbackCatalogs.Templates);
-        var (busy, none) = await catalog.AddComponentTemplateAsync(Project, die!, null, metadata, TemplateCategory.Dice);
+        var before = TemplateFiles();
+        var (busy, none) = await catalog.AddComponentTemplateAsync(project, die!, null, metadata, TemplateCategory.Dice);
         Assert.Equal(TemplateWriteOutcome.Busy, busy);
         Assert.Null(none);
-        Assert.Equal(before, server.Paths(LoopbackCatalogs.Templates));
+        Assert.Equal(before, TemplateFiles());
     }
 
     [Fact]
     public async Task KeywordManifest_ReadWithItsKeywords_MissingIsEmpty_UnreadableIsAFailure()
     {
-        using (var session = await Session.StartAsync(server => server.Seed(Project, CatalogService.KeywordManifestFileName,
+        using (var session = await Session.StartAsync(stubs.Designer, project => CatalogTestHost.Write(project, CatalogService.KeywordManifestFileName,
             """{"Keywords":[{"Id":"k1","Name":"Suit","Type":"Text","Values":[{"Id":"v1","Raw":"Hearts"},{"Id":"v2","Raw":"Spades"}]}]}""")))
         {
-            var read = await session.Catalog.RequestKeywordManifestAsync(Project);
+            var read = await session.Catalog.RequestKeywordManifestAsync(session.Project);
             Assert.True(read.IsSuccess, read.Error);
             var suit = Assert.Single(read.Value.Keywords);
             Assert.Equal("Suit", suit.Name);
             Assert.Equal(["Hearts", "Spades"], suit.Values.Select(v => v.Raw));
         }
 
-        using (var session = await Session.StartAsync())
+        using (var session = await Session.StartAsync(stubs.Designer))
         {
-            var empty = await session.Catalog.RequestKeywordManifestAsync(Project);
+            var empty = await session.Catalog.RequestKeywordManifestAsync(session.Project);
             Assert.True(empty.IsSuccess, empty.Error);
             Assert.Empty(empty.Value.Keywords);
         }
 
         // A manifest that exists but does not parse is never replaced by an empty one.
-        using (var session = await Session.StartAsync(server => server.Seed(Project, CatalogService.KeywordManifestFileName, "{\"Keywords\": [")))
-            Assert.False((await session.Catalog.RequestKeywordManifestAsync(Project)).IsSuccess);
+        using (var session = await Session.StartAsync(stubs.Designer, project => CatalogTestHost.Write(project, CatalogService.KeywordManifestFileName, "{\"Keywords\": [")))
+            Assert.False((await session.Catalog.RequestKeywordManifestAsync(session.Project)).IsSuccess);
     }
 
     [Fact]
     public async Task GameRules_FirstSaveCreatesTheRulesEnvelope_ReadBackWithItsVersion_StaleVersionRefused()
     {
-        using var session = await Session.StartAsync();
-        var catalog = session.Catalog;
-        var none = await catalog.GetGameRulesAsync(Project);
+        using var session = await Session.StartAsync(stubs.Designer);
+        var (catalog, project) = (session.Catalog, session.Project);
+        var none = await catalog.GetGameRulesAsync(project);
         Assert.True(none.IsSuccess, none.Error);
         Assert.Null(none.Value);
 
-        var saved = await catalog.SaveGameRulesAsync(Project, "# Rules", 0);
+        var saved = await catalog.SaveGameRulesAsync(project, "# Rules", 0);
         Assert.True(saved.IsSuccess, saved.Error);
-        Assert.NotNull(await catalog.FindRulesEnvelopePathAsync(Project));
-        var read = await catalog.GetGameRulesAsync(Project);
+        Assert.NotNull(await catalog.FindRulesEnvelopePathAsync(project));
+        var read = await catalog.GetGameRulesAsync(project);
         Assert.Equal(new MarkdownDocSnapshot("# Rules", saved.Value), read.Value);
 
-        Assert.False((await catalog.SaveGameRulesAsync(Project, "# Other", saved.Value + 1)).IsSuccess);
-        Assert.Equal("# Rules", (await catalog.GetGameRulesAsync(Project)).Value!.Markdown);
+        Assert.False((await catalog.SaveGameRulesAsync(project, "# Other", saved.Value + 1)).IsSuccess);
+        Assert.Equal("# Rules", (await catalog.GetGameRulesAsync(project)).Value!.Markdown);
+    }
+
+    /// <summary>The files in the templates catalog's folder, by ordinal path.</summary>
+    private static List<string> TemplateFiles()
+    {
+        var folder = Path.Combine(StandInsFixture.Projects, Templates);
+        return Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
+            .Select(f => Path.GetRelativePath(folder, f)).Order(StringComparer.Ordinal).ToList();
     }
 }

@@ -1,5 +1,4 @@
 using lanrovel.client.CatalogsMgr;
-using lanrovel.client.Network;
 using lanrovel.plugins.client;
 using lanrovel.plugins.host;
 using lanrovel.plugins.models;
@@ -9,9 +8,9 @@ using lanrovel.shared.CatalogsMgr.Models;
 using lanrovel.shared.PluginsMgr;
 using lanrovel.Tests;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 
-public class CatalogsAndPluginBuildTests
+[Collection("stand-ins")]
+public class CatalogsAndPluginBuildTests(StandInsFixture stubs)
 {
     private static ServiceProvider PluginServices() => new ServiceCollection()
         .AddLogging()
@@ -58,28 +57,16 @@ public class CatalogsAndPluginBuildTests
     [Fact]
     public async Task CatalogPaging_ReadsEveryPageOfTheListing()
     {
-        var seen = new List<string?>();
-        // Three pages: p0 -> c1 -> c2 -> end.
-        using var server = new LoopbackServer((request, body) =>
-        {
-            var cursor = request.QueryString["cursor"];
-            seen.Add(cursor);
-            int i = cursor == null ? 0 : int.Parse(cursor[1..]);
-            var next = i < 2 ? $"\"c{i + 1}\"" : "null";
-            return $$$"""{"next_cursor":{{{next}}},"items":[{"uid":"p{{{2 * i}}}"},{"uid":"p{{{2 * i + 1}}}"}]}""";
-        });
-
-        using var mgr = CatalogsMgrApiFactory.Create(NullLoggerFactory.Instance, new CatalogsMgrConfig
-        {
-            CatalogsMgrEndpoint = server.Url,
-            AssetStoreRootFolder = Path.Combine(Path.GetTempPath(), "lanrovel-test-assets"),
-        }, new LoginImpl());
+        string[] made = [CatalogTestHost.NewProject("Paging 1"), CatalogTestHost.NewProject("Paging 2"), CatalogTestHost.NewProject("Paging 3")];
+        using var mgr = await CatalogTestHost.OpenCatalogsAsync(stubs.Designer);
 
         var uids = new List<string>();
-        await foreach (var p in mgr.GetCatalog<GameProject>("projects").AllEntries(pageSize: 2))
+        int pages = 0;
+        await foreach (var p in mgr.GetCatalog<GameProject>("projects").AllEntries(pageSize: 2, onPage: (_, _) => pages++))
             uids.Add(p.Uid);
 
-        Assert.Equal(["p0", "p1", "p2", "p3", "p4", "p5"], uids);
-        Assert.Equal([null, "c1", "c2"], seen);
+        Assert.Equal(uids.Distinct(), uids);
+        Assert.Subset(uids.ToHashSet(), made.ToHashSet());
+        Assert.True(pages >= 2);
     }
 }

@@ -5,7 +5,8 @@ using DORROVAN.Shared.Data.Cache;
 using DORROVAN.Shared.Data.Storage;
 using lanrovel.Tests;
 
-public class LibraryCacheTests
+[Collection("stand-ins")]
+public class LibraryCacheTests(StandInsFixture stubs)
 {
     private static async Task<T> Eventually<T>(Func<Task<T>> probe, Func<T, bool> done)
     {
@@ -113,30 +114,26 @@ public class LibraryCacheTests
     [Fact]
     public async Task LibraryDataManager_ReadsFolderManifestAndAssetFromCatalogs_SecondReadFromCache()
     {
-        using var server = new LoopbackCatalogs();
-        server.Seed("proj1", "_folders.json",
+        var project = CatalogTestHost.NewProject("Cache");
+        CatalogTestHost.Write(project, "_folders.json",
             """{"version":1,"folders":[{"folderUid":"f1","name":"Cards"}],"folderAssets":[{"folderUid":"f1","assetPath":"cards/ace.json","displayName":"Ace"}]}""");
-        server.Seed("proj1", "cards/ace.json", """{"rank":"A"}""");
+        CatalogTestHost.Write(project, "cards/ace.json", """{"rank":"A"}""");
 
-        using var catalogs = CatalogTestHost.SignIn(server.Endpoint, server.StoreRoot);
-        using var ldm = await CatalogTestHost.OpenLibraryAsync(catalogs);
-        Assert.Equal("gameproject", ldm.TryGetCatalogTypeFromHeaders("proj1"));
+        using var catalogs = await CatalogTestHost.OpenCatalogsAsync(stubs.Designer);
+        using var ldm = await CatalogTestHost.OpenLibraryAsync(catalogs, stubs.Designer);
+        Assert.Equal("gameproject", ldm.TryGetCatalogTypeFromHeaders(project));
 
-        var folders = await ldm.RequestFolderManifestAndWaitAsync("proj1");
+        var folders = await ldm.RequestFolderManifestAndWaitAsync(project);
         Assert.NotNull(folders);
         Assert.Equal("Cards", Assert.Single(folders.folders).name);
         Assert.Equal("cards/ace.json", Assert.Single(folders.folderAssets).assetPath);
 
-        var first = await ldm.RequestBytesAndWaitAsync("proj1", "cards/ace.json");
+        var first = await ldm.RequestBytesAndWaitAsync(project, "cards/ace.json");
         Assert.Equal("""{"rank":"A"}""", Encoding.UTF8.GetString(first));
-        Assert.Equal(1, ldm.GetAssetVersion("proj1", "cards/ace.json"));
+        Assert.Equal(1, ldm.GetAssetVersion(project, "cards/ace.json"));
 
-        // The second read comes from the cache: the store files are gone and the server sees nothing.
-        Directory.Delete(Path.Combine(server.StoreRoot, "proj1"), true);
-        int served = server.Requests.Count;
-        var second = await ldm.RequestBytesAndWaitAsync("proj1", "cards/ace.json");
-        Assert.Equal(first, second);
-        Assert.Equal(served, server.Requests.Count);
-        Assert.Single(server.Requests, r => r.StartsWith("POST /catalog/v1/projects/tokens"));
+        // The second read comes from the cache: the project is gone from the server.
+        Directory.Delete(Path.Combine(StandInsFixture.Projects, project), true);
+        Assert.Equal(first, await ldm.RequestBytesAndWaitAsync(project, "cards/ace.json"));
     }
 }

@@ -1,34 +1,48 @@
 using System.Text.RegularExpressions;
+using lanrovel.client.Network;
 using lanrovel.shared.ClientServer.Common;
 using lanrovel.stubs;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace lanrovel.Tests;
 
-/// <summary>The stand-ins of stubs/ on the `local` ports, serving stubs/data/users.json and the
-/// projects of tests/data, and a home folder of its own for botrun's keyfile.</summary>
+/// <summary>The stand-ins of stubs/ on the `local` ports, serving stubs/data/users.json and a copy of
+/// the projects of tests/data; designer signed in to them; a home folder of its own for botrun's keyfile.</summary>
 public sealed class StandInsFixture : IAsyncLifetime
 {
-    public static readonly string Projects = Path.Combine(AppContext.BaseDirectory, "data");
+    public static readonly string Projects = Directory.CreateTempSubdirectory("stubs-projects").FullName;
     public string Home { get; } = Directory.CreateTempSubdirectory("stubs-home").FullName;
+    public AuthenticationManager Designer { get; } = new(UmConfig.FromUrls(
+        ServerConfigMode.FromMode("local").UsersMgrUrl, ServerConfigMode.FromMode("local").UsersMgrUrl), NullLoggerFactory.Instance);
     private WebApplication? _app;
 
     public async Task InitializeAsync()
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "lanrovel.sln"))) root = Path.GetDirectoryName(root)!;
+        var data = Path.Combine(AppContext.BaseDirectory, "data");
+        foreach (var file in Directory.EnumerateFiles(data, "*", SearchOption.AllDirectories))
+        {
+            var copy = Path.Combine(Projects, Path.GetRelativePath(data, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
         _app = StandIns.Create(new StandInOptions
         {
             UsersFile = Path.Combine(root, "stubs", "data", "users.json"),
             ProjectsFolder = Projects,
         });
         await _app.StartAsync();
+        Assert.True(await Designer.GetAuthenticator("designer").PasswordAuthenticate("designer", "designer-pw"));
     }
 
     public async Task DisposeAsync()
     {
+        Designer.Dispose();
         if (_app != null) await _app.DisposeAsync();
         Directory.Delete(Home, true);
+        Directory.Delete(Projects, true);
     }
 }
 
