@@ -155,16 +155,20 @@ public sealed class ProjectStore(string root, IReadOnlyList<StandInUser> users)
         };
     }
 
+    // Read and written under the lock, so no read sees a file half written.
     private ProjectMetadata Metadata(string uid)
     {
         var metadataFile = Path.Combine(Root, uid, MetadataFile);
-        return File.Exists(metadataFile)
-            ? SnakeSerializer.Deserialize<ProjectMetadata>(File.ReadAllText(metadataFile)) ?? new ProjectMetadata()
-            : new ProjectMetadata();
+        lock (_writes)
+            return File.Exists(metadataFile)
+                ? SnakeSerializer.Deserialize<ProjectMetadata>(File.ReadAllText(metadataFile)) ?? new ProjectMetadata()
+                : new ProjectMetadata();
     }
 
-    private void WriteMetadata(string uid, ProjectMetadata metadata) =>
-        File.WriteAllText(Path.Combine(Root, uid, MetadataFile), SnakeSerializer.Serialize(metadata));
+    private void WriteMetadata(string uid, ProjectMetadata metadata)
+    {
+        lock (_writes) File.WriteAllText(Path.Combine(Root, uid, MetadataFile), SnakeSerializer.Serialize(metadata));
+    }
 
     private T Entry<T>(string uid, ProjectMetadata metadata) where T : CatalogEntry, new()
     {
@@ -266,7 +270,7 @@ internal static class CatalogsMgrStandIn
             {
                 AssetOperations.Allocate => StandIns.Reply(store.Allocate(uid, body.AssetPath)),
                 AssetOperations.Save => store.Save(uid, body.AssetPath, body.Version) is { } saved ? StandIns.Reply(saved)
-                    : StandIns.Error(409, $"version {body.Version} of {body.AssetPath} is not the latest allocated"),
+                    : StandIns.Error(409, $"version {body.Version} of {body.AssetPath} is stale or was never allocated"),
                 AssetOperations.Delete => store.Delete(uid, body.AssetPath) is { } deleted ? StandIns.Reply(deleted)
                     : StandIns.Error(404, $"asset {body.AssetPath} not found in {uid}"),
                 _ => StandIns.Error(400, $"unknown operation {body.Operation}"),
