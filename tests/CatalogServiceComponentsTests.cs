@@ -3,6 +3,7 @@ using DORROVAN.Shared.Models;
 using DORROVAN.Shared.Services;
 using lanrovel.client.CatalogsMgr;
 using lanrovel.client.Network;
+using lanrovel.examples.DesignerLibrary;
 using lanrovel.shared.CatalogsMgr;
 using lanrovel.shared.CatalogsMgr.Models;
 using lanrovel.Tests;
@@ -24,10 +25,10 @@ public class CatalogServiceComponentsTests(StandInsFixture stubs)
         private readonly LibraryDataManager _ldm;
         public CatalogService Catalog { get; }
 
-        private Session(string project, ICatalogsMgrApi catalogs, LibraryDataManager ldm, string userUid)
+        private Session(string project, ICatalogsMgrApi catalogs, LibraryDataManager ldm, ILogin login)
         {
             (Project, Catalogs, _ldm) = (project, catalogs, ldm);
-            Catalog = new CatalogService(ldm, new HostLibraryManager(catalogs, userUid));
+            Catalog = new CatalogService(ldm, new HostLibraryManager(catalogs, login, CatalogTestHost.CatalogsUrl));
         }
 
         /// <summary>The project starts with an empty folder manifest and the files <paramref name="seed"/> puts in its folder.</summary>
@@ -37,7 +38,7 @@ public class CatalogServiceComponentsTests(StandInsFixture stubs)
             CatalogTestHost.Write(project, "_folders.json", """{"version":1,"folders":[],"folderAssets":[]}""");
             seed?.Invoke(project);
             var catalogs = await CatalogTestHost.OpenCatalogsAsync(login);
-            return new Session(project, catalogs, await CatalogTestHost.OpenLibraryAsync(catalogs, login), login.UserUid());
+            return new Session(project, catalogs, await CatalogTestHost.OpenLibraryAsync(catalogs, login), login);
         }
 
         public void Dispose()

@@ -1,6 +1,7 @@
 using System.Text;
 using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Services;
+using lanrovel.examples.DesignerLibrary;
 using lanrovel.shared.CatalogsMgr.Models;
 using lanrovel.Tests;
 using Newtonsoft.Json.Linq;
@@ -13,7 +14,7 @@ public class CatalogServiceTests(StandInsFixture stubs)
     {
         var catalogs = await CatalogTestHost.OpenCatalogsAsync(stubs.Designer);
         var ldm = await CatalogTestHost.OpenLibraryAsync(catalogs, stubs.Designer);
-        return (new CatalogService(ldm, new HostLibraryManager(catalogs, stubs.Designer.UserUid())), ldm);
+        return (new CatalogService(ldm, new HostLibraryManager(catalogs, stubs.Designer, CatalogTestHost.CatalogsUrl)), ldm);
     }
 
     [Fact]

@@ -1,11 +1,9 @@
 using DORROVAN.Shared.Data;
-using DORROVAN.Shared.Services;
 using lanrovel.client.CatalogsMgr;
 using lanrovel.client.Network;
-using lanrovel.shared.CatalogsMgr.Models;
+using lanrovel.examples.DesignerLibrary;
 using lanrovel.shared.ClientServer.Common;
 using lanrovel.stubs;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace lanrovel.Tests;
 
@@ -42,52 +40,16 @@ internal static class CatalogTestHost
         return File.Exists(file) ? File.ReadAllText(file) : null;
     }
 
-    /// <summary>The catalogs client of the `local` servers, configured from their serverinfo as botrun does.</summary>
-    public static async Task<ICatalogsMgrApi> OpenCatalogsAsync(ILogin login)
-    {
-        var config = new CatalogsMgrConfig
-        {
-            CatalogsMgrEndpoint = ServerConfigMode.FromMode("local").CatalogsMgrUrl,
-            AssetStoreType = "server-defined",
-        };
-        await CatalogConfigHelper.Instance.SetAssetConfigFromServer(config);
-        return CatalogsMgrApiFactory.Create(NullLoggerFactory.Instance, config, login);
-    }
+    public static readonly string CatalogsUrl = ServerConfigMode.FromMode("local").CatalogsMgrUrl;
 
-    /// <summary>A library data manager with its own empty cache over the catalogs client.</summary>
+    /// <summary>The catalogs client of the `local` servers, opened as the designer-library example opens it.</summary>
+    public static Task<ICatalogsMgrApi> OpenCatalogsAsync(ILogin login) => HostLibraryManager.OpenCatalogsAsync(CatalogsUrl, login);
+
+    /// <summary>A library data manager with its own empty cache over the catalogs client, with the example's host.</summary>
     public static async Task<LibraryDataManager> OpenLibraryAsync(ICatalogsMgrApi catalogs, ILogin login)
     {
-        var ldm = new LibraryDataManager(new HostLibraryManager(catalogs, login.UserUid()), new InlineDispatcher(), TempDir());
+        var ldm = new LibraryDataManager(new HostLibraryManager(catalogs, login, CatalogsUrl), new InlineDispatcher(), TempDir());
         await ldm.InitializeAsync();
         return ldm;
     }
 }
-
-/// <summary>The host's side of the library manager: the signed-in catalogs client.</summary>
-internal sealed class HostLibraryManager(ICatalogsMgrApi catalogs, string userUid) : ILibraryManagerService
-{
-    public bool IsCatalogSystemAvailable => true;
-    public string CurrentUserUid => userUid;
-    public string CurrentServerUrl => ServerConfigMode.FromMode("local").CatalogsMgrUrl;
-    public ICatalogApi<T> GetCatalogApi<T>(string catalogType) where T : class, ICatalogEntry => catalogs.GetCatalog<T>(catalogType);
-    public ICatalogApi<ImageCollection> GetImageCollectionsCatalogApi() => catalogs.GetCatalog<ImageCollection>("imagecollections");
-    public void ApplyGrants(string serializedGrants) => catalogs.ApplyGrants(serializedGrants);
-    public Task<bool> RenameCatalogEntryAsync(string catalogUid, string catalogType, string newName) => throw new NotSupportedException();
-    public Task<bool> RenameFolderAsync(string catalogUid, string catalogType, string folderId, string newName) => throw new NotSupportedException();
-    public Task<bool> MoveAssetToFolderAsync(string catalogUid, string catalogType, List<string> assetPaths, string targetFolderUid) => throw new NotSupportedException();
-    public Task<bool> MoveFolderAsync(string catalogUid, string catalogType, string folderId, string targetParentFolderId) => throw new NotSupportedException();
-    public Task<string?> GetCatalogTypeForFolderAsync(string folderId, string catalogUid) => throw new NotSupportedException();
-    public Task<bool> HasWriteAccessInCatalog(string catalogUid) => Task.FromResult(true);
-    public Task<bool> SaveFolderManifestAsync(string catalogUid, LibraryFolderManifest folderManifest, string catalogType) => throw new NotSupportedException();
-    public string ComposeImageEnvelopePath(string envelopeId) => throw new NotSupportedException();
-    public string CreateAndSerializeImageEnvelope(string envelopeId, string fileName, string originalAssetPath, long byteSize, string createdBy, string catalogUid) => throw new NotSupportedException();
-    public Task AddImageEnvelopeToFolderManifestAsync(string catalogUid, string envelopeAssetPath, string targetFolderId, string displayName) => throw new NotSupportedException();
-    public Task<string> UploadSvgToProjectEnvelopeAsync(string projectId, byte[]? svgBytes, string fileName, string? targetFolderId, string? catalogType = null) => throw new NotSupportedException();
-    public Task<string> UploadFileToCatalogAsync(string catalogUid, string catalogType, byte[] fileBytes, string fileName, string assetType, List<string> existingAssetNames) => throw new NotSupportedException();
-}
-
-internal sealed class InlineDispatcher : IMainThreadDispatcher
-{
-    public void Enqueue(Action action) => action();
-}
-

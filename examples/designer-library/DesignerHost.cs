@@ -6,6 +6,7 @@ using lanrovel.client.CatalogsMgr;
 using lanrovel.client.Network;
 using lanrovel.shared.CatalogsMgr;
 using lanrovel.shared.CatalogsMgr.Models;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace lanrovel.examples.DesignerLibrary;
 
@@ -13,6 +14,14 @@ namespace lanrovel.examples.DesignerLibrary;
 /// The designer's own edits (renames, moves, uploads) are not handed on here.</summary>
 public sealed class HostLibraryManager(ICatalogsMgrApi catalogs, ILogin login, string serverUrl) : ILibraryManagerService
 {
+    /// <summary>The catalogs client of the catalogs manager at <paramref name="catalogsMgrUrl"/>, on the asset store its serverinfo names, as botrun opens it.</summary>
+    public static async Task<ICatalogsMgrApi> OpenCatalogsAsync(string catalogsMgrUrl, ILogin login)
+    {
+        var config = new CatalogsMgrConfig { CatalogsMgrEndpoint = catalogsMgrUrl, AssetStoreType = "server-defined" };
+        await CatalogConfigHelper.Instance.SetAssetConfigFromServer(config);
+        return CatalogsMgrApiFactory.Create(NullLoggerFactory.Instance, config, login);
+    }
+
     public bool IsCatalogSystemAvailable => true;
     public string CurrentUserUid => login.UserUid();
     public string CurrentServerUrl => serverUrl;

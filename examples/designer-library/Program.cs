@@ -4,7 +4,6 @@
 // project's folders and dice.
 using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Logging;
-using lanrovel.client.CatalogsMgr;
 using lanrovel.client.Network;
 using lanrovel.examples.DesignerLibrary;
 using lanrovel.shared.ClientServer.Common;
@@ -29,12 +28,10 @@ using (var authenticator = login.GetAuthenticator(username))
     }
 Console.WriteLine($"Signed in to {server.UsersMgrUrl} as {login.Username()}");
 
-// The asset store is the one the catalogs server names.
-var config = new CatalogsMgrConfig { CatalogsMgrEndpoint = server.CatalogsMgrUrl, AssetStoreType = "server-defined" };
-await CatalogConfigHelper.Instance.SetAssetConfigFromServer(config);
-using var catalogs = CatalogsMgrApiFactory.Create(NullLoggerFactory.Instance, config, login);
+using var catalogs = await HostLibraryManager.OpenCatalogsAsync(server.CatalogsMgrUrl, login);
 var host = new HostLibraryManager(catalogs, login, server.CatalogsMgrUrl);
-using var library = new LibraryDataManager(host, new InlineDispatcher(), Directory.CreateTempSubdirectory("designer-library-").FullName);
+// The cache folder is kept between runs, as the designer's is.
+using var library = new LibraryDataManager(host, new InlineDispatcher(), Path.Combine(Path.GetTempPath(), "designer-library-cache"));
 await library.InitializeAsync();
 var catalog = new CatalogService(library, host);
 
