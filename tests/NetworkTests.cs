@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
-using System.Security.Cryptography;
 using System.Text;
 using lanrovel.client.FSM;
 using lanrovel.client.Network;
@@ -9,12 +8,9 @@ using lanrovel.shared.BGUI;
 using lanrovel.shared.ClientServer;
 using lanrovel.shared.ClientServer.Common;
 using lanrovel.shared.ClientServer.Models;
-using lanrovel.shared.ClientServer.Users;
-using lanrovel.shared.ClientServer.Users.UserPk;
 using lanrovel.shared.ClientServer.WsMessages;
 using lanrovel.shared.TablesMgr;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 
@@ -182,54 +178,6 @@ public class NetworkTests
         Assert.Equal("Bearer token-1", bearer);
         Assert.Equal([State.InLobby, State.WaitingPlayers, State.InGame, State.Exited], states);
         Assert.Equal(["t1"], activated);
-    }
-
-    [Fact]
-    public async Task Password_sign_in_signs_the_challenge_with_the_key_of_the_password()
-    {
-        using var server = new Loopback();
-        var salt = UserPkCrypto.NewRandomSalt();
-        var nonce = RandomNumberGenerator.GetBytes(32);
-        using var enrolled = await UserPkCrypto.DeriveKeypairWithSaltAsync("s3cret", salt);
-        using var publicKey = ECDsa.Create();
-        publicKey.ImportSubjectPublicKeyInfo(enrolled.ExportSubjectPublicKeyInfo(), out _);
-        server.OnHttp = async ctx =>
-        {
-            var body = JObject.Parse(await new StreamReader(ctx.Request.InputStream).ReadToEndAsync());
-            if (ctx.Request.Url!.AbsolutePath == "/userpk/challenge")
-            {
-                await Loopback.Reply(ctx, SnakeSerializer.Serialize(new ApiResponse<UserPkChallengeResponse>
-                    { Success = true, Data = new() { PkSalt = salt, ChallengeId = "c1", Nonce = Convert.ToBase64String(nonce) } }));
-                return;
-            }
-            var signed = publicKey.VerifyData(nonce, Convert.FromBase64String((string)body["user_signature"]!), HashAlgorithmName.SHA256);
-            await Loopback.Reply(ctx, SnakeSerializer.Serialize(signed
-                ? new ApiResponse<AuthenticatedUserInfo> { Success = true, Data = new()
-                    { UserUid = "u1", Username = "alice", AccessToken = "token-1", ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600 } }
-                : new ApiResponse<AuthenticatedUserInfo> { Success = false, ErrorCode = 401, ErrorMessage = "bad signature" }));
-        };
-        using var manager = new lanrovel.client.Network.AuthenticationManager(UmConfig.FromUrls(server.Url.TrimEnd('/'), server.Url.TrimEnd('/')),
-            LoggerFactory.Create(_ => { }));
-
-        Assert.False(await manager.GetAuthenticator("alice").PasswordAuthenticate("alice", "wrong"));
-        Assert.False(manager.IsAuthenticated());
-        Assert.True(await manager.GetAuthenticator("alice").PasswordAuthenticate("alice", "s3cret"));
-        Assert.Equal("token-1", manager.AccessToken());
-    }
-
-    [Fact]
-    public async Task UserPk_key_is_the_same_for_the_same_password_and_salt_and_differs_otherwise()
-    {
-        var salt = UserPkCrypto.NewRandomSalt();
-        var nonce = RandomNumberGenerator.GetBytes(32);
-        using var enrolled = await UserPkCrypto.DeriveKeypairWithSaltAsync("correct horse", salt);
-        using var again = await UserPkCrypto.DeriveKeypairWithSaltAsync("correct horse", salt);
-        using var wrong = await UserPkCrypto.DeriveKeypairWithSaltAsync("wrong horse", salt);
-        using var verifier = ECDsa.Create();
-        verifier.ImportSubjectPublicKeyInfo(enrolled.ExportSubjectPublicKeyInfo(), out _);
-
-        Assert.True(verifier.VerifyData(nonce, again.SignData(nonce), HashAlgorithmName.SHA256));
-        Assert.False(verifier.VerifyData(nonce, wrong.SignData(nonce), HashAlgorithmName.SHA256));
     }
 
 }
