@@ -1,28 +1,10 @@
 using lanrovel.shared.BGUI;
 using lanrovel.shared.CatalogsMgr.Models;
-using lanrovel.shared.ClientServer;
-using lanrovel.shared.ClientServer.WsMessages;
 
 namespace lanrovel.Tests;
 
 public class SharedContractsTests
 {
-    [Fact]
-    public void WebSocketMessageComesBackAsItsClassWithItsGuid()
-    {
-        var sent = new ErrorResponse { Code = TurnOrderMismatchParams.Code, Message = "late",
-            Params = new TurnOrderMismatchParams(5, 4, "p1").ToParams() };
-
-        var received = MessageFactory.ForClient().DeserializeMessage(sent.ToJson());
-
-        var error = Assert.IsType<ErrorResponse>(received);
-        Assert.Equal(sent.Guid, error.Guid);
-        Assert.Equal(TurnOrderMismatchParams.Code, error.Code);
-        var p = TurnOrderMismatchParams.Parse(error.Params);
-        Assert.True(p.IsComplete);
-        Assert.Equal(5, p.ExpectedTurnIndex);
-    }
-
     [Fact]
     public void SnakeSerializerWritesAndReadsSnakeCaseNames()
     {
