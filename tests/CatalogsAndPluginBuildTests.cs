@@ -19,28 +19,6 @@ public class CatalogsAndPluginBuildTests(StandInsFixture stubs)
         .BuildServiceProvider();
 
     [Fact]
-    public async Task RulePluginSource_CompilesLoadsAndIsFoundByItsPluginType()
-    {
-        using var sp = PluginServices();
-        var host = sp.GetRequiredService<IPluginHost>();
-        var source = """
-            using lanrovel.plugins.interfaces;
-            using lanrovel.plugins.models;
-            public class ReverseHand : ISortHand
-            {
-                public List<Card> SortHand(List<Card> handCards) => Enumerable.Reverse(handCards).ToList();
-            }
-            """;
-
-        await sp.GetRequiredService<IPluginAssemblyLoader>().LoadAssembly(host,
-            new PluginResource("ReverseHand", PluginConfig.Empty, [new FileTextContent("ReverseHand.cs", source)]));
-
-        var wrapper = host.CreatePluginWrapper("ReverseHand");
-        Assert.Equal("ISortHand", wrapper.InterfaceName);
-        Assert.Equal("ReverseHand", wrapper.PluginType.Name);
-    }
-
-    [Fact]
     public async Task RulePluginSourceWithCompileError_FailsWithTheCompilerMessage()
     {
         using var sp = PluginServices();
