@@ -15,7 +15,7 @@ internal static class CatalogTestHost
     {
         var dir = Path.Combine(Path.GetTempPath(), "lanrovel-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(dir, true);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(dir, true); } catch (IOException) { } };
         return dir;
     }
 
