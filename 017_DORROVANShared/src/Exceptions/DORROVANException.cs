@@ -10,8 +10,6 @@ public class DORROVANException : Exception
 {
     public DORROVANException(string message) : base(message) { }
 
-    public DORROVANException(string message, Exception innerException) : base(message, innerException) { }
-
     /// <summary>
     /// The message followed by the diagnostics snapshot of each given source that offers one.
     /// </summary>

@@ -1,8 +1,0 @@
-namespace DORROVAN.Shared.Scene.Logic;
-
-public enum ReceiverHorizontalAlignment
-{
-    Left,
-    Center,
-    Right,
-}
