@@ -1,3 +1,6 @@
+using ReceiverHorizontalAlignment = lanrovel.plugins.models.LayoutInfo.HorizontalAlignment;
+using ReceiverVerticalAlignment = lanrovel.plugins.models.LayoutInfo.VerticalAlignment;
+
 namespace DORROVAN.Shared.Scene.Logic
 {
     /// <summary>
