@@ -214,8 +214,8 @@ internal class LobbyInGameImpl : ILobbyInGame, IAsyncDisposable
             .OnEntry(ShowState)
             .OnEntryFromAsync(_triggers.TableActivatedTrigger, TableActivation)
             .OnEntryFromAsync(_triggers.FullStateTrigger, FullState)
-            .InternalTransition(_triggers.FullStateTrigger, async (notif, t) => await FullState(notif))
-            .InternalTransition(_triggers.PlayTrigger, async (notif, t) => await Play(notif))
+            .InternalTransitionAsync(_triggers.FullStateTrigger, (notif, t) => FullState(notif))
+            .InternalTransitionAsync(_triggers.PlayTrigger, (notif, t) => Play(notif))
             .InternalTransition(_triggers.PlayCertificateTrigger, (notif, t) => PlayCertificateReceived(notif))
             .InternalTransition(_triggers.CliCliTrigger, (notif, t) => CliCli(notif))
             .InternalTransition(_triggers.PlayerJoinRequestTrigger, (notif, t) => PlayerJoinRequest(notif))
@@ -465,6 +465,10 @@ internal class LobbyInGameImpl : ILobbyInGame, IAsyncDisposable
                 // taken for this new session's table going away.
                 _bgWebSocket.ConnectionStateChanged -= _connectionStateHandler;
             }
+            _messageSubscription?.Dispose();
+            _messageSubscription = null;
+            await _bgWebSocket.CloseWebsocketAsync();
+            await ((IAsyncDisposable)_bgWebSocket).DisposeAsync();
         }
         
         // A new play session: the table-gone signal must be able to fire again.
