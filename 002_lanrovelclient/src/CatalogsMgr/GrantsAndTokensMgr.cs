@@ -138,7 +138,7 @@ namespace lanrovel.client.CatalogsMgr
         }
 
         /// <summary>
-        /// Grants are stored without taking either lock, unlike tokens.
+        /// Grants are stored under the same lock as tokens.
         /// </summary>
         public void ApplyGrant(CatalogAccessGrant grant)
         {
@@ -148,29 +148,35 @@ namespace lanrovel.client.CatalogsMgr
             // split back into two parts and so never refreshes.
             var key = grant.CatalogUid + ":" + grant.AccessLevel;
             var catalogType = grant.CatalogType;
-            if(!_appliedGrants.ContainsKey(catalogType))
-                _appliedGrants[catalogType] = new Dictionary<string, CatalogAccessGrant>();
-            _appliedGrants[catalogType][key] = grant;
+            lock (_assetsTokensLock)
+            {
+                if(!_appliedGrants.ContainsKey(catalogType))
+                    _appliedGrants[catalogType] = new Dictionary<string, CatalogAccessGrant>();
+                _appliedGrants[catalogType][key] = grant;
+            }
         }
 
         public CatalogAccessGrant? GetGrantToken(string catalogType, string catalogUid, string accessLevel = "ro")
         {
             var key = catalogUid + ":" + accessLevel;
-            if (_appliedGrants.TryGetValue(catalogType, out var typeGrants) &&
-                typeGrants.TryGetValue(key, out var grant) &&
-                !String.IsNullOrEmpty(grant.GrantToken))
+            lock (_assetsTokensLock)
             {
-                // ValidUntil is in Unix seconds; a grant valid until exactly now is still
-                // returned.
-                if (grant.ValidUntil < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+                if (_appliedGrants.TryGetValue(catalogType, out var typeGrants) &&
+                    typeGrants.TryGetValue(key, out var grant) &&
+                    !String.IsNullOrEmpty(grant.GrantToken))
                 {
-                    _logger.LogInformation("Grant for {CatalogType}/{CatalogUid} is expired. It will not be included in the Refresh Request.", catalogType, catalogUid);
-                    typeGrants.Remove(key); //cleanup proactively
-                    //ro grants can inherit rw and adm grants
-                }
-                else
-                {
-                    return grant;
+                    // ValidUntil is in Unix seconds; a grant valid until exactly now is still
+                    // returned.
+                    if (grant.ValidUntil < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+                    {
+                        _logger.LogInformation("Grant for {CatalogType}/{CatalogUid} is expired. It will not be included in the Refresh Request.", catalogType, catalogUid);
+                        typeGrants.Remove(key); //cleanup proactively
+                        //ro grants can inherit rw and adm grants
+                    }
+                    else
+                    {
+                        return grant;
+                    }
                 }
             }
             //look for RW grant for RO request and ADM grant for RW
@@ -517,6 +523,12 @@ namespace lanrovel.client.CatalogsMgr
                     _assetsTokens[catalogType] = new Dictionary<string, ManagedAssetToken>();
 
                 var key = catalogUid + ":" + accessLevel;
+                // A failure does not displace a token that is still valid.
+                if (token.Token == null &&
+                    _assetsTokens[catalogType].TryGetValue(key, out var current) &&
+                    current.Token != null &&
+                    current.Token.ValidUntil > DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+                    return;
                 _assetsTokens[catalogType][key] = token;
             }
         }
@@ -573,7 +585,7 @@ namespace lanrovel.client.CatalogsMgr
                             var accessLevel = parts[1];
 
                             // A fresh result replaces the cached token when the batch completes; a
-                            // failure replaces it with an error entry.
+                            // failure leaves the still-valid token in place.
                             refreshTasks.Add(AcquireAssetToken(catalogType, cUid, accessLevel));
                             _logger.LogDebug("Scheduled refresh for soon-expiring token: {CatalogType}/{CatalogUid} ({AccessLevel})", catalogType, cUid, accessLevel);
                         }
@@ -600,82 +612,85 @@ namespace lanrovel.client.CatalogsMgr
             var inactivityThreshold = nowUnixTime - _inactivityTimespan.TotalSeconds;
             var emptyCatalogTypes = new List<string>();
 
-            foreach (var catalogType in _assetsTokens.Keys.ToList())
+            lock (_assetsTokensLock)
             {
-                var typeTokens = _assetsTokens[catalogType];
-                var keysToRemove = new List<string>();
-
-                foreach (var kvp in typeTokens.ToList())
+                foreach (var catalogType in _assetsTokens.Keys.ToList())
                 {
-                    var key = kvp.Key;
-                    var mToken = kvp.Value;
+                    var typeTokens = _assetsTokens[catalogType];
+                    var keysToRemove = new List<string>();
 
-                    // Remove if token is expired
-                    if (mToken.Token != null && mToken.Token.ValidUntil < nowUnixTime)
+                    foreach (var kvp in typeTokens.ToList())
                     {
-                        keysToRemove.Add(key);
-                        removedTokensCount++;
-                        _logger.LogInformation("Removing expired asset token for {CatalogType}/{Uid}", catalogType, key);
+                        var key = kvp.Key;
+                        var mToken = kvp.Value;
+
+                        // Remove if token is expired
+                        if (mToken.Token != null && mToken.Token.ValidUntil < nowUnixTime)
+                        {
+                            keysToRemove.Add(key);
+                            removedTokensCount++;
+                            _logger.LogInformation("Removing expired asset token for {CatalogType}/{Uid}", catalogType, key);
+                        }
+                        // Remove if not accessed for too long
+                        else if (mToken.LastAccessed < inactivityThreshold)
+                        {
+                            keysToRemove.Add(key);
+                            removedTokensCount++;
+                            _logger.LogInformation("Removing inactive asset token for {CatalogType}/{Uid} (not accessed since {LastAccessed})", catalogType, key, DateTimeOffset.FromUnixTimeSeconds(mToken.LastAccessed));
+                        }
                     }
-                    // Remove if not accessed for too long
-                    else if (mToken.LastAccessed < inactivityThreshold)
+
+                    // Remove expired tokens
+                    foreach (var key in keysToRemove)
                     {
-                        keysToRemove.Add(key);
-                        removedTokensCount++;
-                        _logger.LogInformation("Removing inactive asset token for {CatalogType}/{Uid} (not accessed since {LastAccessed})", catalogType, key, DateTimeOffset.FromUnixTimeSeconds(mToken.LastAccessed));
+                        typeTokens.Remove(key);
                     }
+                    // If no tokens left for this catalog type, schedule for removal
+                    if (typeTokens.Count == 0)
+                        emptyCatalogTypes.Add(catalogType);
                 }
-
-                // Remove expired tokens
-                foreach (var key in keysToRemove)
+                // Clean up empty catalog types after iteration
+                foreach (var catalogType in emptyCatalogTypes)
                 {
-                    typeTokens.Remove(key);
+                    _assetsTokens.Remove(catalogType);
                 }
-                // If no tokens left for this catalog type, schedule for removal
-                if (typeTokens.Count == 0)
-                    emptyCatalogTypes.Add(catalogType);
-            }
-            // Clean up empty catalog types after iteration
-            foreach (var catalogType in emptyCatalogTypes)
-            {
-                _assetsTokens.Remove(catalogType);
-            }
-            // The list is reused for the grants pass, so it must be emptied between the two
-            // passes.
-            emptyCatalogTypes.Clear();
+                // The list is reused for the grants pass, so it must be emptied between the two
+                // passes.
+                emptyCatalogTypes.Clear();
 
-            //Cleanup grants. They won't be affected by the asset's inactivity timeout
-            foreach (var catalogType in _appliedGrants.Keys.ToList())
-            {
-                var typeGrants = _appliedGrants[catalogType];
-                var keysToRemove = new List<string>();
-
-                foreach (var kvp in typeGrants.ToList())
+                //Cleanup grants. They won't be affected by the asset's inactivity timeout
+                foreach (var catalogType in _appliedGrants.Keys.ToList())
                 {
-                    var key = kvp.Key;
-                    var mGant = kvp.Value;
+                    var typeGrants = _appliedGrants[catalogType];
+                    var keysToRemove = new List<string>();
 
-                    // Remove if token is expired
-                    if (mGant.ValidUntil < nowUnixTime)
+                    foreach (var kvp in typeGrants.ToList())
                     {
-                        keysToRemove.Add(key);
-                        removedGrantsCount++;
-                        _logger.LogInformation("Removing expired grant for {CatalogType}/{Uid}", catalogType, key);
-                    }
-                }
+                        var key = kvp.Key;
+                        var mGant = kvp.Value;
 
-                // Remove expired tokens
-                foreach (var key in keysToRemove)
-                {
-                    typeGrants.Remove(key);
+                        // Remove if token is expired
+                        if (mGant.ValidUntil < nowUnixTime)
+                        {
+                            keysToRemove.Add(key);
+                            removedGrantsCount++;
+                            _logger.LogInformation("Removing expired grant for {CatalogType}/{Uid}", catalogType, key);
+                        }
+                    }
+
+                    // Remove expired tokens
+                    foreach (var key in keysToRemove)
+                    {
+                        typeGrants.Remove(key);
+                    }
+                    // If no tokens left for this catalog type, schedule for removal
+                    if (typeGrants.Count == 0)
+                        emptyCatalogTypes.Add(catalogType);
                 }
-                // If no tokens left for this catalog type, schedule for removal
-                if (typeGrants.Count == 0)
-                    emptyCatalogTypes.Add(catalogType);
-            }
-            foreach (var catalogType in emptyCatalogTypes)
-            {
-                _appliedGrants.Remove(catalogType);
+                foreach (var catalogType in emptyCatalogTypes)
+                {
+                    _appliedGrants.Remove(catalogType);
+                }
             }
 
             if (removedTokensCount > 0 || removedGrantsCount > 0)
