@@ -98,7 +98,7 @@ internal static class TableCommand
             // turn is 0 and the tenth is 9. A payload that is not JSON, or that parses to null, is
             // kept as its raw string.
             turns = sim.Sink.SentTurns
-                .Select((t, i) => new ValidTurn(JsonConvert.DeserializeObject(t.Payload) ?? t.Payload, i, "", t.Author, GameTurnType.Ordered))
+                .Select((t, i) => new ValidTurn(ParsePayload(t.Payload), i, "", t.Author, GameTurnType.Ordered))
                 .ToList();
             foreach (var by in sim.Sink.SentTurns.GroupBy(t => t.Author))
             {
@@ -250,5 +250,17 @@ internal static class TableCommand
         try { await lobbyRun; } catch (OperationCanceledException) { }
         // Success needs every played payload stored unchanged and no extra stored turns.
         return same == turns.Count && stored.Count == turns.Count ? 0 : 1;
+    }
+
+    private static object ParsePayload(string payload)
+    {
+        try
+        {
+            return JsonConvert.DeserializeObject(payload) ?? payload;
+        }
+        catch (JsonException)
+        {
+            return payload;
+        }
     }
 }
