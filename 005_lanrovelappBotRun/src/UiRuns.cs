@@ -151,7 +151,7 @@ internal sealed class UiRuns : IAsyncDisposable
                         }
                         await ApplyOfferAsync(offer.Line);
                     }
-                    catch (Exception e) when (e is not OperationCanceledException)
+                    catch (Exception e) when (e is not OperationCanceledException || !_stopping.IsCancellationRequested)
                     {
                         Console.Error.WriteLine($"botrun ui: Board Game Lab's sign-in could not be taken ({e.GetType().Name}).");
                         var previous = _site;
