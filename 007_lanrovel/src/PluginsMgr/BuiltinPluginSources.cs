@@ -47,6 +47,7 @@ public static class BuiltinPluginSources
             // and the trailing filename - matched per-segment, excluding the file's own name.
             string[] segments = resourceName.Split('.');
             bool matchesPlugin = false;
+            int matchIndex = -1;
             // Stops at Length - 2 so the filename stem and the "cs" extension are never taken as
             // the folder; for "A.Plugins.TheMap.Foo.cs" only "A", "Plugins" and "TheMap" are
             // checked.
@@ -55,14 +56,15 @@ public static class BuiltinPluginSources
                 if (PluginKey.ToKey(segments[i]) == wantedKey)
                 {
                     matchesPlugin = true;
+                    matchIndex = i;
                     break;
                 }
             }
             if (!matchesPlugin)
                 continue;
 
-            // Second-to-last segment is the filename stem (last is always "cs")
-            string fileName = segments[^2] + ".cs";
+            // Everything after the plugin folder segment is the file name (subfolders and dots kept)
+            string fileName = string.Join(".", segments, matchIndex + 1, segments.Length - matchIndex - 1);
             string? text = ReadResourceAsString(resourceName);
             if (text != null)
             {
