@@ -107,11 +107,12 @@ namespace lanrovel.shared.CatalogsMgr.Models
             /// <param name="existing">The existing game project to copy from</param>
             public GameProjectBuilder(GameProject existing)
             {
-                // Only the uid is copied, IsCreateNew and every version field start at their
-                // defaults until NewUpdater sets them again.
+                // Only the uid and IsCreateNew are copied, every version field starts at its
+                // default until NewUpdater sets it again.
                 _gameProject = new GameProject
                 {
                     Uid = existing.Uid,
+                    IsCreateNew = existing.IsCreateNew,
                 };
             }
 
