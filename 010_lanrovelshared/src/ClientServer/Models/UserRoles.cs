@@ -32,7 +32,7 @@ public static class UserRoles
     public const string SeatClaim = "seat-claim";
 
     /// <summary>All standard roles.</summary>
-    public static readonly string[] All = { Web, User, Designer, Debugger, Mcp, Admin, Dev, TestCreator, UsersAdmin, WidgetPublisher, CtgTest, CtgReadOnly, CtgReadWrite, CtgAdmin, CatalogAllAcl, PlayerInfoAdmin, Test, Inviter, Grant };
+    public static readonly string[] All = { Web, User, Designer, Debugger, Mcp, Admin, Dev, TestCreator, UsersAdmin, WidgetPublisher, CtgTest, CtgReadOnly, CtgReadWrite, CtgAdmin, CatalogAllAcl, PlayerInfoAdmin, Test, Inviter, Grant, SeatClaim };
 
     /// <summary>Roles that may be assigned to a test user.</summary>
     public static readonly string[] AllowedTestUserRoles = { User, CtgTest, Designer, Debugger, Mcp, Dev, CatalogAllAcl, PlayerInfoAdmin };
