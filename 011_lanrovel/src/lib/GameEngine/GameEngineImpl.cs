@@ -202,6 +202,9 @@ namespace lanrovel.lib.GameEngine
 
         private bool _initialized = false;
 
+        // Set once the session's event intake has been closed.
+        private volatile bool _eventIntakeClosed;
+
         string IGameSetup.InitialRestartCommand => _initialRestartCommand ?? "";
 
         List<Rule_Engine_GameTurn> IGameReadModel.GetCurrentGameTurns() => _currentGameTurns.ToList();
@@ -705,7 +708,7 @@ namespace lanrovel.lib.GameEngine
                 int actualCount = rulePlayers.Count;
                 for (int i = actualCount; i < targetPlayerCount; i++)
                 {
-                    var placeholderPlayer = new Rule_Engine_Player(i, $"Player-{i + 1}", $"placeholder-player-{i + 1}");
+                    var placeholderPlayer = new Rule_Engine_Player(i + 1, $"Player-{i + 1}", $"placeholder-player-{i + 1}");
                     rulePlayers.Add(placeholderPlayer);
                 }
                 _logger.LogInformation(
@@ -1491,6 +1494,13 @@ namespace lanrovel.lib.GameEngine
             var action = payloadToken.ToObject<GameActionDTO>()
                 ?? throw new Exception("Failed to deserialize GameActionDTO from payload");
 
+            // A turn delivered twice is applied only once.
+            if (_currentGameTurns.Any(t => t.TurnIndex == evt.TurnIndex))
+            {
+                RecordAcceptedTurn(evt);
+                return;
+            }
+
             // Fire new GameActionAccepted event for authoring tool
             _gameActionAccepted?.Invoke(action, evt.PlayerUid, evt.TurnIndex);
 
@@ -1648,6 +1658,7 @@ namespace lanrovel.lib.GameEngine
             {
                 // Close consumer intake, then wait for the consumer to drain
                 // its remaining items.
+                _eventIntakeClosed = true;
                 _eventChannel.Writer.TryComplete();
             }
             await consumerTask;
@@ -1661,9 +1672,14 @@ namespace lanrovel.lib.GameEngine
             _onEngineEventLoop.Value = true;
 
             // Wait for initialization event before processing gameplay events
-            while (!_initialized)
+            while (!_initialized && !_eventIntakeClosed && !ct.IsCancellationRequested)
             {
                 await Task.Delay(100);
+            }
+            if (!_initialized)
+            {
+                _logger.LogDebug("Event consumer loop exiting before initialization");
+                return;
             }
 
             try
