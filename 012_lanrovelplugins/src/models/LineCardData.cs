@@ -45,8 +45,10 @@ public sealed class LineCardData
             return null;
         }
 
-        // GetString throws if type is present but not a string or null; that exception is not
-        // caught here.
+        try
+        {
+        // GetString throws if type is present but not a string or null; that exception is
+        // caught below and gives null.
         if (!root.TryGetProperty("type", out var typeEl) || typeEl.GetString() != "line")
             return null;
 
@@ -78,5 +80,11 @@ public sealed class LineCardData
         // Styling is applied before this check, but a line without both endpoints is still
         // dropped.
         return (!string.IsNullOrEmpty(ld.FromAddr) && !string.IsNullOrEmpty(ld.ToAddr)) ? ld : null;
+        }
+        catch (Exception ex) when (ex is InvalidOperationException || ex is FormatException)
+        {
+            // A field of an unexpected JSON kind gives null, as a parse failure does.
+            return null;
+        }
     }
 }
