@@ -60,6 +60,9 @@ internal class BgWebSocketImpl : IBgWebSocket, IAsyncDisposable
 
     private Task? CollectorTask { get; set; }
 
+    // True on the collector's own flow, including the message handlers it awaits.
+    private readonly AsyncLocal<bool> _inCollector = new();
+
     public event MessageReceivedHandler? MessageReceivedAsync;
     public event EventHandler<ConnectionStateChangedEventArgs>? ConnectionStateChanged;
     public event EventHandler<WebSocketErrorEventArgs>? Error;
@@ -324,12 +327,13 @@ internal class BgWebSocketImpl : IBgWebSocket, IAsyncDisposable
         // Returns without raising state events once disposal has completed.
         if (_disposed) return;
         
-        // The latch is raised and the token cancelled before waiting on the lock, so an open that
-        // already holds the lock sees the close at its second check or has its ConnectAsync
-        // cancelled.
+        // The latch is raised and, unless the socket is already open, the token cancelled before
+        // waiting on the lock, so an open that already holds the lock sees the close at its second
+        // check or has its ConnectAsync cancelled.
         _intentionalClose = true;
         Interlocked.MemoryBarrier();
-        CancelQuietly(Volatile.Read(ref _cts));
+        if (_webSocket?.State != WebSocketState.Open)
+            CancelQuietly(Volatile.Read(ref _cts));
 
         await _connectionLock.WaitAsync();
         try
@@ -340,8 +344,6 @@ internal class BgWebSocketImpl : IBgWebSocket, IAsyncDisposable
 
             try
             {
-                _cts?.Cancel();
-
                 using var closeCts = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                 // Best-effort owner hand-off: CloseAsync completes when the server's close frame arrives,
                 // so the server tears the table down while it is still up. Ignore failures — a dropped
@@ -351,10 +353,13 @@ internal class BgWebSocketImpl : IBgWebSocket, IAsyncDisposable
                     await _webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing", closeCts.Token);
                 }
 
-                if (CollectorTask != null)
+                _cts?.Cancel();
+
+                if (CollectorTask != null && !_inCollector.Value)
                 {
                     // Waiting for the collector ensures no message handler or reconnect is still
-                    // running from this connection when its socket is disposed below.
+                    // running from this connection when its socket is disposed below; a close
+                    // called from within the collector does not wait for itself.
                     await CollectorTask;
                 }
             }
@@ -488,6 +493,7 @@ internal class BgWebSocketImpl : IBgWebSocket, IAsyncDisposable
 
     private async Task CollectIncomingTask(CancellationToken ct)
     {
+        _inCollector.Value = true;
         while (!ct.IsCancellationRequested)
         {
             try
@@ -635,8 +641,8 @@ internal class BgWebSocketImpl : IBgWebSocket, IAsyncDisposable
     {
         var message = await ReceiveString(ct);
 
-        // A null string covers a close frame, a cancelled receive and an empty message alike, so
-        // all three end the loop as Closed.
+        // A null string covers a close frame and a cancelled receive alike, so both end the loop
+        // as Closed.
         if (message == null)
             return (ReceiveOutcome.Closed, null, null);
 
@@ -822,9 +828,9 @@ internal class BgWebSocketImpl : IBgWebSocket, IAsyncDisposable
                     throw; // Re-throw to be handled by the receive loop
                 }
 
-                // A message with no bytes is reported as a close, not as an empty string.
+                // A message with no bytes is reported as an empty string, not as a close.
                 if (ms.Length == 0)
-                    return null;
+                    return string.Empty;
 
                 var result = Encoding.UTF8.GetString(ms.ToArray());
                 _logger.LogDebug("↓ {Message}", result);
