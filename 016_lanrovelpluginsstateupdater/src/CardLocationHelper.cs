@@ -118,16 +118,20 @@ namespace lanrovel.plugins.stateupdater
         // Update method for containers
         public static bool CoreUpdateContainerCards(List<ContainerDto> containers, ContainerAddress address, List<Card> cards, LoggerDelegate? logger)
         {
-            // Only the first container whose address matches is replaced; any later container at
-            // the same address is left as it was.
+            // Only one container whose address matches is replaced, chosen as the lookup chooses
+            // it; any other container at the same address is left as it was.
             var containerFound = false;
+            var matches = containers.Where(c =>
+                c.Address.ComponentType == address.ComponentType &&
+                c.Address.SiteIndex == address.SiteIndex &&
+                c.Address.GroupIndex == address.GroupIndex &&
+                c.Address.SequenceIndex == address.SequenceIndex).ToList();
+            var preferred = matches.FirstOrDefault(c => c.Cards != null && c.Cards.Count > 0);
+            var target = preferred != null && preferred.ContainerId != null ? preferred : matches.FirstOrDefault();
 
             for (int i = 0; i < containers.Count; i++)
             {
-                if (containers[i].Address.ComponentType == address.ComponentType &&
-                    containers[i].Address.SiteIndex == address.SiteIndex &&
-                    containers[i].Address.GroupIndex == address.GroupIndex &&
-                    containers[i].Address.SequenceIndex == address.SequenceIndex)
+                if (target != null && ReferenceEquals(containers[i], target))
                 {
                     // Stores a new list, so later changes to the caller's list do not reach the
                     // container, but Card objects are shared between the two lists.
@@ -179,11 +183,11 @@ namespace lanrovel.plugins.stateupdater
             }
 
             // More than one container can share an address; the first non-empty one is chosen,
-            // which requires Cards to be non-null here, otherwise the first match is used.
+            // and one with null Cards counts as empty, otherwise the first match is used.
             if (matchingContainers.Count > 1)
             {
                 // Multiple containers found - prefer the one with cards (non-sentinel)
-                var nonSentinelContainer = matchingContainers.FirstOrDefault(c => c.Cards.Count > 0);
+                var nonSentinelContainer = matchingContainers.FirstOrDefault(c => c.Cards != null && c.Cards.Count > 0);
                 // A non-empty match with a null ContainerId is not chosen, and the code falls back
                 // to the first match.
                 if (nonSentinelContainer != null && nonSentinelContainer.ContainerId != null)
