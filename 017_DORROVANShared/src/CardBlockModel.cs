@@ -585,7 +585,10 @@ public class CardBlockModel
             // above.
             if (hasExistingPixelPositioning || hasExistingMmPositioning)
             {
-                // Symbol already has persisted content positioning — preserve it.
+                // Symbol already has persisted content positioning values — preserve them,
+                // but record that custom positioning is no longer active.
+                symbolData.UseCustomContentPositioning = false;
+                symbolData.UseAbsoluteContentPositioning = false;
                 return;
             }
             
