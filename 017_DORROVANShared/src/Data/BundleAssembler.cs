@@ -480,11 +480,10 @@ namespace DORROVAN.Shared.Data
                     continue;
                 }
                 var text = await source.ReadTextAsync(defPath);
-                // A definition that is present but not valid JSON throws here, so one malformed
-                // playfield aborts the whole selection instead of being skipped like a missing
-                // definition.
-                if (text is not null
-                    && string.Equals(CardNameOf(JsonNode.Parse(text)), name, StringComparison.OrdinalIgnoreCase))
+                // A definition that is present but not a valid JSON object is skipped like a
+                // missing definition.
+                if (IsObject(text) is { } objectText
+                    && string.Equals(CardNameOf(JsonNode.Parse(objectText)), name, StringComparison.OrdinalIgnoreCase))
                 {
                     return (id, defPath, false);
                 }
