@@ -325,10 +325,16 @@ namespace DORROVAN.Shared.Data.Cache
                 return null;
             }
 
-            // Check for version mismatch before returning data
+            // Check for version mismatch before returning data. Expired records are checked too,
+            // because the unversioned read may adopt their file again without a version.
+            CacheRecord? record;
+            lock (m_RecordsLock)
+            {
+                m_RecordsContainer.Records.TryGetValue(requestKey.MD5, out record);
+            }
             if (requiredAssetVersion > 0
-                && TryGetRecord(requestKey, out CacheRecord? record)
-                && record!.AssetVersion > 0
+                && record != null
+                && record.AssetVersion > 0
                 && record.AssetVersion < requiredAssetVersion)
             {
                 DLogger.Log(this, "DISKCACHE_VERSION_STALE: cached AssetVersion=" + record.AssetVersion + " < required=" + requiredAssetVersion + " for " + requestKey.ToString() + " -- treating as cache miss");
