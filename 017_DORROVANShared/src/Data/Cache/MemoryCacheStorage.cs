@@ -27,6 +27,7 @@ public class MemoryCacheStorage: ICacheStorage, IDisposable, IDiagnosticProvider
     private string m_ServerContext = string.Empty;
     private int m_StoredCodeVersion = -1;
     private int m_CacheNumber;
+    private bool m_HasContext;
 
     public event Action? OnCacheClearingStarted;
     public event Action? OnCacheClearingCompleted;
@@ -219,6 +220,14 @@ public class MemoryCacheStorage: ICacheStorage, IDisposable, IDiagnosticProvider
             DLogger.Log(this, "Cache context changed (user/server/cacheNumber), memory cache cleared");
         }
 
+        if (!m_HasContext)
+        {
+            m_UserContext = currentUserUid ?? string.Empty;
+            m_ServerContext = currentServerUrl ?? string.Empty;
+            m_CacheNumber = currentCacheNumber;
+            m_HasContext = true;
+        }
+
         return Task.CompletedTask;
     }
 
@@ -228,13 +237,13 @@ public class MemoryCacheStorage: ICacheStorage, IDisposable, IDiagnosticProvider
     }
 
     /// <summary>
-    /// While no user, no server and cache number 0 are stored, any input counts as valid, so no
+    /// While no context has been stored yet, any input counts as valid, so no
     /// clear happens.
     /// </summary>
     private bool IsContextValid(string userUid, string serverUrl, int cacheNumber)
     {
         // If no context is stored yet, context is considered valid (first run)
-        if (string.IsNullOrEmpty(m_UserContext) && string.IsNullOrEmpty(m_ServerContext) && m_CacheNumber == 0)
+        if (!m_HasContext)
             return true;
 
         var uid = userUid ?? string.Empty;
