@@ -162,6 +162,7 @@ public static class CacheDataConverter
                 byte[] bytes => bytes,
                 LibraryFolderManifest manifest when requestType == RequestType.FolderManifest => ConvertFolderManifestToBytes(manifest),
                 lanrovel.shared.CatalogsMgr.Models.CatalogManifest manifest when requestType == RequestType.AssetManifest => ConvertAssetManifestToBytes(manifest),
+                System.Collections.Generic.List<CatalogHeaderInfo> headers when requestType == RequestType.CatalogHeaders => System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(headers, Newtonsoft.Json.Formatting.Indented)),
                 string str when requestType == RequestType.Thumbnail || requestType == RequestType.RawBytes => System.Text.Encoding.UTF8.GetBytes(str),
                 _ => throw new ArgumentException($"Unsupported data type {typeof(T)} for RequestType {requestType}")
             };
