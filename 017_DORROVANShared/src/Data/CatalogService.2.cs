@@ -58,11 +58,12 @@ namespace DORROVAN.Shared.Data
 				return;
 
 			// This scan runs first so that a definition with no keyword or value ids never loads
-			// either manifest. It checks only KeywordId and KeywordValueId, so references held
-			// only in PipSymbolKeyword, Attribute, Tagged*Ids or SelectedValueIds do not trigger a
-			// merge.
-			bool anyRefs = defObj.SelectTokens("$..KeywordId").Any(t => !string.IsNullOrEmpty(t?.ToString()))
-				|| defObj.SelectTokens("$..KeywordValueId").Any(t => !string.IsNullOrEmpty(t?.ToString()));
+			// either manifest. It checks KeywordId, KeywordValueId, PipSymbolKeyword, Attribute,
+			// Tagged*Ids and SelectedValueIds, which are all the fields the merge reads.
+			bool anyRefs = new[] { "$..KeywordId", "$..KeywordValueId", "$..PipSymbolKeyword", "$..Attribute",
+					"$..TaggedKeywordIds[*]", "$..TaggedColorSetIds[*]", "$..SelectedValueIds[*]" }
+				.SelectMany(p => defObj.SelectTokens(p))
+				.Any(t => !string.IsNullOrEmpty(t?.ToString()));
 			if (!anyRefs)
 				return;
 
@@ -560,9 +561,9 @@ namespace DORROVAN.Shared.Data
 				// Request from content service
 				var bytes = await dataManager.RequestBytesAndWaitAsync(catalogUid, ColorManagerFileName, priority).ConfigureAwait(false);
 
-				// An empty or missing payload and one that fails to deserialize both fall through
-				// to defaults. In either case the newly seeded data is saved over whatever the
-				// server held.
+				// An empty or missing payload falls through to defaults, which are saved to the
+				// server. A payload that fails to deserialize is reported as a failure and left
+				// as it is on the server.
 				if (bytes != null && bytes.Length > 0)
 				{
 					var data = DeserializeColorManagerData(bytes);
@@ -574,7 +575,8 @@ namespace DORROVAN.Shared.Data
 					}
 					else
 					{
-						DLogger.LogWarning(this, $"[CatalogService] Failed to deserialize ColorManagerData for {catalogUid}, creating new");
+						DLogger.LogWarning(this, $"[CatalogService] Failed to deserialize ColorManagerData for {catalogUid}");
+						return Result<ColorManagerData>.Failure($"Failed to deserialize ColorManagerData for {catalogUid}");
 					}
 				}
 
