@@ -122,8 +122,13 @@ namespace DORROVAN.Shared.Data
 				if (removedCount > 0)
 				{
 					// The envelope is saved before the files are deleted, so it never lists an
-					// image whose file is already gone; the save result is not checked.
-					await SaveEnvelopeAsync(catalogUid, "gameproject", deckEnvelopePath, envelope);
+					// image whose file is already gone; if the save fails, no files are deleted.
+					var saveResult = await SaveEnvelopeAsync(catalogUid, "gameproject", deckEnvelopePath, envelope);
+					if (!saveResult.IsSuccess)
+					{
+						DLogger.LogError(this, $"[CatalogService] RemoveCardImagesFromEnvelopeAsync: failed to save envelope: {deckEnvelopePath}");
+						return 0;
+					}
 
 					// Also delete the actual PNG files
 					foreach (string cardImagePath in cardImagePaths)
