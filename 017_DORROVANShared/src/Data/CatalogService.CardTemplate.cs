@@ -572,9 +572,12 @@ namespace DORROVAN.Shared.Data
 
                 var envJson = EnvelopeUtility.Serialize(envelope, pretty: true);
                 var envBytes = Encoding.UTF8.GetBytes(envJson);
-                // The result of this save is not checked, so the method can return true even when
-                // the envelope was not written.
-                await ldm.AutoSaveBytesAsync(catalogUid, "gameproject", templateEnvelopePath, envBytes);
+                // A failed envelope save returns false, since the envelope does not record the thumbnail.
+                if (!await ldm.AutoSaveBytesAsync(catalogUid, "gameproject", templateEnvelopePath, envBytes))
+                {
+                    DLogger.LogError(this, $"[CatalogService] SaveCardTemplateThumbnailAsync: thumbnail saved but envelope save failed for {templateEnvelopePath}");
+                    return false;
+                }
 
             }
             catch (Exception ex)
