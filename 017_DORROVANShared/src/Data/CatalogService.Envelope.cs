@@ -44,11 +44,9 @@ namespace DORROVAN.Shared.Data
 
                     // Only bare local ids that actually have an envelope file (symbols and
                     // images in this catalog); imports are served by the source catalog.
+                    // The id is looked up as given, so "cat/envelopes/a.symbol.file", which
+                    // carries a catalog-uid prefix, matches no manifest path and is skipped.
                     var assetPath = id;
-                    var slash = id.IndexOf('/');
-                    // A slash at index 0 leaves the id untouched, so "/x" is looked up as-is;
-                    // "cat/symbols/a.file" becomes "symbols/a.file".
-                    if (slash > 0) assetPath = id.Substring(slash + 1);
                     if (!EnvelopePaths.IsEnvelopeFile(assetPath, EnvelopeType.Symbol,
                             EnvelopeType.Image)) continue;
                     // Matching against the manifest is case-insensitive, while the result map
