@@ -283,7 +283,7 @@ namespace DORROVAN.Shared.Data
                     }
 
                     // Prevent circular references
-                    if (IsDescendantOf(manifest, normalizedTargetUid, folderUid))
+                    if (normalizedTargetUid == folderUid || IsDescendantOf(manifest, normalizedTargetUid, folderUid))
                     {
                         DLogger.LogError(this, $"[CatalogService] MoveFolderToFolderAsync: Cannot move folder into itself or its descendants");
                         return false;
@@ -494,9 +494,9 @@ namespace DORROVAN.Shared.Data
                 }
                 return libraryDataManager.RequestFolderManifestAndWaitAsync(catalogUid);
             }
-            // No catalogType is passed here, so the direct read always uses the default assets
+            // The catalogType is passed on, so the direct read uses the matching assets
             // API.
-            return LoadFolderManifestDirectAsync(catalogUid);
+            return LoadFolderManifestDirectAsync(catalogUid, catalogType);
         }
 
         /// <summary>
