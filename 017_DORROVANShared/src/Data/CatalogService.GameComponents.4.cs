@@ -148,6 +148,17 @@ namespace DORROVAN.Shared.Data
                         DLogger.LogWarning(this, $"[CatalogService] HardDeleteAssetsAsync: server file delete failed for '{id}': {ex.Message}");
                     }
                 }
+                else
+                {
+                    try
+                    {
+                        await libraryDataManager.DeleteAssetAsync(catalogUid, catalogType, id);
+                    }
+                    catch (Exception ex)
+                    {
+                        DLogger.LogWarning(this, $"[CatalogService] HardDeleteAssetsAsync: server file delete failed for '{id}': {ex.Message}");
+                    }
+                }
 
                 // The entry is removed even when the server file delete failed. The manifest
                 // reflects intent, not confirmed file removal.
