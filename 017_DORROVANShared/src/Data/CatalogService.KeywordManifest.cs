@@ -394,8 +394,10 @@ namespace DORROVAN.Shared.Data
                 }
             }
 
-            // Both the save and the summary below run whether or not any value changed.
-            await SaveKeywordManifestAsync(projectUid, manifest);
+            // The save runs whether or not any value changed; the summary below follows only a successful save.
+            var saveResult = await SaveKeywordManifestAsync(projectUid, manifest);
+            if (!saveResult.IsSuccess)
+                return $"Error: failed to save KeywordManifest for keyword '{kwEntry.Name}'.";
 
             int newCount = kwEntry.Values?.Count ?? 0;
             DLogger.Log(this, $"[CatalogService] AddKeywordValuesForAI: keyword='{keywordName}' kind={kind} id={kwEntry.Id} added={added} updated={updated} total={newCount}");
@@ -611,7 +613,9 @@ namespace DORROVAN.Shared.Data
             if (!entry.RemoveValue(found.Id))
                 return $"Error: failed to remove value '{valueRaw}' from keyword '{keywordName}'.";
 
-            await SaveKeywordManifestAsync(projectUid, manifest);
+            var saveResult = await SaveKeywordManifestAsync(projectUid, manifest);
+            if (!saveResult.IsSuccess)
+                return $"Error: failed to save KeywordManifest after removing value '{valueRaw}' from keyword '{keywordName}'.";
 
             DLogger.Log(this, $"[CatalogService] DeleteKeywordValueForAI: removed '{valueRaw}' from '{keywordName}'");
             return $"Removed value '{valueRaw}' from keyword '{keywordName}'. Remaining values: {entry.Values?.Count ?? 0}.";
@@ -650,7 +654,9 @@ namespace DORROVAN.Shared.Data
 
             // The raw string is changed in place, so the value keeps its Id and label.
             found.Raw = newValueRaw;
-            await SaveKeywordManifestAsync(projectUid, manifest);
+            var saveResult = await SaveKeywordManifestAsync(projectUid, manifest);
+            if (!saveResult.IsSuccess)
+                return $"Error: failed to save KeywordManifest after replacing value '{oldValueRaw}' in keyword '{keywordName}'.";
 
             DLogger.Log(this, $"[CatalogService] ReplaceKeywordValueForAI: replaced '{oldValueRaw}' with '{newValueRaw}' in '{keywordName}'");
             return $"Replaced value '{oldValueRaw}' with '{newValueRaw}' in keyword '{keywordName}'.";
