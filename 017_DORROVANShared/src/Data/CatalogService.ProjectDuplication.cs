@@ -25,6 +25,7 @@ namespace DORROVAN.Shared.Data
         {
             // Every failure path returns null instead of throwing; callers can only tell success
             // from failure by checking for null.
+            Func<Task> rollbackCreatedEntry = null;
             try
             {
                 DlLogger.Log(this, $"[DuplicateProject] START: '{sourceProjectUid}' -> '{newName}'");
@@ -91,6 +92,7 @@ namespace DORROVAN.Shared.Data
                 }
 
                 DlLogger.Log(this, $"[DuplicateProject] Created catalog entry: {duplicateProject.Uid}");
+                rollbackCreatedEntry = async () => await api.Delete(duplicateProject.Uid).ConfigureAwait(false);
                 progress?.Report(new DuplicationProgress { ProgressPercentageOverride = 5 });
 
                 // Register catalog type for path resolution
@@ -478,9 +480,20 @@ namespace DORROVAN.Shared.Data
             }
             catch (Exception ex)
             {
-                // Any unexpected exception returns null without rollback, so a catalog entry
-                // created before the throw can remain.
+                // Any unexpected exception deletes a catalog entry created before the throw,
+                // then returns null.
                 DlLogger.LogError(this, $"[DuplicateProject] FATAL: {ex.Message}\n{ex.StackTrace}");
+                if (rollbackCreatedEntry != null)
+                {
+                    try
+                    {
+                        await rollbackCreatedEntry().ConfigureAwait(false);
+                    }
+                    catch (Exception rollbackEx)
+                    {
+                        DlLogger.LogError(this, $"[DuplicateProject] ROLLBACK failed: {rollbackEx.Message}");
+                    }
+                }
                 return null;
             }
         }
