@@ -40,9 +40,9 @@ namespace DORROVAN.Shared.Data
                     {
                         if (fa == null) continue;
                         if (string.IsNullOrEmpty(fa.assetPath)) continue;
-                        // Uses an ordinal, case-sensitive comparison, unlike the repair code, so
-                        // "__DELETED__" entries are counted here.
-                        if (string.Equals(fa.folderUid, "__deleted__", StringComparison.Ordinal)) continue;
+                        // Uses an ordinal, case-insensitive comparison, like the repair code, so
+                        // "__DELETED__" entries are skipped here too.
+                        if (string.Equals(fa.folderUid, "__deleted__", StringComparison.OrdinalIgnoreCase)) continue;
 
                         // Only count entries that look like top-level components.
                         var envType = EnvelopePaths.GetEnvelopeType(fa.assetPath);
