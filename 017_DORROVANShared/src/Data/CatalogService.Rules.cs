@@ -265,10 +265,20 @@ public partial class CatalogService
 
             // Update envelope slot paths to point to .html assets
             var envelopeBytes = await TryReadBytesAsync(ldm, catalogUid, envelopePath);
+            if (envelopeBytes == null || envelopeBytes.Length == 0)
+            {
+                DLogger.LogError(this, $"[CatalogService] MD→HTML migrate: failed to read envelope {envelopePath}");
+                return MigrationResult.Failed;
+            }
             if (envelopeBytes != null && envelopeBytes.Length > 0)
             {
                 var envelopeJson = Encoding.UTF8.GetString(envelopeBytes);
                 var envelope = EnvelopeUtility.Deserialize(envelopeJson);
+                if (envelope == null)
+                {
+                    DLogger.LogError(this, $"[CatalogService] MD→HTML migrate: failed to parse envelope {envelopePath}");
+                    return MigrationResult.Failed;
+                }
                 if (envelope != null)
                 {
                     long gameRulesSize = gameRulesBytes?.Length ?? 0;
