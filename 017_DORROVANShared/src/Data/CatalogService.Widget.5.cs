@@ -128,8 +128,8 @@ namespace DORROVAN.Shared.Data
                     string definitionPath = EnvelopePaths.ComposeWidgetDefinitionPath(envUid);
 
                     LibraryFolderManifest? manifest = null;
-                    // A manifest that is missing, empty or unreadable is replaced by a new empty
-                    // one; the save then writes that new manifest in its place.
+                    // A manifest that is missing or empty is replaced by a new empty one; the
+                    // save then writes that new manifest in its place. A failed read aborts.
                     try
                     {
                         var manifestAsset = await assets.GetLatestAssetInfo(catalogUid, "_folders.json").ConfigureAwait(false);
@@ -140,9 +140,14 @@ namespace DORROVAN.Shared.Data
                                 manifest = Newtonsoft.Json.JsonConvert.DeserializeObject<LibraryFolderManifest>(System.Text.Encoding.UTF8.GetString(bytes));
                         }
                     }
+                    catch (ApiException notFound) when (notFound.ErrorCode == 404)
+                    {
+                        // No manifest yet: a new empty one is written below.
+                    }
                     catch (Exception loadEx)
                     {
-                        DLogger.LogWarning(this, $"[CatalogService] SaveWidgetEnvelopeToGlobalCatalogAsync: failed to load existing manifest (will create fresh): {loadEx.Message}");
+                        DLogger.LogError(this, $"[CatalogService] SaveWidgetEnvelopeToGlobalCatalogAsync: failed to load existing manifest: {loadEx.Message}");
+                        return null;
                     }
 
                     if (manifest == null)
