@@ -153,6 +153,26 @@ namespace DORROVAN.Shared.Data
         public async Task<AiEnvelopePaths> EnsureAiEnvelopeAsync(string catalogUid, bool createIfMissing)
         {
             if (String.IsNullOrEmpty(catalogUid))
+                return await EnsureAiEnvelopeCoreAsync(catalogUid, createIfMissing);
+            var gate = m_AiEnvelopeGates.GetOrAdd(catalogUid, _ => new System.Threading.SemaphoreSlim(1, 1));
+            await gate.WaitAsync();
+            try
+            {
+                return await EnsureAiEnvelopeCoreAsync(catalogUid, createIfMissing);
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
+
+        // One gate per catalog so envelope lookup and creation run one at a time.
+        private readonly ConcurrentDictionary<string, System.Threading.SemaphoreSlim> m_AiEnvelopeGates =
+            new ConcurrentDictionary<string, System.Threading.SemaphoreSlim>();
+
+        private async Task<AiEnvelopePaths> EnsureAiEnvelopeCoreAsync(string catalogUid, bool createIfMissing)
+        {
+            if (String.IsNullOrEmpty(catalogUid))
             {
                 DLogger.LogError(this, "[CatalogService] EnsureAiEnvelopeAsync: catalogUid is null/empty");
                 return null;
