@@ -68,6 +68,8 @@ public class DuplicationProgress
     /// </summary>
     public float? ProgressPercentageOverride { get; set; }
 
+    internal DuplicationProgress Copy() => (DuplicationProgress)MemberwiseClone();
+
     public float ProgressPercentage
     {
         get
@@ -145,10 +147,12 @@ public sealed class RangeMappedDuplicationProgress : IProgress<DuplicationProgre
     {
         // Clamping keeps an out-of-range count from pushing the mapped value outside from..to.
         float pct = Math.Clamp(value.ProgressPercentage, 0f, 100f);
-        // Store the value rescaled into this wrapper's range, so an enclosing wrapper rescales
-        // this result rather than the raw asset count.
-        value.ProgressPercentageOverride = _from + (pct / 100f) * (_to - _from);
-        _inner.Report(value);
+        // Report a copy holding the value rescaled into this wrapper's range, so an enclosing
+        // wrapper rescales this result rather than the raw asset count, and the caller's object
+        // keeps no override from this report.
+        var mapped = value.Copy();
+        mapped.ProgressPercentageOverride = _from + (pct / 100f) * (_to - _from);
+        _inner.Report(mapped);
     }
 }
 
