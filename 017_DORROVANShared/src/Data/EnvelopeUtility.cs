@@ -989,8 +989,8 @@ namespace DORROVAN.Shared.Data
         /// </summary>
         public static EnvelopeRole GetDefinitionRoleFor(string filetype)
         {
-            // A missing filetype, or any filetype not listed below (image, html, rules, ai,
-            // cardsize, widget), resolves to the Original role.
+            // A missing filetype, or any filetype not listed below (image, html, rules, ai),
+            // resolves to the Original role.
             if (string.IsNullOrEmpty(filetype))
                 return EnvelopeRole.Original;
 
@@ -1003,6 +1003,8 @@ namespace DORROVAN.Shared.Data
             if (ft == "token") return EnvelopeRole.TokenDefinition;
             if (ft == "playmat") return EnvelopeRole.PlaymatDefinition;
             if (ft == "board") return EnvelopeRole.BoardDefinition;
+            if (ft == "cardsize") return EnvelopeRole.CardSizeDefinition;
+            if (ft == "widget") return EnvelopeRole.WidgetDefinition;
 
             return EnvelopeRole.Original;
         }
@@ -1047,9 +1049,9 @@ namespace DORROVAN.Shared.Data
             var definitionRole = GetDefinitionRoleFor(filetype);
             var contentType = ComputeContentTypeFromExt(ext);
 
-            // This uses the matching EnsureAsset, not the singleton form, so a definition role
-            // other than Original with a new storagePath is appended beside the old one.
-            EnsureAsset(env, definitionRole, contentType, ext, byteSize, storagePath);
+            // The singleton form replaces any existing asset holding the definition role,
+            // whatever its storagePath.
+            EnsureSingletonAsset(env, definitionRole, contentType, ext, byteSize, storagePath);
         }
 
         /* ===================== SERIALIZATION HELPERS ===================== */
