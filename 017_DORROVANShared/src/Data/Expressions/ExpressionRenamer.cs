@@ -55,9 +55,9 @@ namespace DORROVAN.Shared.Data.Expressions
                 return new RenameResult { OldName = oldName, NewName = newName, AffectedFormulas = affected };
 
             // Adding newName to the known set lets indexed forms such as New(1), which may already
-            // appear in formulas, parse as INDEX. oldName is added only if the manifest still
-            // lists it.
-            var knownKeywords = BuildKnownKeywords(manifest, newName);
+            // appear in formulas, parse as INDEX. oldName is added as well, whatever the manifest
+            // holds at call time.
+            var knownKeywords = BuildKnownKeywords(manifest, oldName, newName);
 
             foreach (var template in allTemplates)
             {
