@@ -262,10 +262,13 @@ namespace DORROVAN.Shared.Data.Expressions
                             merged.Cells[kv.Key] = kv.Value;
                         newResult.Add(merged);
 
-                        // Stopping at 250 mid-fold means later groups may be absent from the last
-                        // partial rows' crossings; e.g. 20×20 stops after 12½ A values.
+                        // Stopping at 250 mid-fold ends this group's crossing, and later groups
+                        // still fold into the kept rows; e.g. 20×20 stops after 12½ A values.
                         if (newResult.Count >= MaxRows)
-                            return newResult; // hard cap inside fold
+                        {
+                            ri = result.Count; // hard cap inside fold
+                            break;
+                        }
                     }
                 }
                 result = newResult;
