@@ -98,10 +98,17 @@ public static class FillSeriesGenerator
         {
             var output = new List<string>(targetCount);
             var current = parsed[^1];
-            for (int i = 0; i < targetCount; i++)
+            try
             {
-                current *= ratio;
-                output.Add(FormatDecimal(current, decimalPlaces));
+                for (int i = 0; i < targetCount; i++)
+                {
+                    current *= ratio;
+                    output.Add(FormatDecimal(current, decimalPlaces));
+                }
+            }
+            catch (OverflowException)
+            {
+                return null;
             }
             return output;
         }
