@@ -173,6 +173,7 @@ namespace DORROVAN.Shared.Data
             {
                 case "Rows": Rows = Read<int>(); return true;
                 case "Columns": Columns = Read<int>(); return true;
+                case "AutoFitBoardCanvas": AutoFitBoardCanvas = Read<bool>(); return true;
                 case "MarginPreset": MarginPreset = Read<GridSpacingPreset>(); return true;
                 case "PaddingPreset": PaddingPreset = Read<GridSpacingPreset>(); return true;
                 case "LayoutKind": LayoutKind = Read<GridLayoutKind>(); return true;
