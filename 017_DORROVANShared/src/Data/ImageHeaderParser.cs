@@ -299,8 +299,8 @@ namespace DORROVAN.Shared.Data
             int hIntAttr = hasH ? (int)Math.Round(hAttr) : 0;
 
             // Prefer explicit pixel width/height when both are positive
-            // and not the 512×512 pair.
-            if (wIntAttr > 0 && hIntAttr > 0 && !(wIntAttr == 512 && hIntAttr == 512))
+            // and not the 512×512 pair alongside a viewBox.
+            if (wIntAttr > 0 && hIntAttr > 0 && !(wIntAttr == 512 && hIntAttr == 512 && hasVb))
             {
                 width = wIntAttr;
                 height = hIntAttr;
