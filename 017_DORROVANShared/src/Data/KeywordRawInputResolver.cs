@@ -57,7 +57,7 @@ namespace DORROVAN.Shared.Data
                     continue;
                 }
 
-                if (autoMintValues)
+                if (autoMintValues && KeywordPasteRules.IsNumberLiteral(parsed))
                 {
                     // This changes the keyword itself; each unmatched number is added once, and
                     // later tokens with the same text then match it by raw string.
