@@ -1125,6 +1125,7 @@ namespace DORROVAN.Shared.Data
                 DefaultCardDimensionsMm = DefaultCardDimensionsMm,
                 AutoSizePad = AutoSizePad,
                 EdgeMarginMm = EdgeMarginMm,
+                CardScalePercent = CardScalePercent,
                 HorizontalAlignment = HorizontalAlignment,
                 VerticalAlignment = VerticalAlignment,
                 SingleCardMoves = SingleCardMoves,
@@ -1132,6 +1133,12 @@ namespace DORROVAN.Shared.Data
                 FaceUpValue = FaceUpValue,
                 FaceUpControlled = FaceUpControlled,
                 HandOrientationValue = HandOrientationValue,
+                JitterLevel = JitterLevel,
+                Heap = Heap == null ? null : new LandingPadHeapSettings
+                {
+                    MaxOffsetMm = Heap.MaxOffsetMm,
+                    MaxRotationDegrees = Heap.MaxRotationDegrees
+                },
                 
                 Hand = Hand == null ? new LandingPadHandSettings() : new LandingPadHandSettings
                 {
