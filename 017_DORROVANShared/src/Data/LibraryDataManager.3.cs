@@ -575,9 +575,8 @@ namespace DORROVAN.Shared.Data
                     TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(3));
                 
                 // The flag is set before the catalog headers load, so a second InitializeAsync
-                // call made while headers are still loading returns early, and a header failure
-                // after this point still leaves the manager marked initialized even though the
-                // exception is rethrown.
+                // call made while headers are still loading returns early; a header failure
+                // after this point clears the flag again before the exception is rethrown.
                 m_IsInitialized = true;
                 LogUserAction("SYSTEM", "LibraryDataManager initialization completed successfully");
                 
@@ -621,6 +620,8 @@ namespace DORROVAN.Shared.Data
             catch (Exception ex)
             {
                 DLogger.LogError(this, $"[LibraryDataManager] Initialization failed: {ex.Message}");
+                m_IsInitialized = false;
+                m_StatusLogTimer?.Dispose();
                 OnLoadingError?.Invoke(ex);
                 throw;
             }
