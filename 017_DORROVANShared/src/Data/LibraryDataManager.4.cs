@@ -519,7 +519,7 @@ namespace DORROVAN.Shared.Data
                 string catalogTypeHint = isImageCollection ? "imagecollection" : null;
 
                 string serverAssetId;
-                string envelopeId;
+                string envelopeId = null;
 
                 // Branch: Envelope upload path for project images
                 if (useEnvelopeUpload)
@@ -810,7 +810,7 @@ namespace DORROVAN.Shared.Data
                 }
 
                 // If upload succeeded, seed the RawBytes cache with the uploaded bytes and invalidate local caches.
-                if (!string.IsNullOrEmpty(serverAssetId) && !serverAssetId.EndsWith(".file", StringComparison.OrdinalIgnoreCase) && fileBytes != null)
+                if (envelopeId == null && !string.IsNullOrEmpty(serverAssetId) && !serverAssetId.EndsWith(".file", StringComparison.OrdinalIgnoreCase) && fileBytes != null)
                 {
                     await SaveBytesToCacheAndInvalidateAsync(targetCatalogId, serverAssetId, fileBytes).ConfigureAwait(false);
                 }
