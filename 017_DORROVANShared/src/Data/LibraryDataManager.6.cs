@@ -244,10 +244,12 @@ namespace DORROVAN.Shared.Data
                 }
                 catch (Exception bgEx)
                 {
-                    // Upload failures are logged but not rethrown, so the method still returns
-                    // true and no failure callback runs. Only exceptions outside this block report
-                    // false to the callbacks.
+                    // Upload failures are logged, reported to the callbacks, and return false.
                     LogAssetSaveFailure($"[LibraryDataManager] CreateBytes: Upload threw for '{catalogUid}': {bgEx.Message}", bgEx);
+                    var failKey = LibraryRequestKey.CreateAddressBased(RequestType.RawBytes, catalogUid, assetPath);
+                    var failRequest = new AssetRequest { RequestType = RequestType.RawBytes, CatalogUid = catalogUid, AssetPath = assetPath };
+                    InvokeCallbacks(failKey, failRequest, null, false, bgEx.Message);
+                    return false;
                 }
 
                 // True here means the create was attempted past validation, not that the server
