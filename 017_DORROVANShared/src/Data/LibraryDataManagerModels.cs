@@ -335,7 +335,7 @@ public class LibraryFolder : ILibraryItem
             {
                 // Counts only assets placed directly in a folder, not in its descendants. Assets
                 // pointing at unknown or skipped folders are ignored.
-                if (folderAsset != null && folderDict.TryGetValue(folderAsset.folderUid, out var folder))
+                if (folderAsset != null && folderAsset.folderUid != null && folderDict.TryGetValue(folderAsset.folderUid, out var folder))
                 {
                     folder.FileCount++;
                 }
