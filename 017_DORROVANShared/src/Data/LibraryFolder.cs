@@ -75,15 +75,15 @@ namespace DORROVAN.Shared.Data
         public DateTime CreatedAt
         {
             get => DateTime.TryParse(createdAt, out var dt) ? dt : DateTime.UtcNow;
-            // The setter formats the value as given and always appends "Z". A local DateTime is
-            // therefore stored with a UTC marker and is not converted first.
-            set => createdAt = value.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+            // The setter always appends "Z". A local DateTime is converted to UTC first; other
+            // kinds are formatted as given.
+            set => createdAt = (value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value).ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
         }
 
         public DateTime ModifiedAt
         {
             get => DateTime.TryParse(modifiedAt, out var dt) ? dt : DateTime.UtcNow;
-            set => modifiedAt = value.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+            set => modifiedAt = (value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value).ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
         }
 
         public string Color
