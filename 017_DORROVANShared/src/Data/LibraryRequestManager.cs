@@ -478,6 +478,16 @@ namespace DORROVAN.Shared.Data
             m_IsDisposed = true;
             m_CancellationTokenSource?.Cancel();
 
+            // Requests still queued will never be dispatched, so complete them as cancelled.
+            lock (m_RequestLock)
+            {
+                foreach (var request in m_PendingRequests.Values)
+                {
+                    request.MarkCancelled();
+                }
+                m_PendingRequests.Clear();
+            }
+
             // Wait for processing task to complete
             try
             {
