@@ -118,7 +118,7 @@ public static class ProjectCategoryHelper
         if (all == null || string.IsNullOrEmpty(name))
             return new OwnProjectLookup(null, null);
         var own = all.Where(p => p != null
-            && (string.IsNullOrEmpty(currentUsername) || IsMyProject(p, currentUsername, currentUserUid))
+            && IsMyProject(p, currentUsername, currentUserUid)
             && string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)).ToList();
         if (own.Count == 0) return new OwnProjectLookup(null, null);
         if (own.Count == 1) return new OwnProjectLookup(own[0], null);
