@@ -94,6 +94,8 @@ namespace DORROVAN.Shared.Data.SFX
         {
             // The whole object is buffered so the discriminator and units can be read before a
             // concrete type is chosen.
+            if (reader.TokenType == JsonToken.Null)
+                return null;
             var jo = JObject.Load(reader);
 
             string? typeName = jo["__type"]?.Value<string>();
