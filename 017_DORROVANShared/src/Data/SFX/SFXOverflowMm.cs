@@ -103,9 +103,9 @@ namespace DORROVAN.Shared.Data.SFX
             if (!element.HasCustomStroke || stroke.width <= 0f)
                 return 0f;
 
-            // Above a font scale of 1.1 the width is taken as already in mm; otherwise it is px at
-            // 5 ppmm. For example 10 px becomes 2 mm.
-            float widthMm = fontScaleMultiplier > 1.1f ? stroke.width : stroke.width / 5f;
+            // The width is px at 5 ppmm, scaled by the font scale multiplier. For example 10 px
+            // becomes 2 mm at a scale of 1.
+            float widthMm = stroke.width / ReferencePxPerMm * fontScaleMultiplier;
             bool hasSilhouette = BlockShapeGeometry.SilhouettePathD100(element) != null;
             // A solid stroke on a plain rectangle adds no overflow.
             if (element.BlockShape == BlockShape.Rectangle && !hasSilhouette && stroke.type == StrokeType.Solid)
@@ -155,7 +155,7 @@ namespace DORROVAN.Shared.Data.SFX
                     blurSizePx: ds.size,
                     lengthScale: lengthScale),
                 OuterGlowData og => SFXOverflowMm.Uniform(og.size / ReferencePxPerMm * lengthScale * 1.5f),
-                ContourData c when c.position == ContourData.StrokePosition.Inside
+                ContourData c when c.position == ContourData.StrokePosition.Outside
                     => SFXOverflowMm.Uniform((c.size + c.widthCorrection) / ReferencePxPerMm * lengthScale),
                 ContourData c when c.position == ContourData.StrokePosition.Center
                     => SFXOverflowMm.Uniform((c.size + c.widthCorrection) / 10f * lengthScale),
