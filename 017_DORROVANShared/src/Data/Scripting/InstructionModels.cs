@@ -123,10 +123,10 @@ public static class InstructionJsonMapper
             Depth      = el.TryGetProperty("depth", out var dp) && dp.ValueKind == JsonValueKind.Number ? dp.GetInt32() : 0
         };
         // Enum.TryParse also accepts numeric strings and values outside the enum's range, so "7"
-        // would parse; a category that is not a string makes GetString throw.
-        if (el.TryGetProperty("category", out var cat) && Enum.TryParse<InstructionCategory>(cat.GetString(), out var catEnum))
+        // would parse; a category that is not a string is ignored.
+        if (el.TryGetProperty("category", out var cat) && cat.ValueKind == JsonValueKind.String && Enum.TryParse<InstructionCategory>(cat.GetString(), out var catEnum))
             instruction.Category = catEnum;
-        if (el.TryGetProperty("pacing", out var pace) && Enum.TryParse<InstructionPacing>(pace.GetString(), out var paceEnum))
+        if (el.TryGetProperty("pacing", out var pace) && pace.ValueKind == JsonValueKind.String && Enum.TryParse<InstructionPacing>(pace.GetString(), out var paceEnum))
             instruction.Pacing = paceEnum;
         error = el.TryGetProperty("error", out var errEl) && errEl.ValueKind == JsonValueKind.String ? errEl.GetString() : null;
         return instruction;
@@ -182,7 +182,7 @@ public sealed class InstructionRunTracker
     public void OnExecuted(Instruction executed, string? error = null)
     {
         // Settle the previously active row before the new one becomes active.
-        SettleActive(error == null ? InstructionRowState.Done : InstructionRowState.Failed, null);
+        SettleActive(InstructionRowState.Done, null);
 
         int match = FindMatch(executed);
         if (match >= 0)
