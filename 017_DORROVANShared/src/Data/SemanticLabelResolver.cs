@@ -51,9 +51,9 @@ namespace DORROVAN.Shared.Data
             // Surrounding whitespace is trimmed before parsing; anything that is not a plain int,
             // including decimals and values beyond int range, gives null.
             if (!int.TryParse(raw.Trim(), out int n)) return null;
-            // int.MinValue negates to itself and stays negative, so PositiveToWord would index
-            // Ones with a negative value and throw.
-            if (n < 0) return "Minus " + PositiveToWord(-n);
+            // int.MinValue negates to itself and stays negative, so it is treated like any other
+            // value of 1000 and beyond and never reaches PositiveToWord.
+            if (n < 0) return "Minus " + (n == int.MinValue ? null : PositiveToWord(-n));
             return PositiveToWord(n);
         }
 
