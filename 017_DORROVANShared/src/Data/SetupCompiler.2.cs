@@ -361,7 +361,7 @@ public static partial class SetupCompiler
                     // Deal targets go through Remap so a deal into the lone stock deck's home
                     // reaches the pad it is staged on; .Value is safe because Remap never returns
                     // null for a non-null input.
-                    var zones = targets.Select(z => Remap(new Addr(z.ComponentType, z.SiteIndex, z.GroupIndex, z.SequenceIndex)).Value)
+                    var zones = targets.Select(z => Remap(Resolve(z)).Value)
                         .Where(z => handsEnabled || z.Group != HandGroup).ToList();
                     if (zones.Count == 0)
                     {
