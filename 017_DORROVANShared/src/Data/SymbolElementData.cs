@@ -173,21 +173,20 @@ namespace DORROVAN.Shared.Data
 
         /// <summary>
         /// Percentage-based left/top offsets, with no case in TrySetProperty and no entry in the
-        /// synchronized, overridable or clone lists here; a clone keeps the field initializer
-        /// value.
+        /// synchronized or overridable lists here; CreateClone copies them.
         /// </summary>
         public float ContentLeftPercent = 0;
         public float ContentTopPercent = 0;
 
         /// <summary>
         /// Pixel-based left/top offsets for absolute mode; like the percent offsets, CreateClone
-        /// does not copy them, so a clone starts at zero.
+        /// copies them.
         /// </summary>
         public float ContentLeftPixels = 0;
         public float ContentTopPixels = 0;
 
         /// <summary>
-        /// Pixel-based content size for absolute mode; these are also left at zero on a clone.
+        /// Pixel-based content size for absolute mode; these are also copied on a clone.
         /// </summary>
         public float ContentWidthPixels = 0;
         public float ContentHeightPixels = 0;
@@ -567,10 +566,18 @@ namespace DORROVAN.Shared.Data
                 SourceDPI = this.SourceDPI,
                 NaturalWidthPixels = this.NaturalWidthPixels,
                 NaturalHeightPixels = this.NaturalHeightPixels,
+                ContentWidthPercent = this.ContentWidthPercent,
+                ContentHeightPercent = this.ContentHeightPercent,
+                UseAbsoluteContentPositioning = this.UseAbsoluteContentPositioning,
+                ContentLeftPercent = this.ContentLeftPercent,
+                ContentTopPercent = this.ContentTopPercent,
+                ContentLeftPixels = this.ContentLeftPixels,
+                ContentTopPixels = this.ContentTopPixels,
+                ContentWidthPixels = this.ContentWidthPixels,
+                ContentHeightPixels = this.ContentHeightPixels,
             };
 
-            // Any symbol field not listed in the initializer, such as the percent and pixel
-            // positioning fields, keeps its default on the clone.
+            // Any symbol field not listed in the initializer keeps its default on the clone.
             return clone;
         }
 
