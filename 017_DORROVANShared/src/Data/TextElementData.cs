@@ -120,7 +120,7 @@ namespace DORROVAN.Shared.Data
         public bool UseAbsoluteContentPositioning = false;
 
         /// <summary>
-        /// Percentage offsets are not set, synced or cloned by this class; a clone starts at zero.
+        /// Percentage offsets are not set or synced by this class; CreateClone copies them.
         /// </summary>
         public float ContentLeftPercent = 0;
         public float ContentTopPercent = 0;
@@ -249,7 +249,7 @@ namespace DORROVAN.Shared.Data
 
         /// <summary>
         /// Copies base and text fields by hand; ExtraStrokes, CustomShape and Rendering get their
-        /// own copies. Percent fields and ElementId are not assigned here.
+        /// own copies. ElementId is not assigned here.
         /// </summary>
         public override CardElementData CreateClone(string cloneName = null)
         {
@@ -295,6 +295,11 @@ namespace DORROVAN.Shared.Data
                 IsUnderline = this.IsUnderline,
                 IsStrikethrough = this.IsStrikethrough,
                 UseCustomContentPositioning = this.UseCustomContentPositioning,
+                UseAbsoluteContentPositioning = this.UseAbsoluteContentPositioning,
+                ContentLeftPercent = this.ContentLeftPercent,
+                ContentTopPercent = this.ContentTopPercent,
+                ContentWidthPercent = this.ContentWidthPercent,
+                ContentHeightPercent = this.ContentHeightPercent,
                 ContentLeftMm = this.ContentLeftMm,
                 ContentTopMm = this.ContentTopMm,
                 ContentWidthMm = this.ContentWidthMm,
