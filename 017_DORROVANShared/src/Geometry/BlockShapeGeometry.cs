@@ -121,9 +121,9 @@ public static class BlockShapeGeometry
             u =>
             {
                 float px = u.x * w0, py = u.y * h0;
-                // Vertices are mapped as vectors, while this maps the position, shifting it by the
-                // extent's minimum so the outline starts at 0.
-                return new DORROVANVector2((px - minXmm) / w1, (py - minYmm) / h1);
+                // Vertices are mapped as vectors, while this maps the position, shifting it so the
+                // extent's centre lands on the new box centre.
+                return new DORROVANVector2((px - (minXmm + maxXmm) / 2f + w1 / 2f) / w1, (py - (minYmm + maxYmm) / 2f + h1 / 2f) / h1);
             },
             u => new DORROVANVector2(u.x * w0 / w1, u.y * h0 / h1));
         refit = new BoxRefit(shape, cx - w1 / 2f, cy - h1 / 2f, w1, h1);
