@@ -113,13 +113,13 @@ public static class PresetShapeGeometry
 
     /// <summary>
     /// The half circle's ellipse radii and base line <c>cy</c> in 0–100 percent of the box:
-    /// the largest true half circle the box holds, centred. An empty box yields (50, 50, 100).
+    /// the largest true half circle the box holds, centred. An empty box yields (50, 100, 100).
     /// </summary>
     public static (double Rx, double Ry, double Cy) HalfCircleEllipse(double blockW, double blockH)
     {
         if (blockW <= 0 || blockH <= 0)
         {
-            return (50.0, 50.0, 100.0);
+            return (50.0, 100.0, 100.0);
         }
 
         // The largest half circle has radius min(W/2, H) in box units. For a 40×10 box the radius
@@ -226,7 +226,7 @@ public static class PresetShapeGeometry
         }
 
         // A zero draw size makes FitScale return (1, 1) and HalfCircleEllipse return its default
-        // (50, 50, 100), which is the stretched, non-regular frame.
+        // (50, 100, 100), which is the stretched, non-regular frame.
         double drawW = regular ? boxW : 0.0;
         double drawH = regular ? boxH : 0.0;
         // Negative when insetFactor is below 0.5, so OffsetPolygon moves the outline outward. With
@@ -382,7 +382,7 @@ public static class PresetShapeGeometry
 
             case BlockShape.HalfCircle:
                 // The stretched half circle uses the empty-box default, which becomes radii 0.5
-                // and a base at 1, so it fills the unit box.
+                // and 1 and a base at 1, so it fills the unit box.
                 var (rx, ry, cy) = regular ? HalfCircleEllipse(boxWMm, boxHMm) : HalfCircleEllipse(0, 0);
                 return HalfCircleUnit((float)(rx / 100.0), (float)(ry / 100.0), (float)(cy / 100.0));
 
