@@ -189,6 +189,7 @@ namespace DORROVAN.Shared.Models
             m_SelectedCustomCardSize = null;
             m_Width = Math.Clamp(width, MinCardWidth, MaxCardWidth);
             m_Height = Math.Clamp(height, MinCardHeight, MaxCardHeight);
+            if (IsAspectLocked && m_Height > 0) m_LockedAspect = m_Width / m_Height;
             m_TopLeftCornerRadius = cornerRadii.TopLeft;
             m_TopRightCornerRadius = cornerRadii.TopRight;
             m_BottomLeftCornerRadius = cornerRadii.BottomLeft;
