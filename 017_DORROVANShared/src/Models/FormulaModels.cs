@@ -88,7 +88,8 @@ namespace DORROVAN.Shared.Models
             if (Type == FormulaNodeType.Attribute)
             {
                 // Use actual loaded values if available, otherwise fall back to Count
-                int actualCount = getValueCount != null ? getValueCount(AttributeName) : Count;
+                int actualCount = getValueCount != null ? getValueCount(AttributeName) : -1;
+                if (actualCount < 0) actualCount = Count;
                 return Math.Max(actualCount, 1);
             }
 
