@@ -14,6 +14,13 @@ public class GameComponentRegistry
         if (string.IsNullOrEmpty(component.Guid)) throw new ArgumentException("Component must have a non-empty GUID");
 
         // Re-registering the same id replaces the earlier entry.
+        if (_byGuid.TryGetValue(component.Guid, out var previous) && previous.IsLandingPad && previous.LandingPadAttributes != null)
+        {
+            var oldAttrs = previous.LandingPadAttributes;
+            string oldKey = SparseKey(oldAttrs.SiteIndex, oldAttrs.GroupIndex, oldAttrs.SequenceIndex);
+            if (_landingPadSparse.TryGetValue(oldKey, out var atOld) && ReferenceEquals(atOld, previous))
+                _landingPadSparse.Remove(oldKey);
+        }
         _byGuid[component.Guid] = component;
 
         // Two pads with the same address share one key, so the last registered wins the address
