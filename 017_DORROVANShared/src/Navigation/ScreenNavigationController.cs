@@ -220,7 +220,7 @@ public class ScreenNavigationController : IScreenNavigator, IDisposable
 	private void EnsureDefaultUpNavigation()
 	{
 		EnsurePermit(ScreenNames.DeckComposer, ScreenNames.GameComponents);
-		EnsurePermit(ScreenNames.GameComponents, ScreenNames.CardEditorCards);
+		EnsurePermit(ScreenNames.CardEditorCards, ScreenNames.GameComponents);
 	}
 
 	private void EnsurePermit(string from, string to)
