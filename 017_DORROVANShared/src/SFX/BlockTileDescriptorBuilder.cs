@@ -230,10 +230,9 @@ namespace DORROVAN.Shared.SFX
                     ["dashCyclePercent"] = stroke.dashCyclePercent
                 };
 
-            // Extra strokes are written only when the font scale multiplier is above 1.1; at 1.0
-            // they are omitted. Zero-width entries are dropped, and the key is left out if none
-            // remain.
-            if (fontScaleMultiplier > 1.1f && element.ExtraStrokes != null && element.ExtraStrokes.Count > 0)
+            // Extra strokes are written whenever the element has any. Zero-width entries are
+            // dropped, and the key is left out if none remain.
+            if (element.ExtraStrokes != null && element.ExtraStrokes.Count > 0)
             {
                 var extras = new JArray();
                 foreach (var es in element.ExtraStrokes)
