@@ -209,6 +209,18 @@ public class CardReceiverLogic
         // exists in it.
         if (index < JitterOffsets.Count) JitterOffsets.RemoveAt(index);
         if (index < JitterZAngles.Count) JitterZAngles.RemoveAt(index);
+        // Selected indices above the removed slot shift down by one; the removed slot leaves the selection.
+        if (SelectedIndices.Count > 0)
+        {
+            var kept = new List<int>();
+            foreach (int s in SelectedIndices)
+            {
+                if (s < index) kept.Add(s);
+                else if (s > index) kept.Add(s - 1);
+            }
+            SelectedIndices.Clear();
+            foreach (int s in kept) SelectedIndices.Add(s);
+        }
     }
 
     // =========================================================
@@ -529,6 +541,7 @@ public class CardReceiverLogic
         JitterOffsets.Clear();
         JitterZAngles.Clear();
 
+        ClearSelection();
         ClearDirty();
     }
 
