@@ -80,6 +80,9 @@ public static class LabelAutoSizeLogic
         // Text narrower than 20 mm is treated as 20 mm. With both Grow and Shrink the size becomes
         // exactly the fit.
         float fit = MathF.Max(textMm, MinAutosizeMm);
+        // Padding is proportional to the fitted text rather than the final size, e.g. a 50 mm fit
+        // at 0.25 adds 12.5 mm.
+        fit += fit * paddingFraction;
         float size = currentMm;
         if ((mode & AxisAutoSize.Grow) != 0)
         {
@@ -91,9 +94,7 @@ public static class LabelAutoSizeLogic
         }
 
         size = MathF.Max(size, MinAutosizeMm);
-        // Padding is proportional to the fitted text rather than the final size, e.g. a 50 mm fit
-        // at 0.25 adds 12.5 mm.
-        return size + fit * paddingFraction;
+        return size;
     }
 
     // X for left/center/right anchors; any unrecognized anchor reads as center.
