@@ -45,28 +45,28 @@ public struct Quat
     }
 
     /// <summary>
-    /// Decomposes this quaternion into Euler angles (x, y, z) in degrees, clamping the y angle
+    /// Decomposes this quaternion into Euler angles (x, y, z) in degrees, clamping the x angle
     /// to ±90° at the singularity.
     /// </summary>
     public Vec3 ToEulerDeg()
     {
         const double R2D = 180.0 / System.Math.PI;
 
-        // Roll about X from the standard quaternion-to-Euler formula; Atan2 keeps the full ±180°
-        // range.
-        float sinrCosp = 2f * (w * x + y * z);
+        // Angle about Y from the Z-then-X-then-Y decomposition that Euler uses; Atan2 keeps the
+        // full ±180° range.
+        float sinrCosp = 2f * (w * y + x * z);
         float cosrCosp = 1f - 2f * (x * x + y * y);
-        float rotX = (float)(System.Math.Atan2(sinrCosp, cosrCosp) * R2D);
+        float rotY = (float)(System.Math.Atan2(sinrCosp, cosrCosp) * R2D);
 
         // Asin is only defined on [-1, 1]; rounding can push sinp slightly past it, so values at
         // or beyond ±1 snap to ±90° instead of producing NaN.
-        float sinp = 2f * (w * y - z * x);
-        float rotY = System.Math.Abs(sinp) >= 1f
+        float sinp = 2f * (w * x - y * z);
+        float rotX = System.Math.Abs(sinp) >= 1f
             ? (float)(System.Math.Sign(sinp) * 90.0)
             : (float)(System.Math.Asin(sinp) * R2D);
 
         float sinyCosp = 2f * (w * z + x * y);
-        float cosyCosp = 1f - 2f * (y * y + z * z);
+        float cosyCosp = 1f - 2f * (x * x + z * z);
         float rotZ = (float)(System.Math.Atan2(sinyCosp, cosyCosp) * R2D);
 
         return new Vec3(rotX, rotY, rotZ);
