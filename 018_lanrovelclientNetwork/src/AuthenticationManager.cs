@@ -598,8 +598,9 @@ public class AuthenticationManager : IAuthenticationManager, ILogin, IDisposable
 
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         // Example: token expiring 3600 s from now fires the refresh at 3000 s; at or inside the
-        // 600 s margin the refresh starts at once.
+        // 600 s margin the refresh fires at half the remaining life, and at once once expired.
         var secondsUntilRefresh = info.ExpiresAt - now - RefreshMarginSeconds;
+        if (secondsUntilRefresh <= 0) secondsUntilRefresh = (info.ExpiresAt - now) / 2;
 
         if (secondsUntilRefresh <= 0)
         {
