@@ -97,7 +97,7 @@ namespace DORROVAN.Core.Serialization
                     groupIndex = (int)parameters["groupIndex"],
                     sequenceIndex = (int)parameters["sequenceIndex"],
                     cardsEulerRotation = parameters.ContainsKey("rotation") ? (Vector3Json)parameters["rotation"] : new Vector3Json { x = 0, y = 180, z = 0 },
-                    firstCardPosition = parameters.ContainsKey("firstCardPosition") ? (Vector3Json)parameters["firstCardPosition"] : new Vector3Json { x = 0, y = 180, z = 0 },
+                    firstCardPosition = parameters.ContainsKey("firstCardPosition") ? (Vector3Json)parameters["firstCardPosition"] : new Vector3Json { x = 0, y = 0, z = 0 },
                     vectorBetweenCards = parameters.ContainsKey("vector") ? (Vector3Json)parameters["vector"] : new Vector3Json { x = 0.0f, y = 0.0f, z = -0.001f },
                     horizontalAlignment = parameters.ContainsKey("horizontalAlignment") ? parameters["horizontalAlignment"] is int asInt ? (Alignment)asInt : (Alignment)parameters["horizontalAlignment"] : Alignment.Left,
                     verticalAlignment = parameters.ContainsKey("verticalAlignment") ? parameters["verticalAlignment"] is int verticalAsInt ? (Alignment)verticalAsInt : (Alignment)parameters["verticalAlignment"] : Alignment.Top,
