@@ -53,8 +53,9 @@ internal class GameFlowFsm
     {
         // GameSetup state
         _gameFSM.Configure(GameFlowState.GameSetup, _stateHandlers.OnGameSetupEnter, _stateHandlers.OnGameSetupExit);
-        // The flow is one cycle: GameSetup, DealCards, Play, GameWon, then GameSetup again. A
-        // trigger fired from any other state is ignored.
+        // The flow is one cycle: GameSetup, DealCards, Play, GameWon, then GameSetup again;
+        // NewGame also leads from Play back to GameSetup. A trigger fired from any other state is
+        // ignored.
         _gameFSM.Permit(GameFlowState.GameSetup, GameFlowTrigger.GameInitialized, GameFlowState.DealCards);
 
         // DealCards state
@@ -64,6 +65,7 @@ internal class GameFlowFsm
         // Play state
         _gameFSM.Configure(GameFlowState.Play, _stateHandlers.OnPlayEnter, _stateHandlers.OnPlayExit);
         _gameFSM.Permit(GameFlowState.Play, GameFlowTrigger.GameWon, GameFlowState.GameWon);
+        _gameFSM.Permit(GameFlowState.Play, GameFlowTrigger.NewGame, GameFlowState.GameSetup);
 
         // GameWon state
         _gameFSM.Configure(GameFlowState.GameWon, _stateHandlers.OnGameWonEnter, _stateHandlers.OnGameWonExit);
@@ -176,6 +178,9 @@ internal class GameFlowFsm
         // Entering GameSetup resets the status again through OnGameSetupEnter; leaving GameWon
         // hides the victory label.
         _gameStatus.Reset();
-        TransitionTo(GameFlowState.GameSetup);
+        if (CurrentState == GameFlowState.Play || CurrentState == GameFlowState.GameWon)
+            FireTrigger_NewGame();
+        else
+            TransitionTo(GameFlowState.GameSetup);
     }
 }
