@@ -126,7 +126,7 @@ internal sealed class ManipulationPipeline
                 _submitter.SubmitManipulation(command);
                 // This sync comes after SubmitManipulation, so it reflects whatever the submit did
                 // to the session state, including the auto-sort and auto-complete results.
-                _adapter.SyncGameState_v2(RequireState());
+                _adapter?.SyncGameState_v2(RequireState());
 
 
                 Log($"Successfully executed {command.FunctionUID}", 4);
@@ -401,6 +401,7 @@ internal sealed class ManipulationPipeline
             }
             if (firstNonEmpty is not null) break;
         }
+        if (firstNonEmpty is not null) return firstNonEmpty;
 
         // ── Tier 2: pluginConfig:{pluginName}:* per-container Prop ──
         // Container-driven Props fallback. The SettingsPanel "Plugin
@@ -873,7 +874,7 @@ internal sealed class ManipulationPipeline
                         Source = address,
                         Destination = address
                     };
-                    bool ok = _adapter.MoveCard(move);
+                    bool ok = _adapter?.MoveCard(move) ?? false;
                     Log($"[AutoSort] MoveCard(ReorderCards) for {container.ContainerId}: result={ok}, addr=({address.ComponentType},{address.ContainerIndex},{address.GroupIndex},{address.SequenceIndex})");
                 }
             }
