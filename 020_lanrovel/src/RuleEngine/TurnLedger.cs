@@ -47,11 +47,16 @@ internal sealed class TurnLedger
     public void AdoptServerOrder(int fromIndex, List<Rule_Engine_GameTurn> adopted, List<Rule_Engine_GameTurn> inFlightTail)
     {
         // Everything from fromIndex on is dropped, including the uncommitted marker's entry if it
-        // sits there; the marker itself is not cleared.
+        // sits there; the marker then follows that entry into the re-indexed tail, or is cleared.
+        Rule_Engine_GameTurn? pending = null;
+        if (_uncommittedFrom >= fromIndex) { pending = Uncommitted; _uncommittedFrom = -1; }
         _turns.RemoveRange(fromIndex, _turns.Count - fromIndex);
         _turns.AddRange(adopted);
         foreach (var orphan in inFlightTail)
+        {
+            if (pending != null && ReferenceEquals(orphan, pending)) _uncommittedFrom = _turns.Count;
             _turns.Add(new Rule_Engine_GameTurn(_turns.Count, orphan.TurnId, orphan.Payload, orphan.Author, orphan.Timestamp));
+        }
     }
 
     /// <summary>
