@@ -521,7 +521,11 @@ internal sealed class CardLocationManagerV2 : ICardLocationManagerV2
 
   public int GetGroupCount(int containerIndex)
   {
-    return _stateV2.Containers.Count(c => c.Address.SiteIndex == containerIndex);
+    return _stateV2.Containers
+      .Where(c => c.Address.SiteIndex == containerIndex)
+      .Select(c => c.Address.GroupIndex)
+      .Distinct()
+      .Count();
   }
 
   public int GetSequenceCount(int containerIndex, int groupIndex)
