@@ -49,6 +49,7 @@ public sealed class HeadlessGameRunner
             // Memoized state from an earlier run on this instance is dropped before the new run
             // starts.
             _publicStates = null;
+            _continuationsRun = 0;
             string? lastFsmKey = null;
             int idleTicks = 0;
             int seatTurnsWithoutBoardChange = 0;
