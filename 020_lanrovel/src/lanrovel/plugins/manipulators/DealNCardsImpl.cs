@@ -153,6 +153,7 @@ namespace lanrovel.plugins.manipulators
             int originalPlayerCount = playerCount;
             var cardVisibilityLogic = CreateCardVisibilityLogic();
             var dealtHands = new Dictionary<int, List<Card>>();
+            var validSeats = new List<int>();
 
             // === USE NEW 4-LEVEL ADDRESS SYSTEM ===
             // Use coordinates provided from DealN operation
@@ -195,12 +196,13 @@ namespace lanrovel.plugins.manipulators
                 if (container?.ContainerId != null)
                 {
                     dealtHands[playerIdx] = new List<Card>();
+                    validSeats.Add(playerIdx);
                     _host.LogDebug($" [V2] Player {playerIdx} has valid container: {container.ContainerId} ({container.ContainerType}/{container.ContainerSubType})");
                 }
                 else
                 {
                     // Only the count drops, while seat numbering stays the same. A skipped seat
-                    // therefore leaves a gap that the dealing loop below does not account for.
+                    // therefore leaves a gap, which the dealing loop below maps around.
                     playerCount--;
                     _host.LogDebug($" [V2] Player {playerIdx} does not have a valid container. Skipping. Decrementing player count to {playerCount}.");
                 }
@@ -251,9 +253,9 @@ namespace lanrovel.plugins.manipulators
 
                 foreach (var kv in hands)
                 {
-                    // The keys come from the round-robin (1..playerCount), so a key missing from
-                    // dealtHands throws KeyNotFoundException here.
-                    dealtHands[kv.Key].AddRange(kv.Value);
+                    // The keys come from the round-robin (1..playerCount) and are mapped to the
+                    // seats that have a container.
+                    dealtHands[validSeats[kv.Key - 1]].AddRange(kv.Value);
                 }
 
                 deckSize -= cardsThisRound;
@@ -261,7 +263,7 @@ namespace lanrovel.plugins.manipulators
 
             // At this point deckSize is the index just past the last undealt card.
             // ExecuteCardDealing counts the source card indices down from there.
-            bool result = ExecuteCardDealing(deckSize, dealtHands, playerCount);
+            bool result = ExecuteCardDealing(deckSize, dealtHands, originalPlayerCount);
 
             // Log final deck state from custom containers
             var deckContainer = _host.gameStateV2.Containers.FirstOrDefault(c =>
