@@ -115,15 +115,14 @@ namespace lanrovel.plugins.manipulators
                 // assumed to be numbered 1..max with no gaps.
                 int hand_site_count = 0;  // max hand site index
                 var handCardCount = new Dictionary<int, int>();  // siteIndex → card count (for find-first)
-                // A count is recorded only when a container raises the maximum, so any site index
-                // skipped over here makes handCardCount[i] throw KeyNotFoundException below.
+                // Each site gets the count of the first container listed there, whatever the order.
                 foreach (var container in containers)
                 {
                     var siteIndex = container.Address.SiteIndex;
+                    handCardCount.TryAdd(siteIndex, container.Cards.Count);
                     if (siteIndex > hand_site_count)
                     {
                         hand_site_count = siteIndex;
-                        handCardCount[siteIndex] = container.Cards.Count;
                     }
                 }
 
