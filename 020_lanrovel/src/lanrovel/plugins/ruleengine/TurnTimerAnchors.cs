@@ -118,9 +118,9 @@ internal sealed class TurnTimerAnchors
         // ledger.
         bool Is(int i) => i >= 0 && i < ledger.Count && _sameTurn(a.Turn, ledger[i]);
 
-        // With Position 5 the order is 5, 6, 4, 7, 3, and so on. Offsets stop below Count, which
-        // reaches every index whatever the anchor position.
-        for (var offset = 0; offset < ledger.Count; offset++)
+        // With Position 5 the order is 5, 6, 4, 7, 3, and so on. Offsets run until the farther end
+        // of the ledger is reached, which covers every index whatever the anchor position.
+        for (var offset = 0; offset <= Math.Max(a.Position, ledger.Count - 1 - a.Position); offset++)
         {
             var near = Is(a.Position + offset) ? a.Position + offset
                 : Is(a.Position - offset) ? a.Position - offset
