@@ -180,4 +180,79 @@ public class NetworkTests
         Assert.Equal(["t1"], activated);
     }
 
+    [Fact]
+    public async Task Plays_arriving_together_update_the_board_one_after_the_other()
+    {
+        using var server = new Loopback();
+        var me = new GamePlayer { Uid = "p1", TableUid = "t1", UserUid = "u1", Username = "alice", Index = 1 };
+        var table = new GameTable { Uid = "t1", Name = "demo", TablePath = server.WsUrl, NbPlayers = 1 };
+        server.OnHttp = ctx => Loopback.Reply(ctx, SnakeSerializer.Serialize(new ApiResponse<JoinResponse>
+            { Success = true, Data = new JoinResponse { Table = table, Player = me } }));
+        server.OnFrame = async (frame, send) =>
+        {
+            if ((string)frame["message_type"]! == "open_table")
+                await send(new PlayerJoinedNotif { Guid = (string)frame["guid"]!, Player = me });
+            if ((string)frame["message_type"]! != "activate_table") return;
+            await send(new TableActivatedNotif { Table = table, Players = [me] });
+            await send(new PlayNotif { PlayerUid = "p1", TurnIndex = 0, Payload = "a" });
+            await send(new PlayNotif { PlayerUid = "p1", TurnIndex = 1, Payload = "b" });
+        };
+        ILoginWrite login = new LoginImpl();
+        login.SetAuthenticateResult(new AuthenticateResult("token-1", "alice", "u1"));
+        await using var sp = new ServiceCollection().AddLogging().AddSingleton<ILogin>(login)
+            .AddTablesMgrClient(server.Url).AddBgWebSocket().AddLobbyInGame().BuildServiceProvider();
+        var session = sp.GetRequiredService<ILobbyInGame>();
+        int running = 0, most = 0, updates = 0;
+        var both = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        session.BoardUpdated += async (info, turns, players, next) =>
+        {
+            most = Math.Max(most, Interlocked.Increment(ref running));
+            await Task.Delay(200);
+            Interlocked.Decrement(ref running);
+            if (Interlocked.Increment(ref updates) == 2) both.TrySetResult();
+        };
+
+        var run = session.RunAsync(CancellationToken.None);
+        await session.SendCreateTable(new TableInfo("demo", ""));
+        await session.SendActivateTable();
+        await both.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await session.FireQuit();
+        await run;
+
+        Assert.Equal(1, most);
+    }
+
+    [Fact]
+    public async Task A_second_table_closes_the_first_tables_socket()
+    {
+        using var server = new Loopback();
+        var me = new GamePlayer { Uid = "p1", TableUid = "t1", UserUid = "u1", Username = "alice", Index = 1 };
+        var table = new GameTable { Uid = "t1", Name = "demo", TablePath = server.WsUrl, NbPlayers = 2 };
+        server.OnHttp = ctx => Loopback.Reply(ctx, SnakeSerializer.Serialize(new ApiResponse<JoinResponse>
+            { Success = true, Data = new JoinResponse { Table = table, Player = me } }));
+        var sockets = new List<Func<MessageBase, Task>>();
+        server.OnFrame = (frame, send) =>
+        {
+            sockets.Add(send);
+            return send(new PlayerJoinedNotif { Guid = (string)frame["guid"]!, Player = me });
+        };
+        ILoginWrite login = new LoginImpl();
+        login.SetAuthenticateResult(new AuthenticateResult("token-1", "alice", "u1"));
+        await using var sp = new ServiceCollection().AddLogging().AddSingleton<ILogin>(login)
+            .AddTablesMgrClient(server.Url).AddBgWebSocket().AddLobbyInGame().BuildServiceProvider();
+        var session = sp.GetRequiredService<ILobbyInGame>();
+
+        var run = session.RunAsync(CancellationToken.None);
+        await session.SendCreateTable(new TableInfo("demo", ""));
+        await session.SendCreateTable(new TableInfo("demo", ""));
+        // The first table's player leaving must not reach the session now on the second table.
+        try { await sockets[0](new PlayerLeftNotif { PlayerUid = "p1" }); await Task.Delay(500); }
+        catch (Exception) { }
+        var state = session.GetState();
+        await session.FireQuit();
+        await run;
+
+        Assert.Equal(State.WaitingPlayers, state);
+    }
+
 }
