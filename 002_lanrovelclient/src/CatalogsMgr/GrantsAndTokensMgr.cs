@@ -237,9 +237,11 @@ namespace lanrovel.client.CatalogsMgr
 
             // Check if we have a recent failure for this token to avoid hammering the server
             var key = catalogUid + ":" + accessLevel;
-            if (_assetsTokens.TryGetValue(catalogType, out var typeTokens) &&
-                typeTokens.TryGetValue(key, out var failedToken) &&
-                failedToken.LastErrorCode != 0)
+            ManagedAssetToken? failedToken = null;
+            lock (_assetsTokensLock)
+                if (_assetsTokens.TryGetValue(catalogType, out var typeTokens))
+                    typeTokens.TryGetValue(key, out failedToken);
+            if (failedToken != null && failedToken.LastErrorCode != 0)
             {
                 // Example: a failure at t=1000 blocks new attempts until t=1180 (1000 + 180 s).
                 var accessTimeThreshold = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - _failedTokenRefreshThreshold.TotalSeconds;
@@ -566,11 +568,11 @@ namespace lanrovel.client.CatalogsMgr
 
             var refreshTasks = new List<Task>();
 
-            foreach (var catalogType in _assetsTokens.Keys.ToList())
+            List<(string, List<KeyValuePair<string, ManagedAssetToken>>)> snapshot;
+            lock (_assetsTokensLock)
+                snapshot = _assetsTokens.Select(t => (t.Key, t.Value.ToList())).ToList();
+            foreach (var (catalogType, tokens) in snapshot)
             {
-                // Snapshots are taken without _assetsTokensLock, while other threads may be
-                // writing these dictionaries.
-                var tokens = _assetsTokens[catalogType].ToList();
                 foreach (var kvp in tokens)
                 {
                     var key = kvp.Key;
