@@ -28,16 +28,19 @@ internal sealed class CardLocationManagerV2 : ICardLocationManagerV2
   }
 
   /// <summary>
-  /// Matches all four address parts; the first match wins, so duplicate addresses shadow later
-  /// containers. The logger parameter is not used here.
+  /// Matches all four address parts; among duplicate addresses the container is chosen as the pile
+  /// lookup chooses it, so reads here and writes through UpdateContainerCards meet the same
+  /// container. The logger parameter is not used here.
   /// </summary>
   private static ContainerDto? CoreFindContainerByAddress(List<ContainerDto> containers, ContainerAddress address, stateupdater.LoggerDelegate logger)
   {
-    return containers.FirstOrDefault(c =>
-      c.Address.ComponentType == address.ComponentType &&
-      c.Address.SiteIndex == address.SiteIndex &&
-      c.Address.GroupIndex == address.GroupIndex &&
-      c.Address.SequenceIndex == address.SequenceIndex);
+    return stateupdater.CardLocationHelper.CoreFindContainerByLocation(containers, new CardLocation
+    {
+      ComponentType = address.ComponentType,
+      ContainerIndex = address.SiteIndex,
+      GroupIndex = address.GroupIndex,
+      SequenceIndex = address.SequenceIndex
+    });
   }
 
   public ContainerDto? FindContainerByAddress(ContainerAddress address)
