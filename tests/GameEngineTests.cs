@@ -1,11 +1,15 @@
 using DORROVAN.Shared.Data;
 using lanrovel.client.FSM;
 using lanrovel.lib.BotRunner;
+using lanrovel.lib.GameEngine;
 using lanrovel.lib.GameEngine.Simulation;
 using lanrovel.plugins.models;
 using lanrovel.plugins.ruleengine;
 using lanrovel.shared.BGUI;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
+using System.Reflection;
 
 namespace lanrovel.Tests;
 
@@ -36,5 +40,20 @@ public class GameEngineTests
         Assert.Equal(StoredTurnStep.HardReset, replay.ApplyStoredTurn(reset));
         // A played game is not fed stored turns.
         Assert.Throws<InvalidOperationException>(() => played.ApplyStoredTurn(stored[0]));
+    }
+
+    /// <summary>A table session that ends at once: every call completes and does nothing.</summary>
+    public class EndedTableSession : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.ReturnType == typeof(Task) ? Task.CompletedTask : null;
+    }
+
+    [Fact]
+    public async Task SessionRunReturnsWhenTheTableSessionEndsBeforeAnyActivation()
+    {
+        IGameSession engine = new GameEngineImpl(DispatchProxy.Create<ILobbyInGame, EndedTableSession>(), null!, null!,
+            NullLogger<GameEngineImpl>.Instance, Options.Create(new GameEngineOptions()), null!);
+        await engine.RunAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
     }
 }

@@ -137,6 +137,21 @@ public class NetworkTests
     }
 
     [Fact]
+    public async Task A_message_handler_can_close_the_socket_the_message_came_on()
+    {
+        using var server = new Loopback();
+        server.OnFrame = (_, send) => send(new TableEndedNotif { PlayerUid = "p1" });
+        var socket = await OpenSocket(server.WsUrl);
+        await using var _ = socket;
+        var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        socket.MessageReceivedAsync += async _ => { await socket.CloseWebsocketAsync(); closed.TrySetResult(); };
+
+        await socket.SendMessageAsync(new QueryStateMessage());
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(socket.IsConnected);
+    }
+
+    [Fact]
     public async Task Table_session_goes_from_lobby_to_waiting_players_to_game_on_the_notifications()
     {
         using var server = new Loopback();

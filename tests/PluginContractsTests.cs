@@ -50,6 +50,18 @@ public class PluginContractsTests
     }
 
     [Fact]
+    public void MoveCards_from_an_address_shared_with_an_empty_container_takes_the_cards_out_of_the_one_holding_them()
+    {
+        var state = Board("1", "2");
+        state.Containers.Insert(0, new("empty", "Pile", "", new ContainerAddress(1, 0, 2, 0), new List<Card>()));
+
+        Assert.True(CardLocationHelper.CoreMoveCards(state.Containers, new List<Card> { C("1") }, Pile(0), Pile(1)));
+        Assert.Empty(Guids(state, 0));
+        Assert.Equal(new[] { "2" }, Guids(state, 1));
+        Assert.Equal(new[] { "x", "1" }, Guids(state, 2));
+    }
+
+    [Fact]
     public void MoveCards_within_one_pile_puts_the_cards_on_top()
     {
         var state = Board("1", "2", "3");
