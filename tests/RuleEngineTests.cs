@@ -13,9 +13,11 @@ public class RuleEngineTests
     private static CardLocation Pile(int site, int group) =>
         new() { ComponentType = 1, ContainerIndex = site, GroupIndex = group, SequenceIndex = 0 };
 
-    private static (IRuleEngine engine, TableUpdates sink) StartTable(params ITypedRuleFactory<ILegalMoves>[] legalMoves)
+    private static (IRuleEngine engine, TableUpdates sink) StartTable(params ITypedRuleFactory<ILegalMoves>[] legalMoves) =>
+        StartTable(new TableUpdates(), legalMoves);
+
+    private static (IRuleEngine engine, TableUpdates sink) StartTable(TableUpdates sink, params ITypedRuleFactory<ILegalMoves>[] legalMoves)
     {
-        var sink = new TableUpdates();
         var engine = RuleEngineFactory.Create(new RuleEngineOptions
         {
             SystemUtils = new QuietSystemUtils(),
@@ -111,6 +113,30 @@ public class RuleEngineTests
         Assert.Equal(2, sink.Sent.Count);
     }
 
+    [Fact]
+    public async Task DealNCards_DealsAroundASeatWithNoHand()
+    {
+        var sink = new TableUpdates
+        {
+            Components =
+            [
+                new(DeckGuid, "DeckOfCards", null, new ContainerAddress(1, 0, 0, 0)),
+                new("hand-1", "LandingPad", null, new ContainerAddress(1, 1, 0, 0)),
+                new("hand-3", "LandingPad", null, new ContainerAddress(1, 3, 0, 0)),
+            ],
+            Cards = [.. Enumerable.Range(1, 3).Select(i => new CardInfo { CardGuid = $"c{i}", DisplayName = $"{i}" })],
+        };
+        var (engine, _) = StartTable(sink);
+
+        Assert.True(await engine.REng_Core_DoManipulation(new ManipulationCommand
+        {
+            FunctionUID = "DEAL_N_CARDS", UserID = "p1", Context = "RIGHTCLICK",
+            Parameters = new DealNCardsParameters { cardsPerHand = 1, playerCount = 3, sourceContainerIndex = 0, sourceGroupIndex = 0, sourceSequenceIndex = 0 },
+        }));
+        Assert.Single(CardsAt(engine, 1, 0));
+        Assert.Single(CardsAt(engine, 3, 0));
+    }
+
     /// <summary>Test rules: a seat with an empty pad may take the deck's top card to it.</summary>
     private sealed class DealOutRules : ILegalMoves, ITypedRuleFactory<ILegalMoves>
     {
@@ -141,21 +167,17 @@ public class RuleEngineTests
         public readonly Dictionary<int, UIUpdate> Labels = new();
         public readonly List<IStandaloneTurn> Sent = new();
 
-        public List<DorrovanComponentInfo> GetDorrovanComponentsInfoV2() =>
+        public List<DorrovanComponentInfo> Components =
         [
             new(DeckGuid, "DeckOfCards", null, new ContainerAddress(1, 0, 0, 0)),
             new("pad-1", "LandingPad", null, new ContainerAddress(1, 1, 1, 0)),
             new("pad-2", "LandingPad", null, new ContainerAddress(1, 2, 1, 0)),
         ];
+        public List<CardInfo> Cards = [new CardInfo { CardGuid = "c1", DisplayName = "A" }, new CardInfo { CardGuid = "c2", DisplayName = "B" }];
 
-        public List<DeckInfo> GetDecksInformation() =>
-        [
-            new DeckInfo
-            {
-                DeckGuid = DeckGuid, DeckName = "Deck",
-                Cards = [new CardInfo { CardGuid = "c1", DisplayName = "A" }, new CardInfo { CardGuid = "c2", DisplayName = "B" }],
-            },
-        ];
+        public List<DorrovanComponentInfo> GetDorrovanComponentsInfoV2() => Components;
+
+        public List<DeckInfo> GetDecksInformation() => [new DeckInfo { DeckGuid = DeckGuid, DeckName = "Deck", Cards = Cards }];
 
         public void UpdateUIState(UIUpdate update)
         {
