@@ -109,6 +109,18 @@ public class BundleLoadTests : IDisposable
     }
 
     [Fact]
+    public async Task APlayfieldIsFoundByItsCardNamePastAnotherWhoseDefinitionIsNotJson()
+    {
+        Write("envelopes/pf1.playfield.file", "x");
+        Write("playfields/pf1.playfield-definition.json", "{");
+        Write("envelopes/pf2.playfield.file", "x");
+        Write("playfields/pf2.playfield-definition.json", """{"CardName":"Second"}""");
+
+        var project = await BundleAssembler.AssembleAsync(new DirectoryProjectAssetSource(_dir), "proj", "Second");
+        Assert.Equal("Second", project!.Game);
+    }
+
+    [Fact]
     public void GridPlacingABoardTheProjectLacksFailsTheCompile()
     {
         var timeline = SetupTimelineStrictReader.Read(Timeline(new JsonObject

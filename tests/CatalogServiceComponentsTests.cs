@@ -175,6 +175,14 @@ public class CatalogServiceComponentsTests(StandInsFixture stubs)
     }
 
     [Fact]
+    public async Task ColorManagerData_ThatDoesNotParseIsAFailure_AndIsNotReplacedByDefaults()
+    {
+        using var session = await Session.StartAsync(stubs.Designer, project => CatalogTestHost.Write(project, CatalogService.ColorManagerFileName, "{\"Folders\": ["));
+        Assert.False((await session.Catalog.RequestColorManagerDataAsync(session.Project)).IsSuccess);
+        Assert.Equal("{\"Folders\": [", CatalogTestHost.Read(session.Project, CatalogService.ColorManagerFileName));
+    }
+
+    [Fact]
     public async Task GameRules_FirstSaveCreatesTheRulesEnvelope_ReadBackWithItsVersion_StaleVersionRefused()
     {
         using var session = await Session.StartAsync(stubs.Designer);

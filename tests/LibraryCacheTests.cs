@@ -54,6 +54,26 @@ public class LibraryCacheTests(StandInsFixture stubs)
     }
 
     [Fact]
+    public async Task DiskCache_AnExpiredEntryOlderThanTheRequiredVersionIsAMiss()
+    {
+        using var disk = new DiskCacheManager(CatalogTestHost.TempDir());
+        var key = LibraryRequestKey.CreateAddressBased(RequestType.RawBytes, "cat", "cards/ace.json");
+        Assert.True(await disk.StoreAsync(key, [1, 2, 3], TimeSpan.Zero, 2, 0));
+        Assert.Null(await disk.GetAsync(key, requiredAssetVersion: 3));
+    }
+
+    [Fact]
+    public async Task MemoryCache_IsClearedWhenTheSignedInUserChangesAfterTheFirstContext()
+    {
+        using var memory = new MemoryCacheStorage();
+        var key = LibraryRequestKey.CreateAddressBased(RequestType.RawBytes, "cat", "a");
+        await memory.EnsureCacheContextAsync("user-a", "http://server", 1);
+        await memory.StoreAsync(key, new byte[4], TimeSpan.FromMinutes(5));
+        await memory.EnsureCacheContextAsync("user-b", "http://server", 1);
+        Assert.Null(await memory.GetAsync(key));
+    }
+
+    [Fact]
     public async Task MemoryCache_ExpiresByTtlAndEvictsLeastRecentlyUsedFirst()
     {
         using var memory = new MemoryCacheStorage();
