@@ -459,10 +459,13 @@ namespace DORROVAN.Shared.Data
                 EnvelopeUtility.EnsureAsset(envelope, EnvelopeRole.Thumbnail, contentType, ext, thumbnailBytes.Length, thumbnailPath);
                 var updatedJson = EnvelopeUtility.Serialize(envelope, pretty: true);
                 var updatedBytes = Encoding.UTF8.GetBytes(updatedJson);
-                // The envelope save result is ignored, and an exception in this block is only
-                // logged, so the method can still return true without the envelope recording the
-                // thumbnail.
-                await ldm.AutoSaveBytesAsync(catalogUid, "gameproject", deckEnvelopePath, updatedBytes);
+                // An exception in this block is only logged, so the method can still return true
+                // without the envelope recording the thumbnail; a failed save returns false.
+                if (!await ldm.AutoSaveBytesAsync(catalogUid, "gameproject", deckEnvelopePath, updatedBytes))
+                {
+                    DLogger.LogError(this, $"[CatalogService] SaveDeckThumbnailAsync: envelope save failed for {deckEnvelopePath}");
+                    return false;
+                }
             }
             catch (Exception ex)
             {
@@ -529,7 +532,11 @@ namespace DORROVAN.Shared.Data
                 envelope.thumbnailFingerprint = "cap2";
                 var updatedJson = EnvelopeUtility.Serialize(envelope, pretty: true);
                 var updatedBytes = Encoding.UTF8.GetBytes(updatedJson);
-                await ldm.AutoSaveBytesAsync(catalogUid, "gameproject", boardEnvelopePath, updatedBytes);
+                if (!await ldm.AutoSaveBytesAsync(catalogUid, "gameproject", boardEnvelopePath, updatedBytes))
+                {
+                    DLogger.LogError(this, $"[CatalogService] SaveBoardThumbnailAsync: envelope save failed for {boardEnvelopePath}");
+                    return false;
+                }
             }
             catch (Exception ex)
             {
@@ -634,9 +641,11 @@ namespace DORROVAN.Shared.Data
 
                     var updatedJson = EnvelopeUtility.Serialize(envelope, pretty: true);
                     var updatedBytes = Encoding.UTF8.GetBytes(updatedJson);
-                    // The result of the envelope save is ignored, so the method still returns true
-                    // when only the PNG was stored.
-                    await ldm.AutoSaveBytesAsync(catalogUid, "gameproject", diceEnvelopePath, updatedBytes);
+                    if (!await ldm.AutoSaveBytesAsync(catalogUid, "gameproject", diceEnvelopePath, updatedBytes))
+                    {
+                        DLogger.LogError(this, $"[CatalogService] SaveDiceFaceAtlasAsync: envelope save failed for {diceEnvelopePath}");
+                        return false;
+                    }
                 }
                 catch (Exception ex)
                 {
