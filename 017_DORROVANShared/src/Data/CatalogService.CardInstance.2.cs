@@ -639,7 +639,7 @@ namespace DORROVAN.Shared.Data
 					// is left as it was.
 					if (!string.IsNullOrEmpty(updated))
 					{
-						await ldm.SaveBytesAsync(catalogUid, "gameproject", deckAssetPath, Encoding.UTF8.GetBytes(updated));
+						if (!await ldm.SaveBytesAsync(catalogUid, "gameproject", deckAssetPath, Encoding.UTF8.GetBytes(updated))) deckEnvOk = false;
 					}
 				}
 			}
