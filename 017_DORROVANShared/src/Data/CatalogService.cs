@@ -447,9 +447,13 @@ namespace DORROVAN.Shared.Data
                 if (movedSources.Count > 0)
                 {
                     var rulesBytes = await TryReadBytesAsync(ldm, catalogUid, rulesPath);
+                    // An unreadable Rules envelope keeps the old assets, so it never lists a
+                    // deleted one; the catalog stays unmarked and the next open retries.
+                    if (rulesBytes is null || rulesBytes.Length == 0) return;
                     if (rulesBytes is not null && rulesBytes.Length > 0)
                     {
                         var rulesEnvelope = Shared.Data.EnvelopeUtility.Deserialize(Encoding.UTF8.GetString(rulesBytes));
+                        if (rulesEnvelope is null) return;
                         if (rulesEnvelope?.assets is not null)
                         {
                             // Null entries are kept. The moved entries are dropped from `assets[]`
