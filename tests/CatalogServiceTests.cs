@@ -45,6 +45,38 @@ public class CatalogServiceTests(StandInsFixture stubs)
     }
 
     [Fact]
+    public async Task MoveFolder_IntoItself_IsRefused_AndTheFolderKeepsItsParent()
+    {
+        var project = CatalogTestHost.NewProject("Folder move");
+        var (catalog, owner) = await OpenAsync();
+        using (owner)
+        {
+            Assert.True(await catalog.SaveFolderManifestAsync(project, new LibraryFolderManifest(), "gameproject"));
+            var folder = await catalog.CreateFolderAsync(project, "gameproject", "Cards");
+            Assert.NotNull(folder);
+            Assert.False(await catalog.MoveFolderToFolderAsync(project, "gameproject", folder, folder));
+            var manifest = await catalog.GetFolderManifestAsync(project, "gameproject");
+            Assert.NotEqual(folder, manifest.folders.Single(f => f.FolderUid == folder).ParentFolderUid);
+        }
+    }
+
+    [Fact]
+    public async Task ResolveAssetDisplayNames_ALocalImageIdGetsItsEnvelopesName_APrefixedIdIsSkipped()
+    {
+        var project = CatalogTestHost.NewProject("Names");
+        var imageId = Guid.NewGuid().ToString("N");
+        var imagePath = EnvelopePaths.ComposeImageEnvelopePath(imageId);
+        CatalogTestHost.Write(project, imagePath, EnvelopeUtility.Serialize(
+            EnvelopeUtility.CreateImageEnvelope(imageId, "felt.png", $"images/{imageId}.png", 3, stubs.Designer.UserUid(), project), true));
+        var (catalog, owner) = await OpenAsync();
+        using (owner)
+        {
+            var names = await catalog.ResolveAssetDisplayNamesAsync(project, [imagePath, project + "/" + imagePath]);
+            Assert.Equal(new KeyValuePair<string, string>(imagePath, "felt"), Assert.Single(names));
+        }
+    }
+
+    [Fact]
     public async Task DuplicateProject_CopiesEnvelopesUnderNewIds_AndTheCopysReferencesPointAtTheCopies()
     {
         var project = CatalogTestHost.NewProject("Project One");
