@@ -166,7 +166,7 @@ namespace DORROVAN.Shared.Data
             // When addedAt does not parse, the current time is returned, as in
             // LibraryFolderDefinition.
             get => DateTime.TryParse(addedAt, out var dt) ? dt : DateTime.UtcNow;
-            set => addedAt = value.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+            set => addedAt = (value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value).ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
         }
     }
 
@@ -220,13 +220,13 @@ namespace DORROVAN.Shared.Data
             // An unparsable or null createdAt falls back to the current UTC time instead of
             // throwing.
             get => DateTime.TryParse(createdAt, out var dt) ? dt : DateTime.UtcNow;
-            set => createdAt = value.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+            set => createdAt = (value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value).ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
         }
 
         public DateTime ModifiedAt
         {
             get => DateTime.TryParse(modifiedAt, out var dt) ? dt : DateTime.UtcNow;
-            set => modifiedAt = value.ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+            set => modifiedAt = (value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value).ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
         }
     }
 }
