@@ -422,6 +422,11 @@ namespace DORROVAN.Shared.Data
             }
             catch (OperationCanceledException)
             {
+                // A request cancelled while waiting for a slot never ran, so it is completed here.
+                if (!request.GetTask().IsCompleted)
+                {
+                    request.MarkCancelled();
+                }
                 var totalTime = DateTime.Now - request.CreatedAt;
                 lock (m_RequestLock)
                 {
