@@ -111,6 +111,33 @@ public class FormulaTests
     }
 
     [Fact]
+    public void CartesianProductPastTheRowCapStillCrossesTheLaterGroups()
+    {
+        var children = new List<FormulaNode>();
+        foreach (var (id, count) in new[] { ("a", 20), ("b", 20), ("c", 2) })
+        {
+            _template.SpreadsheetConfig.KeywordBindings.Add(new KeywordBinding(id, _cost.Id)
+                { SelectedValueIds = Enumerable.Range(0, count).Select(i => $"{id}{i}").ToList() });
+            children.Add(new FormulaNode { Type = FormulaNodeType.Attribute, BindingId = id });
+        }
+        var formula = new FormulaNode { Type = FormulaNodeType.Group, Operator = FormulaOperator.Outer, Children = children };
+
+        var rows = KeywordRowGenerator.GenerateAllRows(formula, _template.SpreadsheetConfig);
+
+        Assert.Equal(KeywordRowGenerator.MaxRows, rows.Count);
+        Assert.All(rows, row => Assert.Equal(["a", "b", "c"], row.Cells.Keys.Order()));
+    }
+
+    [Fact]
+    public void FillSeriesFallsBackToCyclingWhenAGeometricSeriesOverflows()
+    {
+        var values = FillSeriesGenerator.GenerateColumnValues(["1", "10", "100"], 30, ValueKind.Number, shiftHeld: false);
+
+        Assert.Equal(30, values.Count);
+        Assert.Equal(["1", "10", "100", "1"], values.Take(4));
+    }
+
+    [Fact]
     public void KeywordScanFindsBindingsFormulasAndColumnsByIdAndName()
     {
         Bind("b_cost", _cost);

@@ -3,6 +3,7 @@ using System.Text;
 using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Data.Cache;
 using DORROVAN.Shared.Data.Storage;
+using DORROVAN.Shared.Data.Subscription;
 using lanrovel.Tests;
 
 [Collection("stand-ins")]
@@ -129,6 +130,17 @@ public class LibraryCacheTests(StandInsFixture stubs)
         fail = false;
         await flaky.FlushAsync("deck");
         Assert.False(flaky.IsDirty("deck"));
+    }
+
+    [Fact]
+    public async Task RequestManager_DisposeCancelsTheRequestsStillQueued()
+    {
+        var manager = new LibraryRequestManager();
+        var queued = manager.RequestAsync("late", RequestPriority.Low, _ => Task.FromResult(1));
+
+        manager.Dispose();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => queued.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
     [Fact]
