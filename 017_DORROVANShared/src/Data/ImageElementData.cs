@@ -268,8 +268,8 @@ namespace DORROVAN.Shared.Data
 
         /// <summary>
         /// Copies field by field like the group clone. Unlike TrySetProperty, it also copies the
-        /// natural-size fields, but it does not copy the Content*Percent or Content*Pixels fields
-        /// or UseAbsoluteContentPositioning.
+        /// natural-size fields, the Content*Percent and Content*Pixels fields and
+        /// UseAbsoluteContentPositioning.
         /// </summary>
         public override CardElementData CreateClone(string cloneName = null)
         {
@@ -332,6 +332,15 @@ namespace DORROVAN.Shared.Data
                 SourceDPI = SourceDPI,
                 NaturalWidthPixels = NaturalWidthPixels,
                 NaturalHeightPixels = NaturalHeightPixels,
+                ContentLeftPercent = ContentLeftPercent,
+                ContentTopPercent = ContentTopPercent,
+                ContentWidthPercent = ContentWidthPercent,
+                ContentHeightPercent = ContentHeightPercent,
+                ContentLeftPixels = ContentLeftPixels,
+                ContentTopPixels = ContentTopPixels,
+                ContentWidthPixels = ContentWidthPixels,
+                ContentHeightPixels = ContentHeightPixels,
+                UseAbsoluteContentPositioning = UseAbsoluteContentPositioning,
             };
         }
 
