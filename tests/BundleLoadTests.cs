@@ -121,6 +121,24 @@ public class BundleLoadTests : IDisposable
     }
 
     [Fact]
+    public void DealToLegacyHandAddressesReachesEachSeatsHand()
+    {
+        // An older timeline names a hand at site 0 with the seat in the seq.
+        JsonObject Hand(int seq) => new() { ["ComponentType"] = 1, ["SiteIndex"] = 0, ["GroupIndex"] = 6, ["SequenceIndex"] = seq };
+        var timeline = SetupTimelineStrictReader.Read(Timeline(
+            new JsonObject { ["$type"] = Kind("AddPlayer"), ["Seat"] = 1 },
+            new JsonObject { ["$type"] = Kind("AddPlayer"), ["Seat"] = 2 },
+            StockZone(),
+            new JsonObject { ["$type"] = Kind("Deal"), ["SrcSel"] = Address(0), ["TgtZones"] = new JsonArray(Hand(0), Hand(1)), ["CardsPerHand"] = 1, ["FaceUp"] = false }));
+
+        var world = SetupCompiler.Compile(timeline, new SetupCompileOptions(true));
+
+        var program = JsonNode.Parse(world.Components[0].Properties["pluginConfig:GenericSetup:program"])!.AsArray();
+        var deal = program.Single(op => (string)op!["op"]! == "deal")!;
+        Assert.Equal([(1, 0), (2, 0)], deal["tgtZones"]!.AsArray().Select(z => ((int)z!["site"]!, (int)z["seq"]!)));
+    }
+
+    [Fact]
     public void GridPlacingABoardTheProjectLacksFailsTheCompile()
     {
         var timeline = SetupTimelineStrictReader.Read(Timeline(new JsonObject

@@ -64,6 +64,17 @@ public class SceneMathTests
     }
 
     [Fact]
+    public void EffectListWithANullEntryReadsBackAsWritten()
+    {
+        var json = EffectDataSerializer.Serialize(new List<LayerEffectData> { new DropShadowData { distance = 10f }, null! });
+
+        var read = EffectDataSerializer.Deserialize(json);
+
+        Assert.Equal(10f, Assert.IsType<DropShadowData>(read[0]).distance, 3);
+        Assert.Null(read[1]);
+    }
+
+    [Fact]
     public void PipLayoutsPlaceOnePipPerValueAndWrapRows()
     {
         Assert.True(NumberPipLayouts.TryGetPlacements("poker", "7", out var seven));
