@@ -50,6 +50,18 @@ public class SceneMathTests
     }
 
     [Fact]
+    public void BlockTileDescriptorWritesExtraStrokesAtTheDefaultFontScale()
+    {
+        var image = new ImageElementData("img");
+        image.ExtraStrokes.Add(new StrokeData { width = 1.5f, insetMm = 0.5f });
+
+        var descriptor = BlockTileDescriptorBuilder.BuildObject(image, 10f);
+
+        var extra = Assert.Single(descriptor["extraStrokes"]!);
+        Assert.Equal(1.5f, (float)extra["widthMm"]!);
+    }
+
+    [Fact]
     public void EffectOverflowFollowsTheShadowAngleAndBlurInMillimetres()
     {
         // 10 px at 5 px/mm: the shadow moves 2 mm down and its blur tail reaches 6 mm around it.
@@ -119,6 +131,30 @@ public class SceneMathTests
         Assert.Equal(0.052f, hand.LocalPositions[1].x, 5);
         Assert.Equal(0.044f, hand.LocalPositions[1].y, 5);
         Assert.True(hand.AllDirty);
+    }
+
+    [Fact]
+    public void CardReceiverSelectionFollowsItsCardsWhenALowerCardLeaves()
+    {
+        var pile = new CardReceiverLogic { RandomRange = (min, max) => 0f };
+        foreach (var guid in new[] { "a", "b", "c", "d" }) pile.AddCard(guid, true, true, out _, out _);
+        pile.ToggleCardSelection(2);
+
+        Assert.True(pile.RemoveCard("a"));
+
+        // "c" now sits at index 1 and stays the one selected card.
+        Assert.Equal(new List<int> { 1 }, pile.SelectCardsForDrag(1));
+    }
+
+    [Fact]
+    public void GrowOnlyLabelWithPaddingKeepsItsSizeWhenResizedAgain()
+    {
+        var text = new TextMetricsMm(50f, 10f);
+        var first = LabelAutoSizeLogic.ComputeBox(text, AxisAutoSize.Grow, AxisAutoSize.Off, 0.25f, CardAnchorPoint.TopLeft, 30f, 30f);
+        var second = LabelAutoSizeLogic.ComputeBox(text, AxisAutoSize.Grow, AxisAutoSize.Off, 0.25f, CardAnchorPoint.TopLeft, first.WidthMm, 30f);
+
+        Assert.Equal(62.5f, first.WidthMm);
+        Assert.Equal(62.5f, second.WidthMm);
     }
 
     [Fact]
