@@ -3,6 +3,7 @@ using System.Text;
 using DORROVAN.Shared.Data;
 using DORROVAN.Shared.Data.Cache;
 using DORROVAN.Shared.Data.Storage;
+using DORROVAN.Shared.Data.Subscription;
 using lanrovel.Tests;
 
 [Collection("stand-ins")]
@@ -51,6 +52,26 @@ public class LibraryCacheTests(StandInsFixture stubs)
         Assert.True(reopened.NeedsCacheContextUpdate("user-b", "http://server", 1));
         await reopened.EnsureCacheContextAsync("user-b", "http://server", 1);
         Assert.Null(await reopened.GetAsync(fresh));
+    }
+
+    [Fact]
+    public async Task DiskCache_AnExpiredEntryOlderThanTheRequiredVersionIsAMiss()
+    {
+        using var disk = new DiskCacheManager(CatalogTestHost.TempDir());
+        var key = LibraryRequestKey.CreateAddressBased(RequestType.RawBytes, "cat", "cards/ace.json");
+        Assert.True(await disk.StoreAsync(key, [1, 2, 3], TimeSpan.Zero, 2, 0));
+        Assert.Null(await disk.GetAsync(key, requiredAssetVersion: 3));
+    }
+
+    [Fact]
+    public async Task MemoryCache_IsClearedWhenTheSignedInUserChangesAfterTheFirstContext()
+    {
+        using var memory = new MemoryCacheStorage();
+        var key = LibraryRequestKey.CreateAddressBased(RequestType.RawBytes, "cat", "a");
+        await memory.EnsureCacheContextAsync("user-a", "http://server", 1);
+        await memory.StoreAsync(key, new byte[4], TimeSpan.FromMinutes(5));
+        await memory.EnsureCacheContextAsync("user-b", "http://server", 1);
+        Assert.Null(await memory.GetAsync(key));
     }
 
     [Fact]
@@ -109,6 +130,17 @@ public class LibraryCacheTests(StandInsFixture stubs)
         fail = false;
         await flaky.FlushAsync("deck");
         Assert.False(flaky.IsDirty("deck"));
+    }
+
+    [Fact]
+    public async Task RequestManager_DisposeCancelsTheRequestsStillQueued()
+    {
+        var manager = new LibraryRequestManager();
+        var queued = manager.RequestAsync("late", RequestPriority.Low, _ => Task.FromResult(1));
+
+        manager.Dispose();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => queued.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
     [Fact]

@@ -153,6 +153,26 @@ namespace DORROVAN.Shared.Data
         public async Task<AiEnvelopePaths> EnsureAiEnvelopeAsync(string catalogUid, bool createIfMissing)
         {
             if (String.IsNullOrEmpty(catalogUid))
+                return await EnsureAiEnvelopeCoreAsync(catalogUid, createIfMissing);
+            var gate = m_AiEnvelopeGates.GetOrAdd(catalogUid, _ => new System.Threading.SemaphoreSlim(1, 1));
+            await gate.WaitAsync();
+            try
+            {
+                return await EnsureAiEnvelopeCoreAsync(catalogUid, createIfMissing);
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
+
+        // One gate per catalog so envelope lookup and creation run one at a time.
+        private readonly ConcurrentDictionary<string, System.Threading.SemaphoreSlim> m_AiEnvelopeGates =
+            new ConcurrentDictionary<string, System.Threading.SemaphoreSlim>();
+
+        private async Task<AiEnvelopePaths> EnsureAiEnvelopeCoreAsync(string catalogUid, bool createIfMissing)
+        {
+            if (String.IsNullOrEmpty(catalogUid))
             {
                 DLogger.LogError(this, "[CatalogService] EnsureAiEnvelopeAsync: catalogUid is null/empty");
                 return null;
@@ -427,9 +447,13 @@ namespace DORROVAN.Shared.Data
                 if (movedSources.Count > 0)
                 {
                     var rulesBytes = await TryReadBytesAsync(ldm, catalogUid, rulesPath);
+                    // An unreadable Rules envelope keeps the old assets, so it never lists a
+                    // deleted one; the catalog stays unmarked and the next open retries.
+                    if (rulesBytes is null || rulesBytes.Length == 0) return;
                     if (rulesBytes is not null && rulesBytes.Length > 0)
                     {
                         var rulesEnvelope = Shared.Data.EnvelopeUtility.Deserialize(Encoding.UTF8.GetString(rulesBytes));
+                        if (rulesEnvelope is null) return;
                         if (rulesEnvelope?.assets is not null)
                         {
                             // Null entries are kept. The moved entries are dropped from `assets[]`

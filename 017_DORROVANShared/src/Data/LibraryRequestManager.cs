@@ -422,6 +422,11 @@ namespace DORROVAN.Shared.Data
             }
             catch (OperationCanceledException)
             {
+                // A request cancelled while waiting for a slot never ran, so it is completed here.
+                if (!request.GetTask().IsCompleted)
+                {
+                    request.MarkCancelled();
+                }
                 var totalTime = DateTime.Now - request.CreatedAt;
                 lock (m_RequestLock)
                 {
@@ -477,6 +482,16 @@ namespace DORROVAN.Shared.Data
 
             m_IsDisposed = true;
             m_CancellationTokenSource?.Cancel();
+
+            // Requests still queued will never be dispatched, so complete them as cancelled.
+            lock (m_RequestLock)
+            {
+                foreach (var request in m_PendingRequests.Values)
+                {
+                    request.MarkCancelled();
+                }
+                m_PendingRequests.Clear();
+            }
 
             // Wait for processing task to complete
             try
