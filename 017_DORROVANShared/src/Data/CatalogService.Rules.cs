@@ -270,35 +270,29 @@ public partial class CatalogService
                 DLogger.LogError(this, $"[CatalogService] MD→HTML migrate: failed to read envelope {envelopePath}");
                 return MigrationResult.Failed;
             }
-            if (envelopeBytes != null && envelopeBytes.Length > 0)
+            var envelopeJson = Encoding.UTF8.GetString(envelopeBytes);
+            var envelope = EnvelopeUtility.Deserialize(envelopeJson);
+            if (envelope == null)
             {
-                var envelopeJson = Encoding.UTF8.GetString(envelopeBytes);
-                var envelope = EnvelopeUtility.Deserialize(envelopeJson);
-                if (envelope == null)
-                {
-                    DLogger.LogError(this, $"[CatalogService] MD→HTML migrate: failed to parse envelope {envelopePath}");
-                    return MigrationResult.Failed;
-                }
-                if (envelope != null)
-                {
-                    long gameRulesSize = gameRulesBytes?.Length ?? 0;
-                    long dorrovanImplSize = dorrovanImplBytes?.Length ?? 0;
-                    // Both slots are repointed to the .html paths with their byte counts. A role
-                    // with no .md content gets size 0.
-                    EnvelopeUtility.EnsureSingletonAsset(envelope, EnvelopeRole.GameRules,
-                        "text/html", "html", gameRulesSize, newGameRulesPath);
-                    EnvelopeUtility.EnsureSingletonAsset(envelope, EnvelopeRole.DorrovanImplementation,
-                        "text/html", "html", dorrovanImplSize, newDorrovanImplPath);
-                    envelope.modifiedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                    // sizeOnDisk is reset to the sum of the two migrated assets, for example 1200
-                    // + 300 = 1500 bytes.
-                    envelope.sizeOnDisk = gameRulesSize + dorrovanImplSize;
-
-                    var updatedEnvelopeJson = EnvelopeUtility.Serialize(envelope, true);
-                    var updatedEnvelopeBytes = Encoding.UTF8.GetBytes(updatedEnvelopeJson);
-                    await ldm.AutoSaveBytesAsync(catalogUid, "gameproject", envelopePath, updatedEnvelopeBytes);
-                }
+                DLogger.LogError(this, $"[CatalogService] MD→HTML migrate: failed to parse envelope {envelopePath}");
+                return MigrationResult.Failed;
             }
+            long gameRulesSize = gameRulesBytes?.Length ?? 0;
+            long dorrovanImplSize = dorrovanImplBytes?.Length ?? 0;
+            // Both slots are repointed to the .html paths with their byte counts. A role
+            // with no .md content gets size 0.
+            EnvelopeUtility.EnsureSingletonAsset(envelope, EnvelopeRole.GameRules,
+                "text/html", "html", gameRulesSize, newGameRulesPath);
+            EnvelopeUtility.EnsureSingletonAsset(envelope, EnvelopeRole.DorrovanImplementation,
+                "text/html", "html", dorrovanImplSize, newDorrovanImplPath);
+            envelope.modifiedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            // sizeOnDisk is reset to the sum of the two migrated assets, for example 1200
+            // + 300 = 1500 bytes.
+            envelope.sizeOnDisk = gameRulesSize + dorrovanImplSize;
+
+            var updatedEnvelopeJson = EnvelopeUtility.Serialize(envelope, true);
+            var updatedEnvelopeBytes = Encoding.UTF8.GetBytes(updatedEnvelopeJson);
+            await ldm.AutoSaveBytesAsync(catalogUid, "gameproject", envelopePath, updatedEnvelopeBytes);
 
             // Delete legacy .md assets only after successful migration and envelope update
             if (hasGameRules)
