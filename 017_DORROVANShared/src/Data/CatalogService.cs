@@ -450,23 +450,20 @@ namespace DORROVAN.Shared.Data
                     // An unreadable Rules envelope keeps the old assets, so it never lists a
                     // deleted one; the catalog stays unmarked and the next open retries.
                     if (rulesBytes is null || rulesBytes.Length == 0) return;
-                    if (rulesBytes is not null && rulesBytes.Length > 0)
+                    var rulesEnvelope = Shared.Data.EnvelopeUtility.Deserialize(Encoding.UTF8.GetString(rulesBytes));
+                    if (rulesEnvelope is null) return;
+                    if (rulesEnvelope.assets is not null)
                     {
-                        var rulesEnvelope = Shared.Data.EnvelopeUtility.Deserialize(Encoding.UTF8.GetString(rulesBytes));
-                        if (rulesEnvelope is null) return;
-                        if (rulesEnvelope?.assets is not null)
-                        {
-                            // Null entries are kept. The moved entries are dropped from `assets[]`
-                            // before the assets themselves are deleted.
-                            rulesEnvelope.assets = rulesEnvelope.assets
-                                .Where(a => a is null || !movedSources.Contains(a.storagePath))
-                                .ToArray();
-                            // modifiedAt is stored in Unix seconds.
-                            rulesEnvelope.modifiedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                            await ldm.AutoSaveBytesAsync(
-                                catalogUid, "gameproject", rulesPath,
-                                Encoding.UTF8.GetBytes(Shared.Data.EnvelopeUtility.Serialize(rulesEnvelope, pretty: true)));
-                        }
+                        // Null entries are kept. The moved entries are dropped from `assets[]`
+                        // before the assets themselves are deleted.
+                        rulesEnvelope.assets = rulesEnvelope.assets
+                            .Where(a => a is null || !movedSources.Contains(a.storagePath))
+                            .ToArray();
+                        // modifiedAt is stored in Unix seconds.
+                        rulesEnvelope.modifiedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                        await ldm.AutoSaveBytesAsync(
+                            catalogUid, "gameproject", rulesPath,
+                            Encoding.UTF8.GetBytes(Shared.Data.EnvelopeUtility.Serialize(rulesEnvelope, pretty: true)));
                     }
                     foreach (var s in movedSources)
                         await TryDeleteAssetAsync(ldm, catalogUid, s);
