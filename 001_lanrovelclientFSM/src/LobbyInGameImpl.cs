@@ -468,7 +468,7 @@ internal class LobbyInGameImpl : ILobbyInGame, IAsyncDisposable
             _messageSubscription?.Dispose();
             _messageSubscription = null;
             await _bgWebSocket.CloseWebsocketAsync();
-            await ((IAsyncDisposable)_bgWebSocket).DisposeAsync();
+            await _bgWebSocket.DisposeAsync();
         }
         
         // A new play session: the table-gone signal must be able to fire again.
