@@ -46,17 +46,16 @@ namespace DORROVAN.Shared.Data
                     // images in this catalog); imports are served by the source catalog.
                     // The id is looked up as given, so "cat/envelopes/a.symbol.file", which
                     // carries a catalog-uid prefix, matches no manifest path and is skipped.
-                    var assetPath = id;
-                    if (!EnvelopePaths.IsEnvelopeFile(assetPath, EnvelopeType.Symbol,
+                    if (!EnvelopePaths.IsEnvelopeFile(id, EnvelopeType.Symbol,
                             EnvelopeType.Image)) continue;
                     // Matching against the manifest is case-insensitive, while the result map
                     // keeps the caller's original id as the key.
                     if (manifest.OwnAssets.Find(a =>
-                            string.Equals(a.AssetPath, assetPath,
+                            string.Equals(a.AssetPath, id,
                                 StringComparison.OrdinalIgnoreCase)) == null) continue;
 
                     // Same request-then-await as every other envelope consumer.
-                    var envelopeResult = await RequestEnvelopeAsync(catalogUid, assetPath);
+                    var envelopeResult = await RequestEnvelopeAsync(catalogUid, id);
                     // A failed or empty envelope leaves the id out of the map instead of adding a
                     // placeholder name.
                     if (!envelopeResult.IsSuccess || envelopeResult.Value == null) continue;
