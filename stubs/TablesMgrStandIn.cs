@@ -184,7 +184,7 @@ internal static class TablesMgrStandIn
                 return;
 
             case ActivateTableMessage:
-                if (table.Status != StatusType.Created || table.CreatorId != player.UserUid || !table.HasCapability("client_activated"))
+                if (table.Status != StatusType.Created || table.CreatorId != player.UserUid || !table.HasCapability(CapabilityNames.ClientActivated))
                 {
                     await SendAsync(socket, Error(requestGuid, "ActivationRefused",
                         $"only the creator activates a client-activated table, once (it is {table.Status})"));
