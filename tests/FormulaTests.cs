@@ -5,7 +5,7 @@ using DORROVAN.Shared.Models;
 namespace lanrovel.Tests;
 
 /// <summary>
-/// The designer's formula language and keyword tools (DORROVAN.Shared, area W4): computed columns,
+/// The designer's formula language and keyword tools (DORROVAN.Shared): computed columns,
 /// the formula validator, keyword rename, range expansion and the keyword usage scan.
 /// </summary>
 public class FormulaTests
