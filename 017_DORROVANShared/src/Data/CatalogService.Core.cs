@@ -189,7 +189,7 @@ namespace DORROVAN.Shared.Data
         public Task<bool> SaveFolderManifestAsync(string catalogUid, LibraryFolderManifest manifest, string catalogType = null)
             => m_DataManager?.SaveFolderManifestAsync(catalogUid, manifest, catalogType) ?? Task.FromResult(false);
 
-        // Lookups CatalogService.5 makes on the data manager it is handed.
+        // Lookups LoadEnvelopeBearingAssetsAsync makes on the data manager it is handed.
         private sealed class CatalogRegistryState
         {
             public Dictionary<string, List<EnvelopeUtility.EnvelopeAsset>> EnvelopeAssetsByCatalogUid { get; } =
