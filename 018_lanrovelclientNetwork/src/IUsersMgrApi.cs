@@ -59,6 +59,4 @@ public interface IUsersMgrApi
     Task<GrantAccount?> CloseGrantAccountAsync(string grantId, string accessToken);
     Task<GrantAccount?> SetGrantMaxRedemptionsAsync(string grantId, int maxRedemptions, string accessToken);
     Task<bool> BglwebGrantAsync(string accessToken);
-
-    // private
 }
