@@ -77,14 +77,17 @@ namespace DORROVAN.Shared.Data
             get => DateTime.TryParse(createdAt, out var dt) ? dt : DateTime.UtcNow;
             // The setter always appends "Z". A local DateTime is converted to UTC first; other
             // kinds are formatted as given.
-            set => createdAt = (value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value).ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+            set => createdAt = ToStoredTime(value);
         }
 
         public DateTime ModifiedAt
         {
             get => DateTime.TryParse(modifiedAt, out var dt) ? dt : DateTime.UtcNow;
-            set => modifiedAt = (value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value).ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+            set => modifiedAt = ToStoredTime(value);
         }
+
+        internal static string ToStoredTime(DateTime value) =>
+            (value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value).ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
 
         public string Color
         {
@@ -166,7 +169,7 @@ namespace DORROVAN.Shared.Data
             // When addedAt does not parse, the current time is returned, as in
             // LibraryFolderDefinition.
             get => DateTime.TryParse(addedAt, out var dt) ? dt : DateTime.UtcNow;
-            set => addedAt = (value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value).ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+            set => addedAt = LibraryFolderDefinition.ToStoredTime(value);
         }
     }
 
@@ -220,13 +223,13 @@ namespace DORROVAN.Shared.Data
             // An unparsable or null createdAt falls back to the current UTC time instead of
             // throwing.
             get => DateTime.TryParse(createdAt, out var dt) ? dt : DateTime.UtcNow;
-            set => createdAt = (value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value).ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+            set => createdAt = LibraryFolderDefinition.ToStoredTime(value);
         }
 
         public DateTime ModifiedAt
         {
             get => DateTime.TryParse(modifiedAt, out var dt) ? dt : DateTime.UtcNow;
-            set => modifiedAt = (value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value).ToString("yyyy-MM-ddTHH:mm:ss.ffffffZ");
+            set => modifiedAt = LibraryFolderDefinition.ToStoredTime(value);
         }
     }
 }
