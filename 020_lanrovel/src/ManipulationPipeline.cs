@@ -456,7 +456,7 @@ internal sealed class ManipulationPipeline
         // Priority order: a non-empty rule config first, then a placeholder from any match, then
         // Empty. All the placeholders are Empty, so the chain ends in Empty whenever nothing held
         // values.
-        return firstNonEmpty ?? firstContainerDriven ?? firstEmpty ?? PluginConfig.Empty;
+        return firstContainerDriven ?? firstEmpty ?? PluginConfig.Empty;
     }
 
 	#endregion

@@ -46,7 +46,6 @@ public static class BuiltinPluginSources
             // relative folder (e.g. "Plugins.TheMap") appearing somewhere between the assembly root
             // and the trailing filename - matched per-segment, excluding the file's own name.
             string[] segments = resourceName.Split('.');
-            bool matchesPlugin = false;
             int matchIndex = -1;
             // Stops at Length - 2 so the filename stem and the "cs" extension are never taken as
             // the folder; for "A.Plugins.TheMap.Foo.cs" only "A", "Plugins" and "TheMap" are
@@ -55,12 +54,11 @@ public static class BuiltinPluginSources
             {
                 if (PluginKey.ToKey(segments[i]) == wantedKey)
                 {
-                    matchesPlugin = true;
                     matchIndex = i;
                     break;
                 }
             }
-            if (!matchesPlugin)
+            if (matchIndex < 0)
                 continue;
 
             // Everything after the plugin folder segment is the file name (subfolders and dots kept)
