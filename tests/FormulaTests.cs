@@ -53,6 +53,29 @@ public class FormulaTests
     }
 
     [Fact]
+    public void FormulaReadingAColumnThatFailedPassesTheErrorOn()
+    {
+        Bind("b_cost", _cost);
+        Bind("b_total", _total, "Cost / (Cost - 3)");
+        Bind("b_bonus", _bonus, "Total + 1");
+        var rows = _cost.Values.Select(v => new GeneratedRow
+        {
+            Cells = { ["b_cost"] = new CellValue { BindingId = "b_cost", KeywordValueId = v.Id } },
+        }).ToList();
+
+        ComputedColumnEvaluator.EvaluateComputedColumns(rows, ["b_total", "b_bonus"], _template.SpreadsheetConfig, _manifest);
+
+        Assert.Equal(ExpressionError.ERR_DIV_ZERO, rows[0].Cells["b_bonus"].ErrorCode);
+        Assert.Equal("Div/0", rows[0].Cells["b_bonus"].ComputedRaw);
+        Assert.Equal("3.5", rows[1].Cells["b_bonus"].ComputedRaw);  // 5 / (5 - 3) + 1
+
+        // The same holds for a failed result kept in ComputedValues.
+        var ctx = new ExpressionContext { Row = new GeneratedRow(), Config = _template.SpreadsheetConfig, Manifest = _manifest };
+        ctx.ComputedValues["b_total"] = ExpressionValue.Error(ExpressionError.DivisionByZero());
+        Assert.Equal(ExpressionError.ERR_DIV_ZERO, ctx.ResolveKeywordRef("Total", null).ErrorInfo?.Code);
+    }
+
+    [Fact]
     public void ValidatorReportsMalformedUnknownAndForwardReferences()
     {
         Bind("b_cost", _cost);

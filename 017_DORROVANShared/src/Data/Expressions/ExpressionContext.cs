@@ -122,6 +122,9 @@ namespace DORROVAN.Shared.Data.Expressions
                 // Raw-as-value: resolve from computed raw, not from keyword pool
                 if (cell.IsComputed && cell.KeywordValueId == null)
                 {
+                    // A cell whose own formula failed passes its error on, not its error text.
+                    if (!string.IsNullOrEmpty(cell.ErrorCode))
+                        return ExpressionValue.Error(new ExpressionError(cell.ErrorCode, cell.ComputedRaw, cell.ComputedLabel ?? cell.ComputedRaw));
                     string computedRaw = cell.ComputedRaw ?? "";
                     return ResolveAccessor(accessor, computedRaw, computedRaw, 0);
                 }
@@ -156,6 +159,8 @@ namespace DORROVAN.Shared.Data.Expressions
                 var val = kvp.Value;
                 if (val.IsNull)
                     return ExpressionValue.Null();
+                if (val.IsError)
+                    return val;
 
                 if (val.Kind == ExpressionValueKind.KeywordValue && val.KVValue != null)
                     return ResolveAccessor(accessor, val.KVValue.Raw, val.KVValue.Label, 0);
