@@ -137,6 +137,30 @@ public class RuleEngineTests
         Assert.Single(CardsAt(engine, 3, 0));
     }
 
+    [Fact]
+    public async Task DealNCards_DealsFromTheGivenStockPile()
+    {
+        var sink = new TableUpdates
+        {
+            Components =
+            [
+                new(DeckGuid, "DeckOfCards", null, new ContainerAddress(1, 0, 1, 0)),
+                new("hand-1", "LandingPad", null, new ContainerAddress(1, 1, 0, 0)),
+                new("hand-2", "LandingPad", null, new ContainerAddress(1, 2, 0, 0)),
+            ],
+        };
+        var (engine, _) = StartTable(sink);
+
+        Assert.True(await engine.REng_Core_DoManipulation(new ManipulationCommand
+        {
+            FunctionUID = "DEAL_N_CARDS", UserID = "p1", Context = "RIGHTCLICK",
+            Parameters = new DealNCardsParameters { cardsPerHand = 1, playerCount = 2, sourceContainerIndex = 0, sourceGroupIndex = 1, sourceSequenceIndex = 0 },
+        }));
+        Assert.Single(CardsAt(engine, 1, 0));
+        Assert.Single(CardsAt(engine, 2, 0));
+        Assert.Empty(CardsAt(engine, 0, 1));
+    }
+
     /// <summary>Test rules: a seat with an empty pad may take the deck's top card to it.</summary>
     private sealed class DealOutRules : ILegalMoves, ITypedRuleFactory<ILegalMoves>
     {

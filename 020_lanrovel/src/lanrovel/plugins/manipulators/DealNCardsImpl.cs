@@ -263,7 +263,7 @@ namespace lanrovel.plugins.manipulators
 
             // At this point deckSize is the index just past the last undealt card.
             // ExecuteCardDealing counts the source card indices down from there.
-            bool result = ExecuteCardDealing(deckSize, dealtHands, originalPlayerCount);
+            bool result = ExecuteCardDealing(deckSize, dealtHands, originalPlayerCount, sourceContainerIndex, sourceGroupIndex, sourceSequenceIndex);
 
             // Log final deck state from custom containers
             var deckContainer = _host.gameStateV2.Containers.FirstOrDefault(c =>
@@ -333,11 +333,11 @@ namespace lanrovel.plugins.manipulators
         }
 
         /// <summary>
-        /// Moves each player's hand from container 0, group 0, sequence 0 into the player's own
-        /// group 0, sequence 0. The hands are handled in player order. Any failed move or exception
-        /// returns false, and hands already moved stay where they are.
+        /// Moves each player's hand from the stock at the given source address into the player's
+        /// own group 0, sequence 0. The hands are handled in player order. Any failed move or
+        /// exception returns false, and hands already moved stay where they are.
         /// </summary>
-        private bool ExecuteCardDealing(int deckTopIndex, Dictionary<int, List<Card>> dealtHands, int playerCount)
+        private bool ExecuteCardDealing(int deckTopIndex, Dictionary<int, List<Card>> dealtHands, int playerCount, int sourceContainerIndex, int sourceGroupIndex, int sourceSequenceIndex)
         {
             int deckIdx = deckTopIndex;
 
@@ -358,9 +358,9 @@ namespace lanrovel.plugins.manipulators
                             Source = new CardLocation
                             {
                                 ComponentType = (int)ComponentType.LandingPad,
-                                ContainerIndex = CONTAINER_COMMON,
-                                GroupIndex = 0,
-                                SequenceIndex = 0,
+                                ContainerIndex = sourceContainerIndex,
+                                GroupIndex = sourceGroupIndex,
+                                SequenceIndex = sourceSequenceIndex,
                                 CardIndex = deckIdx - handCards.Count
                             },
                             Destination = new CardLocation
