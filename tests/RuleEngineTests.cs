@@ -1,5 +1,6 @@
 using lanrovel.lib.RuleEngine.Autoplay;
 using lanrovel.plugins.interfaces;
+using lanrovel.plugins.manipulators;
 using lanrovel.plugins.models;
 using lanrovel.plugins.ruleengine;
 
@@ -161,6 +162,26 @@ public class RuleEngineTests
         Assert.Empty(CardsAt(engine, 0, 1));
     }
 
+    [Fact]
+    public async Task TakeContractPhase2_NamesTheTrickPileAsEachMovesSource()
+    {
+        var probe = new HostProbe();
+        var sink = new TableUpdates
+        {
+            Components =
+            [
+                new(DeckGuid, "DeckOfCards", null, new ContainerAddress(1, 0, 3, 0)),
+                new("tricks-1", "LandingPad", null, new ContainerAddress(1, 1, 1, 0)),
+            ],
+        };
+        var engine = RuleEngineFactory.Create(new RuleEngineOptions { SystemUtils = new QuietSystemUtils(), Updates = sink, Manipulations = [probe] });
+        engine.REng_GameState_Initialize("p1", [new Rule_Engine_Player { PlayerUid = "p1", PlayerIndex = 1, Name = "P1" }], "");
+
+        Assert.True(await ((ITakeTrick)new TakeTrickImpl(probe.Host!)).TakeContractPhase2(1, 1, 0, 1));
+        Assert.Equal(2, sink.Moved.Count);
+        Assert.All(sink.Moved, m => Assert.Equal((0, 3, 0), (m.Source.ContainerIndex, m.Source.GroupIndex, m.Source.SequenceIndex)));
+    }
+
     /// <summary>Test rules: a seat with an empty pad may take the deck's top card to it.</summary>
     private sealed class DealOutRules : ILegalMoves, ITypedRuleFactory<ILegalMoves>
     {
@@ -179,6 +200,15 @@ public class RuleEngineTests
         }
     }
 
+    /// <summary>Keeps the host the engine hands its manipulations.</summary>
+    private sealed class HostProbe : IManipulation
+    {
+        public ISortHandManipulatorHost? Host;
+        public void InitializeFromPlugin(ISortHandManipulatorHost host) => Host = host;
+        public List<ManipulationFunction> GetFunctions() => [];
+        public Task<bool> ExecuteFunction(ManipulationCommand command, PluginConfig config) => Task.FromResult(false);
+    }
+
     private sealed class QuietSystemUtils : ISystemUtils
     {
         public void consolePrint(string output, int loglevel = 2) { }
@@ -190,6 +220,7 @@ public class RuleEngineTests
     {
         public readonly Dictionary<int, UIUpdate> Labels = new();
         public readonly List<IStandaloneTurn> Sent = new();
+        public readonly List<Move> Moved = new();
 
         public List<DorrovanComponentInfo> Components =
         [
@@ -219,7 +250,7 @@ public class RuleEngineTests
         public void DebugScene(StateV2 state) { }
         public void ResetGameToInitialState(StateV2 originalState) { }
         public void SetOrderOfCardsInDeck(int deckGroupIndex, List<Card> cards) { }
-        public bool MoveCard(Move move) => true;
+        public bool MoveCard(Move move) { Moved.Add(move); return true; }
         public int GetNextRandomNumber() => 0;
         public void ResetSeed(int seed) { }
         public void SyncGameState_v2(StateV2 stateV2) { }

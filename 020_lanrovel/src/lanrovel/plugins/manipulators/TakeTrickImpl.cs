@@ -321,7 +321,8 @@ namespace lanrovel.plugins.manipulators
                 _host.LogDebug("[TakeContractPhase2] Step 1: Collecting trump selection cards");
 
                 // Find cards in trick areas using reference implementation method
-                var termCards = GetCardsFromTrickAreas();
+                var termLocations = new List<CardLocation>();
+                var termCards = GetCardsFromTrickAreas(termLocations);
                 // Finding no cards is only a warning here. The loop does nothing and the method
                 // still returns true, unlike the other two collectors.
                 if (termCards.Count() == 0)
@@ -338,18 +339,12 @@ namespace lanrovel.plugins.manipulators
                 int targetContainer = targetContainerIndex; // Use dynamic player container index
                 int targetSequence = targetSequenceIndex;            // Use dynamic player sequence index
 
-                // Every move names group 0 sequence 0 of the common container as its source,
-                // whichever trick pile the card was actually read from.
-                foreach (Card card in termCards)
+                // Each move names the trick pile its card was read from as its source.
+                for (int i = 0; i < termCards.Count; i++)
                 {
+                    var card = termCards[i];
                     // Create Move directly
-                    var sourceLocation = new CardLocation
-                    {
-                        ComponentType = (int)ComponentType.LandingPad,
-                        ContainerIndex = CONTAINER_COMMON,  // Use constant directly
-                        GroupIndex = HAND_GROUP_INDEX,      // Force to Group 0
-                        SequenceIndex = 0  // Force to Sequence 0
-                    };
+                    var sourceLocation = termLocations[i];
 
                     var destination = new CardLocation
                     {
@@ -398,7 +393,8 @@ namespace lanrovel.plugins.manipulators
         }
 
         // Helper method to find cards in trick areas using reference implementation method
-        private List<Card> GetCardsFromTrickAreas()
+        // Fills locations in parallel with the result: entry i is the pile card i was read from.
+        private List<Card> GetCardsFromTrickAreas(List<CardLocation> locations)
         {
             var cards = new List<Card>();
 
@@ -422,6 +418,7 @@ namespace lanrovel.plugins.manipulators
                     {
                         _host.LogDebug($" Found {locationCards.Count} cards at Container:{location.ContainerIndex}, Group:{location.GroupIndex}, Sequence:{location.SequenceIndex}");
                         cards.AddRange(locationCards);
+                        locations.AddRange(Enumerable.Repeat(location, locationCards.Count));
                     }
                 }
                 catch (Exception ex)
