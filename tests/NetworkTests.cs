@@ -152,6 +152,20 @@ public class NetworkTests
     }
 
     [Fact]
+    public async Task Tables_client_failures_carry_the_servers_status()
+    {
+        // The loopback answers every REST request with 404.
+        using var server = new Loopback();
+        ILoginWrite login = new LoginImpl();
+        login.SetAuthenticateResult(new AuthenticateResult("token-1", "alice", "u1"));
+        await using var sp = new ServiceCollection().AddLogging().AddSingleton<ILogin>(login)
+            .AddTablesMgrClient(server.Url).BuildServiceProvider();
+        var api = sp.GetRequiredService<ITablesMgrApi>();
+
+        Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => api.JoinTable("t1"))).ErrorCode);
+    }
+
+    [Fact]
     public async Task Table_session_goes_from_lobby_to_waiting_players_to_game_on_the_notifications()
     {
         using var server = new Loopback();

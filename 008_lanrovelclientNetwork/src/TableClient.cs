@@ -254,12 +254,11 @@ internal class TablesMgrApiImpl : ITablesMgrApi
             var response = await _httpClient.SendAsync(message);
             return await ReadJsonResponse<ApiResponse<T>>(response);
         }
-        catch (System.Exception ex)
+        catch (System.Exception ex) when (ex is not ApiException)
         {
             _logger.LogWarning("Error executing POST {Url}", url);
-            // Every failure, including non-success statuses already turned into ApiException by
-            // ReadJsonResponse, is rethrown with status 400, so the server's real status code is
-            // lost for POST.
+            // A non-success status, already an ApiException from ReadJsonResponse, passes through
+            // with the server's code; any other failure is rethrown with status 400.
             throw new ApiException(400, ex.Message);
         }
     }
