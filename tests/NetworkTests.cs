@@ -163,6 +163,7 @@ public class NetworkTests
         var api = sp.GetRequiredService<ITablesMgrApi>();
 
         Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => api.JoinTable("t1"))).ErrorCode);
+        Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => api.SetTableBots("t1", []))).ErrorCode);
     }
 
     [Fact]

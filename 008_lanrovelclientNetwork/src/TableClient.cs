@@ -276,11 +276,11 @@ internal class TablesMgrApiImpl : ITablesMgrApi
             var response = await _httpClient.SendAsync(message);
             return await ReadJsonResponse<ApiResponse<T>>(response);
         }
-        catch (System.Exception ex)
+        catch (System.Exception ex) when (ex is not ApiException)
         {
             _logger.LogWarning("Error executing PUT {Url}", url);
-            // As with POST, any failure here is reported as status 400 whatever the server
-            // returned.
+            // As with POST, the server's status passes through; any other failure is reported as
+            // status 400.
             throw new ApiException(400, ex.Message);
         }
     }
