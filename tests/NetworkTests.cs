@@ -164,6 +164,7 @@ public class NetworkTests
 
         Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => api.JoinTable("t1"))).ErrorCode);
         Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => api.SetTableBots("t1", []))).ErrorCode);
+        Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => api.GetTable("t1"))).ErrorCode);
     }
 
     [Fact]

@@ -225,7 +225,7 @@ internal class TablesMgrApiImpl : ITablesMgrApi
             var res = await _httpClient.SendAsync(req);
             return await ReadJsonResponse<ApiResponse<T>>(res);
         }
-        catch (System.Exception ex)
+        catch (System.Exception ex) when (ex is not ApiException)
         {
             _logger.LogWarning("HttpRequestException executing GET {Url}", url);
             // A socket failure is usually wrapped by HttpRequestException, so the inner exception
