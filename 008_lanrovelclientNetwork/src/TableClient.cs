@@ -225,7 +225,7 @@ internal class TablesMgrApiImpl : ITablesMgrApi
             var res = await _httpClient.SendAsync(req);
             return await ReadJsonResponse<ApiResponse<T>>(res);
         }
-        catch (System.Exception ex)
+        catch (System.Exception ex) when (ex is not ApiException)
         {
             _logger.LogWarning("HttpRequestException executing GET {Url}", url);
             // A socket failure is usually wrapped by HttpRequestException, so the inner exception
@@ -254,12 +254,11 @@ internal class TablesMgrApiImpl : ITablesMgrApi
             var response = await _httpClient.SendAsync(message);
             return await ReadJsonResponse<ApiResponse<T>>(response);
         }
-        catch (System.Exception ex)
+        catch (System.Exception ex) when (ex is not ApiException)
         {
             _logger.LogWarning("Error executing POST {Url}", url);
-            // Every failure, including non-success statuses already turned into ApiException by
-            // ReadJsonResponse, is rethrown with status 400, so the server's real status code is
-            // lost for POST.
+            // A non-success status, already an ApiException from ReadJsonResponse, passes through
+            // with the server's code; any other failure is rethrown with status 400.
             throw new ApiException(400, ex.Message);
         }
     }
@@ -277,11 +276,11 @@ internal class TablesMgrApiImpl : ITablesMgrApi
             var response = await _httpClient.SendAsync(message);
             return await ReadJsonResponse<ApiResponse<T>>(response);
         }
-        catch (System.Exception ex)
+        catch (System.Exception ex) when (ex is not ApiException)
         {
             _logger.LogWarning("Error executing PUT {Url}", url);
-            // As with POST, any failure here is reported as status 400 whatever the server
-            // returned.
+            // As with POST, the server's status passes through; any other failure is reported as
+            // status 400.
             throw new ApiException(400, ex.Message);
         }
     }
