@@ -14,7 +14,6 @@ namespace lanrovel.plugins.manipulators
     internal class DealNCardsImpl : IDealNCards
     {
         private readonly ISortHandManipulatorHost _host; // Accessor to game methods
-        private const int CONTAINER_COMMON = 0;
         private const int LANDING_PAD_GROUP_1 = 0;
         public const int HAND_GROUP_INDEX = 0;
 
